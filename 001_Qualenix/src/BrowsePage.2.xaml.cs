@@ -1,0 +1,33 @@
+using System.Net.NetworkInformation;
+using Xamarin.Forms;
+
+namespace Qualenix
+{
+    public partial class BrowsePage : Controls.MyContentPage
+    {
+        public BrowsePage()
+        {
+            this.__InitComponentRuntime();
+
+            ItemsListView.ItemTemplate = new DataTemplate(() =>
+            {
+                // Create views with bindings for displaying each property.
+                Controls.MyLabel label = new Controls.MyLabel();
+                label.SetBinding(Label.TextProperty, "ErrorMessage");
+				label.HorizontalTextAlignment = TextAlignment.Center;
+				label.SetDynamicResource(Label.TextColorProperty, "MyLightGray");
+				label.SetBinding(Label.IsVisibleProperty, "IsError");
+				label.Margin = 10;
+
+				// Return an assembled StackLayout.
+				return new StackLayout { Children = { label } };
+			});
+        }
+
+        protected override void OnAppearing()
+        {
+            ((Controls.MyContentPage)Parent).Title = "Browse";
+            ((TabbedPage)Parent.Parent).CurrentPageChanged += Qualenix.Resources.Common.LastPanelCurrentPageChanged;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Qualenix
+{
+	public enum ConsumptionState
+	{
+		NoYetConsumed,
+		Consumed
+	}
+}

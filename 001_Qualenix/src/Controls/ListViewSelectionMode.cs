@@ -1,0 +1,9 @@
+namespace Qualenix.Controls
+{
+	public enum ListViewSelectionMode
+	{
+		None,
+		Single,
+		Multiple
+	}
+}

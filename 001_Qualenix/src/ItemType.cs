@@ -1,0 +1,8 @@
+namespace Qualenix
+{
+	public enum ItemType
+	{
+		InAppPurchase,
+		Subscription
+	}
+}

@@ -1,0 +1,11 @@
+namespace Qualenix
+{
+    public class MemoryLeakViewModel : BaseViewModel
+    {
+        
+
+        public MemoryLeakViewModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Qualenix
+{
+	public class NewUserViewModel : BaseViewModel
+	{
+		public Models.User User { get; set; }
+
+		public NewUserViewModel ()
+		{
+		}
+	}
+}

@@ -1,0 +1,20 @@
+namespace Qualenix
+{
+	public enum PurchaseError
+	{
+		BillingUnavailable,
+		DeveloperError,
+		ItemUnavailable,
+		GeneralError,
+		UserCancelled,
+		AppStoreUnavailable,
+		PaymentNotAllowed,
+		PaymentInvalid,
+		InvalidProduct,
+		ProductRequestFailed,
+		RestoreFailed,
+		ServiceUnavailable,
+		AlreadyOwned,
+		NotOwned
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum CloseFlags : Byte
+    {
+        PostQueryAttributes = 1,
+    }
+}

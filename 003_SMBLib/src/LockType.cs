@@ -1,0 +1,11 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum LockType : UInt16
+    {
+        Shared = 1,
+        Exclusive = 2,
+    }
+}

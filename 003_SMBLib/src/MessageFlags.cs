@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum MessageFlags : Byte
+    {
+        Response = 0x80
+    }
+}

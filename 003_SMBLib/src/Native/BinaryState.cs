@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum BinaryState : Byte
+    {
+        State0 = 0,
+        State1 = 1,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum HandleState : Int32
+    {
+        Timeout = 2,
+    }
+}

@@ -1,0 +1,4 @@
+namespace SMBLib.Native
+{
+    internal delegate void LogHandler(LibUtils.Severity severity, string message);
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SMBLib.Native
+{
+    [Flags]
+    internal enum PipeStatusFlags : UInt16
+    {
+        ReadModeMessage = 256,
+        NonBlocking = 32768,
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum PortCode : Int32
+    {
+        Code17 = 17,
+        Code16 = 16,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum ReservedCode : Int32
+    {
+        Default = 0,
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum Side : Byte
+    {
+        Client = 0,
+        Server = 1,
+    }
+}

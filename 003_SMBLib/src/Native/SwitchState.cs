@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib.Native
+{
+    internal enum SwitchState : Byte
+    {
+        Off = 0,
+        On = 1,
+    }
+}

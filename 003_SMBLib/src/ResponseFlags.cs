@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum ResponseFlags : Byte
+    {
+        Complete = 1,
+    }
+}

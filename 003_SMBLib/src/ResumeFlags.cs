@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum ResumeFlags : UInt16
+    {
+        ClientResume = 1,
+    }
+}

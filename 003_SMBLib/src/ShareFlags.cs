@@ -1,0 +1,10 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum ShareFlags : Byte
+    {
+        Enabled = 1,
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SMBLib
+{
+    [Flags]
+    internal enum TransactionFlags : UInt16
+    {
+        DisconnectTreeId = 1,
+        NoResponse = 2,
+    }
+}
