@@ -1,0 +1,6 @@
+namespace LibUtils
+{
+    public delegate void ForDelegate(int i);
+
+    public delegate void DelegateProcess();
+}

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using LibUtils;
+using LibUtils.Media;
+using LibUtils.Threading;
+using Xunit;
+
+namespace Qualenix.Tests
+{
+    public class LibUtilsTests
+    {
+        [Theory]
+        [InlineData("/sdcard/Share", "Docs/a.txt", "/sdcard/Share/Docs/a.txt")]
+        [InlineData("/sdcard/Share", "/Docs", "/sdcard/Share/Docs")]
+        [InlineData("/sdcard/Share", "\\Docs\\a.txt", "/sdcard/Share/Docs/a.txt")]
+        [InlineData("/sdcard/Share", "/sdcard/Share/Docs", "/sdcard/Share/Docs")]
+        [InlineData(null, "Docs", "Docs")]
+        public void PathCombine_JoinsARelativeOrRootedPathUnderTheRoot(string root, string path, string expected)
+        {
+            Assert.Equal(expected, LibUtils.Strings.Path.PathCombine(root, path));
+        }
+
+        [Fact]
+        public void Path_SplitsAnUrlIntoFolderAndFile()
+        {
+            Assert.Equal("content://tree/primary%3ABackup/", LibUtils.Strings.Path.GetUrlWithoutFile("content://tree/primary%3ABackup/settings.json"));
+            Assert.Equal("settings.json", LibUtils.Strings.Path.GetFileFromUrl("content://tree/primary%3ABackup/settings.json"));
+        }
+
+        [Theory]
+        [InlineData("Movie.MP4", "video/mp4")]
+        [InlineData("/x/notes.txt", "text/plain")]
+        [InlineData("photo.jpeg", "image/jpeg")]
+        [InlineData("archive.unknownext", MIMETypes.DefaultContentType)]
+        [InlineData("noextension", MIMETypes.DefaultContentType)]
+        public void MIMETypes_ContentTypeFollowsTheExtension(string name, string expected)
+        {
+            Assert.Equal(expected, MIMETypes.GetContentType(name));
+        }
+
+        [Fact]
+        public void MIMETypes_ExtensionOfAContentType()
+        {
+            Assert.Equal("mp4", MIMETypes.GetExtension("video/mp4"));
+            Assert.Equal("bin", MIMETypes.GetExtension("application/x-nothing"));
+        }
+
+        [Fact]
+        public async Task AsyncLock_SecondTakerWaitsUntilTheFirstReleases()
+        {
+            var vLock = new AsyncLock();
+            var vFirst = await vLock.LockAsync();
+            var vSecond = vLock.LockAsync();
+            await Task.Delay(50);
+            Assert.False(vSecond.IsCompleted);
+            Assert.False(vLock.IsAvailable);
+            vFirst.Dispose();
+            using (await vSecond.WaitAsync(TimeSpan.FromSeconds(5)))
+            {
+                Assert.False(vLock.IsAvailable);
+            }
+            Assert.True(vLock.IsAvailable);
+        }
+
+        [Fact]
+        public async Task EventWaitHandleAsync_WakesOnSetAndTimesOutOtherwise()
+        {
+            var vEvent = new EventWaitHandleAsync(false, System.Threading.EventResetMode.ManualReset);
+            Assert.False(await vEvent.WaitAsync(50));
+            var vWait = vEvent.WaitAsync(TimeSpan.FromSeconds(5));
+            vEvent.Set();
+            Assert.True(await vWait);
+        }
+
+        [Fact]
+        public void LogWriter_WritesEachEntryToItsFile()
+        {
+            string vDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var vWriter = new LogWriter(vDir);
+            vWriter.OnLogEntryAdded(this, new LogEntry(DateTime.Now, Severity.Warning, "SMB2", "Login failed"));
+            vWriter.CloseLogFile();
+            string vText = File.ReadAllText(vWriter.LogFilePath);
+            Assert.Contains("[SMB2] Login failed", vText);
+            Assert.Contains("Warning", vText);
+            Directory.Delete(vDir, true);
+        }
+    }
+}
