@@ -17,8 +17,9 @@
 //   Lines, LinePrinted                  the printed lines (log, toasts, notifications, alerts, intents that
 //                                       leave the app, activity results), also written to the console
 //   CurrentActivity, CurrentPage, PageChanged   the activity on top and the Xamarin.Forms page it shows
-// Device folder: data/files (HOME, the app's files, PropertyStore.forms), data/cache, data/shared_prefs/NAME.xml,
-// sdcard (external storage, with DCIM), wifi.txt, backup/backup.dat.
+// Device folder: data/files (HOME and Personal: the app's files, PropertyStore.forms), data/cache,
+// data/shared_prefs/NAME.xml, sdcard (external storage, with DCIM), wifi.txt, backup/backup.dat, store.txt.
+// Call Boot and Shutdown from outside the UI thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -221,11 +222,15 @@ namespace AndroidStub
         internal static void Boot(string pRoot)
         {
             Root = pRoot;
-            foreach (string vDir in new[] { FilesDir, CacheDir, PrefsDir, Path.Combine(ExternalDir, Android.OS.Environment.DirectoryDcim), Path.GetDirectoryName(BackupFile) })
+            foreach (string vDir in new[] { Path.Combine(FilesDir, ".local", "share"), Path.Combine(FilesDir, ".config"), CacheDir, PrefsDir,
+                Path.Combine(ExternalDir, Android.OS.Environment.DirectoryDcim), Path.GetDirectoryName(BackupFile) })
             {
                 Directory.CreateDirectory(vDir);
             }
+            // As on Xamarin.Android: Personal and MyDocuments are the app's files folder, LocalApplicationData
+            // its .local/share, ApplicationData its .config.
             System.Environment.SetEnvironmentVariable("HOME", FilesDir);
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", FilesDir);
             LoadAppAssemblies();
             Looper.MainLooper = new Looper();
             Type vAppType = AppTypes.FirstOrDefault(t => t.GetCustomAttribute<ApplicationAttribute>() != null && typeof(Android.App.Application).IsAssignableFrom(t));
@@ -252,6 +257,13 @@ namespace AndroidStub
                 }
                 catch (Exception)
                 {
+                    try
+                    {
+                        Assembly.LoadFrom(vDll);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             AppTypes = AppDomain.CurrentDomain.GetAssemblies()
