@@ -78,8 +78,8 @@ namespace Plugin.InAppBilling
 
         public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(params string[] productIds)
         {
-            string vListing = Path.Combine(AndroidStub.Host.DeviceFolder, "store.txt");
-            IEnumerable<InAppBillingProduct> vProducts = (File.Exists(vListing) ? File.ReadAllLines(vListing) : new string[0])
+            string vListing = Path.Combine(AndroidStub.Host.DeviceFolder ?? string.Empty, "store.txt");
+            IEnumerable<InAppBillingProduct> vProducts = (AndroidStub.Host.DeviceFolder != null && File.Exists(vListing) ? File.ReadAllLines(vListing) : new string[0])
                 .Select(l => l.Split('|', 3))
                 .Where(p => p.Length == 3 && productIds.Contains(p[0]))
                 .Select(p => new InAppBillingProduct { ProductId = p[0], LocalizedPrice = p[1], Name = p[2] })
