@@ -25,7 +25,7 @@ namespace SMBLib.DPWS
             mMimeType = pMimeType;
         }
 
-        internal override async Task 륍(릌.릌륽 pRequest, MemoryStream pContent)
+        internal override async Task 륍(MyHttpClient pRequest, MemoryStream pContent)
         {
             this.mRequestCount++;
             int my = this.mRequestCount;

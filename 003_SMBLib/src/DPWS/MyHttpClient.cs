@@ -216,6 +216,14 @@ namespace SMBLib.DPWS
             }
         }
 
+        // The request as the servers' handlers read and answer it
+        internal IDictionary<object, object> 륒() { return HttpHeaders; }
+        internal string 릌() { return HttpMethod; }
+        internal Task 륍(string contentType, long contentLength, Dictionary<string, string> headers) { return WriteResponseHeader(contentType, contentLength, headers); }
+        internal Task 륍(string contentType, long totalLength, Dictionary<string, string> headers, long rangeStart, long rangeEnd) { return WritePartialResponseHeader(contentType, totalLength, headers, rangeStart, rangeEnd); }
+        internal Task 륍(byte[] buf, int o, int length) { return WriteBytes(buf, o, length); }
+        internal Task 뤟() { return WriteFailure(); }
+
         // Print a HTTP message line
         async public Task WriteLine(string l)
         {
