@@ -312,14 +312,14 @@ namespace SMBLib.DPWS
             await OutputStream.WriteAsync(body, 0, body.Length);
         }
 
-        // Prints the headers of a partial (range) response; an end of 0 means up to the last byte
+        // Prints the headers of a partial (range) response; rangeEnd is the last byte sent
         async public Task WritePartialResponseHeader(string contentType, long totalLength, Dictionary<string, string> headers, long rangeStart, long rangeEnd)
         {
             string lengthHeader = totalLength >= 0
-                ? string.Format("Content-Length: {0}\r\n", (rangeEnd == 0 ? totalLength : rangeEnd + 1) - rangeStart)
+                ? string.Format("Content-Length: {0}\r\n", rangeEnd + 1 - rangeStart)
                 : null;
             string rangeHeader = totalLength >= 0
-                ? string.Format("Content-Range: bytes {0}-{1}/{2}\r\n", rangeStart, rangeEnd != 0 ? rangeEnd : totalLength - 1, totalLength)
+                ? string.Format("Content-Range: bytes {0}-{1}/{2}\r\n", rangeStart, rangeEnd, totalLength)
                 : null;
             string extraHeaders = FormatHeaders(headers);
 
