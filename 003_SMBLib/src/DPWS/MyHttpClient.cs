@@ -216,6 +216,14 @@ namespace SMBLib.DPWS
             }
         }
 
+        // The request as the servers' handlers read and answer it
+        internal IDictionary<object, object> 륒() { return HttpHeaders; }
+        internal string 릌() { return HttpMethod; }
+        internal Task 륍(string contentType, long contentLength, Dictionary<string, string> headers) { return WriteResponseHeader(contentType, contentLength, headers); }
+        internal Task 륍(string contentType, long totalLength, Dictionary<string, string> headers, long rangeStart, long rangeEnd) { return WritePartialResponseHeader(contentType, totalLength, headers, rangeStart, rangeEnd); }
+        internal Task 륍(byte[] buf, int o, int length) { return WriteBytes(buf, o, length); }
+        internal Task 뤟() { return WriteFailure(); }
+
         // Print a HTTP message line
         async public Task WriteLine(string l)
         {
@@ -304,14 +312,14 @@ namespace SMBLib.DPWS
             await OutputStream.WriteAsync(body, 0, body.Length);
         }
 
-        // Prints the headers of a partial (range) response; an end of 0 means up to the last byte
+        // Prints the headers of a partial (range) response; rangeEnd is the last byte sent
         async public Task WritePartialResponseHeader(string contentType, long totalLength, Dictionary<string, string> headers, long rangeStart, long rangeEnd)
         {
             string lengthHeader = totalLength >= 0
-                ? string.Format("Content-Length: {0}\r\n", (rangeEnd == 0 ? totalLength : rangeEnd + 1) - rangeStart)
+                ? string.Format("Content-Length: {0}\r\n", rangeEnd + 1 - rangeStart)
                 : null;
             string rangeHeader = totalLength >= 0
-                ? string.Format("Content-Range: bytes {0}-{1}/{2}\r\n", rangeStart, rangeEnd != 0 ? rangeEnd : totalLength - 1, totalLength)
+                ? string.Format("Content-Range: bytes {0}-{1}/{2}\r\n", rangeStart, rangeEnd, totalLength)
                 : null;
             string extraHeaders = FormatHeaders(headers);
 
