@@ -7,6 +7,8 @@ using Xamarin.Forms.Platform.Android;
 using AView = Android.Views.View;
 using AViewGroup = Android.Views.ViewGroup;
 
+[assembly: Xamarin.Forms.ExportCell(typeof(Qualenix.Controls.AccessoryCell), typeof(Qualenix.Controls.AccessoryCellRenderer))]
+
 namespace Qualenix.Controls
 {
     /// <summary>

@@ -3,6 +3,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Content;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Qualenix.Controls.AdMobView), typeof(Qualenix.Controls.AdMobViewRenderer))]
+
 namespace Qualenix.Controls
 {
     public class AdMobViewRenderer : ViewRenderer<AdMobView, AdView>

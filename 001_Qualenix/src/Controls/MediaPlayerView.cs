@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using Xamarin.Forms;
 using LibUtils;
-using LibUtils.Files;
 using LibUtils.Media;
 
 namespace Qualenix.Controls

@@ -3,18 +3,18 @@ using System.ComponentModel;
 using Android.Content;
 using Android.Graphics;
 using Android.Widget;
-using Android.Media;
 using Android.Views;
 using Android.Gms.Ads;
 using Android.Net;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using SMBLib.DPWS;
-using LibUtils.Files;
 using Android.App;
 using Qualenix.Media;
 using LibUtils;
 using Qualenix.Droid;
+
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Qualenix.Controls.MediaPlayerView), typeof(Qualenix.Controls.MediaPlayerViewRenderer))]
 
 namespace Qualenix.Controls
 {

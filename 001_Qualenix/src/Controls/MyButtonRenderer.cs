@@ -3,6 +3,8 @@ using Android.Widget;
 using Android.Views;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Qualenix.Controls.MyButton), typeof(Qualenix.Controls.MyButtonRenderer))]
+
 namespace Qualenix.Controls
 {
     public class MyButtonRenderer : ButtonRenderer

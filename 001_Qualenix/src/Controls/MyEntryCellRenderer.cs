@@ -8,6 +8,8 @@ using Xamarin.Forms.Platform.Android;
 using AAndroidColor = Android.Graphics.Color;
 using AView = Android.Views.View;
 
+[assembly: Xamarin.Forms.ExportCell(typeof(Qualenix.Controls.MyEntryCell), typeof(Qualenix.Controls.MyEntryCellRenderer))]
+
 namespace Qualenix.Controls
 {
     public class MyEntryCellRenderer : EntryCellRenderer

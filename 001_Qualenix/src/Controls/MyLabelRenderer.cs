@@ -2,6 +2,8 @@ using Android.Content;
 using Android.Widget;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Qualenix.Controls.MyLabel), typeof(Qualenix.Controls.MyLabelRenderer))]
+
 namespace Qualenix.Controls
 {
     /// <summary>

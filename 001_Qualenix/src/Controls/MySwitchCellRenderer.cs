@@ -5,6 +5,8 @@ using Android.Content;
 using Android.Views;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.ExportCell(typeof(Qualenix.Controls.MySwitchCell), typeof(Qualenix.Controls.MySwitchCellRenderer))]
+
 namespace Qualenix.Controls {
 	/// <summary>
 	/// Renders MySwitchCell with its LabelColor and SwitchColor applied to the native cell.
