@@ -354,7 +354,11 @@ namespace Qualenix.Services
         {
             get
             {
-                bool result = false;
+                bool result = true; //Until a purchase is known
+                if (DicoSettings.ContainsKey(SETTINGS_IS_LAIRT))
+                {
+                    result = (bool)DicoSettings[SETTINGS_IS_LAIRT];
+                }
                 return result;
             }
             set

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Qualenix.Services;
+using Xamarin.Forms;
+
+namespace Qualenix.Droid
+{
+    /// <summary>
+    /// The stored settings (Settings.DicoSettings) as text, for the cloud backup: each value is written as its
+    /// type name and its JSON on two lines, so SetString gives it back with its type.
+    /// </summary>
+    public class RoamingData
+    {
+        public static RoamingData Current { get; } = new RoamingData();
+
+        public IDictionary<string, string> All
+        {
+            get
+            {
+                return Settings.DicoSettings.Where(a => a.Value != null)
+                    .ToDictionary(a => a.Key, a => a.Value.GetType().AssemblyQualifiedName + "\n" + JsonConvert.SerializeObject(a.Value));
+            }
+        }
+
+        /// <summary>
+        /// Stores one value read from All and saves the settings. Only the types settings hold (primitives,
+        /// strings, Guid, DateTime) are read back; any other value is stored as the text it came as.
+        /// </summary>
+        public void SetString(string pKey, string pValue)
+        {
+            int vIndex = pValue?.IndexOf('\n') ?? -1;
+            Type vType = vIndex > 0 ? Type.GetType(pValue.Substring(0, vIndex)) : null;
+            if (vType != null && !vType.IsPrimitive && vType != typeof(string) && vType != typeof(Guid) && vType != typeof(DateTime))
+                vType = null;
+            Settings.DicoSettings[pKey] = vType != null ? JsonConvert.DeserializeObject(pValue.Substring(vIndex + 1), vType) : pValue;
+            Application.Current?.SavePropertiesAsync();
+        }
+    }
+}
