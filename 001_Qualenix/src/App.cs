@@ -280,7 +280,7 @@ namespace Qualenix
             return AllowPermissionsForAsync(new string[] { Android.Manifest.Permission.ReadExternalStorage, Android.Manifest.Permission.WriteExternalStorage });
         }
         
-        public static Task<bool> AllowPermissionsForAsync(string[] pListPermissions)
+        public static Task<bool> AllowPermissionsForAsync(params string[] pListPermissions)
         {
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
             try

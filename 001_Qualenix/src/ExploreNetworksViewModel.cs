@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Qualenix.Models;
 using Qualenix.Strings;
-using SMBLib.Server.NameServer;
 using Qualenix.Services;
 using Qualenix.Controls;
 using System.Threading;

@@ -8,9 +8,7 @@ using SMBLib.Server;
 
 using SMBLib.Client;
 using Xamarin.Forms;
-using Javax.Xml.Transform;
 
-using LibUtils.Logging;
 using Qualenix.Controls;
 
 namespace Qualenix

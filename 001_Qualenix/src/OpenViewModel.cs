@@ -9,7 +9,6 @@ using SMBLib;
 using SMBLib.Client;
 using LibUtils;
 using LibUtils.Threading;
-using Java.Net;
 using System.Net.Sockets;
 
 using System.IO;

@@ -8,7 +8,6 @@ using Qualenix.Strings;
 using Xamarin.Forms;
 using Qualenix.Services;
 using Qualenix.Utils;
-using Qualenix.Views;
 
 namespace Qualenix
 {

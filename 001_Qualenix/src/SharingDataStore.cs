@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 namespace Qualenix
 {
     using LibUtils;
-    using Forms;
     using Models;
     using Strings;
     using Services;

@@ -21,7 +21,6 @@ using SMBLib.Server;
 using System.Threading;
 using LibUtils;
 using Qualenix.Utils;
-using SMBLib.Server.Shares;
 using LibUtils.Threading;
 using System.Collections.Concurrent;
 using SMBLib.Authentication.NTLM;

@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Qualenix.Models;
 using Qualenix.Strings;
 using LibUtils;
-using Org.Json;
 using static LibUtils.CommonUtils;
 
 namespace Qualenix

@@ -1,5 +1,4 @@
 using System;
-using LibUtils.Files;
 using LibUtils.Media;
 using LibUtils;
 using Qualenix.Strings;

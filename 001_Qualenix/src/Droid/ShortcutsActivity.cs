@@ -12,6 +12,7 @@ using Qualenix.Strings;
 using Qualenix.Utils;
 using Xamarin.Forms;
 using LibUtils;
+using Application = Xamarin.Forms.Application;
 
 namespace Qualenix.Droid
 {

@@ -1,7 +1,6 @@
 using System;
 using Android.OS;
 using Java.IO;
-using Qualenix.FileSystems;
 using LibUtils;
 
 namespace Qualenix.FileEntries

@@ -16,7 +16,6 @@ using Android.Runtime;
 using Android.Support.V4.Provider;
 using Android.Util;
 using Java.IO;
-using Java.Security;
 using LibUtils;
 using LibUtils.Media;
 using LibUtils.Strings;

@@ -4,6 +4,7 @@ namespace Qualenix.Models
 	{
 		AnonymousWithConfirm = 0,
 		UsersWithRights = 1,
+		StrictGuest = 2,
 		Anonymous = 255,
 	}
 }

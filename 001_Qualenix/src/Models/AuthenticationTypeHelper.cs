@@ -1,6 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static Qualenix.Services;
+using Qualenix.Services;
 using static Qualenix.Util;
 using LibUtils;
 using Qualenix.FileEntries;

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Qualenix.Services;
+using Qualenix.Services;
 using static Qualenix.Util;
 using LibUtils;
 using System.ComponentModel;
-using Qualenix.FileSystems;
 using System.IO;
 
 namespace Qualenix.Models

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Qualenix.Services;
+using Qualenix.Services;
 using static Qualenix.Util;
 using LibUtils;
 using System.ComponentModel;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Android.Locations;
 using Android.Content.Res;
 using Android.Net;
-using Android.Net.Wifi.P2p;
 
 namespace Qualenix.Utils
 {
@@ -24,7 +23,7 @@ namespace Qualenix.Utils
                 bool vIsPrivilegesAllow = true;
                 // Permissions are requested only from Android 8.1 up; on older versions they are
                 // assumed granted.
-                if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O_MR1)
+                if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.OMr1)
                 {
                     vIsPrivilegesAllow = await App.AllowPermissionsForAsync(Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessWifiState, Android.Manifest.Permission.ChangeWifiState);
                 }
