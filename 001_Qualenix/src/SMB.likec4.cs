@@ -7,6 +7,8 @@ namespace Qualenix {
 
         private sealed partial class ol {
 
+            internal SMBPage root;
+
             internal object LoadDataTemplate() {
                 var cell = new ViewCell();
 

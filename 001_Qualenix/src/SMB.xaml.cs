@@ -178,5 +178,32 @@ namespace Qualenix
         {
             btnStart.IsVisible = true;
         }
+
+        // Passes the service's local broadcasts to the page.
+        class Receiver : BroadcastReceiver
+        {
+            readonly SMBPage mPage;
+
+            public Receiver(SMBPage pPage)
+            {
+                mPage = pPage;
+            }
+
+            public override void OnReceive(Context context, Intent intent)
+            {
+                mPage.ProcessServiceBroadcastMessage(intent);
+            }
+        }
+
+        class MyBroadcastReceiver : BroadcastReceiver
+        {
+            public event EventHandler<object> NetworkStatusChanged;
+
+            public override void OnReceive(Context context, Intent intent)
+            {
+                if (intent.Action == Android.Net.ConnectivityManager.ConnectivityAction)
+                    NetworkStatusChanged?.Invoke(this, null);
+            }
+        }
     }
 }

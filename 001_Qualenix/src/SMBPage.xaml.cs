@@ -18,7 +18,6 @@ using Qualenix.Strings;
 
 namespace Qualenix
 {
-    [XamlFilePath("Views/SMB.xaml")]
     public partial class SMBPage : Controls.MyContentPage
     {
         private SMBViewModel viewModel;
@@ -56,6 +55,7 @@ namespace Qualenix
             SMBViewModel.CurrentSMBPage = this;
 
             InitializeComponent();
+            ctlListSessions.ItemTemplate = new DataTemplate(new ol { root = this }.LoadDataTemplate);
             // When no service is running, the shortcuts are put in their stopped state.
             if (SMBAppService.Current == null || !SMBAppService.IsStarted)
             {
