@@ -64,12 +64,5 @@ namespace Qualenix
                 return cell;
             });
         }
-
-        object FindStaticResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-            return Application.Current?.Resources[key];
-        }
     }
 }
