@@ -7,7 +7,7 @@ namespace Qualenix
     {
         public BrowsePage()
         {
-            this.__InitComponentRuntime();
+            InitializeComponent();
 
             ItemsListView.ItemTemplate = new DataTemplate(() =>
             {
@@ -22,12 +22,6 @@ namespace Qualenix
 				// Return an assembled StackLayout.
 				return new StackLayout { Children = { label } };
 			});
-        }
-
-        protected override void OnAppearing()
-        {
-            ((Controls.MyContentPage)Parent).Title = "Browse";
-            ((TabbedPage)Parent.Parent).CurrentPageChanged += Qualenix.Resources.Common.LastPanelCurrentPageChanged;
         }
     }
 }

@@ -9,6 +9,14 @@ namespace Qualenix
 {
     public partial class BrowsePage : MyContentPage
     {
+        ToolbarItem tbiSelectionMode;
+        MyListView ItemsListView;
+        Grid GridPaste, gridRenameOverlay, gridNewDirectory;
+        MyButton btnPaste;
+        Button btnCopy, btnCut, btnDelete;
+        MyEntryCell txtFileName, txtDirectoryName;
+        BrowsePage ctlPage;
+
         private void InitializeComponent()
         {
             var tbiRefresh = new ToolbarItem();
@@ -35,6 +43,7 @@ namespace Qualenix
             var btnCancelNewDirectory = new Button();
             var btnNewDirectory = new Button();
 
+            this.ctlPage = this;
             this.tbiSelectionMode = new ToolbarItem();
             this.ItemsListView = new MyListView();
             this.GridPaste = new Grid();
@@ -116,7 +125,7 @@ namespace Qualenix
                 headerCell.SetValue(TextCell.DetailProperty, "");
                 return headerCell;
             });
-            this.ItemsListView.ItemTemplate = new DataTemplate(() => new MyTextCell());
+            this.ItemsListView.ItemTemplate = LoadDataTemplate();
             mainGrid.Children.Add(this.ItemsListView);
 
             this.GridPaste.SetValue(global::Xamarin.Forms.Grid.RowProperty, (object)0);
