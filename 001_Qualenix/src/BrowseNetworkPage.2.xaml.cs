@@ -1,8 +1,4 @@
 using Qualenix.Controls;
-using Qualenix.Helpers;
-using Qualenix.Services.Ads;
-using Qualenix.ViewModels.Client;
-using Qualenix.ViewModels.Routes;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
@@ -34,100 +30,6 @@ namespace Qualenix
         Grid gridNewDirectory;
         MyEntryCell txtDirectoryName;
 
-        BrowseNetworkViewModel ViewModel;
-  
-        public BrowseNetworkPage()
-        {
-
-            InitializeComponent();           
-        }
-
-        public async Task InitPage()
-        {
-            PageHelper.ViewModel = ViewModel = new BrowseNetworkViewModel(Navigation);
-            if (Setting.IsSubscribed)
-            {
-                PageHelper.ShowGrid(gridLoginOverlay);
-                await PageHelper.ViewModel?.NavigationBackTask();
-                PageHelper.HideGrid(gridLoginOverlay);
-            }
-        }
-
-        protected async override void OnAppearing()
-        {
-        }
-
-        private void BtnPaste_Clicked(object sender, EventArgs e)
-        {
-            if (GridPaste.BackgroundColor == Color.Transparent)
-            {
-                GridPaste.BackgroundColor = Color.LightGray;
-                btnPaste.Text = FileMgrApp.Strings["MOVE"].Value;
-                ViewModel.IsPaste = false;
-            }
-            else
-            {
-                GridPaste.BackgroundColor = Color.Transparent;
-                btnPaste.Text = FileMgrApp.Strings["PASTE"].Value;
-                ViewModel.IsPaste = true;
-            }
-        }
-
-        private void TbiRefresh_Clicked(object sender, EventArgs e)
-        {
-            var refreshButton = (ToolbarItem)sender;
-            refreshButton.Text = "";
-        }
-
-        private void TbiSelectionMode_Clicked(object sender, EventArgs e)
-        {
-            ItemsListView.IsMultiSelect = !ItemsListView.IsMultiSelect;
-        }
-
-        private void tbiAdd_Clicked(object sender, EventArgs e)
-        {
-            gridNewDirectory.IsVisible = true;
-        }
-
-        private void BtnCancelNewDirectory_Clicked(object sender, EventArgs e)
-        {
-            gridNewDirectory.IsVisible = false;
-        }
-
-        private void ItemsListView_OnItemSelected(object sender, SelectedItemChangedEventArgs e)
-        {
-            if (e.SelectedItem == null)
-                return;
-
-            var item = e.SelectedItem as BrowseElement;
-
-            if(item.Name == "...")
-                ViewModel.ClientItemTappedCommand.Execute(item);
-            else
-            {
-                if (ItemsListView.IsMultiSelect)
-                {
-                    var selectedItems = ItemsListView.SelectedItems;
-                    foreach (BrowseElement ii in selectedItems)
-                    {
-                        ii.Used = false;
-                    }
-                    if (selectedItems != null)
-                    {
-                        foreach (BrowseElement ii in selectedItems)
-                        {
-                            ii.Used = true;
-                            BrowseElement rr = new BrowseElement(ii);
-
-                        }
-                    }
-                }
-            }
-
-            // Deselect Item
-            ((ListView)sender).SelectedItem = null; 
-        }
-
         public void SetBtnsIsVisible(bool visible)
         {
             btnCopy.IsVisible = visible;
@@ -135,56 +37,9 @@ namespace Qualenix
             btnDelete.IsVisible = visible;
         }
 
-        private void BtnCancelConnect_Clicked(object sender, EventArgs e)
-        {
-            PageHelper.HideGrid(gridLoginOverlay);
-        }
-
-        private void BtnConnect_Clicked(object sender, EventArgs e)
-        {
-            ViewModel.ReconnectCommand?.Execute(this);
-            PageHelper.HideGrid(gridLoginOverlay);
-        }
-
-        #region Copy, Cut, Delete
-        private void BtnCopy_Clicked(object sender, EventArgs e)
-        {
-            var items = ItemsListView.SelectedItems.Cast<BrowseElement>().ToList();
-            ViewModel.RaiseCopyCommand(items);
-
-            ItemsListView.IsMultiSelect = false;
-        }
-
-        private void BtnCut_Clicked(object sender, EventArgs e)
-        {
-            var items = ItemsListView.SelectedItems.Cast<BrowseElement>().ToList();
-            ViewModel.RaiseCutCommand(items);
-
-            ItemsListView.IsMultiSelect = false;
-        }
-
-        private void BtnDelete_Clicked(object sender, EventArgs e)
-        {
-            var items = ItemsListView.SelectedItems.Cast<BrowseElement>().ToList();
-            ViewModel.RaiseDeleteCommand(items);
-
-            ItemsListView.IsMultiSelect = false;
-        }
-        #endregion
-
-        private void BtnCancelRename_Clicked(object sender, EventArgs e)
-        {
-            ViewModel?.RaiseCancelRenameCommand(this);
-        }
-
-        private void BtnRename_Clicked(object sender, EventArgs e)
-        {
-            ViewModel?.RaiseRenameCommand(this);
-        }
-
         private void InitializeComponent()
         {
-            SetBinding(TitleProperty, "Title");
+            this.SetBinding(TitleProperty, "Title");
             ControlTemplate = FromResources<ControlTemplate>("DefaultTemplate");
 
             tbiRefresh = new ToolbarItem();
@@ -212,8 +67,8 @@ namespace Qualenix
                 HasUnevenRows = true,
                 IsPullToRefreshEnabled = true,
                 SeparatorVisibility = SeparatorVisibility.None,
-                HeaderTemplate = new DataTemplate(LoadHeaderTemplate),
-                ItemTemplate = new DataTemplate(LoadItemTemplate)
+                HeaderTemplate = new DataTemplate(LoadErrorMessageTemplate),
+                ItemTemplate = new DataTemplate(CreateItemCell)
             };
             ItemsListView.SetDynamicResource(VisualElement.BackgroundColorProperty, "PrimaryBkg");
             ItemsListView.SetBinding(ListView.ItemsSourceProperty, "Items");
