@@ -1,8 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Qualenix.Resources;
-
 using Qualenix.Controls;
 
 namespace Qualenix 
