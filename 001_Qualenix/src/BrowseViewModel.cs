@@ -83,7 +83,7 @@ namespace Qualenix
                 }
                 if(vEntries == null || vEntries.Count == 0)
                 {
-                    ErrorMessage = Strings.LocalizedStrings.Instance["THIS_FOLDER_IS_EMPTY"];
+                    ErrorMessage = Qualenix.Strings.LocalizedStrings.Instance["THIS_FOLDER_IS_EMPTY"];
                 }
             }
             catch (Exception ex)

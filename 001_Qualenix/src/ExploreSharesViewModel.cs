@@ -27,7 +27,7 @@ namespace Qualenix
             DisplaySettingsCommand = new Command(async () =>
             {
                 SettingsPage vSettingsPage = new SettingsPage();
-                vSettingsPage.SetBinding(ContentPage.TitleProperty, new Binding("STRINGS[SETTINGS].Value", source: Strings.LocalizedStrings.Instance));
+                vSettingsPage.SetBinding(ContentPage.TitleProperty, new Binding("STRINGS[SETTINGS].Value", source: Qualenix.Strings.LocalizedStrings.Instance));
                 await mPage.Navigation.PushAsync(vSettingsPage);
             });
         }
@@ -44,7 +44,7 @@ namespace Qualenix
             {
                 ErrorMessage = null;
                 Items.Clear();
-                IList<FileSystemShare> vShares = await SharingDataStore.GetShares(true);
+                IList<FileSystemShare> vShares = await Qualenix.SharingDataStore.GetShares(true);
                 if (vShares != null)
                 {
                     foreach (FileSystemShare oneShare in vShares)
@@ -54,7 +54,7 @@ namespace Qualenix
                 }
                 if (vShares == null || vShares.Count == 0)
                 {
-                    ErrorMessage = Strings.LocalizedStrings.Instance["THIS_FOLDER_IS_EMPTY"];
+                    ErrorMessage = Qualenix.Strings.LocalizedStrings.Instance["THIS_FOLDER_IS_EMPTY"];
                 }
                 
             }

@@ -179,7 +179,7 @@ namespace Qualenix
             using (await mLock.LockAsync())
             {
                 await App.ClearTempCache();
-                BusyText = Strings.LocalizedStrings.Instance["LOADING"];
+                BusyText = Qualenix.Strings.LocalizedStrings.Instance["LOADING"];
                 try
                 {
                     Java.IO.File vFile = null;

@@ -19,16 +19,16 @@ namespace Qualenix
 
             bool vbIsNotDefaultPort = Services.Settings.PortRedirectTCP445.HasValue ? Services.Settings.PortRedirectTCP445.Value != 445 : false;
             string sIP = (vMyIP != null && vMyIP.IPAddressV4 != null) ? vMyIP.IPAddressV4.ToString(): "ip"; 
-            string s1 = string.Format(Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], string.Format("smb://{0}{1}", 
+            string s1 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], string.Format("smb://{0}{1}", 
                 Services.Settings.DeviceName, Services.Settings.PortRedirectTCP445.HasValue ? ":" + Services.Settings.PortRedirectTCP445.Value : ""), 
                 
                 string.Format("smb://{0}{1}", 
                 sIP, Services.Settings.PortRedirectTCP445.HasValue ? ":" + Services.Settings.PortRedirectTCP445.Value : ""));
-            string s2 = string.Format(Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], "\\\\" + Services.Settings.DeviceName, 
+            string s2 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], "\\\\" + Services.Settings.DeviceName, 
                 "\\\\" + sIP);
-            string s3 = string.Format(Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_QUALENIX"], "\\\\" + Services.Settings.DeviceName, 
+            string s3 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_QUALENIX"], "\\\\" + Services.Settings.DeviceName, 
                 "\\\\" + sIP);
-            string s4 = string.Format(Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_WINDOWS_REDIRECTORT"]);
+            string s4 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_WINDOWS_REDIRECTORT"]);
             
             Items.Add(new ImageTitle() { Title = "iOS", Description = s3, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-ios-qualenix.png"), typeof(ResourcesUtils)) });
             Items.Add(new ImageTitle() { Title = "MAC OS X", Description = s1, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-osx.png"), typeof(ResourcesUtils)) });

@@ -33,9 +33,9 @@ namespace Qualenix
                             Page vCurPage = Application.Current.MainPage;
                             if (vCurPage != null)
                             {
-                                await vCurPage.DisplayAlert(Strings.LocalizedStrings.Instance["THANK_PURCHASE_TITLE"],
-                                             Strings.LocalizedStrings.Instance["THANK_PURCHASE_DESCRIPTION"],
-                                             Strings.LocalizedStrings.Instance["OK"]);
+                                await vCurPage.DisplayAlert(Qualenix.Strings.LocalizedStrings.Instance["THANK_PURCHASE_TITLE"],
+                                             Qualenix.Strings.LocalizedStrings.Instance["THANK_PURCHASE_DESCRIPTION"],
+                                             Qualenix.Strings.LocalizedStrings.Instance["OK"]);
                             }
                         });
                     

@@ -334,8 +334,8 @@ namespace Qualenix
             {
                 Xamarin.Forms.Application.Current.Properties[vOne.Key] = vOne.Value;
             }
-            UserDataStore.Load();
-            await SharingDataStore.Load();
+            Qualenix.UserDataStore.Load();
+            await Qualenix.SharingDataStore.Load();
         }
 
         public async Task SaveBackup(Stream pStream)
@@ -353,12 +353,12 @@ namespace Qualenix
 
         public async Task ResetUsers()
         {
-            UserDataStore.Reset();
+            Qualenix.UserDataStore.Reset();
         }
 
         public async Task ResetSharings()
         {
-            var vCurrentUsers = (await SharingDataStore.Current.GetItemsAsync(true)).Where(a => a.IsCanDelete);
+            var vCurrentUsers = (await Qualenix.SharingDataStore.Current.GetItemsAsync(true)).Where(a => a.IsCanDelete);
             foreach (var vOne in vCurrentUsers)
             {
                 try
@@ -367,7 +367,7 @@ namespace Qualenix
                 }
                 catch { }
             }
-            SharingDataStore.Reset();
+            Qualenix.SharingDataStore.Reset();
         }
 
     }

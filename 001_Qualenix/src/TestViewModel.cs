@@ -655,7 +655,7 @@ namespace Qualenix
         private async Task<SMBShareCollection> GetShareSettings()
         {
             SMBShareCollection shares = new SMBShareCollection();
-            shares.AddRange(await SharingDataStore.GetShares(false));
+            shares.AddRange(await Qualenix.SharingDataStore.GetShares(false));
 
             return shares;
         }

@@ -24,7 +24,7 @@ namespace Qualenix
 
         public WebviewViewModel(string pKeyTitle, string pUrl)
         {
-            Title = Strings.LocalizedStrings.Instance[pKeyTitle];
+            Title = Qualenix.Strings.LocalizedStrings.Instance[pKeyTitle];
             this.Url = pUrl + ((pUrl.IndexOf("?") == -1) ? "?" : "&") + "_t=" + DateTime.Now.Ticks;
         }
         public string Url { get; set; }

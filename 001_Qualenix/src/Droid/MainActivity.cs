@@ -144,7 +144,7 @@ namespace Qualenix.Droid
 			base.OnActivityResult(requestCode, resultCode, data);
 
 			// Billing gets every result before the custom handlers.
-			InAppBillingImplementation.HandleActivityResult (requestCode, resultCode, data);
+			Plugin.InAppBilling.InAppBillingImplementation.HandleActivityResult (requestCode, resultCode, data);
 
 			if (CustomOnActivityResult != null) {
 				// A handler may unsubscribe while running. The delegate being invoked does not

@@ -12,7 +12,6 @@ using Qualenix.Strings;
 using Qualenix.Utils;
 using Xamarin.Forms;
 using LibUtils;
-using Application = Xamarin.Forms.Application;
 
 namespace Qualenix.Droid
 {
@@ -27,13 +26,13 @@ namespace Qualenix.Droid
             base.OnCreate(savedInstanceState);
 
             if (!Forms.IsInitialized) Forms.Init(this, savedInstanceState);
-            if (Application.Current == null) Application.SetCurrentApplication(new App());
+            if (Xamarin.Forms.Application.Current == null) Xamarin.Forms.Application.SetCurrentApplication(new App());
 
             LocalizedStrings.LoadResources();
 
             Shortcuts.UpdateUIShortcuts();
 
-            var vMainPage = (Application.Current?.MainPage as NavigationPage)?.Navigation?.NavigationStack?.FirstOrDefault(a => a is MainPage) as MainPage;
+            var vMainPage = (Xamarin.Forms.Application.Current?.MainPage as NavigationPage)?.Navigation?.NavigationStack?.FirstOrDefault(a => a is MainPage) as MainPage;
             var vSMBPage = vMainPage?.Children?.FirstOrDefault(a => a is SMBPage) as SMBPage;
             var vDataShortcut = Intent?.Data?.LastPathSegment;
 
