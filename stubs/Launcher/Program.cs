@@ -59,6 +59,10 @@ static class Program
     static void Show(Page pPage)
     {
         Console.WriteLine($"===== {pPage.Title ?? pPage.GetType().Name} =====");
+        if (pPage.Parent is TabbedPage vTabbed)
+        {
+            Console.WriteLine($"  {vTabbed.GetType().Name} tabs: " + string.Join(" ", vTabbed.Children.Select(t => t == pPage ? $"<{t.Title}>" : $"({t.Title})")));
+        }
         foreach (ToolbarItem vItem in pPage.ToolbarItems)
         {
             Console.WriteLine($"  [{vItem.Text}]");
