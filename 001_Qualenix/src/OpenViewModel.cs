@@ -9,7 +9,6 @@ using SMBLib;
 using SMBLib.Client;
 using LibUtils;
 using LibUtils.Threading;
-using Java.Net;
 using System.Net.Sockets;
 
 using System.IO;
@@ -180,7 +179,7 @@ namespace Qualenix
             using (await mLock.LockAsync())
             {
                 await App.ClearTempCache();
-                BusyText = Strings.LocalizedStrings.Instance["LOADING"];
+                BusyText = Qualenix.Strings.LocalizedStrings.Instance["LOADING"];
                 try
                 {
                     Java.IO.File vFile = null;

@@ -21,7 +21,6 @@ using SMBLib.Server;
 using System.Threading;
 using LibUtils;
 using Qualenix.Utils;
-using SMBLib.Server.Shares;
 using LibUtils.Threading;
 using System.Collections.Concurrent;
 using SMBLib.Authentication.NTLM;
@@ -656,7 +655,7 @@ namespace Qualenix
         private async Task<SMBShareCollection> GetShareSettings()
         {
             SMBShareCollection shares = new SMBShareCollection();
-            shares.AddRange(await SharingDataStore.GetShares(false));
+            shares.AddRange(await Qualenix.SharingDataStore.GetShares(false));
 
             return shares;
         }
