@@ -49,6 +49,7 @@ namespace Android.Content
         public const string NotificationService = "notification";
         public const string PowerService = "power";
         public const string WifiService = "wifi";
+        public const string ShortcutService = "shortcut";
 
         public Context ApplicationContext => Phone.App;
         public Android.Content.Res.AssetManager Assets => new Android.Content.Res.AssetManager();
@@ -76,6 +77,8 @@ namespace Android.Content
                     return new PowerManager();
                 case WifiService:
                     return new Android.Net.Wifi.WifiManager();
+                case ShortcutService:
+                    return new ShortcutManager();
                 default:
                     return null;
             }
@@ -498,6 +501,55 @@ namespace Android.Content.PM
     {
         public int VersionCode { get; internal set; }
         public string VersionName { get; internal set; }
+    }
+
+    /// <summary>
+    /// The launcher's dynamic shortcuts: published ones are printed.
+    /// </summary>
+    public class ShortcutManager : Java.Lang.Object
+    {
+        public bool SetDynamicShortcuts(IList<ShortcutInfo> shortcutInfoList)
+        {
+            foreach (var vInfo in shortcutInfoList)
+            {
+                AndroidStub.Host.Print(string.Format("Shortcut {0}: {1} -> {2}", vInfo.Id, vInfo.ShortLabel, vInfo.Intent?.Data));
+            }
+            return true;
+        }
+    }
+
+    public class ShortcutInfo : Java.Lang.Object
+    {
+        public string Id { get; private set; }
+        public string ShortLabel { get; private set; }
+        public Intent Intent { get; private set; }
+
+        public class Builder : Java.Lang.Object
+        {
+            readonly ShortcutInfo mInfo = new ShortcutInfo();
+
+            public Builder(Context context, string id)
+            {
+                mInfo.Id = id;
+            }
+
+            public Builder SetShortLabel(string shortLabel)
+            {
+                mInfo.ShortLabel = shortLabel;
+                return this;
+            }
+
+            public Builder SetIntent(Intent intent)
+            {
+                mInfo.Intent = intent;
+                return this;
+            }
+
+            public ShortcutInfo Build()
+            {
+                return mInfo;
+            }
+        }
     }
 
     public class PackageManager : Java.Lang.Object

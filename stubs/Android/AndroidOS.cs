@@ -146,7 +146,7 @@ namespace Android.OS
         LollipopMr1 = 22,
         M = 23,
         O = 26,
-        O_MR1 = 27,
+        OMr1 = 27,
         P = 28,
     }
 
