@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using AndroidStub;
+using Xamarin.Forms;
+
+namespace Qualenix.Tests
+{
+    /// <summary>
+    /// The app on the stand-in's phone, started as stubs/Launcher starts it, with what a test needs to
+    /// drive its real pages. One per test (the phone is one per process); Dispose shuts it down and
+    /// removes its device folder.
+    /// </summary>
+    public sealed class Phone : IDisposable
+    {
+        public string Device { get; }
+
+        Phone(string pDevice)
+        {
+            Device = pDevice;
+        }
+
+        /// <summary>
+        /// Boots a new device folder (pPrepare may fill it first: wifi.txt, sdcard files...) and waits for MainPage.
+        /// </summary>
+        public static async Task<Phone> Start(Action<string> pPrepare = null)
+        {
+            var vPhone = new Phone(Path.Combine(Path.GetTempPath(), "qualenix-" + Guid.NewGuid().ToString("N")));
+            Directory.CreateDirectory(vPhone.Device);
+            pPrepare?.Invoke(vPhone.Device);
+            await vPhone.Boot();
+            return vPhone;
+        }
+
+        /// <summary>
+        /// Starts the app again on the same device folder, after Shutdown.
+        /// </summary>
+        public async Task Boot()
+        {
+            Host.Boot(Device);
+            await WaitFor(() => MainPage);
+        }
+
+        public MainPage MainPage => (Application.Current?.MainPage as NavigationPage)?.RootPage as MainPage;
+
+        public Page CurrentPage => Host.CurrentPage;
+
+        public Task Ui(Action pAction) => Host.RunOnUiThread(pAction);
+
+        public Task<T> Ui<T>(Func<T> pFunc) => Host.RunOnUiThread(pFunc);
+
+        public Task Ui(Func<Task> pFunc) => Host.RunOnUiThread(pFunc);
+
+        /// <summary>
+        /// Evaluates pFunc on the UI thread until it gives a value other than null or false.
+        /// </summary>
+        public async Task<T> WaitFor<T>(Func<T> pFunc, int pTimeoutMs = 15000)
+        {
+            var vWatch = Stopwatch.StartNew();
+            while (true)
+            {
+                T vValue = await Ui(pFunc);
+                if (vValue != null && !(vValue is bool vBool && !vBool))
+                {
+                    return vValue;
+                }
+                if (vWatch.ElapsedMilliseconds > pTimeoutMs)
+                {
+                    throw new TimeoutException("Waited in vain; last lines:\n" + string.Join("\n", Host.Lines.Reverse().Take(15).Reverse()));
+                }
+                await Task.Delay(100);
+            }
+        }
+
+        /// <summary>
+        /// Waits for a page of type T on top of the navigation (or as the current tab) and gives it.
+        /// </summary>
+        public Task<T> WaitForPage<T>() where T : Page => WaitFor(() => CurrentPage as T);
+
+        public Task Click(Button pButton) => Ui(() => pButton.SendClicked());
+
+        public Task Click(ToolbarItem pItem) => Ui(() => pItem.Command?.Execute(pItem.CommandParameter));
+
+        /// <summary>
+        /// Runs a program of this machine (smbclient...) and gives its exit code and output.
+        /// </summary>
+        public static async Task<(int Code, string Output)> Run(string pFile, params string[] pArgs)
+        {
+            var vInfo = new ProcessStartInfo(pFile) { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var vArg in pArgs)
+            {
+                vInfo.ArgumentList.Add(vArg);
+            }
+            using (var vProcess = Process.Start(vInfo))
+            {
+                var vOut = vProcess.StandardOutput.ReadToEndAsync();
+                var vErr = vProcess.StandardError.ReadToEndAsync();
+                await vProcess.WaitForExitAsync();
+                return (vProcess.ExitCode, await vOut + await vErr);
+            }
+        }
+
+        public void Dispose()
+        {
+            Host.Shutdown();
+            try
+            {
+                Directory.Delete(Device, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
