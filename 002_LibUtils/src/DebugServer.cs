@@ -15,6 +15,8 @@ namespace LibUtils
     {
         private readonly TcpListener mListener;
         private readonly List<StreamWriter> mClients = new List<StreamWriter>();
+        /// <summary>The one listening in this process: an app started again in the same process takes its port over.</summary>
+        private static DebugServer sCurrent;
 
         public DebugServer(IPAddress pAddress, int pPort)
         {
@@ -23,6 +25,8 @@ namespace LibUtils
 
         public void Start()
         {
+            sCurrent?.Stop();
+            sCurrent = this;
             mListener.Start();
             MyDebug.LineWritten += Send;
             Task.Run(async () =>
