@@ -87,6 +87,8 @@ namespace Xamarin.Forms
             MessagingCenter.Unsubscribe<Page, AlertArguments>(sSubscriber, Page.AlertSignalName);
             MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(sSubscriber, Page.ActionSheetSignalName);
             MessagingCenter.Unsubscribe<Page, PromptArguments>(sSubscriber, Page.PromptSignalName);
+            // The app's process ends here on a phone, and every subscription of its pages and view models with it.
+            typeof(MessagingCenter).GetMethod("ClearSubscribers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
             FormsPlatform.Detach();
             Application.Current = null;
             Context = null;
