@@ -227,7 +227,7 @@ namespace Qualenix
 
         private static T FromResources<T>(string key)
         {
-            return (T)Application.Current.Resources[key];
+            return Application.Current.Resources[key] is OnPlatform<T> vOnPlatform ? vOnPlatform : (T)Application.Current.Resources[key];
         }
 
         private static FileImageSource PlatformIcon(string iosIcon, string androidIcon, string winPhoneIcon)

@@ -41,7 +41,7 @@ namespace Qualenix
 
 	    var glyphLabel = new MyLabel
 	    {
-		FontFamily = (string)GetResource("Material"),
+		FontFamily = (string)(OnPlatform<string>)GetResource("Material"),
 		FontSize = 40,
 		Margin = new Thickness(10),
 		HorizontalOptions = LayoutOptions.Center,

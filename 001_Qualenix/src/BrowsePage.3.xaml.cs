@@ -53,7 +53,7 @@ namespace Qualenix
 	            gridLayout.ColumnDefinitions.Add (new ColumnDefinition { Width = GridLength.Auto });
 
 	            var image = new Qualenix.Controls.MyLabel {
-	                FontFamily = (string)Application.Current.Resources ["Material"],
+	                FontFamily = (string)(OnPlatform<string>)Application.Current.Resources ["Material"],
 	                FontSize = 40,
 	                Margin = 10,
 	                HorizontalOptions = LayoutOptions.Center,

@@ -152,7 +152,7 @@ namespace Qualenix
 
             animFileSingle.SetValue(Label.TextProperty, "\uE14F");
             animFileSingle.SetDynamicResource(Label.TextColorProperty, "MyBlack");
-            animFileSingle.FontFamily = (string)Application.Current.Resources["Material"];
+            animFileSingle.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources["Material"];
             animFileSingle.SetValue(Label.FontSizeProperty, 20d);
             animFileSingle.SetValue(VisualElement.InputTransparentProperty, true);
             animFileSingle.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
@@ -221,7 +221,7 @@ namespace Qualenix
             this.txtFileName.SetBinding(EntryCell.LabelProperty, "Strings[FILENAME].Value");
             this.txtFileName.SetBinding(EntryCell.PlaceholderProperty, "Strings[FILENAME].Value");
             this.txtFileName.SetValue(EntryCell.KeyboardProperty, Keyboard.Chat);
-            this.txtFileName.HorizontalTextAlignment = (TextAlignment)Application.Current.Resources["FormAlignmentRight"];
+            this.txtFileName.HorizontalTextAlignment = (TextAlignment)(OnPlatform<TextAlignment>)Application.Current.Resources["FormAlignmentRight"];
             this.txtFileName.SetDynamicResource(EntryCell.LabelColorProperty, "MediumGrayTextColor");
             this.txtFileName.SetDynamicResource(MyEntryCell.TextColorProperty, "MediumBlackTextColor");
             this.txtFileName.SetBinding(EntryCell.TextProperty, "Name");
@@ -271,7 +271,7 @@ namespace Qualenix
             this.txtDirectoryName.SetBinding(EntryCell.LabelProperty, "Strings[FOLDERNAME].Value");
             this.txtDirectoryName.SetBinding(EntryCell.PlaceholderProperty, "Strings[FOLDERNAME].Value");
             this.txtDirectoryName.SetValue(EntryCell.KeyboardProperty, Keyboard.Chat);
-            this.txtDirectoryName.HorizontalTextAlignment = (TextAlignment)Application.Current.Resources["FormAlignmentRight"];
+            this.txtDirectoryName.HorizontalTextAlignment = (TextAlignment)(OnPlatform<TextAlignment>)Application.Current.Resources["FormAlignmentRight"];
             this.txtDirectoryName.SetDynamicResource(EntryCell.LabelColorProperty, "MediumGrayTextColor");
             this.txtDirectoryName.SetDynamicResource(MyEntryCell.TextColorProperty, "MediumBlackTextColor");
             this.txtDirectoryName.SetBinding(EntryCell.TextProperty, "Name");

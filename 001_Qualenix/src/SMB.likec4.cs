@@ -32,7 +32,7 @@ namespace Qualenix {
                 object materialFont;
                 if (root.Resources == null || !root.Resources.TryGetValue("Material", out materialFont))
                     materialFont = Application.Current.Resources["Material"];
-                iconLabel.FontFamily = (string)materialFont;
+                iconLabel.FontFamily = (string)(OnPlatform<string>)materialFont;
                 iconLabel.FontSize = 40d;
                 iconLabel.Margin = new Thickness(5d);
                 iconLabel.VerticalOptions = LayoutOptions.Center;
