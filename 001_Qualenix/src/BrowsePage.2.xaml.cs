@@ -9,7 +9,7 @@ namespace Qualenix
         {
             InitializeComponent();
 
-            ItemsListView.ItemTemplate = new DataTemplate(() =>
+            ItemsListView.HeaderTemplate = new DataTemplate(() =>
             {
                 // Create views with bindings for displaying each property.
                 Controls.MyLabel label = new Controls.MyLabel();

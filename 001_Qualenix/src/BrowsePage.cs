@@ -17,9 +17,8 @@ namespace Qualenix
         private string m_RelativePath;
         private FileSystemEntry mCurrentRenameFile;
 
-        public BrowsePage(FileSystemShare pFileSystemShare, string pRelativePath, string pTitle)
+        public BrowsePage(FileSystemShare pFileSystemShare, string pRelativePath, string pTitle) : this()
         {
-            InitializeComponent();
             m_FileSystemShare = pFileSystemShare;
             m_RelativePath = pRelativePath;
             viewModel = new BrowseViewModel(this, m_FileSystemShare, m_RelativePath, pTitle);

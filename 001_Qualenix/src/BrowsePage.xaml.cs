@@ -118,13 +118,6 @@ namespace Qualenix
             this.ItemsListView.SetValue(ListView.SeparatorVisibilityProperty, SeparatorVisibility.None);
             this.ItemsListView.SetDynamicResource(VisualElement.BackgroundColorProperty, "PrimaryBkg");
             this.ItemsListView.SetBinding(ListView.HeaderProperty, new Binding("."));
-            this.ItemsListView.HeaderTemplate = new DataTemplate(() =>
-            {
-                var headerCell = new TextCell();
-                headerCell.SetBinding(TextCell.TextProperty, "LOCAL_MODE.Value");
-                headerCell.SetValue(TextCell.DetailProperty, "");
-                return headerCell;
-            });
             this.ItemsListView.ItemTemplate = LoadDataTemplate();
             mainGrid.Children.Add(this.ItemsListView);
 
