@@ -21,9 +21,21 @@ namespace LibUtils
             mListener = new TcpListener(pAddress, pPort);
         }
 
+        /// <summary>
+        /// Where a DebugServer of this process already listens on the port (the app was started
+        /// again in the same process), that one goes on serving MyDebug's lines and this one stays idle.
+        /// </summary>
         public void Start()
         {
-            mListener.Start();
+            try
+            {
+                mListener.Start();
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+            {
+                MyDebug.WriteLine("DebugServer: {0}", ex.Message);
+                return;
+            }
             MyDebug.LineWritten += Send;
             Task.Run(async () =>
             {

@@ -81,7 +81,7 @@ namespace Qualenix.Tests
 
         public Task Click(Button pButton) => Ui(() => pButton.SendClicked());
 
-        public Task Click(ToolbarItem pItem) => Ui(() => pItem.Command?.Execute(pItem.CommandParameter));
+        public Task Click(ToolbarItem pItem) => Ui(() => ((IMenuItemController)pItem).Activate());
 
         /// <summary>
         /// Runs a program of this machine (smbclient...) and gives its exit code and output.
