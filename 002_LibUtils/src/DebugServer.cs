@@ -15,19 +15,27 @@ namespace LibUtils
     {
         private readonly TcpListener mListener;
         private readonly List<StreamWriter> mClients = new List<StreamWriter>();
-        /// <summary>The one listening in this process: an app started again in the same process takes its port over.</summary>
-        private static DebugServer sCurrent;
 
         public DebugServer(IPAddress pAddress, int pPort)
         {
             mListener = new TcpListener(pAddress, pPort);
         }
 
+        /// <summary>
+        /// Where a DebugServer of this process already listens on the port (the app was started
+        /// again in the same process), that one goes on serving MyDebug's lines and this one stays idle.
+        /// </summary>
         public void Start()
         {
-            sCurrent?.Stop();
-            sCurrent = this;
-            mListener.Start();
+            try
+            {
+                mListener.Start();
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+            {
+                MyDebug.WriteLine("DebugServer: {0}", ex.Message);
+                return;
+            }
             MyDebug.LineWritten += Send;
             Task.Run(async () =>
             {
