@@ -26,6 +26,9 @@ namespace Qualenix.Tests
 
         static string S(string pKey) => LocalizedStrings.Instance[pKey];
 
+        /// <summary>Whether a dialog printed since line pFrom shows the text of pKey.</summary>
+        static bool Shown(int pFrom, string pKey) => Host.Lines.Skip(pFrom).Any(a => a.Contains(S(pKey)));
+
         // ---- users ----
 
         [Fact]
@@ -85,8 +88,9 @@ namespace Qualenix.Tests
                 foreach (var (vName, vError) in new[] { ("  ", "ERROR_ACCOUNT_EMPTY"), (" GUEST ", "ERROR_ACCOUNT_ALREADY_EXISTS") })
                 {
                     await vPhone.Ui(() => vNew.FindByName<MyEntryCell>("txtLogin").Text = vName);
+                    int vFrom = Host.Lines.Count;
                     await Save(vPhone, vNew, pExpectClosed: false);
-                    await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains(S(vError))));
+                    await vPhone.WaitFor(() => Shown(vFrom, vError));
                 }
                 Assert.Same(vNew, vPhone.CurrentPage);
                 Assert.Equal(new[] { "guest" }, Stored().Select(a => a.AccountName));
@@ -105,8 +109,9 @@ namespace Qualenix.Tests
                 Assert.Equal((false, ""), await vPhone.Ui(() => (vDetail.FindByName<PasswordCell>("txtPassword").IsEnabled, vDetail.FindByName<PasswordCell>("txtPassword").Text)));
 
                 vDetail = await OpenUser(vPhone, vUsers, "guest", pFromDetail: vDetail);
+                int vFrom = Host.Lines.Count;
                 await vPhone.Ui(() => vDetail.FindByName<MySwitchCell>("switchEnabled").On = true);
-                await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains(S("SECURITY_WARNING_ALLOW_GUEST"))));
+                await vPhone.WaitFor(() => Shown(vFrom, "SECURITY_WARNING_ALLOW_GUEST"));
                 await vPhone.WaitFor(() => !vDetail.FindByName<MySwitchCell>("switchEnabled").On);
             }
         }
@@ -144,8 +149,9 @@ namespace Qualenix.Tests
                 await Save(vPhone, vDetail);
 
                 await DeleteFromList(vPhone, vSharings, (Sharing a) => a.Name == "Box");
+                int vFrom = Host.Lines.Count;
                 await DeleteFromList(vPhone, vSharings, (Sharing a) => a.Name == "QualeNix", pConfirm: false);
-                await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains(S("CANT_DELETE_PREDEFINED_SHARINGS"))));
+                await vPhone.WaitFor(() => Shown(vFrom, "CANT_DELETE_PREDEFINED_SHARINGS"));
 
                 await vPhone.Click(await vPhone.Ui(() => vSharings.ToolbarItems.First(a => a.Text == S("REFRESH"))));
                 var vStored = await vPhone.WaitFor(() => Listed<Sharing>(vSharings).Where(a => a.IsCanDelete).ToList() is var v && v.Count == 1 ? v : null);
@@ -180,8 +186,9 @@ namespace Qualenix.Tests
                 foreach (var (vName, vInApp, vError) in new[] { (" ", true, "ERROR_SHARING_EMPTY"), ("qualenix", true, "ERROR_SHARING_ALREADY_EXISTS"), ("Box", false, "PATH_CANT_BE_EMPTY") })
                 {
                     await vPhone.Ui(() => { vNew.FindByName<MyEntryCell>("txtName").Text = vName; vNew.FindByName<MySwitchCell>("ctlSwitchInternal").On = vInApp; });
+                    int vFrom = Host.Lines.Count;
                     await Save(vPhone, vNew, pExpectClosed: false);
-                    await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains(S(vError))));
+                    await vPhone.WaitFor(() => Shown(vFrom, vError));
                 }
                 Assert.Same(vNew, vPhone.CurrentPage);
                 Assert.DoesNotContain(await vPhone.Ui(() => Listed<Sharing>(vSharings)), a => a.IsCanDelete);
