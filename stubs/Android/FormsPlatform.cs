@@ -89,6 +89,8 @@ namespace Xamarin.Forms
             MessagingCenter.Unsubscribe<Page, PromptArguments>(sSubscriber, Page.PromptSignalName);
             // The app's process ends here on a phone, and every subscription of its pages and view models with it.
             typeof(MessagingCenter).GetMethod("ClearSubscribers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            // So does its animation ticker, which runs on the UI thread that ends here: the next start makes its own.
+            typeof(Ticker).GetProperty("Default").GetSetMethod(true).Invoke(null, new object[] { null });
             FormsPlatform.Detach();
             Application.Current = null;
             Context = null;
