@@ -161,7 +161,7 @@ namespace Qualenix
             bool bBillForLAIRT = Settings.IsLairt;
             if (bBillForLAIRT)
             {
-                bool bHasPurchase = await InAppPurchases.Restore("fr.lantadex.qualenix.unlock");
+                bool bHasPurchase = await InAppPurchases.Restore(PurchaseAdsViewModel.INAPP_PRODUCTID);
                 // Only a successful restore changes IsLairt and notifies listeners. A failed
                 // restore leaves the settings untouched.
                 if (bHasPurchase)

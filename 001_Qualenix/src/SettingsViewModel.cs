@@ -155,13 +155,13 @@ namespace Qualenix
                     bool vIsLAIRT = Settings.IsLairt;
                     if (vIsLAIRT)
                     {
-                        vIsLAIRT = !await InAppPurchases.Restore("com.example.qualenix.unlock");
+                        vIsLAIRT = !await InAppPurchases.Restore(PurchaseAdsViewModel.INAPP_PRODUCTID);
                         Settings.IsLairt = vIsLAIRT;
                         MessagingCenter.Send(this, "UpdateLAIRT", vIsLAIRT);
                     }
 
                     Analytics.SendScreenView($"Restore {(vIsLAIRT ? 0 : 1).ToString()} products");
-                    Analytics.SendEvent("PURCHASES", "Restore", "com.example.qualenix.unlock", (vIsLAIRT ? 0 : 1).ToString());
+                    Analytics.SendEvent("PURCHASES", "Restore", PurchaseAdsViewModel.INAPP_PRODUCTID, (vIsLAIRT ? 0 : 1).ToString());
 
                     Device.BeginInvokeOnMainThread(async () =>
                         await mPage.DisplayAlert(LocalizedStrings.Instance["RESTORE_PURCHASES"], string.Format(LocalizedStrings.Instance["RESTORES_PURCHASES"], (Settings.IsLairt ? "0. " + LocalizedStrings.Instance["RESTORES_PURCHASES_NOT_FOUND_CLICK_BUY"] : "1")), LocalizedStrings.Instance["OK"])
