@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -78,6 +79,17 @@ namespace Qualenix.Tests
         /// Waits for a page of type T on top of the navigation (or as the current tab) and gives it.
         /// </summary>
         public Task<T> WaitForPage<T>() where T : Page => WaitFor(() => CurrentPage as T);
+
+        /// <summary>
+        /// An element and all that lies under it (a table's cells too, templated children too), on the UI thread.
+        /// </summary>
+        public static IEnumerable<Element> Tree(Element pRoot)
+        {
+            yield return pRoot;
+            var vChildren = pRoot is TableView vTable ? vTable.Root.SelectMany(a => a).Cast<Element>() : ((IElementController)pRoot).LogicalChildren.ToList();
+            foreach (var vOne in vChildren.SelectMany(Tree))
+                yield return vOne;
+        }
 
         public Task Click(Button pButton) => Ui(() => pButton.SendClicked());
 
