@@ -1,17 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Qualenix.Controls;
+using Qualenix.Models;
+using Qualenix.Services;
+using Qualenix.Strings;
+using SMBLib.Server;
 
 namespace Qualenix 
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TestPage : MyContentPage
     {
+        private TestViewModel viewModel;
+        bool bIsServerStarted = false;
+        Dictionary<string, IList<SMBServer.UserSession>> mListConnectionUserSession = new Dictionary<string, IList<SMBServer.UserSession>>();
+
         public TestPage()
         {
             InitializeComponent();
-            
+            BindingContext = viewModel = new TestViewModel(this);
+            ItemsListView.HeaderTemplate = CreateErrorTemplate();
+            ItemsListView.ItemTemplate = CreateItemTemplate();
+            ctlListSessions.ItemTemplate = CreateConnectionTemplate();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (viewModel.Items.Count == 0)
+                viewModel.LoadItemsCommand.Execute(null);
+        }
+
+        async void OnItemSelected(object sender, SelectedItemChangedEventArgs args)
+        {
+            HomeItem vItem = args.SelectedItem as HomeItem;
+            if (vItem == null)
+                return;
+            ItemsListView.SelectedItem = null;
+
+            switch (vItem.Id)
+            {
+                case "START_STOP": await StartStopServer(); break;
+                case "CREATE_USERS": viewModel.DisplayUsersCommand.Execute(null); break;
+                case "CREATE_SHARINGS": viewModel.DisplaySharingCommand.Execute(null); break;
+                case "SETTINGS": viewModel.DisplaySettingsCommand.Execute(null); break;
+            }
+        }
+
+        async Task StartStopServer()
+        {
+            try
+            {
+                if (bIsServerStarted)
+                {
+                    await viewModel.StopServer();
+                    mListConnectionUserSession.Clear();
+                    ctlListSessions.ItemsSource = null;
+                }
+                else
+                {
+                    IPAndMac vIP = NetworkInterfaceHelper.GetPreferredIP();
+                    await viewModel.StartServer(new TestViewModel.SMBServerArgs { ServerAddress = vIP.IPAddressV4.ToString(), NetBiosName = Settings.DeviceName, WorkgroupName = Settings.WorkgroupName,
+                        SMBTransportType = SMBLib.SMBTransportType.DirectTCPTransport, IsSMB1Support = Settings.IsSMB1Allowed, IsSMB2Support = Settings.IsSMB2Allowed }, OnSessionChanged);
+                }
+                bIsServerStarted = !bIsServerStarted;
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.Message, LocalizedStrings.Instance["OK"]);
+            }
+        }
+
+        void OnSessionChanged(SMBServer.UserSessionModifiedArgs e)
+        {
+            // Each connection's sessions replace what it had; the list shows them all.
+            foreach (SMBServer.UserSessionConnection vConnection in new[] { e?.ConnectionSMB1, e?.ConnectionSMB2 }.Where(a => a != null))
+                mListConnectionUserSession[vConnection.ConnectionIdentifier] = vConnection.AllSessions;
+            Device.BeginInvokeOnMainThread(() => ctlListSessions.ItemsSource = mListConnectionUserSession.Values.SelectMany(a => a).ToList());
         }
 
         private object FindStaticResource(string key)
@@ -43,7 +113,7 @@ namespace Qualenix
 
                 var iconLabel = new MyLabel { Text = "\uE853" };
                 iconLabel.SetDynamicResource(Label.TextColorProperty, "MyBlue");
-                iconLabel.FontFamily = (string)FindStaticResource("Material");
+                iconLabel.FontFamily = (string)(OnPlatform<string>)FindStaticResource("Material");
                 iconLabel.FontSize = 40;
                 iconLabel.Margin = new Thickness(5);
                 iconLabel.VerticalOptions = LayoutOptions.Center;

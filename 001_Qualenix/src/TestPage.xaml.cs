@@ -37,7 +37,7 @@ namespace Qualenix
                 Grid.SetColumn(lblGlyph, 0);
                 lblGlyph.SetBinding(Label.TextProperty, "Glyph");
                 lblGlyph.SetBinding(Label.TextColorProperty, "GlyphColor");
-                lblGlyph.FontFamily = (string)FindStaticResource("Material");
+                lblGlyph.FontFamily = (string)(OnPlatform<string>)FindStaticResource("Material");
                 lblGlyph.FontSize = 40;
                 lblGlyph.Margin = new Thickness(10);
                 lblGlyph.VerticalOptions = LayoutOptions.Center;

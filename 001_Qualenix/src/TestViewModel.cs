@@ -791,6 +791,7 @@ namespace Qualenix
 		public TestViewModel(Page pPage)
 		{
 			mPage = pPage;
+			Items = new ObservableCollection<HomeItem>();
 			
 			// Handle when your app exits
 			HandleExitApp();
