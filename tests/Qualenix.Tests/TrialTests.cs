@@ -185,14 +185,9 @@ namespace Qualenix.Tests
             var vServer = await pPhone.WaitForPage<SMBPage>();
             await pPhone.Click(await pPhone.Ui(() => vServer.ToolbarItems.First(a => a.Text == S("SETTINGS"))));
             var vSettings = await pPhone.WaitForPage<SettingsPage>();
-            await pPhone.Ui(() =>
-            {
-                var vCell = Phone.Tree(vSettings).OfType<Cell>().First(a => a is AccessoryCell c && c.Command == ((SettingsViewModel)vSettings.BindingContext).RestorePurchasesCommand);
-                Element vTable = vCell;
-                while (!(vTable is TableView))
-                    vTable = vTable.Parent;
-                ((ITableViewController)vTable).Model.RowSelected(vCell);
-            });
+            // A tap on its cell, as the table's renderer passes it on.
+            await pPhone.Ui(() => ((ITableViewController)Phone.Tree(vSettings).OfType<TableView>().Single()).Model.RowSelected(
+                Phone.Tree(vSettings).OfType<AccessoryCell>().First(a => a.Command == ((SettingsViewModel)vSettings.BindingContext).RestorePurchasesCommand)));
         }
 
         static void Big(string pDevice)
