@@ -44,14 +44,15 @@ namespace Qualenix
 			int rtn = 0;
 			if (mRandomAccessFile != null)
 			{
-				rtn = mRandomAccessFile.Read(array, offset, count);
+				// Java answers -1 at the end of the file, where a .NET stream answers 0.
+				rtn = System.Math.Max(0, mRandomAccessFile.Read(array, offset, count));
 			}
 			return rtn;
 		}
 
-        public override System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
+        public override async System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
         {
-			return mRandomAccessFile?.ReadAsync(buffer, offset, count);
+			return System.Math.Max(0, await mRandomAccessFile?.ReadAsync(buffer, offset, count));
         }
 
 		public override System.Threading.Tasks.Task WriteAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
