@@ -73,7 +73,7 @@ namespace Qualenix
                 // content path is like content://com.android.externalstorage.documents/tree/primary%caldjf%alfd
                 var vUri1 = Android.Net.Uri.Parse(pFileSystemEntry.FullName);
                 string vDocId = Android.Provider.DocumentsContract.GetDocumentId(vUri1);
-                vResult = vDocId.Substring(vDocId.IndexOf(":") + 1);
+                vResult = vDocId.Substring(Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse((m_FileSystemShare.GetParentFileSystem().GetRootFileSystem() as FileEntries.StorageAccessFrameworkSystem).RootPath)).Length);
             }
             return vResult;
         }

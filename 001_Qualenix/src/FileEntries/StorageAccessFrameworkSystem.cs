@@ -274,7 +274,7 @@ namespace Qualenix.FileEntries
                 if (pPath.StartsWith("content:"))
                 {
                     string docId = DocumentsContract.GetDocumentId(Android.Net.Uri.Parse(pPath));
-                    pPath = docId.Substring(docId.IndexOf(":") + 1);
+                    pPath = docId.Substring(DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse(RootPath)).Length);
                 }
 
                 if (pPath.StartsWith(CST_PATH_START_DOCPRIMARY))
