@@ -104,7 +104,7 @@ namespace Qualenix.FileEntries
 
         public override Task<List<FileSystemEntry>> ListEntriesInDirectory(string path)
         {
-            var vEntries = Execute($"find {Quote(FullPath(path))}/ -mindepth 1 -maxdepth 1 -exec stat -L -c {CST_StatFormat} {{}} + 2>/dev/null")
+            var vEntries = Execute($"find {Quote(FullPath(path).TrimEnd('/'))}/ -mindepth 1 -maxdepth 1 -exec stat -L -c {CST_StatFormat} {{}} + 2>/dev/null")
                 .Select(ParseStat).Where(a => a != null).OrderByDescending(a => a.IsDirectory).ToList();
             return Task.FromResult(vEntries);
         }
