@@ -257,7 +257,7 @@ namespace Qualenix
             try
             {
                 if (vItem != null && vItem.IsDirectory)
-                    await viewModel.PasteEntries(vItem.FullName, false);
+                    await viewModel.PasteEntries(GetFileRelativeName(m_FileSystemShare, vItem), false);
                 else
                     await viewModel.PasteEntries(m_RelativePath, true);
             }
