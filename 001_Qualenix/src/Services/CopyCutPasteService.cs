@@ -188,6 +188,7 @@ namespace Qualenix.Services
                 foreach (FileSystemEntry vOneEntry in pEntries)
                 {
                     string sPathDst = LibUtils.Strings.Path.PathCombine(pPath, vOneEntry.Name);
+                    bool vbIsSkipped = false;
 
                     string sFullPathSrc = await GetCompleteFullPath(pSMBClientSrc, pFileSystemSrc, vOneEntry.FullName, vOneEntry.IsDirectory);
                     string sFullPathDst = await GetCompleteFullPath(pSMBClientDst, pFileSystemDst, LibUtils.Strings.Path.PathCombine(pPath, vOneEntry.Name), vOneEntry.IsDirectory);
@@ -298,6 +299,7 @@ namespace Qualenix.Services
                                 }
                             }
 
+                            vbIsSkipped = bIsFileAlreadyExists && bIsMustSkip;
                             if (!bIsFileAlreadyExists || (bIsFileAlreadyExists && bIsMustReplace))
                             {
                                 if (pFileSystemDst != null)
@@ -414,6 +416,7 @@ namespace Qualenix.Services
 
                                     }
 
+                                    vbIsSkipped = vbIsFileAlreadyExists && bIsMustSkip;
                                     if (!vbIsFileAlreadyExists || (vbIsFileAlreadyExists && bIsMustReplace))
                                     {
                                         if (pFileSystemDst != null)
@@ -510,7 +513,8 @@ namespace Qualenix.Services
 
                     }
 
-                    if (pProgressAction == ProgressAction.Cut)
+                    // A skipped or cancelled entry stays where it is, even when cut
+                    if (pProgressAction == ProgressAction.Cut && !vbIsSkipped && !cts.IsCancellationRequested)
                     {
                         ISMBFileStore vFileStorePwe = null;
                         try
@@ -668,6 +672,9 @@ namespace Qualenix.Services
 
             if (pFullPath != null)
             {
+                // A local entry holds its full path, a folder of the pages its path under the root: both are compared from the root
+                if (pFileSystem is StorageFileSystem || pFileSystem is RootFileSystem)
+                    pFullPath = LibUtils.Strings.Path.PathCombine((pFileSystem as StorageFileSystem)?.RootPath ?? ((RootFileSystem)pFileSystem).RootPath, pFullPath);
                 pFullPath = pFullPath.Replace("/", "\\");
                 if (pFullPath.StartsWith("\\"))
                     pFullPath = pFullPath.Substring(1);
