@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using LibUtils;
+using Qualenix.FileEntries;
+using Qualenix.Models;
+using Xunit;
+
+namespace Qualenix.Tests
+{
+    /// <summary>
+    /// The phone's own file systems as the sharings use them: StorageFileSystem (a folder), StorageAccessFrameworkSystem
+    /// (a content:// tree) and DCIMFileSystemAndroid.
+    /// </summary>
+    public class FileSystemTests
+    {
+        static async Task<string> ReadAll(IFileSystem pFileSystem, string pPath)
+        {
+            using (var vStream = await pFileSystem.OpenFile(pPath, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None))
+            using (var vCopy = new MemoryStream())
+            {
+                await vStream.CopyToAsync(vCopy);
+                return Encoding.UTF8.GetString(vCopy.ToArray());
+            }
+        }
+
+        static async Task WriteAll(IFileSystem pFileSystem, string pPath, string pText)
+        {
+            using (var vStream = await pFileSystem.OpenFile(pPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, FileOptions.None))
+            {
+                var vBytes = Encoding.UTF8.GetBytes(pText);
+                await vStream.WriteAsync(vBytes, 0, vBytes.Length);
+            }
+        }
+
+        /// <summary>The file system a sharing of pPath gets (a content:// URI or a folder).</summary>
+        static async Task<IFileSystem> FileSystemOf(string pPath)
+        {
+            var vSharing = new Sharing("S", "", true, true) { IsSandbox = false, Path = pPath };
+            await vSharing.LoadNativeObject();
+            return (IFileSystem)vSharing.NativeObject;
+        }
+
+        static readonly DateTime sDate = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Local);
+
+        [Fact]
+        public async Task StorageFileSystem_CreatesListsMovesDeletes_KeepsDatesAndAttributes()
+        {
+            using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard/Share"))))
+            {
+                string vRoot = Path.Combine(vPhone.Device, "sdcard/Share");
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = await FileSystemOf(vRoot);
+                    Assert.IsType<StorageFileSystem>(vFS);
+                    Assert.True((await vFS.CreateDirectory("D")).IsDirectory);
+                    await vFS.CreateFile("D/f.txt");
+                    await WriteAll(vFS, "D/f.txt", "hello");
+                    Assert.Equal("hello", await ReadAll(vFS, "D/f.txt"));
+
+                    await vFS.SetDates("D/f.txt", sDate, sDate, sDate, null);
+                    await vFS.SetAttributes("D/f.txt", null, true, null);
+                    var vEntry = (await vFS.ListEntriesInDirectory("D")).Single();
+                    Assert.Equal(("f.txt", 5UL, sDate, true), (vEntry.Name, vEntry.Size, vEntry.LastWriteTime, vEntry.IsReadonly));
+
+                    await vFS.Move("D/f.txt", "D/g.txt");
+                    Assert.Equal("g.txt", (await vFS.GetEntry("D/g.txt")).Name);
+                    Assert.Null(await vFS.GetEntry("D/f.txt"));
+                    await vFS.Delete("D");
+                    Assert.False(Directory.Exists(Path.Combine(vRoot, "D")));
+                });
+            }
+        }
+
+        [Fact]
+        public async Task StorageAccessFrameworkSystem_CreatesListsMovesDeletes_ThroughItsTree()
+        {
+            using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard/Tree/Other"))))
+            {
+                string vRoot = Path.Combine(vPhone.Device, "sdcard/Tree");
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = await FileSystemOf("content://com.android.externalstorage.documents/tree/primary%3ATree");
+                    Assert.Equal(FileSystemName.StorageAccessFramework, await vFS.Name());
+                    Assert.True((await vFS.CreateDirectory("D")).IsDirectory);
+                    await vFS.CreateFile("D/f.txt");
+                    await WriteAll(vFS, "D/f.txt", "hello");
+                    Assert.Equal("hello", await ReadAll(vFS, "D/f.txt"));
+                    File.SetLastWriteTime(Path.Combine(vRoot, "D/f.txt"), sDate);
+                    var vEntry = (await vFS.ListEntriesInDirectory("D")).Single();
+                    Assert.Equal(("f.txt", 5UL, sDate, false), (vEntry.Name, vEntry.Size, vEntry.LastWriteTime.ToLocalTime(), vEntry.IsReadonly));
+
+                    // A file's URI stands for its path; a move in its folder renames, one to another folder copies.
+                    Assert.Equal("hello", await ReadAll(vFS, vEntry.FullName));
+                    await vFS.Move("D/f.txt", "D/g.txt");
+                    await vFS.Move("D/g.txt", "Other/g.txt");
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(vRoot, "Other/g.txt")));
+                    Assert.Null(await vFS.GetEntry("D/g.txt"));
+                    await vFS.Delete((await vFS.GetEntry("D")).FullName);
+                    Assert.False(Directory.Exists(Path.Combine(vRoot, "D")));
+                });
+            }
+        }
+    }
+}
