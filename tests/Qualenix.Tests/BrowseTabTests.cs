@@ -82,6 +82,9 @@ namespace Qualenix.Tests
             return vPage;
         }
 
+        /// <summary>Waits for a line containing pText among the lines printed from pFrom on (earlier tests' lines stay).</summary>
+        static Task WaitLine(Phone pPhone, int pFrom, string pText) => pPhone.WaitFor(() => AndroidStub.Host.Lines.Skip(pFrom).Any(a => a.Contains(pText)));
+
         static IEnumerable<Element> All(Element pElement) => new[] { pElement }.Concat(((IElementController)pElement).LogicalChildren.SelectMany(All));
 
         /// <summary>Clicks the button showing pText among the page's views.</summary>
@@ -313,8 +316,9 @@ namespace Qualenix.Tests
                 var vSrc = await NextBrowsePage(vPhone, vRoot);
                 await TapEntry(vPhone, vSrc, "Sub");
                 var vSub = await NextBrowsePage(vPhone, vSrc);
+                int vLines = AndroidStub.Host.Lines.Count;
                 await Paste(vPhone, vSub);
-                await vPhone.WaitFor(() => AndroidStub.Host.Lines.Any(a => a.Contains("can't be copied or moved into itself")));
+                await WaitLine(vPhone, vLines, "can't be copied or moved into itself");
                 Assert.Equal(new[] { "a.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "Src/Sub")).Select(Path.GetFileName));
             }
         }
@@ -369,6 +373,63 @@ namespace Qualenix.Tests
                 await vPhone.Click(vDelete);
                 await vPhone.WaitFor(() => !File.Exists(Sdcard(vPhone.Device, "S/a.txt")) && !File.Exists(Sdcard(vPhone.Device, "S/c.txt")));
                 Assert.True(File.Exists(Sdcard(vPhone.Device, "S/b.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task CopyPaste_OutOfAndIntoAContentSharing()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Docs/In/Dir/c.txt"), "C"); Write(Sdcard(d, "Local/l.txt"), "L"); }))
+            {
+                await AddSharings(vPhone, new Sharing("Tree", "", true, true) { IsSandbox = false, Path = "content://com.android.externalstorage.documents/tree/primary%3ADocs" });
+                var vIn = await Open(vPhone, "Tree", "In");
+                await Menu(vPhone, vIn, "Dir", "Copy");
+                await vPhone.Ui(() => vIn.Navigation.PopToRootAsync());
+                var vLocal = await Open(vPhone, "InternalStorage", "Local");
+                await Paste(vPhone, vLocal);
+                Assert.Equal("C", File.ReadAllText(Sdcard(vPhone.Device, "Local/Dir/c.txt")));
+
+                await Menu(vPhone, vLocal, "l.txt", "Copy");
+                await vPhone.Ui(() => vLocal.Navigation.PopToRootAsync());
+                vIn = await Open(vPhone, "Tree", "In");
+                await Paste(vPhone, vIn);
+                Assert.Equal("L", File.ReadAllText(Sdcard(vPhone.Device, "Docs/In/l.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task NewFolderWithNoName_AndDeleteAnsweredNo_ChangeNothing()
+        {
+            using (var vPhone = await Phone.Start(d => Write(Sdcard(d, "S/a.txt"), "A")))
+            {
+                var vPage = await Open(vPhone, "InternalStorage", "S");
+                AndroidStub.Host.EnqueueAnswer("Create folder");
+                await vPhone.Click(vPage.ToolbarItems.Single(a => a.Text == "Add"));
+                var vGrid = await vPhone.WaitFor(() => vPage.FindByName<Grid>("gridNewDirectory") is var g && g.IsVisible ? g : null);
+                await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtDirectoryName").Text = "  ");
+                await ClickText(vPhone, vPage, "OK");
+                await vPhone.WaitFor(() => !vGrid.IsVisible);
+
+                AndroidStub.Host.EnqueueAnswer("No");
+                int vLines = AndroidStub.Host.Lines.Count;
+                await Menu(vPhone, vPage, "a.txt", "Delete");
+                await WaitLine(vPhone, vLines, "Alert: Confirm deletion");
+                Assert.Equal(new[] { "a.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "S")).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
+        public async Task Rename_OntoAnExistingName_ShowsTheErrorAndKeepsBoth()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "S/a.txt"), "A"); Write(Sdcard(d, "S/b.txt"), "B"); }))
+            {
+                var vPage = await Open(vPhone, "InternalStorage", "S");
+                await Menu(vPhone, vPage, "a.txt", "Rename");
+                await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtFileName").Text = "b.txt");
+                int vLines = AndroidStub.Host.Lines.Count;
+                await ClickText(vPhone, vPage, "Rename");
+                await WaitLine(vPhone, vLines, "Alert: Error");
+                Assert.Equal(("A", "B"), (File.ReadAllText(Sdcard(vPhone.Device, "S/a.txt")), File.ReadAllText(Sdcard(vPhone.Device, "S/b.txt"))));
             }
         }
     }

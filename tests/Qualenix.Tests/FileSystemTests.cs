@@ -103,5 +103,65 @@ namespace Qualenix.Tests
                 });
             }
         }
+
+        [Fact]
+        public async Task RootFileSystem_CreatesListsMovesDeletes_KeepsDatesAndAttributes()
+        {
+            using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard/Locked"))))
+            {
+                string vRoot = Path.Combine(vPhone.Device, "sdcard/Locked");
+                File.SetUnixFileMode(vRoot, (UnixFileMode)0x16D);
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = await FileSystemOf(vRoot);
+                    Assert.IsType<RootFileSystem>(vFS);
+                    Assert.True((await vFS.CreateDirectory("D")).IsDirectory);
+                    await vFS.CreateFile("D/f.txt");
+                    await WriteAll(vFS, "D/f.txt", "hello");
+                    Assert.Equal("hello", await ReadAll(vFS, "D/f.txt"));
+
+                    await vFS.SetDates("D/f.txt", null, sDate, sDate, null);
+                    await vFS.SetAttributes("D/f.txt", null, true, null);
+                    var vEntry = (await vFS.ListEntriesInDirectory("D")).Single();
+                    Assert.Equal(("f.txt", 5UL, sDate), (vEntry.Name, vEntry.Size, vEntry.LastWriteTime));
+                    Assert.True(new FileInfo(Path.Combine(vRoot, "D/f.txt")).IsReadOnly);
+
+                    await vFS.Move("D/f.txt", "D/g.txt");
+                    Assert.Equal("g.txt", (await vFS.GetEntry("D/g.txt")).Name);
+                    Assert.Null(await vFS.GetEntry("D/f.txt"));
+                    await vFS.Delete("D");
+                    Assert.False(Directory.Exists(Path.Combine(vRoot, "D")));
+                });
+            }
+        }
+
+        [Fact]
+        public async Task StorageFileSystem_NamedStreamsStandAlone_PathsOutsideTheRootAreRefused()
+        {
+            using (var vPhone = await Phone.Start(d => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(d, "sdcard/Share")).FullName, "a.txt"), "A")))
+            {
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = new StorageFileSystem(Path.Combine(vPhone.Device, "sdcard/Share"));
+                    var vStream = await vFS.GetEntry("a.txt:Zone");
+                    Assert.Equal((false, 0UL, true), (vStream.IsDirectory, vStream.Size, vStream.IsHidden));
+                    Assert.IsType<MemoryStream>(await vFS.OpenFile("a.txt:Zone", FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None));
+                    await vFS.Delete("a.txt:Zone");
+                    Assert.Equal("A", await ReadAll(vFS, "a.txt"));
+                    await Assert.ThrowsAsync<UnauthorizedAccessException>(() => vFS.ListEntriesInDirectory("../"));
+                });
+            }
+        }
+
+        [Fact]
+        public async Task DCIMFileSystem_ListsThePublicCameraFolder()
+        {
+            using (var vPhone = await Phone.Start(d => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(d, "sdcard/DCIM/Camera")).FullName, "p.jpg"), "P")))
+            {
+                string[] vNames = null;
+                await vPhone.Ui(async () => vNames = (await new DCIMFileSystemAndroid().ListEntriesInDirectory("Camera")).Select(a => a.Name).ToArray());
+                Assert.Equal(new[] { "p.jpg" }, vNames);
+            }
+        }
     }
 }
