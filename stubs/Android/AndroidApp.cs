@@ -558,7 +558,7 @@ namespace Android.App.Backup
 
     /// <summary>
     /// Android's backup service over the file backup/backup.dat: DataChanged runs the app's backup agent
-    /// (its one BackupAgent class) on a thread of its own; RequestRestore replays the file into it.
+    /// (the one its manifest names) on a thread of its own; RequestRestore replays the file into it.
     /// </summary>
     public class BackupManager : Java.Lang.Object
     {
@@ -569,9 +569,15 @@ namespace Android.App.Backup
             mContext = context;
         }
 
+        /// <summary>The agent the manifest names (android:backupAgent); without a manifest, the app's one BackupAgent class.</summary>
         static BackupAgent CreateAgent()
         {
-            Type vType = Phone.AppTypes.First(t => typeof(BackupAgent).IsAssignableFrom(t) && !t.IsAbstract);
+            Type vType = Phone.AppTypes.FirstOrDefault(t => typeof(BackupAgent).IsAssignableFrom(t) && !t.IsAbstract
+                && (Phone.BackupAgentName == null || t.FullName == Phone.BackupAgentName || $"{Phone.PackageName}.{t.Name}" == Phone.BackupAgentName));
+            if (vType == null)
+            {
+                throw new InvalidOperationException("no backup agent in the manifest");
+            }
             var vAgent = (BackupAgent)Activator.CreateInstance(vType);
             vAgent.OnCreate();
             return vAgent;
@@ -579,23 +585,25 @@ namespace Android.App.Backup
 
         public void DataChanged()
         {
-            Task.Run(() =>
+            Task.Run(RunBackup);
+        }
+
+        internal static void RunBackup()
+        {
+            try
             {
-                try
+                string vTemp = Phone.BackupFile + ".new";
+                using (var vWriter = new BinaryWriter(File.Create(vTemp)))
                 {
-                    string vTemp = Phone.BackupFile + ".new";
-                    using (var vWriter = new BinaryWriter(File.Create(vTemp)))
-                    {
-                        CreateAgent().OnBackup(new ParcelFileDescriptor(), new BackupDataOutput(vWriter), new ParcelFileDescriptor());
-                    }
-                    File.Move(vTemp, Phone.BackupFile, true);
-                    Host.Print("I/BackupManager: backup done");
+                    CreateAgent().OnBackup(new ParcelFileDescriptor(), new BackupDataOutput(vWriter), new ParcelFileDescriptor());
                 }
-                catch (Exception ex)
-                {
-                    Host.Print($"E/BackupManager: backup failed: {ex}");
-                }
-            });
+                File.Move(vTemp, Phone.BackupFile, true);
+                Host.Print("I/BackupManager: backup done");
+            }
+            catch (Exception ex)
+            {
+                Host.Print($"E/BackupManager: backup failed: {ex}");
+            }
         }
 
         /// <summary>0 when a restore starts; -1 when there is no backup set to restore.</summary>
@@ -605,28 +613,31 @@ namespace Android.App.Backup
             {
                 return -1;
             }
-            Task.Run(() =>
-            {
-                int vError = 0;
-                observer.RestoreStarting(1);
-                observer.OnUpdate(0, Phone.PackageName);
-                try
-                {
-                    BackupAgent vAgent = CreateAgent();
-                    using (var vReader = new BinaryReader(File.OpenRead(Phone.BackupFile)))
-                    {
-                        vAgent.OnRestore(new BackupDataInput(vReader), mContext.PackageManager.GetPackageInfo(Phone.PackageName, 0).VersionCode, new ParcelFileDescriptor());
-                    }
-                    vAgent.OnRestoreFinished();
-                }
-                catch (Exception ex)
-                {
-                    vError = -1;
-                    Host.Print($"E/BackupManager: restore failed: {ex}");
-                }
-                observer.RestoreFinished(vError);
-            });
+            Task.Run(() => RunRestore(observer, mContext));
             return 0;
+        }
+
+        internal static void RunRestore(RestoreObserver observer, Context pContext)
+        {
+            int vError = 0;
+            observer.RestoreStarting(1);
+            observer.OnUpdate(0, Phone.PackageName);
+            try
+            {
+                BackupAgent vAgent = CreateAgent();
+                using (var vReader = new BinaryReader(File.OpenRead(Phone.BackupFile)))
+                {
+                    vAgent.OnRestore(new BackupDataInput(vReader), pContext.PackageManager.GetPackageInfo(Phone.PackageName, 0).VersionCode, new ParcelFileDescriptor());
+                }
+                vAgent.OnRestoreFinished();
+                Host.Print("I/BackupManager: restore done");
+            }
+            catch (Exception ex)
+            {
+                vError = -1;
+                Host.Print($"E/BackupManager: restore failed: {ex}");
+            }
+            observer.RestoreFinished(vError);
         }
     }
 }

@@ -339,6 +339,11 @@ namespace Android.Widget
         {
             return mObjects[position];
         }
+
+        public override string ToString()
+        {
+            return string.Join(" | ", mObjects.Select((o, i) => $"{i}) {o}"));
+        }
     }
 
     public class ListView : ViewGroup
@@ -349,7 +354,18 @@ namespace Android.Widget
         {
         }
 
-        public IListAdapter Adapter { get; set; }
+        IListAdapter mAdapter;
+
+        /// <summary>Setting it shows the rows: printed as one line, each with its position.</summary>
+        public IListAdapter Adapter
+        {
+            get => mAdapter;
+            set
+            {
+                mAdapter = value;
+                Host.Print($"List: {value}");
+            }
+        }
 
         /// <summary>A click on the row at position, as a user's tap would make it.</summary>
         public bool PerformItemClick(View view, int position, long id)

@@ -14,6 +14,10 @@
 //   StartActivity(name, data, extras)   starts an activity by name (its [Activity] Name or class name) or by
 //                                       an action of its [IntentFilter], with data (a URI) and extras
 //   NotifyWifiChanged()                 sends the Wi-Fi and connectivity broadcasts after wifi.txt changed
+//   RemoveTask()                        the user swipes the app away from the recent apps: its activities
+//                                       end and its started services get OnTaskRemoved; the process goes on
+//   Backup(), Restore()                 what `bmgr backupnow` and `bmgr restore` do: the backup agent the
+//                                       manifest names writes backup/backup.dat, or has it read back
 //   Lines, LinePrinted                  the printed lines (log, toasts, notifications, alerts, intents that
 //                                       leave the app, activity results), also written to the console
 //   CurrentActivity, CurrentPage, PageChanged   the activity on top and the Xamarin.Forms page it shows
@@ -149,6 +153,21 @@ namespace AndroidStub
             Android.Net.Wifi.WifiManager.SendStateChanged();
         }
 
+        public static Task RemoveTask()
+        {
+            return RunOnUiThread(Phone.RemoveTask);
+        }
+
+        public static Task Backup()
+        {
+            return Task.Run(Android.App.Backup.BackupManager.RunBackup);
+        }
+
+        public static Task Restore()
+        {
+            return Task.Run(() => Android.App.Backup.BackupManager.RunRestore(new Android.App.Backup.RestoreObserver(), Phone.App));
+        }
+
         static void PutExtras(Intent pIntent, IDictionary<string, string> pExtras)
         {
             foreach (var vPair in pExtras ?? new Dictionary<string, string>())
@@ -187,6 +206,7 @@ namespace AndroidStub
         internal static Android.App.Application App;
         internal static List<Type> AppTypes = new List<Type>();
         internal static string PackageName;
+        internal static string BackupAgentName;
         internal static readonly Queue<string> Answers = new Queue<string>();
         internal static string[] PickerAnswer;
 
@@ -281,9 +301,10 @@ namespace AndroidStub
                 }).ToList();
             Assembly vApp = AppTypes.FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)?.Assembly;
             string vManifest = Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
-            PackageName = File.Exists(vManifest)
-                ? System.Xml.Linq.XDocument.Load(vManifest).Root.Attribute("package")?.Value
-                : vApp?.GetName().Name.ToLowerInvariant();
+            var vRoot = File.Exists(vManifest) ? System.Xml.Linq.XDocument.Load(vManifest).Root : null;
+            PackageName = vRoot != null ? vRoot.Attribute("package")?.Value : vApp?.GetName().Name.ToLowerInvariant();
+            BackupAgentName = vRoot == null ? null
+                : vRoot.Element("application")?.Attribute((System.Xml.Linq.XNamespace)"http://schemas.android.com/apk/res/android" + "backupAgent")?.Value ?? string.Empty;
         }
 
         internal static void Post(Action pAction)
@@ -371,6 +392,26 @@ namespace AndroidStub
                     }
                 }
             });
+        }
+
+        /// <summary>As Android on a swipe in the recent apps: the task's activities end, then each started service hears of it.</summary>
+        internal static void RemoveTask()
+        {
+            Intent vRoot = Activities.FirstOrDefault()?.Intent;
+            foreach (Activity vActivity in Activities.AsEnumerable().Reverse())
+            {
+                vActivity.PerformFinish();
+            }
+            List<Service> vServices;
+            lock (sLock)
+            {
+                sActivities.Clear();
+                vServices = sServices.Where(s => sStartedServices.Contains(s.Key)).Select(s => s.Value).ToList();
+            }
+            foreach (Service vService in vServices)
+            {
+                vService.OnTaskRemoved(vRoot);
+            }
         }
 
         internal static void FinishActivity(Activity pActivity)

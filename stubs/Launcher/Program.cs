@@ -1,11 +1,15 @@
 // The start: does Android's part in launching the app, and no more. It boots the app in the device folder
 // (--device DIR, else $DEVICE_FOLDER, else ./device) and starts its launcher activity, or, given an intent,
 // delivers that instead, as Android does for boot, Tasker or a shortcut:
-//   dotnet run --project stubs/Launcher [--device DIR]
-//   dotnet run --project stubs/Launcher [--device DIR] broadcast ACTION [KEY=VALUE...]
-//   dotnet run --project stubs/Launcher [--device DIR] activity NAME [DATA-URI] [KEY=VALUE...]
+//   dotnet run --project stubs/Launcher [-- --device DIR]
+//   dotnet run --project stubs/Launcher -- [--device DIR] broadcast ACTION [KEY=VALUE...]
+//   dotnet run --project stubs/Launcher -- [--device DIR] activity NAME [DATA-URI] [KEY=VALUE...]
+// (dotnet run takes a --device of its own: the "--" hands it to the launcher.)
 // It keeps the UI thread running until Ctrl+C, and stands in for a screen: whenever the shown page changes,
 // it prints the page's title and texts (labels, buttons, entries, cells, list rows, toolbar items).
+// Lines on its input do what a user or adb would do meanwhile: "tap N" taps row N of the list an activity
+// shows, "remove-task" swipes the app away from the recent apps, "backup" and "restore" run the backup
+// service as `bmgr backupnow` and `bmgr restore` do.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +56,29 @@ static class Program
                 Host.StartActivity(vArgs[1], vArgs.Skip(2).FirstOrDefault(a => a.Contains("://")), vExtras);
             }
         }
+        _ = Task.Run(async () =>
+        {
+            string vLine;
+            while ((vLine = Console.ReadLine()) != null)
+            {
+                string[] vWords = vLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                switch (vWords.FirstOrDefault())
+                {
+                    case "tap":
+                        await Host.RunOnUiThread(() => (Host.CurrentActivity?.FindViewById(Android.Resource.Id.List) as Android.Widget.ListView)?.PerformItemClick(null, int.Parse(vWords[1]), int.Parse(vWords[1])));
+                        break;
+                    case "remove-task":
+                        await Host.RemoveTask();
+                        break;
+                    case "backup":
+                        await Host.Backup();
+                        break;
+                    case "restore":
+                        await Host.Restore();
+                        break;
+                }
+            }
+        });
         await vQuit.Task;
         Host.Shutdown();
     }

@@ -23,24 +23,28 @@ namespace Qualenix.Tests
         }
 
         /// <summary>
-        /// Boots a new device folder (pPrepare may fill it first: wifi.txt, sdcard files...) and waits for MainPage.
+        /// Boots a new device folder (pPrepare may fill it first: wifi.txt, sdcard files...) and waits for MainPage;
+        /// without the launcher (as for a boot broadcast or an intent from another app) no activity starts.
         /// </summary>
-        public static async Task<Phone> Start(Action<string> pPrepare = null)
+        public static async Task<Phone> Start(Action<string> pPrepare = null, bool pLauncher = true)
         {
             var vPhone = new Phone(Path.Combine(Path.GetTempPath(), "qualenix-" + Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(vPhone.Device);
             pPrepare?.Invoke(vPhone.Device);
-            await vPhone.Boot();
+            await vPhone.Boot(pLauncher);
             return vPhone;
         }
 
         /// <summary>
         /// Starts the app again on the same device folder, after Shutdown.
         /// </summary>
-        public async Task Boot()
+        public async Task Boot(bool pLauncher = true)
         {
-            Host.Boot(Device);
-            await WaitFor(() => MainPage);
+            Host.Boot(Device, pLauncher);
+            if (pLauncher)
+            {
+                await WaitFor(() => MainPage);
+            }
         }
 
         public MainPage MainPage => (Application.Current?.MainPage as NavigationPage)?.RootPage as MainPage;
