@@ -100,6 +100,7 @@ namespace Qualenix
                 IsStarted = true;
                 SendMessage("ServerStarted", null);
                 Shortcuts.UpdateUIShortcuts(true);
+                Droid.TaskerReceiver.sendRequestQueryCondition(this);
             }
             catch (Exception ex)
             {
@@ -145,6 +146,7 @@ namespace Qualenix
             }
             SendMessage("ServerStopped", null);
             Shortcuts.UpdateUIShortcuts(false);
+            Droid.TaskerReceiver.sendRequestQueryCondition(this);
         }
 
         public override IBinder OnBind(Intent intent)

@@ -105,7 +105,7 @@ namespace Qualenix.Droid
 
                     Log.Debug(TAG, "got query condition with blurb: {0}, setting result: {1}", blurb, running);
 
-                    ResultCode = result == RESULT_CONDITION_SATISFIED ? Result.Ok : Result.Canceled;
+                    ResultCode = (Result)result;
                 }
             }
         }
@@ -229,7 +229,7 @@ namespace Qualenix.Droid
         public static void sendRequestQueryCondition(Android.Content.Context context)
         {
             Android.Content.Intent intent = new Android.Content.Intent(ACTION_REQUEST_QUERY);
-            intent.PutExtra(EXTRA_STRING_ACTIVITY_CLASS_NAME, typeof(TaskerEditConditionActivity).Name);
+            intent.PutExtra(EXTRA_STRING_ACTIVITY_CLASS_NAME, PACKAGE_NAME + "." + typeof(TaskerEditConditionActivity).Name);
 
             Log.Debug(TAG, "sending tasker RequestQueryCondition");
             context.SendBroadcast(intent);
