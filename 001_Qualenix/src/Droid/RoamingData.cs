@@ -15,11 +15,25 @@ namespace Qualenix.Droid
     {
         public static RoamingData Current { get; } = new RoamingData();
 
+        /// <summary>
+        /// The stored settings. The backup service runs the agent in a process that may show no page, so the app
+        /// is then set up first, as the receivers do (ServiceBoot, TaskerReceiver).
+        /// </summary>
+        static IDictionary<string, object> Stored
+        {
+            get
+            {
+                if (!Forms.IsInitialized) Forms.Init(App.AndroidContext, null);
+                if (Application.Current == null) Application.SetCurrentApplication(new App("useless"));
+                return Settings.DicoSettings;
+            }
+        }
+
         public IDictionary<string, string> All
         {
             get
             {
-                return Settings.DicoSettings.Where(a => a.Value != null)
+                return Stored.Where(a => a.Value != null)
                     .ToDictionary(a => a.Key, a => a.Value.GetType().AssemblyQualifiedName + "\n" + JsonConvert.SerializeObject(a.Value));
             }
         }
@@ -34,7 +48,7 @@ namespace Qualenix.Droid
             Type vType = vIndex > 0 ? Type.GetType(pValue.Substring(0, vIndex)) : null;
             if (vType != null && !vType.IsPrimitive && vType != typeof(string) && vType != typeof(Guid) && vType != typeof(DateTime))
                 vType = null;
-            Settings.DicoSettings[pKey] = vType != null ? JsonConvert.DeserializeObject(pValue.Substring(vIndex + 1), vType) : pValue;
+            Stored[pKey] = vType != null ? JsonConvert.DeserializeObject(pValue.Substring(vIndex + 1), vType) : pValue;
             Application.Current?.SavePropertiesAsync();
         }
     }
