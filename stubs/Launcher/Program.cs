@@ -4,12 +4,14 @@
 //   dotnet run --project stubs/Launcher [-- --device DIR]
 //   dotnet run --project stubs/Launcher -- [--device DIR] broadcast ACTION [KEY=VALUE...]
 //   dotnet run --project stubs/Launcher -- [--device DIR] activity NAME [DATA-URI] [KEY=VALUE...]
+//   dotnet run --project stubs/Launcher -- [--device DIR] backup|restore
 // (dotnet run takes a --device of its own: the "--" hands it to the launcher.)
 // It keeps the UI thread running until Ctrl+C, and stands in for a screen: whenever the shown page changes,
 // it prints the page's title and texts (labels, buttons, entries, cells, list rows, toolbar items).
-// Lines on its input do what a user or adb would do meanwhile: "tap N" taps row N of the list an activity
-// shows, "remove-task" swipes the app away from the recent apps, "backup" and "restore" run the backup
-// service as `bmgr backupnow` and `bmgr restore` do.
+// Lines on its input do what another app, a user or adb would do meanwhile: "broadcast ..." and "activity ..."
+// deliver one more intent as above, "tap N" taps row N of the list an activity shows, "remove-task" swipes
+// the app away from the recent apps, "backup" and "restore" run the backup service as `bmgr backupnow` and
+// `bmgr restore` do (given as arguments, these run on a phone where no activity started).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,44 +45,51 @@ static class Program
             vQuit.TrySetResult(true);
         };
         Host.Boot(vDevice, vArgs.Count == 0);
-        if (vArgs.Count >= 2)
+        if (vArgs.Count > 0)
         {
-            Dictionary<string, string> vExtras = vArgs.Skip(2).Where(a => a.Contains('=') && !a.Contains("://"))
-                .ToDictionary(a => a.Substring(0, a.IndexOf('=')), a => a.Substring(a.IndexOf('=') + 1));
-            if (vArgs[0] == "broadcast")
-            {
-                Console.WriteLine($"Result: {await Host.SendBroadcast(vArgs[1], vExtras)}");
-            }
-            else
-            {
-                Host.StartActivity(vArgs[1], vArgs.Skip(2).FirstOrDefault(a => a.Contains("://")), vExtras);
-            }
+            await Do(vArgs);
         }
         _ = Task.Run(async () =>
         {
             string vLine;
             while ((vLine = Console.ReadLine()) != null)
             {
-                string[] vWords = vLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                switch (vWords.FirstOrDefault())
-                {
-                    case "tap":
-                        await Host.RunOnUiThread(() => (Host.CurrentActivity?.FindViewById(Android.Resource.Id.List) as Android.Widget.ListView)?.PerformItemClick(null, int.Parse(vWords[1]), int.Parse(vWords[1])));
-                        break;
-                    case "remove-task":
-                        await Host.RemoveTask();
-                        break;
-                    case "backup":
-                        await Host.Backup();
-                        break;
-                    case "restore":
-                        await Host.Restore();
-                        break;
-                }
+                await Do(vLine.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList());
             }
         });
         await vQuit.Task;
         Host.Shutdown();
+    }
+
+    /// <summary>
+    /// Delivers one intent (broadcast ACTION [KEY=VALUE...], activity NAME [DATA-URI] [KEY=VALUE...]), or does
+    /// what a user or adb does (tap N, remove-task, backup, restore).
+    /// </summary>
+    static async Task Do(List<string> pWords)
+    {
+        Dictionary<string, string> vExtras = pWords.Skip(2).Where(a => a.Contains('=') && !a.Contains("://"))
+            .ToDictionary(a => a.Substring(0, a.IndexOf('=')), a => a.Substring(a.IndexOf('=') + 1));
+        switch (pWords.FirstOrDefault())
+        {
+            case "broadcast":
+                Console.WriteLine($"Result: {await Host.SendBroadcast(pWords[1], vExtras)}");
+                break;
+            case "activity":
+                Host.StartActivity(pWords[1], pWords.Skip(2).FirstOrDefault(a => a.Contains("://")), vExtras);
+                break;
+            case "tap":
+                await Host.RunOnUiThread(() => (Host.CurrentActivity?.FindViewById(Android.Resource.Id.List) as Android.Widget.ListView)?.PerformItemClick(null, int.Parse(pWords[1]), int.Parse(pWords[1])));
+                break;
+            case "remove-task":
+                await Host.RemoveTask();
+                break;
+            case "backup":
+                await Host.Backup();
+                break;
+            case "restore":
+                await Host.Restore();
+                break;
+        }
     }
 
     static void Show(Page pPage)
