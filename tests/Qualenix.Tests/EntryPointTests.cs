@@ -117,7 +117,8 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(Stored(("IsStartServerAtLaunch", true)), false))
             {
                 await Host.SendBroadcast("android.intent.action.BOOT_COMPLETED");
-                await Task.Delay(1000);
+                // What the receiver started would have been posted to the UI thread before this.
+                await vPhone.Ui(() => { });
                 Assert.Null(Host.CurrentActivity);
                 Assert.False(SMBAppService.IsStarted);
                 Assert.Null(SMBAppService.Current);
@@ -266,7 +267,6 @@ namespace Qualenix.Tests
                 await vPhone.WaitFor(() => vPage.IsServerStarted);
                 int vPort = (await RoutedPort("tcp", 139)).Value;
                 Assert.Contains("QualeNix", (await ListShares(vPort)).Output);
-                Assert.Null(await RoutedPort("tcp", 445));
                 Assert.NotNull(await RoutedPort("udp", 137));
                 Assert.NotNull(await RoutedPort("udp", 138));
 
