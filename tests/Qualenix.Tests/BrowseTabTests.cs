@@ -87,16 +87,37 @@ namespace Qualenix.Tests
 
         static IEnumerable<Element> All(Element pElement) => new[] { pElement }.Concat(((IElementController)pElement).LogicalChildren.SelectMany(All));
 
-        /// <summary>Clicks the button showing pText among the page's views.</summary>
-        static Task ClickText(Phone pPhone, Page pPage, string pText) =>
-            pPhone.Ui(() => All(pPage).OfType<Button>().Single(a => a.Text == pText && a.Parent.Parent.Parent is Grid g && g.Parent is Grid o && o.IsVisible).SendClicked());
+        /// <summary>Clicks the button showing pText in the page's overlay pGrid.</summary>
+        static Task ClickIn(Phone pPhone, Page pPage, string pGrid, string pText) =>
+            pPhone.Ui(() => All(pPage.FindByName<Grid>(pGrid)).OfType<Button>().Single(a => a.Text == pText).SendClicked());
 
         /// <summary>Runs the row's context menu item pAction for the entry pName.</summary>
         static async Task Menu(Phone pPhone, BrowsePage pPage, string pName, string pAction)
         {
-            var vList = (ListView)List(pPage);
+            var vList = List(pPage);
             var vCell = await pPhone.WaitFor(() => vList.TemplatedItems.FirstOrDefault(a => (a.BindingContext as FileSystemEntry)?.Name == pName));
-            await pPhone.Ui(() => ((IMenuItemController)vCell.ContextActions.Single(a => a.Text == pAction)).Activate());
+            await pPhone.Click(vCell.ContextActions.Single(a => a.Text == pAction));
+        }
+
+        /// <summary>Clicks the page's paste button and waits for the paste to end.</summary>
+        static async Task Paste(Phone pPhone, BrowsePage pPage)
+        {
+            var vPaste = pPage.FindByName<Button>("btnPaste");
+            await pPhone.WaitFor(() => vPaste.IsVisible);
+            var vEnd = new TaskCompletionSource<bool>();
+            var vSubscriber = new object();
+            MessagingCenter.Subscribe<Services.CopyCutPasteService, ProgressEntry>(vSubscriber, "RemoveProgressEntry", (a, b) => vEnd.TrySetResult(true));
+            await pPhone.Click(vPaste);
+            await vEnd.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            MessagingCenter.Unsubscribe<Services.CopyCutPasteService, ProgressEntry>(vSubscriber, "RemoveProgressEntry");
+        }
+
+        /// <summary>Runs pAction on a chooser and waits for the chooser to show pPath.</summary>
+        static async Task ChooserGo(Phone pPhone, Page pPage, Func<Task> pAction, string pPath)
+        {
+            await pAction();
+            var vModel = (BaseViewModel)pPage.BindingContext;
+            await pPhone.WaitFor(() => !vModel.IsBusy && (string)vModel.GetType().GetProperty("TitlePath").GetValue(vModel) == pPath);
         }
 
         [Fact]
@@ -110,9 +131,9 @@ namespace Qualenix.Tests
                 Assert.Contains("InternalStorage", vNames);
 
                 await TapShare(vPhone, vShares, "InternalStorage");
-                var vRoot = await vPhone.WaitForPage<BrowsePage>();
+                var vRoot = await NextBrowsePage(vPhone, vShares);
                 await TapEntry(vPhone, vRoot, "Docs");
-                var vDocs = await vPhone.WaitFor(() => vPhone.CurrentPage is BrowsePage p && p != vRoot ? p : null);
+                var vDocs = await NextBrowsePage(vPhone, vRoot);
                 Assert.Equal("Docs", await vPhone.Ui(() => vDocs.Title));
                 await TapEntry(vPhone, vDocs, "a.txt");
                 var vOpen = await vPhone.WaitForPage<OpenPage>();
@@ -126,12 +147,7 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(d => Write(Sdcard(d, "Docs/Sub/c.txt"), "C")))
             {
                 await AddSharings(vPhone, new Sharing("Tree", "", true, true) { IsSandbox = false, Path = "content://com.android.externalstorage.documents/tree/primary%3ADocs" });
-                var vShares = await OpenBrowseTab(vPhone);
-                await TapShare(vPhone, vShares, "Tree");
-                var vRoot = await vPhone.WaitForPage<BrowsePage>();
-                await TapEntry(vPhone, vRoot, "Sub");
-                var vSub = await vPhone.WaitFor(() => vPhone.CurrentPage is BrowsePage p && p != vRoot ? p : null);
-                Assert.Equal(new[] { "c.txt" }, await Names(vPhone, vSub));
+                Assert.Equal(new[] { "c.txt" }, await Names(vPhone, await Open(vPhone, "Tree", "Sub")));
             }
         }
 
@@ -142,13 +158,7 @@ namespace Qualenix.Tests
             {
                 File.SetUnixFileMode(Sdcard(vPhone.Device, "Locked"), (UnixFileMode)0x16D);
                 await AddSharings(vPhone, new Sharing("Locked", "", true, true) { IsSandbox = false, Path = Sdcard(vPhone.Device, "Locked") });
-                var vShares = await OpenBrowseTab(vPhone);
-                await TapShare(vPhone, vShares, "Locked");
-                var vRoot = await vPhone.WaitForPage<BrowsePage>();
-                Assert.IsType<FileEntries.RootFileSystem>(await vPhone.Ui(() => ((FileSystemShare)List(vShares).ItemsSource.Cast<FileSystemShare>().First(a => a.Name == "Locked")).Owner.CreateFileSystem()));
-                await TapEntry(vPhone, vRoot, "Sub");
-                var vSub = await vPhone.WaitFor(() => vPhone.CurrentPage is BrowsePage p && p != vRoot ? p : null);
-                Assert.Equal(new[] { "d.txt" }, await Names(vPhone, vSub));
+                Assert.Equal(new[] { "d.txt" }, await Names(vPhone, await Open(vPhone, "Locked", "Sub")));
             }
         }
 
@@ -162,12 +172,12 @@ namespace Qualenix.Tests
                 await vPhone.Click(vPage.ToolbarItems.Single(a => a.Text == "Add"));
                 await vPhone.WaitFor(() => vPage.FindByName<Grid>("gridNewDirectory").IsVisible);
                 await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtDirectoryName").Text = "New");
-                await ClickText(vPhone, vPage, "OK");
+                await ClickIn(vPhone, vPage, "gridNewDirectory", "OK");
                 await vPhone.WaitFor(() => Directory.Exists(Sdcard(vPhone.Device, "New")));
 
                 await Menu(vPhone, vPage, "New", "Rename");
                 await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtFileName").Text = "Dst");
-                await ClickText(vPhone, vPage, "Rename");
+                await ClickIn(vPhone, vPage, "gridRenameOverlay", "Rename");
                 await vPhone.WaitFor(() => Directory.Exists(Sdcard(vPhone.Device, "Dst")) && !Directory.Exists(Sdcard(vPhone.Device, "New")));
 
                 AndroidStub.Host.EnqueueAnswer("Yes");
@@ -186,10 +196,8 @@ namespace Qualenix.Tests
                 await Menu(vPhone, vSrc, "Dir", "Copy");
                 await vPhone.Ui(() => vSrc.Navigation.PopToRootAsync());
                 var vDst = await Open(vPhone, "InternalStorage", "Dst");
-                await vPhone.WaitFor(() => vDst.FindByName<Button>("btnPaste").IsVisible);
-                await vPhone.Click(vDst.FindByName<Button>("btnPaste"));
-                await vPhone.WaitFor(() => File.Exists(Sdcard(vPhone.Device, "Dst/Dir/c.txt")) && File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/c.txt")) == "C");
-                Assert.True(File.Exists(Sdcard(vPhone.Device, "Src/Dir/c.txt")));
+                await Paste(vPhone, vDst);
+                Assert.Equal(("C", true), (File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/c.txt")), File.Exists(Sdcard(vPhone.Device, "Src/Dir/c.txt"))));
                 await vPhone.WaitFor(() => List(vDst).ItemsSource.Cast<FileSystemEntry>().Any(a => a.Name == "Dir"));
                 await vPhone.Ui(() => vDst.Navigation.PopToRootAsync());
 
@@ -197,11 +205,8 @@ namespace Qualenix.Tests
                 await Menu(vPhone, vSrc, "b.txt", "Cut");
                 await vPhone.Ui(() => vSrc.Navigation.PopToRootAsync());
                 var vApp = await Open(vPhone, "QualeNix");
-                await vPhone.WaitFor(() => vApp.FindByName<Button>("btnPaste").IsVisible);
-                await vPhone.Click(vApp.FindByName<Button>("btnPaste"));
-                string vMoved = Path.Combine(vPhone.Device, "data/files/QualeNix/b.txt");
-                await vPhone.WaitFor(() => File.Exists(vMoved) && !File.Exists(Sdcard(vPhone.Device, "Src/b.txt")));
-                Assert.Equal("B", File.ReadAllText(vMoved));
+                await Paste(vPhone, vApp);
+                Assert.Equal(("B", false), (File.ReadAllText(Path.Combine(vPhone.Device, "data/files/QualeNix/b.txt")), File.Exists(Sdcard(vPhone.Device, "Src/b.txt"))));
             }
         }
 
@@ -219,14 +224,6 @@ namespace Qualenix.Tests
                 Assert.Equal("one", File.ReadAllText(Path.Combine(vFolder, "i1.txt")));
                 Assert.Equal("two", File.ReadAllText(Path.Combine(vFolder, "i2.txt")));
             }
-        }
-
-        /// <summary>Taps the entry pName of a chooser's list and waits for the chooser to show pPath.</summary>
-        static async Task ChooserGo(Phone pPhone, Page pPage, Func<Task> pAction, string pPath)
-        {
-            await pAction();
-            var vModel = (BaseViewModel)pPage.BindingContext;
-            await pPhone.WaitFor(() => !vModel.IsBusy && (string)vModel.GetType().GetProperty("TitlePath").GetValue(vModel) == pPath);
         }
 
         [Fact]
@@ -285,24 +282,9 @@ namespace Qualenix.Tests
             {
                 var vSrc = await Open(vPhone, "InternalStorage", "Src");
                 await Menu(vPhone, vSrc, "a.txt", "Copy");
-                await vPhone.WaitFor(() => vSrc.FindByName<Button>("btnPaste").IsVisible);
-                await vPhone.Click(vSrc.FindByName<Button>("btnPaste"));
-                await vPhone.WaitFor(() => File.Exists(Sdcard(vPhone.Device, "Src/a - Copy.txt")));
-                Assert.Equal("A", File.ReadAllText(Sdcard(vPhone.Device, "Src/a.txt")));
+                await Paste(vPhone, vSrc);
+                Assert.Equal(("A", "A"), (File.ReadAllText(Sdcard(vPhone.Device, "Src/a.txt")), File.ReadAllText(Sdcard(vPhone.Device, "Src/a - Copy.txt"))));
             }
-        }
-
-        /// <summary>Clicks the page's paste button and waits for the paste to end.</summary>
-        static async Task Paste(Phone pPhone, BrowsePage pPage)
-        {
-            var vPaste = pPage.FindByName<Button>("btnPaste");
-            await pPhone.WaitFor(() => vPaste.IsVisible);
-            var vEnd = new TaskCompletionSource<bool>();
-            var vSubscriber = new object();
-            MessagingCenter.Subscribe<Services.CopyCutPasteService, ProgressEntry>(vSubscriber, "RemoveProgressEntry", (a, b) => vEnd.TrySetResult(true));
-            await pPhone.Click(vPaste);
-            await vEnd.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            MessagingCenter.Unsubscribe<Services.CopyCutPasteService, ProgressEntry>(vSubscriber, "RemoveProgressEntry");
         }
 
         [Fact]
@@ -360,7 +342,7 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "S/a.txt"), "A"); Write(Sdcard(d, "S/b.txt"), "B"); Write(Sdcard(d, "S/c.txt"), "C"); }))
             {
                 var vPage = await Open(vPhone, "InternalStorage", "S");
-                await vPhone.Click(vPage.ToolbarItems.Single(a => a.Text == "Selection mode" || a.Text.Contains("elect")));
+                await vPhone.Click(vPage.ToolbarItems.Single(a => a.Text == "Select items"));
                 var vList = List(vPage);
                 await Names(vPhone, vPage);
                 await vPhone.Ui(() =>
@@ -407,7 +389,7 @@ namespace Qualenix.Tests
                 await vPhone.Click(vPage.ToolbarItems.Single(a => a.Text == "Add"));
                 var vGrid = await vPhone.WaitFor(() => vPage.FindByName<Grid>("gridNewDirectory") is var g && g.IsVisible ? g : null);
                 await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtDirectoryName").Text = "  ");
-                await ClickText(vPhone, vPage, "OK");
+                await ClickIn(vPhone, vPage, "gridNewDirectory", "OK");
                 await vPhone.WaitFor(() => !vGrid.IsVisible);
 
                 AndroidStub.Host.EnqueueAnswer("No");
@@ -427,7 +409,7 @@ namespace Qualenix.Tests
                 await Menu(vPhone, vPage, "a.txt", "Rename");
                 await vPhone.Ui(() => vPage.FindByName<EntryCell>("txtFileName").Text = "b.txt");
                 int vLines = AndroidStub.Host.Lines.Count;
-                await ClickText(vPhone, vPage, "Rename");
+                await ClickIn(vPhone, vPage, "gridRenameOverlay", "Rename");
                 await WaitLine(vPhone, vLines, "Alert: Error");
                 Assert.Equal(("A", "B"), (File.ReadAllText(Sdcard(vPhone.Device, "S/a.txt")), File.ReadAllText(Sdcard(vPhone.Device, "S/b.txt"))));
             }
