@@ -102,9 +102,19 @@ namespace Qualenix.Tests
             }
         }
 
+        /// <summary>
+        /// Shuts the phone down. The process outlives it here, so the client tab is closed first, as a
+        /// popped page is: its view model leaves MessagingCenter and the next boot's alone gets the messages.
+        /// </summary>
+        public void Shutdown()
+        {
+            Ui(() => (MainPage?.Children[1] as Controls.MyContentPage)?.CallOnPageClosed()).Wait();
+            Host.Shutdown();
+        }
+
         public void Dispose()
         {
-            Host.Shutdown();
+            Shutdown();
             try
             {
                 Directory.Delete(Device, true);
