@@ -55,6 +55,57 @@ namespace Qualenix.Tests
         }
 
         /// <summary>
+        /// Taps pItem in the list, as a finger does.
+        /// </summary>
+        static Task Tap(Phone pPhone, ListView pList, object pItem) => pPhone.Ui(() =>
+        {
+            int vIndex = pList.ItemsSource.Cast<object>().ToList().IndexOf(pItem);
+            ((IListViewController)pList).NotifyRowTapped(vIndex, pList.TemplatedItems[vIndex]);
+        });
+
+        static Task<T> Entry<T>(Phone pPhone, Page pPage, string pName) where T : FileSystemEntry =>
+            pPhone.WaitFor(() => List(pPage).ItemsSource.Cast<T>().FirstOrDefault(a => a.Name == pName));
+
+        /// <summary>
+        /// Opens (from the main page) a folder of the server's InternalStorage share (the phone's sdcard) as a guest, and waits for its entries.
+        /// </summary>
+        static async Task<BrowseNetworkPage> OpenRemote(Phone pPhone, string pFolder)
+        {
+            await pPhone.Ui(() => pPhone.MainPage.Navigation.PopToRootAsync());
+            var vCredential = new SMBCredential(Settings.DeviceName, "guest", "", 1445, 1137);
+            var vPage = await pPhone.Ui(() => new BrowseNetworkPage(vCredential, "InternalStorage/" + pFolder, pFolder));
+            await pPhone.Ui(() => pPhone.MainPage.Navigation.PushAsync(vPage));
+            await pPhone.WaitFor(() => List(vPage).ItemsSource.Cast<object>().Any());
+            return vPage;
+        }
+
+        /// <summary>
+        /// Opens (from the main page) the Browse tab's QualeNix share (the app's own folder data/files/QualeNix).
+        /// </summary>
+        static async Task<BrowsePage> OpenLocal(Phone pPhone)
+        {
+            await pPhone.Ui(() => pPhone.MainPage.Navigation.PopToRootAsync());
+            await pPhone.Ui(() => pPhone.MainPage.CurrentPage = pPhone.MainPage.Children[2]);
+            var vShares = List(await pPhone.WaitForPage<ExploreSharesPage>());
+            var vShare = await pPhone.WaitFor(() => vShares.ItemsSource.Cast<SMBLib.Server.FileSystemShare>().FirstOrDefault(a => a.Name == "QualeNix"));
+            await pPhone.Ui(() => vShares.SelectedItem = vShare);
+            return await pPhone.WaitForPage<BrowsePage>();
+        }
+
+        static string Sd(Phone pPhone, string pPath) => Path.Combine(pPhone.Device, "sdcard", pPath);
+
+        static string Local(Phone pPhone, string pPath) => Path.Combine(pPhone.Device, "data", "files", "QualeNix", pPath);
+
+        static Action<string> Files(params (string Path, string Text)[] pFiles) => d =>
+        {
+            foreach (var vFile in pFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, vFile.Path)));
+                File.WriteAllText(Path.Combine(d, vFile.Path), vFile.Text);
+            }
+        };
+
+        /// <summary>
         /// Starts the server from the server tab; disposing stops it there and waits until its ports are free.
         /// </summary>
         static async Task<IDisposable> StartServer(Phone pPhone)
@@ -193,6 +244,114 @@ namespace Qualenix.Tests
                 var vFolder = await vPhone.WaitFor(() => vPhone.CurrentPage is BrowseNetworkPage p && List(p) != vShareListing ? p : null);
                 var vSub = await vPhone.WaitFor(() => List(vFolder).ItemsSource.Cast<FileSystemEntry>().SingleOrDefault());
                 Assert.Equal(("Sub", true, "InternalStorage/Docs/Sub"), (vSub.Name, vSub.IsDirectory, vSub.FullName.Replace('\\', '/')));
+            }
+        }
+
+        [Fact]
+        public async Task FileOperations_NewFolderRenameDelete_OnTheServer()
+        {
+            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "hello"))))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vPage = await OpenRemote(vPhone, "Docs");
+
+                Host.EnqueueAnswer("Create folder");
+                await vPhone.Click(Field<ToolbarItem>(vPage, "tbiAdd"));
+                var vNewDirectory = Field<Grid>(vPage, "gridNewDirectory");
+                await vPhone.WaitFor(() => vNewDirectory.IsVisible);
+                await vPhone.Ui(() => Field<MyEntryCell>(vPage, "txtDirectoryName").Text = "New");
+                await vPhone.Click(All(vNewDirectory).OfType<Button>().Last());
+                await Entry<FileSystemEntry>(vPhone, vPage, "New");
+                Assert.True(Directory.Exists(Sd(vPhone, "Docs/New")));
+
+                await Menu(vPhone, List(vPage), await Entry<FileSystemEntry>(vPhone, vPage, "a.txt"), "Rename");
+                var vRename = Field<Grid>(vPage, "gridRenameOverlay");
+                await vPhone.WaitFor(() => vRename.IsVisible);
+                await vPhone.Ui(() => Field<MyEntryCell>(vPage, "txtFileName").Text = "b.txt");
+                await vPhone.Click(All(vRename).OfType<Button>().Last());
+                await Entry<FileSystemEntry>(vPhone, vPage, "b.txt");
+                Assert.Equal("hello", File.ReadAllText(Sd(vPhone, "Docs/b.txt")));
+                Assert.False(File.Exists(Sd(vPhone, "Docs/a.txt")));
+
+                Host.EnqueueAnswer("Yes");
+                await Menu(vPhone, List(vPage), await Entry<FileSystemEntry>(vPhone, vPage, "New"), "Delete");
+                await vPhone.WaitFor(() => !Directory.Exists(Sd(vPhone, "Docs/New")));
+            }
+        }
+
+        [Fact]
+        public async Task CopyAndCut_PasteAcrossServerAndPhone_AskingBeforeOverwriting()
+        {
+            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "remote a"), ("sdcard/Docs/b.txt", "remote b"),
+                ("data/files/QualeNix/a.txt", "old a"), ("data/files/QualeNix/b.txt", "old b"), ("data/files/QualeNix/c.txt", "local c"))))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vRemote = await OpenRemote(vPhone, "Docs");
+                var vRemoteList = (MyListView)List(vRemote);
+                await vPhone.Click(Field<ToolbarItem>(vRemote, "tbiSelectionMode"));
+                foreach (var vName in new[] { "a.txt", "b.txt" })
+                {
+                    await Tap(vPhone, vRemoteList, await Entry<FileSystemEntry>(vPhone, vRemote, vName));
+                }
+                await vPhone.Click(Field<Button>(vRemote, "btnCopy"));
+
+                var vLocal = await OpenLocal(vPhone);
+                Host.EnqueueAnswer("Replace");
+                Host.EnqueueAnswer("Skip");
+                await vPhone.Click(Field<Button>(vLocal, "btnPaste"));
+                await vPhone.WaitFor(() => File.ReadAllText(Local(vPhone, "a.txt")) == "remote a");
+                Assert.Equal("old b", File.ReadAllText(Local(vPhone, "b.txt")));
+
+                await Menu(vPhone, List(vLocal), await Entry<FileSystemEntry>(vPhone, vLocal, "c.txt"), "Cut");
+                vRemote = await OpenRemote(vPhone, "Docs");
+                await vPhone.Click(Field<MyButton>(vRemote, "btnPaste"));
+                await Entry<FileSystemEntry>(vPhone, vRemote, "c.txt");
+                Assert.Equal("local c", File.ReadAllText(Sd(vPhone, "Docs/c.txt")));
+                await vPhone.WaitFor(() => !File.Exists(Local(vPhone, "c.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task Paste_IntoTheSameFolderRenamesTheCopy_AndAFolderIntoItselfIsRefused()
+        {
+            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "a"), ("sdcard/Docs/Sub/s.txt", "s"))))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vPage = await OpenRemote(vPhone, "Docs");
+                var vList = List(vPage);
+                await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "a.txt"), "Copy");
+                for (int i = 0; i < 2; i++)
+                {
+                    await vPhone.Click(Field<MyButton>(vPage, "btnPaste"));
+                    await Entry<FileSystemEntry>(vPhone, vPage, i == 0 ? "a - Copy.txt" : "a - Copy (2).txt");
+                }
+                Assert.Equal("a", File.ReadAllText(Sd(vPhone, "Docs/a - Copy (2).txt")));
+
+                var vSub = await Entry<FileSystemEntry>(vPhone, vPage, "Sub");
+                await Menu(vPhone, vList, vSub, "Copy");
+                await Menu(vPhone, vList, vSub, "Paste");
+                await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains("can't be copied or moved into itself")));
+                Assert.Equal(new[] { "s.txt" }, Directory.GetFileSystemEntries(Sd(vPhone, "Docs/Sub")).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
+        public async Task Paste_ShowsTheTransfer_AndCancelRemovesThePartialFile()
+        {
+            using (var vPhone = await Phone.Start(d => { Directory.CreateDirectory(Path.Combine(d, "sdcard", "Docs")); File.WriteAllBytes(Path.Combine(d, "sdcard", "Docs", "big.bin"), new byte[2 << 20]); }))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vRemote = await OpenRemote(vPhone, "Docs");
+                await Menu(vPhone, List(vRemote), await Entry<FileSystemEntry>(vPhone, vRemote, "big.bin"), "Copy");
+                var vLocal = await OpenLocal(vPhone);
+                await vPhone.Click(Field<Button>(vLocal, "btnPaste"));
+                var vProgress = All(vLocal).OfType<ProgressView>().Single().FindByName<MyRepeaterView>("ItemsListView");
+                var vRow = await vPhone.WaitFor(() => vProgress.Children.FirstOrDefault(a => ((ProgressEntry)a.BindingContext).BytesTransferred > 0));
+                var vEntry = (ProgressEntry)vRow.BindingContext;
+                Assert.Equal(("big.bin", 2L << 20), (vEntry.Entry.Name, vEntry.BytesMaximum));
+                await vPhone.Click(All(vRow).OfType<MyButton>().Single());
+                await vPhone.WaitFor(() => vProgress.Children.Count == 0);
+                await vPhone.WaitFor(() => !File.Exists(Local(vPhone, "big.bin")));
             }
         }
     }

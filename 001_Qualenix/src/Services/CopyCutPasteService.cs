@@ -578,6 +578,8 @@ namespace Qualenix.Services
                     bIsUseBufferNumber1 = !bIsUseBufferNumber1;
                 }
             } while (iRead > 0 && !cts.IsCancellationRequested);
+            if (cts.IsCancellationRequested)
+                throw new TaskCanceledException();
         }
 
         private static void HandleProgression(Stopwatch pStopwatch, Task pTaskCopy, ProgressEntry pProgressEntry, Stream vStreamSource, Stream vStreamDest, long iLengthSrc, long iPositionDst)
