@@ -67,13 +67,14 @@ namespace Qualenix.Tests
             pPhone.WaitFor(() => List(pPage).ItemsSource.Cast<T>().FirstOrDefault(a => a.Name == pName));
 
         /// <summary>
-        /// Opens (from the main page) a folder of the server's InternalStorage share (the phone's sdcard) as a guest, and waits for its entries.
+        /// Opens (from the main page) a folder of the server as a guest (InternalStorage/...: the phone's sdcard; "": its
+        /// shares), and waits for its entries.
         /// </summary>
-        static async Task<BrowseNetworkPage> OpenRemote(Phone pPhone, string pFolder)
+        static async Task<BrowseNetworkPage> OpenRemote(Phone pPhone, string pPath)
         {
             await pPhone.Ui(() => pPhone.MainPage.Navigation.PopToRootAsync());
             var vCredential = new SMBCredential(Settings.DeviceName, "guest", "", 1445, 1137);
-            var vPage = await pPhone.Ui(() => new BrowseNetworkPage(vCredential, "InternalStorage/" + pFolder, pFolder));
+            var vPage = await pPhone.Ui(() => new BrowseNetworkPage(vCredential, pPath, pPath));
             await pPhone.Ui(() => pPhone.MainPage.Navigation.PushAsync(vPage));
             await pPhone.WaitFor(() => List(vPage).ItemsSource.Cast<object>().Any());
             return vPage;
@@ -140,24 +141,20 @@ namespace Qualenix.Tests
         }
 
         [Fact]
-        public async Task Discovery_FindsTheRunningServer_AndBrowsesIt()
+        public async Task Discovery_FindsTheRunningServerOnAnExtraPort_BesideTheFavourites()
         {
-            using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard", "Docs"))))
+            using (var vPhone = await Phone.Start())
             {
                 using var vServer = await StartServer(vPhone);
+                await vPhone.Ui(() => CredentialDataStore.Current.AddItemAsync(new SMBCredential("NAS", "bob", "", 0, 0) { IsFavorite = true }));
+                // The tab's first appearance runs the Refresh command (a second one while it runs would add the favourites twice).
                 var vPage = await ClientTab(vPhone);
-                await vPhone.Click(vPage.ToolbarItems.First());
                 var vList = Named<ListView>(vPage, "ItemsListView");
-                var vFound = await vPhone.WaitFor(() => vList.ItemsSource.Cast<SMBCredential>().FirstOrDefault());
+                var vFound = await vPhone.WaitFor(() => vList.ItemsSource.Cast<SMBCredential>().FirstOrDefault(a => !a.IsFavorite));
+                Assert.Equal(new[] { "NAS", vFound.DeviceName }, await vPhone.Ui(() => vList.ItemsSource.Cast<SMBCredential>().Select(a => a.DeviceName)));
                 Assert.Equal(1445, vFound.TCPPort);
                 Assert.Equal(1137, vFound.UDPPort);
                 Assert.Equal(Settings.DeviceName, vFound.DeviceName, true);
-
-                await vPhone.Ui(() => vList.SelectedItem = vFound);
-                var vBrowse = await vPhone.WaitForPage<BrowseNetworkPage>();
-                var vShares = vBrowse.FindByName<ListView>("ItemsListView") ?? ((Grid)vBrowse.Content).Children.OfType<ListView>().Single();
-                var vNames = await vPhone.WaitFor(() => vShares.ItemsSource.Cast<FileSystemEntry>().Select(a => a.Name).ToList() is var l && l.Count > 0 ? l : null);
-                Assert.Contains("InternalStorage", vNames);
             }
         }
 
@@ -231,6 +228,7 @@ namespace Qualenix.Tests
                 var vRoot = await vPhone.WaitForPage<BrowseNetworkPage>();
                 var vOverlay = Field<Grid>(vRoot, "gridLoginOverlay");
                 await vPhone.WaitFor(() => vOverlay.IsVisible);
+                Assert.Equal("STATUS_LOGON_FAILURE", await vPhone.WaitFor(() => ((BaseViewModel)vRoot.BindingContext).ErrorMessage));
                 await vPhone.Ui(() => Field<PasswordCell>(vRoot, "txtPassword").Text = "secret");
                 await vPhone.Click(All(vOverlay).OfType<Button>().Last());
 
@@ -253,7 +251,7 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "hello"))))
             {
                 using var vServer = await StartServer(vPhone);
-                var vPage = await OpenRemote(vPhone, "Docs");
+                var vPage = await OpenRemote(vPhone, "InternalStorage/Docs");
 
                 Host.EnqueueAnswer("Create folder");
                 await vPhone.Click(Field<ToolbarItem>(vPage, "tbiAdd"));
@@ -286,7 +284,7 @@ namespace Qualenix.Tests
                 ("data/files/QualeNix/a.txt", "old a"), ("data/files/QualeNix/b.txt", "old b"), ("data/files/QualeNix/c.txt", "local c"))))
             {
                 using var vServer = await StartServer(vPhone);
-                var vRemote = await OpenRemote(vPhone, "Docs");
+                var vRemote = await OpenRemote(vPhone, "InternalStorage/Docs");
                 var vRemoteList = (MyListView)List(vRemote);
                 await vPhone.Click(Field<ToolbarItem>(vRemote, "tbiSelectionMode"));
                 foreach (var vName in new[] { "a.txt", "b.txt" })
@@ -303,7 +301,7 @@ namespace Qualenix.Tests
                 Assert.Equal("old b", File.ReadAllText(Local(vPhone, "b.txt")));
 
                 await Menu(vPhone, List(vLocal), await Entry<FileSystemEntry>(vPhone, vLocal, "c.txt"), "Cut");
-                vRemote = await OpenRemote(vPhone, "Docs");
+                vRemote = await OpenRemote(vPhone, "InternalStorage/Docs");
                 await vPhone.Click(Field<MyButton>(vRemote, "btnPaste"));
                 await Entry<FileSystemEntry>(vPhone, vRemote, "c.txt");
                 Assert.Equal("local c", File.ReadAllText(Sd(vPhone, "Docs/c.txt")));
@@ -312,12 +310,12 @@ namespace Qualenix.Tests
         }
 
         [Fact]
-        public async Task Paste_IntoTheSameFolderRenamesTheCopy_AndAFolderIntoItselfIsRefused()
+        public async Task Paste_IntoTheSameFolderCopiesTheTreeRenamed_AndAFolderIntoItselfIsRefused()
         {
-            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "a"), ("sdcard/Docs/Sub/s.txt", "s"))))
+            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "a"), ("sdcard/Docs/Sub/In/s.txt", "s"))))
             {
                 using var vServer = await StartServer(vPhone);
-                var vPage = await OpenRemote(vPhone, "Docs");
+                var vPage = await OpenRemote(vPhone, "InternalStorage/Docs");
                 var vList = List(vPage);
                 await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "a.txt"), "Copy");
                 for (int i = 0; i < 2; i++)
@@ -327,11 +325,14 @@ namespace Qualenix.Tests
                 }
                 Assert.Equal("a", File.ReadAllText(Sd(vPhone, "Docs/a - Copy (2).txt")));
 
-                var vSub = await Entry<FileSystemEntry>(vPhone, vPage, "Sub");
-                await Menu(vPhone, vList, vSub, "Copy");
-                await Menu(vPhone, vList, vSub, "Paste");
+                await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "Sub"), "Copy");
+                await vPhone.Click(Field<MyButton>(vPage, "btnPaste"));
+                await Entry<FileSystemEntry>(vPhone, vPage, "Sub - Copy");
+                Assert.Equal("s", File.ReadAllText(Sd(vPhone, "Docs/Sub - Copy/In/s.txt")));
+
+                await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "Sub"), "Paste");
                 await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains("can't be copied or moved into itself")));
-                Assert.Equal(new[] { "s.txt" }, Directory.GetFileSystemEntries(Sd(vPhone, "Docs/Sub")).Select(Path.GetFileName));
+                Assert.Equal(new[] { "In" }, Directory.GetFileSystemEntries(Sd(vPhone, "Docs/Sub")).Select(Path.GetFileName));
             }
         }
 
@@ -341,7 +342,7 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(d => { Directory.CreateDirectory(Path.Combine(d, "sdcard", "Docs")); File.WriteAllBytes(Path.Combine(d, "sdcard", "Docs", "big.bin"), new byte[2 << 20]); }))
             {
                 using var vServer = await StartServer(vPhone);
-                var vRemote = await OpenRemote(vPhone, "Docs");
+                var vRemote = await OpenRemote(vPhone, "InternalStorage/Docs");
                 await Menu(vPhone, List(vRemote), await Entry<FileSystemEntry>(vPhone, vRemote, "big.bin"), "Copy");
                 var vLocal = await OpenLocal(vPhone);
                 await vPhone.Click(Field<Button>(vLocal, "btnPaste"));
@@ -352,6 +353,79 @@ namespace Qualenix.Tests
                 await vPhone.Click(All(vRow).OfType<MyButton>().Single());
                 await vPhone.WaitFor(() => vProgress.Children.Count == 0);
                 await vPhone.WaitFor(() => !File.Exists(Local(vPhone, "big.bin")));
+            }
+        }
+
+        [Fact]
+        public async Task OpenFile_ShowsText_ServesImageAndVideoOverHttp_AndOffersOpenWith()
+        {
+            var vBytes = Enumerable.Range(0, 3000).Select(a => (byte)a).ToArray();
+            using (var vPhone = await Phone.Start(d =>
+            {
+                Files(("sdcard/Docs/read.txt", "some text"), ("sdcard/Docs/data.zip", "zipped"))(d);
+                File.WriteAllBytes(Path.Combine(d, "sdcard/Docs/pic.png"), vBytes);
+                File.WriteAllBytes(Path.Combine(d, "sdcard/Docs/clip.mp4"), vBytes);
+            }))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vFolder = await OpenRemote(vPhone, "InternalStorage/Docs");
+                async Task<OpenPage> Open(string pName)
+                {
+                    await vPhone.Ui(() => List(vFolder).SelectedItem = List(vFolder).ItemsSource.Cast<FileSystemEntry>().Single(a => a.Name == pName));
+                    var vPage = await vPhone.WaitForPage<OpenPage>();
+                    return vPage;
+                }
+                async Task Back() => await vPhone.Ui(() => vFolder.Navigation.PopAsync());
+
+                var vText = await Open("read.txt");
+                Assert.Equal("some text", await vPhone.WaitFor(() => Named<Label>(vText, "ctlText").Text));
+                await Back();
+
+                var vImage = await Open("pic.png");
+                var vUri = await vPhone.WaitFor(() => (Named<Image>(vImage, "ctlImage").Source as UriImageSource)?.Uri);
+                Assert.Equal("127.0.0.1", vUri.Host);
+                using (var vHttp = new System.Net.Http.HttpClient())
+                {
+                    var vRequest = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, vUri);
+                    vRequest.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(1000, 1009);
+                    var vResponse = await vHttp.SendAsync(vRequest);
+                    Assert.Equal(System.Net.HttpStatusCode.PartialContent, vResponse.StatusCode);
+                    Assert.Equal(vBytes.Skip(1000).Take(10), await vResponse.Content.ReadAsByteArrayAsync());
+                }
+                await Back();
+
+                var vVideo = await Open("clip.mp4");
+                var vVideoUri = await vPhone.WaitFor(() => Named<MediaPlayerView>(vVideo, "ctlMediaPlayer").UriSource);
+                await vPhone.Ui(() =>
+                {
+                    var vPlayer = new Android.Widget.VideoView(App.AndroidContext);
+                    vPlayer.SetVideoURI(Android.Net.Uri.Parse(vVideoUri.ToString()));
+                    vPlayer.Start();
+                });
+                await vPhone.WaitFor(() => Host.Lines.Contains($"VideoView: {vVideoUri} -> 206 video/mp4, 3000 bytes read"));
+                await Back();
+
+                var vOther = await Open("data.zip");
+                await vPhone.Click(All(vOther).OfType<MyButton>().Single(a => a.Text == "Open with another app"));
+                await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains("data.zip") && a.Contains("android.intent.action.VIEW")));
+            }
+        }
+
+        [Fact]
+        public async Task Browse_AfterTheServerDroppedTheSession_ConnectsAgainOnRefresh()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                using var vServer = await StartServer(vPhone);
+                var vPage = await OpenRemote(vPhone, "");
+                var vSessions = Named<ListView>(vPhone.MainPage.Children[0], "ctlListSessions");
+                var vSession = await vPhone.WaitFor(() => vSessions.ItemsSource?.Cast<object>().FirstOrDefault());
+                await Menu(vPhone, vSessions, vSession, "Disconnect");
+                await vPhone.WaitFor(() => !vSessions.ItemsSource.Cast<object>().Any());
+
+                await vPhone.Click(Field<ToolbarItem>(vPage, "tbiRefresh"));
+                await vPhone.WaitFor(() => !((BaseViewModel)vPage.BindingContext).IsBusy && List(vPage).ItemsSource.Cast<FileSystemEntry>().Any(a => a.Name == "InternalStorage"));
+                Assert.Null(((BaseViewModel)vPage.BindingContext).ErrorMessage);
             }
         }
     }
