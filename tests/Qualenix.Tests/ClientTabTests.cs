@@ -326,9 +326,12 @@ namespace Qualenix.Tests
                 Assert.Equal("a", File.ReadAllText(Sd(vPhone, "Docs/a - Copy (2).txt")));
 
                 await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "Sub"), "Copy");
-                await vPhone.Click(Field<MyButton>(vPage, "btnPaste"));
-                await Entry<FileSystemEntry>(vPhone, vPage, "Sub - Copy");
-                Assert.Equal("s", File.ReadAllText(Sd(vPhone, "Docs/Sub - Copy/In/s.txt")));
+                for (int i = 0; i < 2; i++)
+                {
+                    await vPhone.Click(Field<MyButton>(vPage, "btnPaste"));
+                    await Entry<FileSystemEntry>(vPhone, vPage, i == 0 ? "Sub - Copy" : "Sub - Copy (2)");
+                }
+                Assert.Equal("s", File.ReadAllText(Sd(vPhone, "Docs/Sub - Copy (2)/In/s.txt")));
 
                 await Menu(vPhone, vList, await Entry<FileSystemEntry>(vPhone, vPage, "Sub"), "Paste");
                 await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains("can't be copied or moved into itself")));

@@ -219,7 +219,7 @@ namespace Qualenix.Services
                                         bFileFound = vEntry != null;
                                     }
                                     else
-                                        bFileFound = await pSMBClientDst.IsFileExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC);
+                                        bFileFound = vOneEntry.IsDirectory ? await pSMBClientDst.IsDirectoryExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC) : await pSMBClientDst.IsFileExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC);
                                     cpt++;
                                 } while (bFileFound);
                                 if (!bFileFound)
