@@ -283,6 +283,7 @@ namespace Qualenix.Tests
             using (var vPhone = await Phone.Start(Files(("sdcard/Docs/a.txt", "remote a"), ("sdcard/Docs/b.txt", "remote b"),
                 ("data/files/QualeNix/a.txt", "old a"), ("data/files/QualeNix/b.txt", "old b"), ("data/files/QualeNix/c.txt", "local c"))))
             {
+                File.SetLastWriteTimeUtc(Local(vPhone, "c.txt"), new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc));
                 using var vServer = await StartServer(vPhone);
                 var vRemote = await OpenRemote(vPhone, "InternalStorage/Docs");
                 var vRemoteList = (MyListView)List(vRemote);
@@ -305,6 +306,7 @@ namespace Qualenix.Tests
                 await vPhone.Click(Field<MyButton>(vRemote, "btnPaste"));
                 await Entry<FileSystemEntry>(vPhone, vRemote, "c.txt");
                 Assert.Equal("local c", File.ReadAllText(Sd(vPhone, "Docs/c.txt")));
+                Assert.Equal(new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc), File.GetLastWriteTimeUtc(Sd(vPhone, "Docs/c.txt")));
                 await vPhone.WaitFor(() => !File.Exists(Local(vPhone, "c.txt")));
             }
         }
