@@ -108,7 +108,10 @@ namespace Qualenix.Tests
         /// </summary>
         public void Shutdown()
         {
-            Ui(() => (MainPage?.Children[1] as Controls.MyContentPage)?.CallOnPageClosed()).Wait();
+            if (Android.OS.Looper.MainLooper != null)
+            {
+                Ui(() => (MainPage?.Children[1] as Controls.MyContentPage)?.CallOnPageClosed()).Wait();
+            }
             Host.Shutdown();
         }
 
