@@ -107,7 +107,8 @@ namespace Qualenix.Tests
         };
 
         /// <summary>
-        /// Starts the server from the server tab; disposing stops it there and waits until its ports are free.
+        /// Starts the server from the server tab; disposing stops it there and waits until its ports are free (the page
+        /// shows it stopped before the service has let them go).
         /// </summary>
         static async Task<IDisposable> StartServer(Phone pPhone)
         {
@@ -124,7 +125,24 @@ namespace Qualenix.Tests
             {
                 await pPhone.Click(Named<Button>(vPage, "btnStop"));
                 await pPhone.WaitFor(() => Named<Button>(vPage, "btnStart").IsVisible);
+                await pPhone.WaitFor(() => Free(1445) && Free(1137));
             });
+        }
+
+        static bool Free(int pPort)
+        {
+            try
+            {
+                var vTcp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, pPort);
+                vTcp.Start();
+                vTcp.Stop();
+                new System.Net.Sockets.UdpClient(pPort).Dispose();
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
         }
 
         sealed class Stopper : IDisposable
@@ -271,6 +289,7 @@ namespace Qualenix.Tests
                 Assert.Equal("hello", File.ReadAllText(Sd(vPhone, "Docs/b.txt")));
                 Assert.False(File.Exists(Sd(vPhone, "Docs/a.txt")));
 
+                File.WriteAllText(Sd(vPhone, "Docs/New/x.txt"), "x");
                 Host.EnqueueAnswer("Yes");
                 await Menu(vPhone, List(vPage), await Entry<FileSystemEntry>(vPhone, vPage, "New"), "Delete");
                 await vPhone.WaitFor(() => !Directory.Exists(Sd(vPhone, "Docs/New")));
