@@ -220,7 +220,7 @@ namespace Qualenix.Services
                                         bFileFound = vEntry != null;
                                     }
                                     else
-                                        bFileFound = await pSMBClientDst.IsFileExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC);
+                                        bFileFound = vOneEntry.IsDirectory ? await pSMBClientDst.IsDirectoryExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC) : await pSMBClientDst.IsFileExists(vFileStoreDst, SMBClient.GetTreeAndPath(sPathDstTmp).PathWithoutIPC);
                                     cpt++;
                                 } while (bFileFound);
                                 if (!bFileFound)
@@ -582,6 +582,8 @@ namespace Qualenix.Services
                     bIsUseBufferNumber1 = !bIsUseBufferNumber1;
                 }
             } while (iRead > 0 && !cts.IsCancellationRequested);
+            if (cts.IsCancellationRequested)
+                throw new TaskCanceledException();
         }
 
         private static void HandleProgression(Stopwatch pStopwatch, Task pTaskCopy, ProgressEntry pProgressEntry, Stream vStreamSource, Stream vStreamDest, long iLengthSrc, long iPositionDst)
