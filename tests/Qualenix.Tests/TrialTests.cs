@@ -26,10 +26,10 @@ namespace Qualenix.Tests
     public class TrialTests
     {
         const string Address = "10.0.2.15";
-        const int Size = 512 * 1024;
+        const int Size = 512 * 1024; // two seconds at the trial's rate
 
-        /// <summary>Size moves in two seconds at the trial's rate, and in a fraction of it at full speed.</summary>
-        static readonly TimeSpan Slow = TimeSpan.FromSeconds(1.9);
+        /// <summary>Rates in KiB/s: at most the trial's (SMBLib's slow rate, 256) with some slack; at the least four times it.</summary>
+        const double SlowRate = 256 * 1.1, FullRate = 256 * 4;
 
         static string S(string pKey) => LocalizedStrings.Instance[pKey];
 
@@ -68,7 +68,8 @@ namespace Qualenix.Tests
                 await vPhone.Click(await vPhone.Ui(() => vPanel.FindByName<Button>("btnBuy")));
                 await vPhone.WaitFor(() => Tracked(vFrom, "Purchase Cancelled"));
                 Assert.True(await vPhone.Ui(() => Settings.IsLairt && vPanel.IsVisible && SMBClient.IsLairt));
-                Assert.True(await SmbGet(vPhone, vPort) >= Slow);
+                double vRate = await SmbRate(vPhone, vPort);
+                Assert.True(vRate <= SlowRate, vRate.ToString());
             }
         }
 
@@ -104,8 +105,10 @@ namespace Qualenix.Tests
                 }
                 await vPhone.WaitFor(() => !vPanel.IsVisible);
                 Assert.False(await vPhone.Ui(() => Settings.IsLairt || SMBClient.IsLairt));
-                Assert.True(await SmbGet(vPhone, vPort) < Slow);
-                Assert.True(await ClientGet(vPort) < Slow);
+                double vRate = await SmbRate(vPhone, vPort);
+                Assert.True(vRate >= FullRate, vRate.ToString());
+                vRate = await ClientRate(vPort);
+                Assert.True(vRate >= FullRate, vRate.ToString());
             }
         }
 
@@ -205,31 +208,29 @@ namespace Qualenix.Tests
             return vPort.ToString();
         }
 
-        /// <summary>How long smbclient takes to get big.bin from the phone's server.</summary>
-        static async Task<TimeSpan> SmbGet(Phone pPhone, string pPort)
+        /// <summary>The rate smbclient tells for getting big.bin from the phone's server (KiB/s).</summary>
+        static async Task<double> SmbRate(Phone pPhone, string pPort)
         {
             string vGot = Path.Combine(pPhone.Device, "got.bin");
-            var vWatch = Stopwatch.StartNew();
             var vRun = await Phone.Run("smbclient", "//" + Address + "/QualeNix", "-N", "-p", pPort, "-c", "get big.bin " + vGot);
-            vWatch.Stop();
             Assert.True(File.Exists(vGot) && new FileInfo(vGot).Length == Size, vRun.Output);
-            return vWatch.Elapsed;
+            return double.Parse(Regex.Match(vRun.Output, @"\((\d+(\.\d+)?) KiloBytes/sec\)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        /// <summary>How long the app's own client takes to read big.bin from the phone's server.</summary>
-        static async Task<TimeSpan> ClientGet(string pPort)
+        /// <summary>The rate at which the app's own client reads big.bin from the phone's server (KiB/s).</summary>
+        static async Task<double> ClientRate(string pPort)
         {
             var vCredential = new SMBCredential(Address, "guest", "", int.Parse(pPort), 137);
-            var vWatch = Stopwatch.StartNew();
             await vCredential.Client.Connect(IPAddress.Parse(Address), null, "TEST", vCredential);
             var vStore = await vCredential.Client.TreeConnectAsync("QualeNix");
             using (var vStream = await vCredential.Client.OpenFileStream(vCredential.Client, true, vStore, true, "big.bin"))
             {
                 var vCopy = new MemoryStream();
-                await vStream.CopyToAsync(vCopy);
+                var vWatch = Stopwatch.StartNew();
+                await vStream.CopyToAsync(vCopy, Size);
                 Assert.Equal(Size, vCopy.Length);
+                return Size / 1024d / vWatch.Elapsed.TotalSeconds;
             }
-            return vWatch.Elapsed;
         }
 
         /// <summary>The ad view's renderer, given its element as the platform gives it.</summary>
