@@ -257,8 +257,8 @@ namespace Qualenix
 
                 // The displayed port is the privileged port routed to the current SMB port. For
                 // example, a routing entry with PrivilegedPort 445 and DstPort 4445 and a
-                // CurrentSMBPort of 4445 shows "TCP 445". With no matching entry, the settings
-                // value or 445 stays.
+                // CurrentSMBPort of 4445 shows "TCP 445". With no matching entry, the port the
+                // server listens on is shown.
                 if (SMBViewModel.IsCantUsePrivilegedPorts && vViewModel.PrivilegedPortsRouting != null && vViewModel.PrivilegedPortsRouting.Count > 0)
                 {
                     if (vViewModel.CurrentSMBPort != null)
@@ -267,6 +267,10 @@ namespace Qualenix
                         if (vPortRedirectTCP445 != null)
                         {
                             nPortTCP445 = vPortRedirectTCP445.PrivilegedPort;
+                        }
+                        else
+                        {
+                            nPortTCP445 = vViewModel.CurrentSMBPort.Value;
                         }
 
                     }
@@ -289,6 +293,10 @@ namespace Qualenix
                         {
                             nPortUDP137 = vPortRedirectUDP137.PrivilegedPort;
                         }
+                        else
+                        {
+                            nPortUDP137 = vViewModel.CurrentNetBiosPorts.NetBiosNameServicePort;
+                        }
                     }
                 }
                 else if (vViewModel.CurrentNetBiosPorts != null)
@@ -307,6 +315,10 @@ namespace Qualenix
                         if (vPortRedirectUDP138 != null)
                         {
                             nPortUDP138 = vPortRedirectUDP138.PrivilegedPort;
+                        }
+                        else
+                        {
+                            nPortUDP138 = vViewModel.CurrentNetBiosPorts.NetBiosWindowsBrowserProtocolPort;
                         }
                     }
                 }

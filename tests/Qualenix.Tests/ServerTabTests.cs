@@ -119,5 +119,40 @@ namespace Qualenix.Tests
                 Assert.False(await vPhone.Ui(() => Named<Label>(vPage, "lblAppAsService").IsVisible || Named<Label>(vPage, "lblDontLockScreen").IsVisible));
             }
         }
+
+        [Fact]
+        public async Task PortTaken_AsksToRedirect_RecommendedAndRandomAnswersStartOnThosePorts()
+        {
+            using (var vPhone = await Phone.Start())
+            using (var vHolder = new TcpListener(System.Net.IPAddress.Any, 0))
+            using (var vUdpHolder = new UdpClient(0))
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                vHolder.Start();
+                int vTaken = ((System.Net.IPEndPoint)vHolder.LocalEndpoint).Port;
+                await vPhone.Ui(() => Settings.PortRedirectTCP445 = vTaken);
+                await vPhone.Ui(() => Settings.PortRedirectUDP137 = ((System.Net.IPEndPoint)vUdpHolder.Client.LocalEndPoint).Port);
+
+                // As a service, the service's error comes back to the page, which asks.
+                AndroidStub.Host.EnqueueAnswer("Yes (TCP 1445 UDP 1137) recommended");
+                int vPort = await Start(vPhone, vPage);
+                Assert.Equal(1445, vPort);
+                Assert.Contains(AndroidStub.Host.Lines, a => a.StartsWith("ActionSheet: The server ports are already in use. Use other ports?"));
+                Assert.Equal("TCP 1445", await Text(vPhone, vPage, "lblInfoServerSMBPort"));
+                Assert.Equal("UDP 1137 138", await Text(vPhone, vPage, "lblInfoServerNetbiosPort"));
+                string vAddress = await Address(vPhone, vPage);
+                Assert.Equal(0, (await Smb(vAddress, vPort, null, null)).Code);
+                await vPhone.Click(Named<Button>(vPage, "btnStop"));
+                await IsStopped(vPhone, vPage);
+
+                // In-process, the page catches the error itself.
+                await vPhone.Ui(() => Settings.IsStartAsService = false);
+                AndroidStub.Host.EnqueueAnswer("Yes (TCP random UDP random)");
+                vPort = await Start(vPhone, vPage);
+                Assert.NotEqual(vTaken, vPort);
+                Assert.Equal("TCP " + vPort, await Text(vPhone, vPage, "lblInfoServerSMBPort"));
+                Assert.Equal(0, (await Smb(vAddress, vPort, null, null)).Code);
+            }
+        }
     }
 }
