@@ -52,6 +52,19 @@ namespace Qualenix.Tests
             return Phone.Run("smbclient", vArgs.ToArray());
         }
 
+        /// <summary>
+        /// An smbclient session left open (it ends when its input closes).
+        /// </summary>
+        static System.Diagnostics.Process OpenSession(string pAddress, int pPort, string pShare, params string[] pArgs)
+        {
+            var vInfo = new System.Diagnostics.ProcessStartInfo("smbclient") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var vArg in new[] { $"//{pAddress}/{pShare}", "-p", pPort.ToString() }.Concat(pArgs))
+            {
+                vInfo.ArgumentList.Add(vArg);
+            }
+            return System.Diagnostics.Process.Start(vInfo);
+        }
+
         static bool IsPortOpen(string pAddress, int pPort)
         {
             try
@@ -152,6 +165,100 @@ namespace Qualenix.Tests
                 Assert.NotEqual(vTaken, vPort);
                 Assert.Equal("TCP " + vPort, await Text(vPhone, vPage, "lblInfoServerSMBPort"));
                 Assert.Equal(0, (await Smb(vAddress, vPort, null, null)).Code);
+            }
+        }
+
+        [Fact]
+        public async Task Sessions_ShowUserMachineAndDialect_DisconnectDropsOne()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                int vPort = await Start(vPhone, vPage);
+                string vAddress = await Address(vPhone, vPage);
+                using (var vSMB1 = OpenSession(vAddress, vPort, "QualeNix", "-N", "-n", "OLDBOX", "-m", "NT1", "--option=client min protocol=NT1"))
+                using (var vSMB2 = OpenSession(vAddress, vPort, "QualeNix", "-N", "-n", "NEWBOX", "-m", "SMB3"))
+                {
+                    var vList = Named<ListView>(vPage, "ctlListSessions");
+                    // A cell: icon, user name, then machine name and the SMB1/SMB2 marks.
+                    Func<string[]> vRows = () => vList.TemplatedItems.Cast<ViewCell>().Select(c =>
+                    {
+                        var vViews = ((Grid)c.View).Children;
+                        var vInfo = ((StackLayout)vViews[2]).Children.Cast<Label>().ToList();
+                        return $"{((Label)vViews[1]).Text} {vInfo[0].Text} {string.Join(" ", vInfo.Skip(1).Where(a => a.IsVisible).Select(a => a.Text))}";
+                    }).OrderBy(a => a).ToArray();
+                    var vRowsNow = await vPhone.WaitFor(() => vRows().Length == 2 ? vRows() : null);
+                    Assert.Equal(new[] { "Guest NEWBOX SMB2", "Guest OLDBOX SMB1" }, vRowsNow);
+
+                    var vCell = await vPhone.Ui(() => vList.TemplatedItems.Cast<ViewCell>().Single(c => ((SMBLib.Server.SMBServer.UserSession)c.BindingContext).IsSMB2));
+                    await vPhone.Ui(() => ((IMenuItemController)vCell.ContextActions.Single()).Activate());
+                    await vPhone.WaitFor(() => vRows().SequenceEqual(new[] { vRowsNow[1] }));
+                    vSMB2.StandardInput.WriteLine("ls");
+                    vSMB2.StandardInput.Close();
+                    vSMB1.StandardInput.Close();
+                    Assert.Contains("NT_STATUS_CONNECTION_", await vSMB2.StandardOutput.ReadToEndAsync() + await vSMB2.StandardError.ReadToEndAsync());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Chooses "users with rights" on the users page, as a user does (which also drops all connections).
+        /// </summary>
+        static async Task ChooseUsersWithRights(Phone pPhone, SMBPage pPage)
+        {
+            await pPhone.Ui(() => ((SMBViewModel)pPage.BindingContext).DisplayUsersCommand.Execute(null));
+            var vUsersPage = await pPhone.WaitForPage<UsersPage>();
+            AndroidStub.Host.EnqueueAnswer("Users with permissions");
+            await pPhone.Click(Named<Button>(vUsersPage, "btnAuthenticationType"));
+            await pPhone.WaitFor(() => Settings.AuthenticationType == Models.AuthenticationType.UsersWithRights);
+            await pPhone.Ui(() => pPage.Navigation.PopAsync());
+            await pPhone.WaitForPage<SMBPage>();
+        }
+
+        [Fact]
+        public async Task UsersWithRights_ConnectionAskedAndRemembered_PasswordsAndRightsApply()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                await vPhone.Ui(async () =>
+                {
+                    await UserDataStore.Reset();
+                    await UserDataStore.Current.AddItemAsync(new Models.User("alice", "secret", Models.UserRight.ReadWrite) { Permissions = new System.Collections.Generic.List<Models.DirectoryRight>() });
+                    await UserDataStore.Current.AddItemAsync(new Models.User("bob", "reader", Models.UserRight.Read) { Permissions = new System.Collections.Generic.List<Models.DirectoryRight>() });
+                });
+                await ChooseUsersWithRights(vPhone, vPage);
+                int vPort = await Start(vPhone, vPage);
+                string vAddress = await Address(vPhone, vPage);
+                Func<int> vAsked = () => AndroidStub.Host.Lines.Count(a => a.StartsWith($"Alert: Incoming connection | {vAddress} wants to connect"));
+
+                // Forbid: refused, and refused again without asking.
+                AndroidStub.Host.EnqueueAnswer("Refuse");
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
+                Assert.Equal(1, vAsked());
+
+                // Dropping all connections forgets the answer: asked again, Accept lets the users in.
+                await ChooseUsersWithRights(vPhone, vPage);
+                AndroidStub.Host.EnqueueAnswer("Accept");
+                var vPutGet = await PutGet(vAddress, vPort, "QualeNix", "alice%secret");
+                Assert.Equal(vPutGet.Put, vPutGet.Got);
+                Assert.Equal(vPutGet.Put, File.ReadAllBytes(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "put.bin")));
+                Assert.Contains("NT_STATUS_LOGON_FAILURE", (await Smb(vAddress, vPort, null, "alice%wrong")).Output);
+                string vLocal = Path.GetTempFileName();
+                var vReader = await Smb(vAddress, vPort, "QualeNix", "bob%reader", $"get put.bin {vLocal}; put {vLocal} bob.bin");
+                Assert.Equal(vPutGet.Put, File.ReadAllBytes(vLocal));
+                File.Delete(vLocal);
+                Assert.Contains("NT_STATUS_ACCESS_DENIED", vReader.Output);
+                Assert.False(File.Exists(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "bob.bin")));
+                Assert.Equal(2, vAsked());
+
+                // The next start asks again (none queued: refused).
+                await vPhone.Click(Named<Button>(vPage, "btnStop"));
+                await IsStopped(vPhone, vPage);
+                vPort = await Start(vPhone, vPage);
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
+                Assert.Equal(3, vAsked());
             }
         }
     }
