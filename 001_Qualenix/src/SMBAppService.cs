@@ -123,8 +123,9 @@ namespace Qualenix
         {
             base.OnDestroy();
             IsStarted = false;
+            // The view model stays for the next start: its network watch starts the server again when
+            // the preferred address comes back after it stopped the server (SMBViewModel.UpdateNetworkUI).
             SMBViewModel vViewModel = StaticSMBViewModel;
-            StaticSMBViewModel = null;
             StaticUserSessionModifiedArgs = null;
             if (vViewModel != null)
             {
@@ -136,8 +137,6 @@ namespace Qualenix
                 {
                     MyDebug.WriteLine("EX-SMBAppService.OnDestroy:{0}", ex);
                 }
-                // Also unregisters the receivers the view model registered on this service.
-                vViewModel.Dispose();
             }
             if (Current == this)
             {

@@ -261,5 +261,47 @@ namespace Qualenix.Tests
                 Assert.Equal(3, vAsked());
             }
         }
+
+        [Fact]
+        public async Task AutoStop_WithNoSessionAndTheScreenOff_StopsTheServiceByItself()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                await vPhone.Ui(() => Settings.AutoStopServerTimeout = 1000);
+                int vPort = await Start(vPhone, vPage);
+                string vAddress = await Address(vPhone, vPage);
+                await AndroidStub.Host.SendBroadcast("android.intent.action.SCREEN_OFF");
+                await IsStopped(vPhone, vPage);
+                Assert.False(IsPortOpen(vAddress, vPort));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task PreferredAddress_LostStopsTheServer_BackRestartsIt(bool pAsService)
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                await vPhone.Ui(() => Settings.IsStartAsService = pAsService);
+                await Start(vPhone, vPage);
+                string vAddress = (await Phone.Run("ip", "-o", "-4", "addr", "show", "dev", "eth0")).Output.Split(' ', StringSplitOptions.RemoveEmptyEntries)[3];
+                try
+                {
+                    await Phone.Run("ip", "addr", "del", vAddress, "dev", "eth0");
+                    await AndroidStub.Host.SendBroadcast("android.net.conn.CONNECTIVITY_CHANGE");
+                    await vPhone.WaitFor(() => Named<Grid>(vPage, "gridNoNetwork").IsVisible && !Named<Button>(vPage, "btnStart").IsVisible && !Named<Button>(vPage, "btnStop").IsVisible);
+                }
+                finally
+                {
+                    await Phone.Run("ip", "addr", "add", vAddress, "dev", "eth0");
+                }
+                await AndroidStub.Host.SendBroadcast("android.net.conn.CONNECTIVITY_CHANGE");
+                await IsStarted(vPhone, vPage);
+                Assert.Equal(0, (await Smb(await Address(vPhone, vPage), await RealPort(vPhone, vPage), null, null)).Code);
+            }
+        }
     }
 }
