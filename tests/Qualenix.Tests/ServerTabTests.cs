@@ -65,6 +65,15 @@ namespace Qualenix.Tests
             return System.Diagnostics.Process.Start(vInfo);
         }
 
+        /// <summary>
+        /// The lines (alerts, toasts...) the phone prints from now on.
+        /// </summary>
+        static Func<string[]> LinesFromNow()
+        {
+            int vFrom = AndroidStub.Host.Lines.Count;
+            return () => AndroidStub.Host.Lines.Skip(vFrom).ToArray();
+        }
+
         static bool IsPortOpen(string pAddress, int pPort)
         {
             try
@@ -114,6 +123,8 @@ namespace Qualenix.Tests
                 int vPort = await Start(vPhone, vPage);
 
                 string vAddress = await Address(vPhone, vPage);
+                // Port 445 is left to the system: the server takes a free port, 445 is routed to it.
+                Assert.NotEqual(445, vPort);
                 Assert.Equal(@"\\" + Settings.DeviceName, await Text(vPhone, vPage, "lblInfoServerSMB"));
                 Assert.Equal("TCP 445", await Text(vPhone, vPage, "lblInfoServerSMBPort"));
                 Assert.Equal("UDP 137 138", await Text(vPhone, vPage, "lblInfoServerNetbiosPort"));
@@ -147,10 +158,11 @@ namespace Qualenix.Tests
                 await vPhone.Ui(() => Settings.PortRedirectUDP137 = ((System.Net.IPEndPoint)vUdpHolder.Client.LocalEndPoint).Port);
 
                 // As a service, the service's error comes back to the page, which asks.
+                var vLines = LinesFromNow();
                 AndroidStub.Host.EnqueueAnswer("Yes (TCP 1445 UDP 1137) recommended");
                 int vPort = await Start(vPhone, vPage);
                 Assert.Equal(1445, vPort);
-                Assert.Contains(AndroidStub.Host.Lines, a => a.StartsWith("ActionSheet: The server ports are already in use. Use other ports?"));
+                Assert.Contains(vLines(), a => a.StartsWith("ActionSheet: The server ports are already in use. Use other ports?"));
                 Assert.Equal("TCP 1445", await Text(vPhone, vPage, "lblInfoServerSMBPort"));
                 Assert.Equal("UDP 1137 138", await Text(vPhone, vPage, "lblInfoServerNetbiosPort"));
                 string vAddress = await Address(vPhone, vPage);
@@ -230,7 +242,8 @@ namespace Qualenix.Tests
                 await ChooseUsersWithRights(vPhone, vPage);
                 int vPort = await Start(vPhone, vPage);
                 string vAddress = await Address(vPhone, vPage);
-                Func<int> vAsked = () => AndroidStub.Host.Lines.Count(a => a.StartsWith($"Alert: Incoming connection | {vAddress} wants to connect"));
+                var vLines = LinesFromNow();
+                Func<int> vAsked = () => vLines().Count(a => a.StartsWith($"Alert: Incoming connection | {vAddress} wants to connect"));
 
                 // Forbid: refused, and refused again without asking.
                 AndroidStub.Host.EnqueueAnswer("Refuse");
@@ -301,6 +314,47 @@ namespace Qualenix.Tests
                 await AndroidStub.Host.SendBroadcast("android.net.conn.CONNECTIVITY_CHANGE");
                 await IsStarted(vPhone, vPage);
                 Assert.Equal(0, (await Smb(await Address(vPhone, vPage), await RealPort(vPhone, vPage), null, null)).Code);
+            }
+        }
+
+        [Fact]
+        public async Task StartAtLaunch_StartsTheServerWhenTheAppOpens()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                await vPhone.Ui(() => Settings.IsStartServerAtLaunch = true);
+                AndroidStub.Host.Shutdown();
+                await vPhone.Boot();
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                await IsStarted(vPhone, vPage);
+                Assert.Equal(0, (await Smb(await Address(vPhone, vPage), await RealPort(vPhone, vPage), null, null)).Code);
+
+                // The app's own client finds the phone by its name: the name server answers the query
+                // (broadcast on the port it listens on) with the address.
+                var vAddress = System.Net.IPAddress.Parse(await Address(vPhone, vPage));
+                var vNetBios = await vPhone.Ui(() => SMBAppService.StaticSMBViewModel.CurrentNetBiosPorts);
+                var vCredential = new SMBLib.Client.SMBCredential(Settings.DeviceName, "guest", "", await RealPort(vPhone, vPage), vNetBios.NetBiosNameServicePort);
+                await vCredential.Client.Connect(vAddress, SMBLib.Server.NameServer.GetBroadcastAddress(vAddress, Models.NetworkInterfaceHelper.GetSubnetMask(vAddress)), "TESTER", vCredential);
+                Assert.Contains("QualeNix", await vCredential.Client.EnumShares());
+                await vCredential.Client.DisconnectAsync();
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task FailingStart_IsReported_AndTheServerStaysStopped(bool pAsService)
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                // A stored port no socket takes (the settings page refuses it; an old backup may hold it).
+                await vPhone.Ui(() => { Settings.IsStartAsService = pAsService; Settings.PortRedirectTCP445 = 70000; });
+                var vLines = LinesFromNow();
+                await vPhone.Click(Named<Button>(vPage, "btnStart"));
+                string vAlert = await vPhone.WaitFor(() => vLines().FirstOrDefault(a => a.StartsWith("Alert: Error | ")));
+                Assert.Contains("port", vAlert);
+                await IsStopped(vPhone, vPage);
             }
         }
     }
