@@ -124,9 +124,14 @@ namespace Qualenix
         {
             base.OnDestroy();
             IsStarted = false;
-            // The view model stays for the next start: its network watch starts the server again when
-            // the preferred address comes back after it stopped the server (SMBViewModel.UpdateNetworkUI).
             SMBViewModel vViewModel = StaticSMBViewModel;
+            // A view model that stopped the server because the preferred address went away stays: its
+            // network watch starts the server again when the address comes back (UpdateNetworkUI).
+            bool vIsKept = vViewModel != null && vViewModel.IsServerStoppedBecauseWifiOff;
+            if (!vIsKept)
+            {
+                StaticSMBViewModel = null;
+            }
             StaticUserSessionModifiedArgs = null;
             if (vViewModel != null)
             {
@@ -137,6 +142,11 @@ namespace Qualenix
                 catch (Exception ex)
                 {
                     MyDebug.WriteLine("EX-SMBAppService.OnDestroy:{0}", ex);
+                }
+                if (!vIsKept)
+                {
+                    // Also unregisters the receivers the view model registered on this service.
+                    vViewModel.Dispose();
                 }
             }
             if (Current == this)

@@ -43,6 +43,7 @@ namespace Qualenix
         private System.Threading.Timer _TimerCheckConnectivity;
         private Boolean bIsWLANConnected = false;
         private Boolean mIsServerStoppedBecauseWifiOff = false;
+        internal Boolean IsServerStoppedBecauseWifiOff { get { return mIsServerStoppedBecauseWifiOff; } }
 
         private IList<PortReRouting> mPrivilegedPortsRouting = null;
         private int? mCurrentSMBPort = null;
