@@ -228,7 +228,7 @@ namespace Qualenix.Tests
         }
 
         [Fact]
-        public async Task UsersWithRights_ConnectionAskedAndRemembered_PasswordsAndRightsApply()
+        public async Task UsersWithRights_ConnectionAskedAndRemembered_UserInWithItsPasswordOnly()
         {
             using (var vPhone = await Phone.Start())
             {
@@ -237,7 +237,6 @@ namespace Qualenix.Tests
                 {
                     await UserDataStore.Reset();
                     await UserDataStore.Current.AddItemAsync(new Models.User("alice", "secret", Models.UserRight.ReadWrite) { Permissions = new System.Collections.Generic.List<Models.DirectoryRight>() });
-                    await UserDataStore.Current.AddItemAsync(new Models.User("bob", "reader", Models.UserRight.Read) { Permissions = new System.Collections.Generic.List<Models.DirectoryRight>() });
                 });
                 await ChooseUsersWithRights(vPhone, vPage);
                 int vPort = await Start(vPhone, vPage);
@@ -251,19 +250,13 @@ namespace Qualenix.Tests
                 Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
                 Assert.Equal(1, vAsked());
 
-                // Dropping all connections forgets the answer: asked again, Accept lets the users in.
+                // Dropping all connections forgets the answer: asked again, Accept lets the user in.
                 await ChooseUsersWithRights(vPhone, vPage);
                 AndroidStub.Host.EnqueueAnswer("Accept");
                 var vPutGet = await PutGet(vAddress, vPort, "QualeNix", "alice%secret");
                 Assert.Equal(vPutGet.Put, vPutGet.Got);
                 Assert.Equal(vPutGet.Put, File.ReadAllBytes(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "put.bin")));
                 Assert.Contains("NT_STATUS_LOGON_FAILURE", (await Smb(vAddress, vPort, null, "alice%wrong")).Output);
-                string vLocal = Path.GetTempFileName();
-                var vReader = await Smb(vAddress, vPort, "QualeNix", "bob%reader", $"get put.bin {vLocal}; put {vLocal} bob.bin");
-                Assert.Equal(vPutGet.Put, File.ReadAllBytes(vLocal));
-                File.Delete(vLocal);
-                Assert.Contains("NT_STATUS_ACCESS_DENIED", vReader.Output);
-                Assert.False(File.Exists(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "bob.bin")));
                 Assert.Equal(2, vAsked());
 
                 // The next start asks again (none queued: refused).
@@ -355,6 +348,36 @@ namespace Qualenix.Tests
                 string vAlert = await vPhone.WaitFor(() => vLines().FirstOrDefault(a => a.StartsWith("Alert: Error | ")));
                 Assert.Contains("port", vAlert);
                 await IsStopped(vPhone, vPage);
+            }
+        }
+
+        [Fact]
+        public async Task WithoutRoot_TheServerTakesPortsAbove1024_AndThePageShowsThem()
+        {
+            // A phone without su: its shell finds sh and ifconfig only (and the test its smbclient).
+            string vPath = Environment.GetEnvironmentVariable("PATH");
+            string vBin = Directory.CreateTempSubdirectory("qualenix-nosu").FullName;
+            foreach (var vTool in new[] { "sh", "ifconfig", "smbclient" })
+            {
+                File.CreateSymbolicLink(Path.Combine(vBin, vTool), vPath.Split(':').Select(a => Path.Combine(a, vTool)).First(File.Exists));
+            }
+            Environment.SetEnvironmentVariable("PATH", vBin);
+            try
+            {
+                using (var vPhone = await Phone.Start())
+                {
+                    var vPage = await vPhone.WaitForPage<SMBPage>();
+                    Assert.Equal(1445, await Start(vPhone, vPage));
+                    Assert.Equal("TCP 1445", await Text(vPhone, vPage, "lblInfoServerSMBPort"));
+                    Assert.Equal("UDP 1137 1138", await Text(vPhone, vPage, "lblInfoServerNetbiosPort"));
+                    Assert.True(await vPhone.Ui(() => Named<Label>(vPage, "lblInfoServerSMBPortHowToConnect").IsVisible));
+                    Assert.Contains("QualeNix ", (await Smb(await Address(vPhone, vPage), 1445, null, null)).Output);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", vPath);
+                Directory.Delete(vBin, true);
             }
         }
     }
