@@ -227,12 +227,15 @@ namespace Qualenix.Tests
             await pPhone.WaitForPage<SMBPage>();
         }
 
-        [Fact]
-        public async Task UsersWithRights_ConnectionAskedAndRemembered_UserInWithItsPasswordOnly()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task UsersWithRights_ConnectionAskedAndRemembered_UserInWithItsPasswordOnly(bool pAsService)
         {
             using (var vPhone = await Phone.Start())
             {
                 var vPage = await vPhone.WaitForPage<SMBPage>();
+                await vPhone.Ui(() => Settings.IsStartAsService = pAsService);
                 await vPhone.Ui(async () =>
                 {
                     await UserDataStore.Reset();
