@@ -73,7 +73,7 @@ namespace Qualenix
                 // content path is like content://com.android.externalstorage.documents/tree/primary%caldjf%alfd
                 var vUri1 = Android.Net.Uri.Parse(pFileSystemEntry.FullName);
                 string vDocId = Android.Provider.DocumentsContract.GetDocumentId(vUri1);
-                vResult = vDocId.Substring(vDocId.IndexOf(":") + 1);
+                vResult = vDocId.Substring(Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse((m_FileSystemShare.GetParentFileSystem().GetRootFileSystem() as FileEntries.StorageAccessFrameworkSystem).RootPath)).Length);
             }
             return vResult;
         }
@@ -257,7 +257,7 @@ namespace Qualenix
             try
             {
                 if (vItem != null && vItem.IsDirectory)
-                    await viewModel.PasteEntries(vItem.FullName, false);
+                    await viewModel.PasteEntries(GetFileRelativeName(m_FileSystemShare, vItem), false);
                 else
                     await viewModel.PasteEntries(m_RelativePath, true);
             }
