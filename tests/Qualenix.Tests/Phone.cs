@@ -115,6 +115,16 @@ namespace Qualenix.Tests
             if (Android.OS.Looper.MainLooper != null)
             {
                 Ui(() => (MainPage?.Children[1] as Controls.MyContentPage)?.CallOnPageClosed()).Wait();
+                // A server left running is stopped as its user would stop it: this process, unlike a
+                // phone's, lives on after Shutdown, and so would the server and its ports.
+                Ui(() =>
+                {
+                    if (MainPage?.Children[0] is SMBPage vPage && vPage.IsServerStarted)
+                        vPage.FindByName<Button>("btnStop").SendClicked();
+                    else
+                        SMBAppService.Current?.StopServer();
+                }).Wait();
+                WaitFor(() => SMBAppService.Current == null && !(MainPage?.Children[0] is SMBPage vPage && vPage.IsServerStarted)).Wait();
             }
             Host.Shutdown();
         }
