@@ -3,7 +3,8 @@
 //   ssid=HomeNet                     the connected network (none: not connected)
 //   bssid=00:11:22:33:44:55
 //   rssi=-48
-//   state=COMPLETED                  the supplicant state (default: COMPLETED with an ssid, else DISCONNECTED)
+//   state=COMPLETED                  the supplicant state (default: COMPLETED with an ssid, else DISCONNECTED;
+//                                    DISCONNECTED with a bssid: that access point was just left)
 //   scan=-48 00:11:22:33:44:55 HomeNet   a scan result: level, BSSID, SSID (any number of these lines)
 // Locks are flags; location (the network provider) is on.
 using System;
@@ -216,16 +217,23 @@ namespace Android.Net.Wifi
             return true;
         }
 
-        /// <summary>What Android sends when the Wi-Fi state changed: NETWORK_STATE_CHANGED, then CONNECTIVITY_CHANGE.</summary>
+        /// <summary>
+        /// What Android sends when the Wi-Fi state changed: NETWORK_STATE_CHANGED, then CONNECTIVITY_CHANGE.
+        /// Disconnected, it names the access point left: the bssid the file still gives.
+        /// </summary>
         internal static void SendStateChanged()
         {
             WifiInfo vInfo = new WifiManager().ConnectionInfo;
             bool vConnected = vInfo.BSSID != null;
+            string vBssid = vInfo.BSSID ?? ReadFile().LastOrDefault(e => e.Key == "bssid").Value;
             var vIntent = new Intent(NetworkStateChangedAction);
             vIntent.PutExtra(ExtraNetworkInfo, new Android.Net.NetworkInfo(vConnected ? Android.Net.NetworkInfo.State.Connected : Android.Net.NetworkInfo.State.Disconnected));
+            if (vBssid != null)
+            {
+                vIntent.PutExtra(ExtraBssid, vBssid);
+            }
             if (vConnected)
             {
-                vIntent.PutExtra(ExtraBssid, vInfo.BSSID);
                 vIntent.PutExtra(ExtraWifiInfo, vInfo);
             }
             Phone.SendBroadcast(vIntent, false);
