@@ -120,6 +120,12 @@ namespace Xamarin.Forms
 
             public Task SerializePropertiesAsync(IDictionary<string, object> properties)
             {
+                if (!IsInitialized)
+                {
+                    // Shut down, like a dead process: what the app still runs (a ProcessExit handler, a late
+                    // task, with no Application left) writes nothing more.
+                    return Task.CompletedTask;
+                }
                 string vTemp = FilePath + ".tmp";
                 using (FileStream vStream = File.Create(vTemp))
                 {
