@@ -330,10 +330,13 @@ namespace Qualenix
 
         public async Task LoadBackup(string pBackupJSON)
         {
+            // A backup carries no purchase: the trial state stays the one of this phone.
+            bool vIsLAIRT = Settings.IsLairt;
             foreach (var vOne in JsonConvert.DeserializeObject<IDictionary<string, object>>(pBackupJSON))
             {
                 Xamarin.Forms.Application.Current.Properties[vOne.Key] = vOne.Value;
             }
+            Settings.IsLairt = vIsLAIRT;
             Qualenix.UserDataStore.Load();
             await Qualenix.SharingDataStore.Load();
         }
