@@ -100,6 +100,7 @@ namespace Qualenix
                 IsStarted = true;
                 SendMessage("ServerStarted", null);
                 Shortcuts.UpdateUIShortcuts(true);
+                Droid.TaskerReceiver.sendRequestQueryCondition(this);
             }
             catch (Exception ex)
             {
@@ -124,7 +125,13 @@ namespace Qualenix
             base.OnDestroy();
             IsStarted = false;
             SMBViewModel vViewModel = StaticSMBViewModel;
-            StaticSMBViewModel = null;
+            // A view model that stopped the server because the preferred address went away stays: its
+            // network watch starts the server again when the address comes back (UpdateNetworkUI).
+            bool vIsKept = vViewModel != null && vViewModel.IsServerStoppedBecauseWifiOff;
+            if (!vIsKept)
+            {
+                StaticSMBViewModel = null;
+            }
             StaticUserSessionModifiedArgs = null;
             if (vViewModel != null)
             {
@@ -136,8 +143,11 @@ namespace Qualenix
                 {
                     MyDebug.WriteLine("EX-SMBAppService.OnDestroy:{0}", ex);
                 }
-                // Also unregisters the receivers the view model registered on this service.
-                vViewModel.Dispose();
+                if (!vIsKept)
+                {
+                    // Also unregisters the receivers the view model registered on this service.
+                    vViewModel.Dispose();
+                }
             }
             if (Current == this)
             {
@@ -145,6 +155,7 @@ namespace Qualenix
             }
             SendMessage("ServerStopped", null);
             Shortcuts.UpdateUIShortcuts(false);
+            Droid.TaskerReceiver.sendRequestQueryCondition(this);
         }
 
         public override IBinder OnBind(Intent intent)
