@@ -94,6 +94,8 @@ namespace SMBLib.Server
         private Timer m_sessionTimer;
         private Dictionary<string, UserSessionConnection> m_connections = new Dictionary<string, UserSessionConnection>();
         private bool m_isLairt;
+        private int m_pendingAnswers;
+        private readonly ManualResetEventSlim m_stopping = new ManualResetEventSlim(false);
 
         public SMBServer(Assembly assembly, string machineName, SMBShareCollection shares, GSSProvider securityProvider, Func<IPEndPoint, Task<bool>> onConnection)
         {
@@ -177,6 +179,15 @@ namespace SMBLib.Server
             m_server = null;
             if (vServer != null)
             {
+                // A connection still waiting for the app's answer is refused first: SMBLibrary accepts
+                // the next connection on its listener once the answer is given, which must not be closed by then.
+                m_stopping.Set();
+                if (Volatile.Read(ref m_pendingAnswers) > 0)
+                {
+                    SpinWait.SpinUntil(() => Volatile.Read(ref m_pendingAnswers) == 0);
+                    Thread.Sleep(100);
+                }
+                m_stopping.Reset();
                 vServer.Stop();
                 vServer.ConnectionRequested -= OnConnectionRequested;
                 vServer.LogEntryAdded -= OnInnerLogEntryAdded;
@@ -271,14 +282,19 @@ namespace SMBLib.Server
                 return;
             }
             bool vAccept = false;
+            Interlocked.Increment(ref m_pendingAnswers);
             try
             {
                 Task<bool> vAnswer = m_onConnection(e.IPEndPoint);
-                vAccept = vAnswer != null && vAnswer.Wait(ConnectionAnswerTimeout) && vAnswer.Result;
+                vAccept = vAnswer != null && WaitHandle.WaitAny(new[] { ((IAsyncResult)vAnswer).AsyncWaitHandle, m_stopping.WaitHandle }, ConnectionAnswerTimeout) == 0 && vAnswer.Result;
             }
             catch (Exception ex)
             {
                 Log(Severity.Warning, "Connection answer failed: {0}", ex.Message);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref m_pendingAnswers);
             }
             e.Accept = vAccept;
             if (!vAccept)
