@@ -383,5 +383,27 @@ namespace Qualenix.Tests
                 Directory.Delete(vBin, true);
             }
         }
+
+        [Fact]
+        public async Task StopWhileAConnectionWaitsForTheAnswer_RefusesIt_AndClosesThePort()
+        {
+            // SMBLibrary accepts again on its listener once the answer is given: closing it before crashed the process.
+            var vProvider = new SMBLib.Authentication.GSSAPI.GSSProvider(new SMBLib.Authentication.NTLM.IndependentNTLMAuthenticationProvider("PHONE", a => null, () => true));
+            var vAsked = new TaskCompletionSource();
+            var vServer = new SMBLib.Server.SMBServer(null, "PHONE", new SMBLib.Server.SMBShareCollection(), vProvider, a =>
+            {
+                vAsked.TrySetResult();
+                return new TaskCompletionSource<bool>().Task;
+            });
+            int vPort = vServer.Start(System.Net.IPAddress.Loopback, SMBLib.SMBTransportType.DirectTCPTransport, false, true, null);
+            using (var vClient = new TcpClient())
+            {
+                vClient.Connect("127.0.0.1", vPort);
+                await vAsked.Task;
+                Assert.True(vServer.Stop().Wait(TimeSpan.FromSeconds(3)));
+                Assert.Equal(0, vClient.GetStream().Read(new byte[1], 0, 1));
+            }
+            Assert.False(IsPortOpen("127.0.0.1", vPort));
+        }
     }
 }

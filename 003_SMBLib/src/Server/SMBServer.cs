@@ -69,7 +69,41 @@ namespace SMBLib.Server
             {
                 Start(pAddress, pTransport, pPort, pEnableSMB1, pEnableSMB2, false, null);
             }
+
+            /// <summary>
+            /// SMBLibrary accepts again on its listener after each connection, and doing so on a closed
+            /// listener throws where nothing catches it. So the listener is shut down first: its accept
+            /// loop then fails, logs "Connection request error" and ends by itself, and only then may Stop close it.
+            /// </summary>
+            public void EndAcceptLoop()
+            {
+                ManualResetEventSlim vEnded = new ManualResetEventSlim(false);
+                EventHandler<Utilities.LogEntry> vOnLog = (s, e) =>
+                {
+                    if (e.Message.StartsWith("Connection request error"))
+                    {
+                        vEnded.Set();
+                    }
+                };
+                LogEntryAdded += vOnLog;
+                try
+                {
+                    ((Socket)ListenerSocketField.GetValue(this)).Shutdown(SocketShutdown.Both);
+                    vEnded.Wait(AcceptLoopEndTimeout);
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    LogEntryAdded -= vOnLog;
+                }
+            }
         }
+
+        private static readonly FieldInfo ListenerSocketField = typeof(SMBLibrary.Server.SMBServer).GetField("m_listenerSocket", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static readonly TimeSpan AcceptLoopEndTimeout = TimeSpan.FromSeconds(5);
 
         /// <summary>
         /// How long a new connection waits for the app's answer; past it the connection is refused
@@ -94,7 +128,6 @@ namespace SMBLib.Server
         private Timer m_sessionTimer;
         private Dictionary<string, UserSessionConnection> m_connections = new Dictionary<string, UserSessionConnection>();
         private bool m_isLairt;
-        private int m_pendingAnswers;
         private readonly ManualResetEventSlim m_stopping = new ManualResetEventSlim(false);
 
         public SMBServer(Assembly assembly, string machineName, SMBShareCollection shares, GSSProvider securityProvider, Func<IPEndPoint, Task<bool>> onConnection)
@@ -179,14 +212,9 @@ namespace SMBLib.Server
             m_server = null;
             if (vServer != null)
             {
-                // A connection still waiting for the app's answer is refused first: SMBLibrary accepts
-                // the next connection on its listener once the answer is given, which must not be closed by then.
+                // A connection still waiting for the app's answer is refused, so that the accept loop can end.
                 m_stopping.Set();
-                if (Volatile.Read(ref m_pendingAnswers) > 0)
-                {
-                    SpinWait.SpinUntil(() => Volatile.Read(ref m_pendingAnswers) == 0);
-                    Thread.Sleep(100);
-                }
+                vServer.EndAcceptLoop();
                 m_stopping.Reset();
                 vServer.Stop();
                 vServer.ConnectionRequested -= OnConnectionRequested;
@@ -282,7 +310,6 @@ namespace SMBLib.Server
                 return;
             }
             bool vAccept = false;
-            Interlocked.Increment(ref m_pendingAnswers);
             try
             {
                 Task<bool> vAnswer = m_onConnection(e.IPEndPoint);
@@ -291,10 +318,6 @@ namespace SMBLib.Server
             catch (Exception ex)
             {
                 Log(Severity.Warning, "Connection answer failed: {0}", ex.Message);
-            }
-            finally
-            {
-                Interlocked.Decrement(ref m_pendingAnswers);
             }
             e.Accept = vAccept;
             if (!vAccept)
