@@ -780,7 +780,7 @@ namespace Qualenix
         {
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
-            if (Settings.AuthenticationType == AuthenticationType.UsersWithRights)
+            if (Settings.AuthenticationType == AuthenticationType.AnonymousWithConfirm)
             {
                 var vConnectionString = pEndPoint.Address.ToStringIP();
                 if (vConnectionString == "127.0.0.1") vConnectionString = vConnectionString + ":" + pEndPoint.Port;

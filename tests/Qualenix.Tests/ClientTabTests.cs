@@ -41,8 +41,7 @@ namespace Qualenix.Tests
         });
 
         /// <summary>
-        /// The server asks for names and passwords (user alice, password secret, read and write) and
-        /// accepts the first incoming connection.
+        /// The server asks for names and passwords (user alice, password secret, read and write).
         /// </summary>
         static async Task AddUser(Phone pPhone)
         {
@@ -51,7 +50,6 @@ namespace Qualenix.Tests
                 Settings.AuthenticationType = AuthenticationType.UsersWithRights;
                 await UserDataStore.Current.AddItemAsync(new User("alice", "secret", UserRight.ReadWrite) { Permissions = new List<DirectoryRight>() });
             });
-            Host.EnqueueAnswer("Accept");
         }
 
         /// <summary>

@@ -26,17 +26,6 @@ namespace Qualenix.Tests
         const string TASKER = "com.twofortyfouram.locale.intent.";
         const string BLURB = TASKER + "extra.BLURB";
 
-        /// <summary>Stored settings, as the app keeps them (Application.Properties in the device folder).</summary>
-        static Action<string> Stored(params (string Key, object Value)[] pValues) => pDevice =>
-        {
-            string vFile = Path.Combine(pDevice, "data", "files", "PropertyStore.forms");
-            Directory.CreateDirectory(Path.GetDirectoryName(vFile));
-            using (var vStream = File.Create(vFile))
-            {
-                new DataContractSerializer(typeof(Dictionary<string, object>)).WriteObject(vStream, pValues.ToDictionary(a => a.Key, a => a.Value));
-            }
-        };
-
         static Task<(int Code, string Output)> ListShares(int pPort) => Phone.Run("smbclient", "-L", "//10.0.2.15", "-p", pPort.ToString(), "-N");
 
         /// <summary>The port the NAT rule for pPort redirects to, or null without such a rule.</summary>
@@ -86,7 +75,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task Boot_WithStartAfterBoot_StartsTheServerAsAServiceWithoutUI()
         {
-            using (var vPhone = await Phone.Start(Stored(("IsStartAfterBoot", true), ("IsStartServerAtLaunch", true)), false))
+            using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAfterBoot", true), ("IsStartServerAtLaunch", true)), false))
             {
                 await Host.SendBroadcast("android.intent.action.BOOT_COMPLETED");
                 int vPort = (await vPhone.WaitFor(() => SMBAppService.IsStarted ? SMBAppService.StaticSMBViewModel.CurrentSMBPort : null)).Value;
@@ -100,7 +89,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task Boot_WithStartAfterBoot_InProcess_OpensTheUIWhichStartsTheServer()
         {
-            using (var vPhone = await Phone.Start(Stored(("IsStartAfterBoot", true), ("IsStartServerAtLaunch", true), ("IsStartAsService", false)), false))
+            using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAfterBoot", true), ("IsStartServerAtLaunch", true), ("IsStartAsService", false)), false))
             {
                 await Host.SendBroadcast("android.intent.action.BOOT_COMPLETED");
                 var vPage = await vPhone.WaitFor(() => vPhone.CurrentPage as SMBPage);
@@ -114,7 +103,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task Boot_WithoutStartAfterBoot_DoesNothing()
         {
-            using (var vPhone = await Phone.Start(Stored(("IsStartServerAtLaunch", true)), false))
+            using (var vPhone = await Phone.Start(Phone.Stored(("IsStartServerAtLaunch", true)), false))
             {
                 await Host.SendBroadcast("android.intent.action.BOOT_COMPLETED");
                 // What the receiver started would have been posted to the UI thread before this.
@@ -180,7 +169,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task TaskRemoved_UndoesThePortRedirection_AndResetsTheShortcut()
         {
-            using (var vPhone = await Phone.Start(Stored(("IsStartAsService", false))))
+            using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAsService", false))))
             {
                 var vPage = await vPhone.WaitForPage<SMBPage>();
                 await vPhone.Click(vPage.FindByName<Button>("btnStart"));
@@ -242,7 +231,7 @@ namespace Qualenix.Tests
         public async Task BackupAndRestore_RunByTheSystemWithNoPageUp_MoveTheSettingsToANewPhone()
         {
             byte[] vBackup;
-            using (var vPhone = await Phone.Start(Stored(("DeviceName", "BACKEDUP")), false))
+            using (var vPhone = await Phone.Start(Phone.Stored(("DeviceName", "BACKEDUP")), false))
             {
                 await Host.Backup();
                 vBackup = File.ReadAllBytes(Path.Combine(vPhone.Device, "backup", "backup.dat"));
@@ -260,7 +249,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task Root_RoutesTheChosenPrivilegedPortsToTheServer_AndRemovesTheRoutesOnStop()
         {
-            using (var vPhone = await Phone.Start(Stored(("IsStartAsService", false), ("RedirectTCP445", 139))))
+            using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAsService", false), ("RedirectTCP445", 139))))
             {
                 var vPage = await vPhone.WaitForPage<SMBPage>();
                 await vPhone.Click(vPage.FindByName<Button>("btnStart"));

@@ -30,11 +30,30 @@ namespace Qualenix.Tests
         public static async Task<Phone> Start(Action<string> pPrepare = null, bool pLauncher = true)
         {
             var vPhone = new Phone(Path.Combine(Path.GetTempPath(), "qualenix-" + Guid.NewGuid().ToString("N")));
-            Directory.CreateDirectory(vPhone.Device);
+            Stored()(vPhone.Device);
             pPrepare?.Invoke(vPhone.Device);
             await vPhone.Boot(pLauncher);
             return vPhone;
         }
+
+        /// <summary>
+        /// Stored settings, as the app keeps them (Application.Properties in the device folder). A test phone
+        /// lets connections in without asking unless its test chooses another authentication.
+        /// </summary>
+        public static Action<string> Stored(params (string Key, object Value)[] pValues) => pDevice =>
+        {
+            string vFile = Path.Combine(pDevice, "data", "files", "PropertyStore.forms");
+            Directory.CreateDirectory(Path.GetDirectoryName(vFile));
+            var vValues = new Dictionary<string, object> { ["AuthenticationType"] = (int)Models.AuthenticationType.Anonymous };
+            foreach (var vValue in pValues)
+            {
+                vValues[vValue.Key] = vValue.Value;
+            }
+            using (var vStream = File.Create(vFile))
+            {
+                new System.Runtime.Serialization.DataContractSerializer(typeof(Dictionary<string, object>)).WriteObject(vStream, vValues);
+            }
+        };
 
         /// <summary>
         /// Starts the app again on the same device folder, after Shutdown.

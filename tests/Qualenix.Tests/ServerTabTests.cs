@@ -120,6 +120,7 @@ namespace Qualenix.Tests
             {
                 var vPage = await vPhone.WaitForPage<SMBPage>();
                 await vPhone.Ui(() => Settings.IsStartAsService = pAsService);
+                var vLines = LinesFromNow();
                 int vPort = await Start(vPhone, vPage);
 
                 string vAddress = await Address(vPhone, vPage);
@@ -136,6 +137,8 @@ namespace Qualenix.Tests
                 var vPutGet = await PutGet(vAddress, vPort, "QualeNix", null);
                 Assert.Equal(vPutGet.Put, vPutGet.Got);
                 Assert.Equal(vPutGet.Put, File.ReadAllBytes(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "put.bin")));
+                // Anyone, without confirmation (the test phone's authentication): nothing is asked.
+                Assert.DoesNotContain(vLines(), a => a.StartsWith("Alert: Incoming connection"));
 
                 await vPhone.Click(Named<Button>(vPage, "btnStop"));
                 await IsStopped(vPhone, vPage);
@@ -214,15 +217,15 @@ namespace Qualenix.Tests
         }
 
         /// <summary>
-        /// Chooses "users with rights" on the users page, as a user does (which also drops all connections).
+        /// Chooses "anyone, after confirmation" on the users page, as a user does (which also drops all connections).
         /// </summary>
-        static async Task ChooseUsersWithRights(Phone pPhone, SMBPage pPage)
+        static async Task ChooseConfirmation(Phone pPhone, SMBPage pPage)
         {
             await pPhone.Ui(() => ((SMBViewModel)pPage.BindingContext).DisplayUsersCommand.Execute(null));
             var vUsersPage = await pPhone.WaitForPage<UsersPage>();
-            AndroidStub.Host.EnqueueAnswer("Users with permissions");
+            AndroidStub.Host.EnqueueAnswer("Anyone, after confirmation");
             await pPhone.Click(Named<Button>(vUsersPage, "btnAuthenticationType"));
-            await pPhone.WaitFor(() => Settings.AuthenticationType == Models.AuthenticationType.UsersWithRights);
+            await pPhone.WaitFor(() => Settings.AuthenticationType == Models.AuthenticationType.AnonymousWithConfirm);
             await pPhone.Ui(() => pPage.Navigation.PopAsync());
             await pPhone.WaitForPage<SMBPage>();
         }
@@ -230,18 +233,13 @@ namespace Qualenix.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public async Task UsersWithRights_ConnectionAskedAndRemembered_UserInWithItsPasswordOnly(bool pAsService)
+        public async Task AnonymousWithConfirm_ConnectionAskedAndRemembered_UntilDroppedOrRestarted(bool pAsService)
         {
             using (var vPhone = await Phone.Start())
             {
                 var vPage = await vPhone.WaitForPage<SMBPage>();
                 await vPhone.Ui(() => Settings.IsStartAsService = pAsService);
-                await vPhone.Ui(async () =>
-                {
-                    await UserDataStore.Reset();
-                    await UserDataStore.Current.AddItemAsync(new Models.User("alice", "secret", Models.UserRight.ReadWrite) { Permissions = new System.Collections.Generic.List<Models.DirectoryRight>() });
-                });
-                await ChooseUsersWithRights(vPhone, vPage);
+                await ChooseConfirmation(vPhone, vPage);
                 int vPort = await Start(vPhone, vPage);
                 string vAddress = await Address(vPhone, vPage);
                 var vLines = LinesFromNow();
@@ -249,24 +247,23 @@ namespace Qualenix.Tests
 
                 // Forbid: refused, and refused again without asking.
                 AndroidStub.Host.EnqueueAnswer("Refuse");
-                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
-                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, null)).Code);
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, null)).Code);
                 Assert.Equal(1, vAsked());
 
-                // Dropping all connections forgets the answer: asked again, Accept lets the user in.
-                await ChooseUsersWithRights(vPhone, vPage);
+                // Dropping all connections forgets the answer: asked again, Accept lets the connection in.
+                await ChooseConfirmation(vPhone, vPage);
                 AndroidStub.Host.EnqueueAnswer("Accept");
-                var vPutGet = await PutGet(vAddress, vPort, "QualeNix", "alice%secret");
+                var vPutGet = await PutGet(vAddress, vPort, "QualeNix", null);
                 Assert.Equal(vPutGet.Put, vPutGet.Got);
-                Assert.Equal(vPutGet.Put, File.ReadAllBytes(Path.Combine(vPhone.Device, "data", "files", "QualeNix", "put.bin")));
-                Assert.Contains("NT_STATUS_LOGON_FAILURE", (await Smb(vAddress, vPort, null, "alice%wrong")).Output);
+                Assert.Equal(0, (await Smb(vAddress, vPort, null, null)).Code);
                 Assert.Equal(2, vAsked());
 
                 // The next start asks again (none queued: refused).
                 await vPhone.Click(Named<Button>(vPage, "btnStop"));
                 await IsStopped(vPhone, vPage);
                 vPort = await Start(vPhone, vPage);
-                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, "alice%secret")).Code);
+                Assert.NotEqual(0, (await Smb(vAddress, vPort, null, null)).Code);
                 Assert.Equal(3, vAsked());
             }
         }

@@ -399,6 +399,7 @@ namespace Qualenix.Tests
             {
                 await vPhone.Ui(() =>
                 {
+                    Settings.DicoSettings.Remove("AuthenticationType");
                     Assert.Equal("Googlesdk_gphon", Settings.DeviceName);
                     Assert.Equal("WORKGROUP", Settings.WorkgroupName);
                     Assert.Equal(new[] { 1445, 2445, 3445 }, Settings.PortExtraScanningClientTCP445);

@@ -124,11 +124,11 @@ namespace Qualenix.Tests
                 string vPort = await StartServer(vPhone);
                 using (var vSession = await HeldSession.Open(vPhone, vPort, "QualeNix", null))
                 {
-                    await OpenUsers(vPhone, "AUTHENTICATION_ANONYMOUS");
+                    await OpenUsers(vPhone, "AUTHENTICATION_ANONYMOUS_WITH_CONFIRM");
                     Assert.True(await vSession.WaitDropped());
                 }
                 var vStored = await DependencyService.Get<Xamarin.Forms.Internals.IDeserializer>().DeserializePropertiesAsync();
-                Assert.Equal((int)AuthenticationType.Anonymous, vStored["AuthenticationType"]);
+                Assert.Equal((int)AuthenticationType.AnonymousWithConfirm, vStored["AuthenticationType"]);
             }
         }
 
@@ -206,7 +206,6 @@ namespace Qualenix.Tests
                 await AddUser(vPhone, vUsers, "bob", "pw1", pWrite: true, pShare: "InternalStorage", pShareRead: false, pShareWrite: false);
                 await AddUser(vPhone, vUsers, "carol", "pw2", pWrite: false);
                 string vPort = await StartServer(vPhone);
-                Host.EnqueueAnswer(S("ACCEPT"));
 
                 string vGot = Path.Combine(vPhone.Device, "got.txt");
                 string vCarol = await Smb(vPort, "carol%pw2", "//" + Address + "/QualeNix", "-c", $"get a.txt {vGot}; put /etc/hostname h.txt");
@@ -226,7 +225,6 @@ namespace Qualenix.Tests
                 var vUsers = await OpenUsers(vPhone, "AUTHENTICATION_USERS_WITH_RIGHTS");
                 await AddUser(vPhone, vUsers, "bob", "pw1");
                 await AddUser(vPhone, vUsers, "carol", "pw2");
-                Host.EnqueueAnswer(S("ACCEPT"));
 
                 using (var vSession = await HeldSession.Open(vPhone, vPort, "QualeNix", "bob%pw1"))
                 {
@@ -257,7 +255,7 @@ namespace Qualenix.Tests
                 foreach (var (vMode, vIn) in new[] { ("AUTHENTICATION_ANONYMOUS_WITH_CONFIRM", true), ("AUTHENTICATION_USERS_WITH_RIGHTS", false), ("AUTHENTICATION_ANONYMOUS", true) })
                 {
                     await ChooseAuthentication(vPhone, vUsers, vMode);
-                    if (!vIn)
+                    if (vMode == "AUTHENTICATION_ANONYMOUS_WITH_CONFIRM")
                         Host.EnqueueAnswer(S("ACCEPT"));
                     string vOut = await Smb(vPort, null, "//" + Address + "/QualeNix", "-c", "ls");
                     Assert.True(vOut.Contains(vIn ? "blocks available" : "NT_STATUS_LOGON_FAILURE"), vMode + ": " + vOut);
