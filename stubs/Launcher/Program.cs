@@ -7,18 +7,36 @@
 //   dotnet run --project stubs/Launcher -- [--device DIR] backup|restore
 // (dotnet run takes a --device of its own: the "--" hands it to the launcher.)
 // It keeps the UI thread running until Ctrl+C, and stands in for a screen: whenever the shown page changes,
-// it prints the page's title and texts (labels, buttons, entries, cells, list rows, toolbar items).
+// it prints the page's title and texts (tabs, toolbar items, labels, buttons, entries, cells, list rows, a
+// WebView's address).
 // Lines on its input do what another app, a user or adb would do meanwhile: "broadcast ..." and "activity ..."
 // deliver one more intent as above, "tap N" taps row N of the list an activity shows, "remove-task" swipes
 // the app away from the recent apps, "backup" and "restore" run the backup service as `bmgr backupnow` and
 // `bmgr restore` do (given as arguments, these run on a phone where no activity started).
+// And they stand in for the touchscreen, on the shown page (TEXT is what the page prints for the thing, or
+// its tab title; TEXT#N, FIELD#N: the Nth such thing counted as printed):
+//   show                    prints the page again (its texts change in place)
+//   click TEXT              a tab (or carousel page), toolbar item, button, table cell, list row, or a view
+//                           with a tap gesture; a button in a list row is tapped rather than its row
+//   toggle TEXT             the SwitchCell showing TEXT, or the Switch of the row or cell showing TEXT
+//   type FIELD: VALUE       the Entry whose placeholder is FIELD, or the EntryCell labelled FIELD, gets VALUE
+//                           (may be empty) and its Completed, as the keyboard's done key sends
+//   hold ROWTEXT: ACTION    the context action ACTION of the row showing ROWTEXT (long press, menu entry)
+//   answer TEXT             the next dialog's answer: an alert's accept text, an action sheet's button, a
+//                           prompt's text (none queued: the dialog is cancelled)
+//   pick PATH...            what the next document picker returns
+//   back                    Android's back button: the main page handles it, else the activity finishes
+//   wifi                    after wifi.txt was edited, Android's Wi-Fi and connectivity broadcasts
+// A line that finds nothing to act on prints "Nothing to VERB: TEXT" and changes nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AndroidStub;
 using Xamarin.Forms;
+using Screen = System.Collections.Generic.List<(Xamarin.Forms.Element Element, string Line, string[] Texts)>;
 
 static class Program
 {
@@ -47,14 +65,14 @@ static class Program
         Host.Boot(vDevice, vArgs.Count == 0);
         if (vArgs.Count > 0)
         {
-            await Do(vArgs);
+            await Do(vArgs, string.Join(" ", vArgs));
         }
         _ = Task.Run(async () =>
         {
             string vLine;
             while ((vLine = Console.ReadLine()) != null)
             {
-                await Do(vLine.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList());
+                await Do(vLine.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList(), vLine.Trim());
             }
         });
         await vQuit.Task;
@@ -63,10 +81,14 @@ static class Program
 
     /// <summary>
     /// Delivers one intent (broadcast ACTION [KEY=VALUE...], activity NAME [DATA-URI] [KEY=VALUE...]), or does
-    /// what a user or adb does (tap N, remove-task, backup, restore).
+    /// what a user or adb does (tap N, remove-task, backup, restore, and the touchscreen's lines on pLine).
     /// </summary>
-    static async Task Do(List<string> pWords)
+    static async Task Do(List<string> pWords, string pLine)
     {
+        string vRest = pLine.Substring(pWords.FirstOrDefault()?.Length ?? 0).Trim();
+        string vValue = vRest.Contains(':') ? vRest.Substring(vRest.IndexOf(':') + 1) : null;
+        vValue = vValue?.StartsWith(' ') == true ? vValue.Substring(1) : vValue;
+        string vField = vValue == null ? vRest : vRest.Substring(0, vRest.IndexOf(':'));
         Dictionary<string, string> vExtras = pWords.Skip(2).Where(a => a.Contains('=') && !a.Contains("://"))
             .ToDictionary(a => a.Substring(0, a.IndexOf('=')), a => a.Substring(a.IndexOf('=') + 1));
         switch (pWords.FirstOrDefault())
@@ -89,97 +111,212 @@ static class Program
             case "restore":
                 await Host.Restore();
                 break;
+            case "show":
+                await Host.RunOnUiThread(() => Show(Shown));
+                break;
+            case "click":
+                await Act("click", vRest, Click);
+                break;
+            case "toggle":
+                await Act("toggle", vRest, e => e is SwitchCell vCell ? (vCell, vCell.IsEnabled ? () => vCell.On = !vCell.On : null)
+                    : Find<Switch>(RowOf(e)) is Switch vSwitch ? (vSwitch, vSwitch.IsEnabled ? () => vSwitch.IsToggled ^= true : null) : (null, null));
+                break;
+            case "type" when vValue != null:
+                await Act("type", vField, e => e is EntryCell vCell ? (vCell, () => { vCell.Text = vValue; vCell.SendCompleted(); })
+                    : (e as Entry, () => { ((Entry)e).Text = vValue; ((Entry)e).SendCompleted(); }));
+                break;
+            case "hold" when vValue != null:
+                await Act("hold", vField, e => (RowOf(e)?.ContextActions.FirstOrDefault(a => a.Text == vValue), () => ((IMenuItemController)RowOf(e).ContextActions.First(a => a.Text == vValue)).Activate()));
+                break;
+            case "answer":
+                Host.EnqueueAnswer(vRest);
+                break;
+            case "pick":
+                Host.SetPickerAnswer(pWords.Skip(1).ToArray());
+                break;
+            case "back":
+                await Host.RunOnUiThread(() =>
+                {
+                    if (!(Shown != null && Application.Current.MainPage.SendBackButtonPressed()))
+                    {
+                        Host.CurrentActivity?.Finish();
+                    }
+                });
+                break;
+            case "wifi":
+                await Host.RunOnUiThread(Host.NotifyWifiChanged);
+                break;
+            case string vVerb when vVerb == "type" || vVerb == "hold":
+                Console.WriteLine($"Nothing to {vVerb}: {vRest}");
+                break;
         }
     }
+
+    /// <summary>The page on the screen: none while an activity other than Xamarin.Forms' is on top, or none is.</summary>
+    static Page Shown => Host.CurrentActivity is Xamarin.Forms.Platform.Android.FormsAppCompatActivity ? Host.CurrentPage : null;
+
+    /// <summary>
+    /// Acts on the pText#N'th thing of the shown page that shows pText (in print order) and that pAct can act on:
+    /// pAct gives for an element the thing it acts on (null: none) and the action (null: it is disabled).
+    /// </summary>
+    static async Task Act(string pVerb, string pText, Func<Element, (object Target, Action Action)> pAct)
+    {
+        Match vMatch = Regex.Match(pText, @"^(.*)#(\d+)$");
+        string vText = vMatch.Success ? vMatch.Groups[1].Value : pText;
+        int vNth = vMatch.Success ? int.Parse(vMatch.Groups[2].Value) : 1;
+        bool vDone = await Host.RunOnUiThread(() =>
+        {
+            var vFound = Walk(Shown, new Screen())
+                .Where(a => a.Texts.Contains(vText)).Select(a => pAct(a.Element)).Where(a => a.Target != null)
+                .DistinctBy(a => a.Target).Skip(vNth - 1).FirstOrDefault();
+            vFound.Action?.Invoke();
+            return vFound.Action != null;
+        });
+        if (!vDone)
+        {
+            Console.WriteLine($"Nothing to {pVerb}: {pText}");
+        }
+    }
+
+    /// <summary>
+    /// What a tap on pElement does: a tab becomes current, a toolbar item is activated, a button clicked;
+    /// else the first view with a tap gesture, or the table cell or list row, that holds it is tapped.
+    /// </summary>
+    static (object, Action) Click(Element pElement)
+    {
+        switch (pElement)
+        {
+            case ToolbarItem vItem:
+                return (vItem, ((IMenuItemController)vItem).Activate);
+            case Button vButton:
+                return (vButton, vButton.SendClicked);
+            case Page vPage:
+                return (vPage, () => _ = vPage.Parent is TabbedPage vTabbed ? vTabbed.CurrentPage = vPage : ((CarouselPage)vPage.Parent).CurrentPage = (ContentPage)vPage);
+        }
+        for (Element vOne = pElement; vOne != null; vOne = vOne.Parent)
+        {
+            if (vOne is View vView && vView.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer vTap)
+            {
+                return (vView, () => vTap.SendTapped(vView));
+            }
+            if (vOne is Cell vCell && vCell.Parent is TableView vTable)
+            {
+                return (vCell, () => ((ITableViewController)vTable).Model.RowSelected(vCell));
+            }
+            if (vOne is Cell vRow && vRow.Parent is ListView vList)
+            {
+                var vIndex = vList.TemplatedItems.GetGroupAndIndexOfItem(vRow.BindingContext);
+                return (vRow, () => vList.NotifyRowTapped(vIndex.Item1, vIndex.Item2, vRow));
+            }
+        }
+        return (null, null);
+    }
+
+    /// <summary>The table cell or list row that holds pElement.</summary>
+    static Cell RowOf(Element pElement)
+    {
+        while (pElement != null && !(pElement is Cell))
+        {
+            pElement = pElement.Parent;
+        }
+        return (Cell)pElement;
+    }
+
+    /// <summary>The first T pElement shows.</summary>
+    static T Find<T>(Element pElement) where T : Element => Walk(pElement, new Screen()).Select(a => a.Element).OfType<T>().FirstOrDefault();
 
     static void Show(Page pPage)
     {
+        if (pPage == null)
+        {
+            Console.WriteLine("===== (no page of the app on top) =====");
+            return;
+        }
         Console.WriteLine($"===== {pPage.Title ?? pPage.GetType().Name} =====");
-        if (pPage.Parent is TabbedPage vTabbed)
+        foreach (var vOne in Walk(pPage, new Screen()).Where(a => !string.IsNullOrWhiteSpace(a.Line)))
         {
-            Console.WriteLine($"  {vTabbed.GetType().Name} tabs: " + string.Join(" ", vTabbed.Children.Select(t => t == pPage ? $"<{t.Title}>" : $"({t.Title})")));
+            Console.WriteLine("  " + vOne.Line);
         }
-        foreach (ToolbarItem vItem in pPage.ToolbarItems)
-        {
-            Console.WriteLine($"  [{vItem.Text}]");
-        }
-        Walk(pPage);
         Console.WriteLine("=====");
     }
 
-    static void Print(string pText)
+    /// <summary>
+    /// Adds what pElement shows to pScreen in print order, and gives pScreen: each element with its printed line
+    /// and the texts that find it. The shown page adds first its multi-page's tabs line (a tab, or carousel
+    /// page, is found by its title) and its toolbar items.
+    /// </summary>
+    static Screen Walk(Element pElement, Screen pScreen)
     {
-        if (!string.IsNullOrWhiteSpace(pText))
+        void Print(string pLine, params string[] pTexts) => pScreen.Add((pElement, pLine, pTexts));
+        if (pElement == null || pElement is VisualElement vVisual && !vVisual.IsVisible)
         {
-            Console.WriteLine("  " + pText);
+            return pScreen;
         }
-    }
-
-    static void Walk(Element pElement)
-    {
-        if (pElement is VisualElement vVisual && !vVisual.IsVisible)
+        if (pElement is Page vPage)
         {
-            return;
+            if (vPage.Parent is TabbedPage || vPage.Parent is CarouselPage)
+            {
+                var vTabs = ((IElementController)vPage.Parent).LogicalChildren.OfType<Page>().ToList();
+                pScreen.Add((vPage.Parent, $"{vPage.Parent.GetType().Name} tabs: " + string.Join(" ", vTabs.Select(t => t == vPage ? $"<{t.Title}>" : $"({t.Title})")), new string[0]));
+                pScreen.AddRange(vTabs.Select(t => ((Element)t, (string)null, new[] { t.Title })));
+            }
+            pScreen.AddRange(vPage.ToolbarItems.Select(t => ((Element)t, $"[{t.Text}]", new[] { t.Text })));
         }
         switch (pElement)
         {
             case Label vLabel:
-                Print(vLabel.Text ?? vLabel.FormattedText?.ToString());
+                Print(vLabel.Text ?? vLabel.FormattedText?.ToString(), vLabel.Text ?? vLabel.FormattedText?.ToString());
                 break;
             case Button vButton:
-                Print($"[{vButton.Text}]");
+                Print($"[{vButton.Text}]", vButton.Text);
                 break;
             case Entry vEntry:
-                Print($"{vEntry.Placeholder}: {vEntry.Text}");
+                Print($"{vEntry.Placeholder}: {vEntry.Text}", vEntry.Placeholder);
                 break;
             case Editor vEditor:
-                Print(vEditor.Text);
+                Print(vEditor.Text, vEditor.Text);
                 break;
             case Switch vSwitch:
                 Print(vSwitch.IsToggled ? "(on)" : "(off)");
                 break;
+            case WebView vWeb:
+                Print((vWeb.Source as UrlWebViewSource)?.Url);
+                break;
             case TextCell vTextCell:
-                Print($"{vTextCell.Text} {vTextCell.Detail}");
+                Print($"{vTextCell.Text} {vTextCell.Detail}", vTextCell.Text, vTextCell.Detail);
                 break;
             case EntryCell vEntryCell:
-                Print($"{vEntryCell.Label}: {vEntryCell.Text}");
+                Print($"{vEntryCell.Label}: {vEntryCell.Text}", vEntryCell.Label);
                 break;
             case SwitchCell vSwitchCell:
-                Print($"{vSwitchCell.Text} ({(vSwitchCell.On ? "on" : "off")})");
+                Print($"{vSwitchCell.Text} ({(vSwitchCell.On ? "on" : "off")})", vSwitchCell.Text);
                 break;
             case ViewCell vViewCell:
-                Walk(vViewCell.View);
-                return;
+                return Walk(vViewCell.View, pScreen);
             case TableView vTable:
                 foreach (TableSection vSection in vTable.Root)
                 {
                     Print(vSection.Title);
                     foreach (Cell vCell in vSection)
                     {
-                        Walk(vCell);
+                        Walk(vCell, pScreen);
                     }
                 }
-                return;
+                return pScreen;
             case ListView vList:
                 foreach (object vRow in (IEnumerable)vList.TemplatedItems)
                 {
-                    if (vRow is Cell vCell)
+                    foreach (Cell vCell in vRow is Cell vOne ? new[] { vOne } : ((IEnumerable)vRow).Cast<Cell>())
                     {
-                        Walk(vCell);
-                    }
-                    else
-                    {
-                        foreach (Cell vGroupCell in (IEnumerable)vRow)
-                        {
-                            Walk(vGroupCell);
-                        }
+                        Walk(vCell, pScreen);
                     }
                 }
-                return;
+                return pScreen;
         }
         foreach (Element vChild in ((IElementController)pElement).LogicalChildren)
         {
-            Walk(vChild);
+            Walk(vChild, pScreen);
         }
+        return pScreen;
     }
 }
