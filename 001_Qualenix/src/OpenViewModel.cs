@@ -141,7 +141,10 @@ namespace Qualenix
             Stream vRet = null;
             if (pFileSystemEntry.NativeObject is Stream)
             {
-                vRet = pFileSystemEntry.NativeObject as Stream;
+                // The page's one stream, which ExecuteFileSystemEntry reads again: the caller reads and closes a copy.
+                vRet = new MemoryStream();
+                await ((Stream)pFileSystemEntry.NativeObject).CopyToAsync(vRet);
+                vRet.Position = 0;
             }
             else if (FileSystem != null)
             {
@@ -197,6 +200,7 @@ namespace Qualenix
 
                         using (FileStream vStreamOut = File.Open(sTempFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                         {
+                            vStream.Position = 0;
                             await vStream.CopyToAsync(vStreamOut);
                         }
 

@@ -9,9 +9,12 @@
 //   activity's start and stop.
 // - The shown page (modal on top, else the main page, down through navigation, tabbed, carousel and flyout
 //   pages) is tracked as a platform would: its pages are marked platform-enabled and get Appearing and
-//   Disappearing, and Host.PageChanged is raised when it changes.
+//   Disappearing, and Host.PageChanged is raised when it changes. Before a page first appears, each view and
+//   cell on it gets the renderer the app exported for its type (Registrar, filled by Forms.Init from the
+//   ExportRenderer and ExportCell attributes), as do views and cells added to it later.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -44,6 +47,7 @@ namespace Xamarin.Forms
             Context = activity;
             Device.SetIdiom(TargetIdiom.Phone);
             Device.PlatformServices = new AndroidPlatformServices(Looper.MainLooper);
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute), typeof(ExportCellAttribute) });
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResourcesProvider());
             DependencyService.RegisterSingleton<IDeserializer>(new PropertiesDeserializer());
             MessagingCenter.Unsubscribe<Page, AlertArguments>(sSubscriber, Page.AlertSignalName);
@@ -376,6 +380,7 @@ namespace Xamarin.Forms.Platform.Android
     {
         static Application sApplication;
         static List<Page> sShown = new List<Page>();
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Element, object> sRenderers = new System.Runtime.CompilerServices.ConditionalWeakTable<Element, object>();
 
         internal static Page CurrentPage => sShown.LastOrDefault();
 
@@ -435,6 +440,41 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
+        static Page PageOf(Element pElement) => pElement as Page ?? PageOf(pElement.Parent);
+
+        /// <summary>
+        /// Gives each view and cell on pPage under pElement, once, the renderer the app exported for its type (none:
+        /// nothing draws it). Views added to the page later, and the cells a table section or a list gets later, get
+        /// theirs when they come; the pages under pPage get theirs when they show.
+        /// </summary>
+        static void Render(Page pPage, Element pElement)
+        {
+            if (!sRenderers.TryGetValue(pElement, out _))
+            {
+                object vRenderer = pElement is Cell ? Registrar.Registered.GetHandlerForObject<CellRenderer>(pElement)
+                    : Registrar.Registered.GetHandlerForObject<IVisualElementRenderer>(pElement, Forms.Context);
+                sRenderers.Add(pElement, vRenderer);
+                (vRenderer as IVisualElementRenderer)?.SetElement((VisualElement)pElement);
+                (vRenderer as CellRenderer)?.GetCell((Cell)pElement, null, null, Forms.Context);
+                if (pElement == pPage)
+                {
+                    pPage.DescendantAdded += (s, e) => { if (PageOf(e.Element) == pPage) Render(pPage, e.Element); };
+                }
+                foreach (var vCells in pElement is TableView vTable ? vTable.Root.Cast<INotifyCollectionChanged>()
+                    : pElement is ListView vList ? new[] { vList.TemplatedItems } : Enumerable.Empty<INotifyCollectionChanged>())
+                {
+                    vCells.CollectionChanged += (s, e) => Render(pPage, pElement);
+                }
+            }
+            var vChildren = pElement is TableView vTableView ? vTableView.Root.SelectMany(a => a)
+                : pElement is ListView vListView ? vListView.TemplatedItems.Concat(((IElementController)pElement).LogicalChildren)
+                : ((IElementController)pElement).LogicalChildren;
+            foreach (Element vChild in vChildren.Where(a => !(a is Page)).ToList())
+            {
+                Render(pPage, vChild);
+            }
+        }
+
         static void Refresh()
         {
             if (sApplication == null)
@@ -458,6 +498,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 vPage.IsPlatformEnabled = true;
                 vPage.PropertyChanged += OnPropertyChanged;
+                Render(vPage, vPage);
             }
             foreach (Page vPage in vNew)
             {

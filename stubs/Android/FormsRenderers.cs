@@ -1,7 +1,8 @@
 // Stand-in for the renderer side of Xamarin.Forms.Platform.Android: the base classes of the app's renderers
 // and cell renderers, Color.ToAndroid, ResourceManager, and the ExportRenderer and ExportCell attributes.
-// There is no screen, so nothing creates or draws a renderer: these compile the app's renderers and keep
-// what is set on them.
+// The platform (FormsPlatform) gives each shown view and cell the renderer the app exported for it, as the
+// real one does: SetElement (OnElementChanged, then OnElementPropertyChanged on each change) and GetCell
+// (GetCellCore, then OnCellPropertyChanged). There is no screen: nothing draws, views keep what is set on them.
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -64,7 +65,12 @@ namespace Xamarin.Forms.Platform.Android
         public TElement NewElement { get; }
     }
 
-    public abstract class ViewRenderer<TView, TNativeView> : AViewGroup where TView : View where TNativeView : AView
+    public interface IVisualElementRenderer : IRegisterable
+    {
+        void SetElement(VisualElement element);
+    }
+
+    public abstract class ViewRenderer<TView, TNativeView> : AViewGroup, IVisualElementRenderer where TView : View where TNativeView : AView
     {
         protected ViewRenderer(AContext context) : base(context)
         {
@@ -78,8 +84,25 @@ namespace Xamarin.Forms.Platform.Android
             return default;
         }
 
+        public void SetElement(VisualElement element)
+        {
+            TView vOld = Element;
+            Element = (TView)element;
+            if (vOld != null)
+            {
+                vOld.PropertyChanged -= OnElementPropertyChanged;
+            }
+            element.PropertyChanged += OnElementPropertyChanged;
+            OnElementChanged(new ElementChangedEventArgs<TView>(vOld, Element));
+        }
+
+        /// <summary>Makes the native control (CreateNativeControl) when the renderer has set none.</summary>
         protected virtual void OnElementChanged(ElementChangedEventArgs<TView> e)
         {
+            if (Control == null && e.NewElement != null)
+            {
+                Control = CreateNativeControl();
+            }
         }
 
         protected virtual void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -111,9 +134,16 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    public class CellRenderer
+    public class CellRenderer : IRegisterable
     {
         protected Cell Cell { get; set; }
+
+        public AView GetCell(Cell item, AView convertView, AViewGroup parent, AContext context)
+        {
+            Cell = item;
+            item.PropertyChanged += OnCellPropertyChanged;
+            return GetCellCore(item, convertView, parent, context);
+        }
 
         protected virtual AView GetCellCore(Cell item, AView convertView, AViewGroup parent, AContext context)
         {

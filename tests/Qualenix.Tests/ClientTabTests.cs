@@ -93,6 +93,24 @@ namespace Qualenix.Tests
             return await pPhone.WaitForPage<BrowsePage>();
         }
 
+        static async Task<OpenPage> Open(Phone pPhone, BrowseNetworkPage pFolder, string pName)
+        {
+            var vEntry = await Entry<FileSystemEntry>(pPhone, pFolder, pName);
+            await pPhone.Ui(() => List(pFolder).SelectedItem = vEntry);
+            return await pPhone.WaitForPage<OpenPage>();
+        }
+
+        /// <summary>
+        /// Taps the page's Open toolbar item and gives the file it hands on to another app, once handed on.
+        /// </summary>
+        static async Task<string> OpenWith(Phone pPhone, OpenPage pPage, string pName)
+        {
+            int vFrom = Host.Lines.Count;
+            await pPhone.Click(pPage.ToolbarItems[0]);
+            await pPhone.WaitFor(() => Host.Lines.Skip(vFrom).Any(a => a.Contains(pName) && a.Contains("android.intent.action.VIEW")));
+            return Path.Combine(pPhone.Device, "data", "cache", "QualeNix", pName);
+        }
+
         static string Sd(Phone pPhone, string pPath) => Path.Combine(pPhone.Device, "sdcard", pPath);
 
         static string Local(Phone pPhone, string pPath) => Path.Combine(pPhone.Device, "data", "files", "QualeNix", pPath);
@@ -393,19 +411,13 @@ namespace Qualenix.Tests
             {
                 using var vServer = await StartServer(vPhone);
                 var vFolder = await OpenRemote(vPhone, "InternalStorage/Docs");
-                async Task<OpenPage> Open(string pName)
-                {
-                    await vPhone.Ui(() => List(vFolder).SelectedItem = List(vFolder).ItemsSource.Cast<FileSystemEntry>().Single(a => a.Name == pName));
-                    var vPage = await vPhone.WaitForPage<OpenPage>();
-                    return vPage;
-                }
                 async Task Back() => await vPhone.Ui(() => vFolder.Navigation.PopAsync());
 
-                var vText = await Open("read.txt");
+                var vText = await Open(vPhone, vFolder, "read.txt");
                 Assert.Equal("some text", await vPhone.WaitFor(() => Named<Label>(vText, "ctlText").Text));
                 await Back();
 
-                var vImage = await Open("pic.png");
+                var vImage = await Open(vPhone, vFolder, "pic.png");
                 var vUri = await vPhone.WaitFor(() => (Named<Image>(vImage, "ctlImage").Source as UriImageSource)?.Uri);
                 Assert.Equal("127.0.0.1", vUri.Host);
                 using (var vHttp = new System.Net.Http.HttpClient())
@@ -416,22 +428,29 @@ namespace Qualenix.Tests
                     Assert.Equal(System.Net.HttpStatusCode.PartialContent, vResponse.StatusCode);
                     Assert.Equal(vBytes.Skip(1000).Take(10), await vResponse.Content.ReadAsByteArrayAsync());
                 }
+                Assert.Equal(vBytes, File.ReadAllBytes(await OpenWith(vPhone, vImage, "pic.png")));
                 await Back();
 
-                var vVideo = await Open("clip.mp4");
+                var vVideo = await Open(vPhone, vFolder, "clip.mp4");
                 var vVideoUri = await vPhone.WaitFor(() => Named<MediaPlayerView>(vVideo, "ctlMediaPlayer").UriSource);
-                await vPhone.Ui(() =>
-                {
-                    var vPlayer = new Android.Widget.VideoView(App.AndroidContext);
-                    vPlayer.SetVideoURI(Android.Net.Uri.Parse(vVideoUri.ToString()));
-                    vPlayer.Start();
-                });
                 await vPhone.WaitFor(() => Host.Lines.Contains($"VideoView: {vVideoUri} -> 206 video/mp4, 3000 bytes read"));
                 await Back();
 
-                var vOther = await Open("data.zip");
+                var vOther = await Open(vPhone, vFolder, "data.zip");
                 await vPhone.Click(All(vOther).OfType<MyButton>().Single(a => a.Text == "Open with another app"));
                 await vPhone.WaitFor(() => Host.Lines.Any(a => a.Contains("data.zip") && a.Contains("android.intent.action.VIEW")));
+            }
+        }
+
+        [Fact]
+        public async Task OpenWith_AfterTheTextIsShown_HandsOnTheWholeFile()
+        {
+            using (var vPhone = await Phone.Start(Files(("sdcard/Docs/note.txt", "the whole text"))))
+            {
+                using var vServer = await StartServer(vPhone);
+                var vPage = await Open(vPhone, await OpenRemote(vPhone, "InternalStorage/Docs"), "note.txt");
+                Assert.Equal("the whole text", await vPhone.WaitFor(() => Named<Label>(vPage, "ctlText").Text));
+                Assert.Equal("the whole text", File.ReadAllText(await OpenWith(vPhone, vPage, "note.txt")));
             }
         }
 

@@ -13,7 +13,6 @@ using Qualenix.Services;
 using Qualenix.Strings;
 using SMBLib.Client;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Qualenix.Tests
@@ -40,6 +39,7 @@ namespace Qualenix.Tests
         [Fact]
         public async Task Panel_ShowsTheTrialAndTheStorePrice_ThenTheAd()
         {
+            int vFrom = Host.Lines.Count;
             using (var vPhone = await Phone.Start(a => File.WriteAllText(Path.Combine(a, "store.txt"), PurchaseAdsViewModel.INAPP_PRODUCTID + "|2,49 €|Unlock\n")))
             {
                 var vPanel = await Panel(vPhone);
@@ -47,9 +47,7 @@ namespace Qualenix.Tests
                 Assert.Equal(S("SLOW_SPEED"), await vPhone.Ui(() => vPanel.FindByName<Label>("txtSlowSpeed").Text));
                 await vPhone.WaitFor(() => vPanel.FindByName<Button>("btnBuy").Text == "2,49 €");
 
-                var vAd = await vPhone.Ui(() => Phone.Tree(vPanel.FindByName<Grid>("ctlAdMob")).OfType<AdMobView>().Single());
-                int vFrom = Host.Lines.Count;
-                await vPhone.Ui(() => new AdRenderer().Show(vAd));
+                // The ad's renderer, which the platform gives the shown panel, loads it.
                 Assert.Contains(Host.Lines.Skip(vFrom), a => Regex.IsMatch(a, @"AdView \S+: LoadAd"));
 
                 // The panel gives way to the ad after its rotation time.
@@ -231,16 +229,6 @@ namespace Qualenix.Tests
                 Assert.Equal(Size, vCopy.Length);
                 return Size / 1024d / vWatch.Elapsed.TotalSeconds;
             }
-        }
-
-        /// <summary>The ad view's renderer, given its element as the platform gives it.</summary>
-        sealed class AdRenderer : AdMobViewRenderer
-        {
-            public AdRenderer() : base(App.AndroidContext)
-            {
-            }
-
-            public void Show(AdMobView pView) => OnElementChanged(new ElementChangedEventArgs<AdMobView>(null, pView));
         }
     }
 }
