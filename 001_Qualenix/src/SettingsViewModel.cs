@@ -258,7 +258,7 @@ namespace Qualenix
                     var vDocFile = DocumentFile.FromSingleUri(App.AndroidContext, Android.Net.Uri.Parse(pPath));
                     vFileSystem.AddDocumentFileWithNoParent(vDocFile);
                     await vFileSystem.GetEntry(LibUtils.Strings.Path.GetFileFromUrl(vDocFile.Uri.ToString()));
-                    using (var stream = await vFileSystem.OpenFile(pPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                    using (var stream = await vFileSystem.OpenFile(pPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
                     {
                         await SaveBackup(stream);
                         Settings.LastBackupSettingsPath = Regex.Match(pPath, ".*/").Value;
@@ -268,7 +268,7 @@ namespace Qualenix
                 else
                 {
                     var rootSystem = new RootFileSystem("/");
-                    using (var stream = await rootSystem.OpenFile(pPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                    using (var stream = await rootSystem.OpenFile(pPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
                     {
                         await SaveBackup(stream);
                         Settings.LastBackupSettingsPath = Regex.Match(pPath, ".*/").Value;

@@ -91,14 +91,14 @@ namespace AndroidStub
             return vPath;
         }
 
-        /// <summary>The document the picker creates: a new file in the chosen folder, or the chosen file.</summary>
+        /// <summary>The document the picker creates: a new file in the chosen folder, or the chosen file as it is.</summary>
         internal static string CreateFile(string pPath, string pTitle)
         {
             if (Directory.Exists(pPath))
             {
                 pPath = UniquePath(pPath, pTitle ?? "untitled");
             }
-            File.Create(pPath).Dispose();
+            new FileStream(pPath, FileMode.OpenOrCreate).Dispose();
             return pPath;
         }
 

@@ -52,10 +52,10 @@ namespace Qualenix.Tests
             }
         });
 
-        static async Task SaveBackup(Phone pPhone, Page pPage)
+        static async Task SaveBackup(Phone pPhone, Page pPage, string pTarget = "sdcard")
         {
             Host.EnqueueAnswer("Android folder picker");
-            Host.SetPickerAnswer("sdcard");
+            Host.SetPickerAnswer(pTarget);
             int vMark = Host.Lines.Count;
             await Tap(pPhone, pPage, "Save settings to a file");
             await WaitForLine(pPhone, "Alert:  | The settings were saved", vMark);
@@ -200,6 +200,22 @@ namespace Qualenix.Tests
 
                 await LoadBackup(vPhone, vPage, vFile);
                 Assert.Equal("SAVED", await vPhone.Ui(() => Named<EntryCell>(vPage, "txtWorkgroupName").Text));
+            }
+        }
+
+        [Fact]
+        public async Task Backup_SavedOverALargerFile_LoadsBack()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await OpenSettings(vPhone);
+                string vFile = Path.Combine(vPhone.Device, "sdcard", "old.bkp");
+                File.WriteAllText(vFile, "{\"WorkgroupName\":\"" + new string('X', 20000) + "\"}");
+                await vPhone.Ui(() => Settings.WorkgroupName = "SAVED");
+                await SaveBackup(vPhone, vPage, vFile);
+                await vPhone.Ui(() => Settings.WorkgroupName = "OTHER");
+                await LoadBackup(vPhone, vPage, vFile);
+                Assert.Equal("SAVED", await vPhone.Ui(() => Settings.WorkgroupName));
             }
         }
 

@@ -735,7 +735,7 @@ namespace Qualenix.FileEntries
                         if (access == FileAccess.ReadWrite)
                         {
                             var vInputStream = resolver.OpenInputStream(juce.Uri);
-                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, "rw");
+                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, mode == FileMode.Create ? "rwt" : "rw");
                             vStreamResult = new BothStream(this, vInputStream, vOutputStream, juce);
                         }
                         else if (access.HasFlag(FileAccess.Read))
