@@ -247,6 +247,26 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task Restore_ByTheAgent_OfABackupFromAPaidPhone_KeepsTheTrial()
+        {
+            byte[] vBackup;
+            using (var vPhone = await Phone.Start())
+            {
+                await vPhone.Ui(() => Services.Settings.IsLairt = false);
+                await Host.Backup();
+                vBackup = File.ReadAllBytes(Path.Combine(vPhone.Device, "backup", "backup.dat"));
+            }
+            using (var vPhone = await Phone.Start(pDevice => Directory.CreateDirectory(Path.Combine(pDevice, "backup"))))
+            {
+                File.WriteAllBytes(Path.Combine(vPhone.Device, "backup", "backup.dat"), vBackup);
+                await Host.Restore();
+                Host.Shutdown();
+                await vPhone.Boot();
+                Assert.True(await vPhone.Ui(() => Services.Settings.IsLairt));
+            }
+        }
+
+        [Fact]
         public async Task Root_RoutesTheChosenPrivilegedPortsToTheServer_AndRemovesTheRoutesOnStop()
         {
             using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAsService", false), ("RedirectTCP445", 139))))

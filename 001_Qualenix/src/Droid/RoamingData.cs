@@ -39,7 +39,7 @@ namespace Qualenix.Droid
         }
 
         /// <summary>
-        /// Stores one value read from All and saves the settings. Only the types settings hold (primitives,
+        /// Stores one value read from All, except the trial state, and saves the settings. Only the types settings hold (primitives,
         /// strings, Guid, DateTime) are read back; any other value is stored as the text it came as.
         /// </summary>
         public void SetString(string pKey, string pValue)
@@ -48,8 +48,11 @@ namespace Qualenix.Droid
             Type vType = vIndex > 0 ? Type.GetType(pValue.Substring(0, vIndex)) : null;
             if (vType != null && !vType.IsPrimitive && vType != typeof(string) && vType != typeof(Guid) && vType != typeof(DateTime))
                 vType = null;
-            Stored[pKey] = vType != null ? JsonConvert.DeserializeObject(pValue.Substring(vIndex + 1), vType) : pValue;
-            Application.Current?.SavePropertiesAsync();
+            IDictionary<string, object> vStored = Stored;
+            // A backup carries no purchase: the trial state stays the one of this phone (its setter saves the settings).
+            bool vIsLairt = Settings.IsLairt;
+            vStored[pKey] = vType != null ? JsonConvert.DeserializeObject(pValue.Substring(vIndex + 1), vType) : pValue;
+            Settings.IsLairt = vIsLairt;
         }
     }
 }
