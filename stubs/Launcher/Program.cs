@@ -126,7 +126,7 @@ static class Program
                     : (e as Entry, () => { ((Entry)e).Text = vValue; ((Entry)e).SendCompleted(); }));
                 break;
             case "hold" when vValue != null:
-                await Act("hold", vField, e => (RowOf(e)?.ContextActions.FirstOrDefault(a => a.Text == vValue), () => ((IMenuItemController)RowOf(e).ContextActions.First(a => a.Text == vValue)).Activate()));
+                await Act("hold", vField, e => RowOf(e)?.ContextActions.FirstOrDefault(a => a.Text == vValue) is MenuItem vItem ? (vItem, ((IMenuItemController)vItem).Activate) : (null, null));
                 break;
             case "answer":
                 Host.EnqueueAnswer(vRest);
