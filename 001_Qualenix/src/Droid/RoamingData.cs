@@ -39,8 +39,8 @@ namespace Qualenix.Droid
         }
 
         /// <summary>
-        /// Stores one value read from All, except the trial state, and saves the settings. Only the types settings hold (primitives,
-        /// strings, Guid, DateTime) are read back; any other value is stored as the text it came as.
+        /// Stores one value read from All, except the trial state, and saves the settings. Only the types settings
+        /// hold (primitives, strings, Guid, DateTime) are read back; any other value is stored as the text it came as.
         /// </summary>
         public void SetString(string pKey, string pValue)
         {
