@@ -54,6 +54,12 @@ namespace Qualenix
         /// </summary>
         public static SMBServer.UserSessionModifiedArgs StaticUserSessionModifiedArgs { get; private set; }
 
+        /// <summary>
+        /// The stop of the last service to end (OnDestroy), which a start waits for: the old server frees its
+        /// ports and sends ServerStopped before the new one starts.
+        /// </summary>
+        private static Task sStopTask = Task.CompletedTask;
+
         public override void OnCreate()
         {
             base.OnCreate();
@@ -92,6 +98,7 @@ namespace Qualenix
         {
             try
             {
+                await sStopTask;
                 if (StaticSMBViewModel == null)
                 {
                     StaticSMBViewModel = new SMBViewModel();
@@ -123,6 +130,8 @@ namespace Qualenix
         public override async void OnDestroy()
         {
             base.OnDestroy();
+            TaskCompletionSource<bool> vStopped = new TaskCompletionSource<bool>();
+            sStopTask = vStopped.Task;
             IsStarted = false;
             SMBViewModel vViewModel = StaticSMBViewModel;
             // A view model that stopped the server because the preferred address went away stays: its
@@ -156,6 +165,7 @@ namespace Qualenix
             SendMessage("ServerStopped", null);
             Shortcuts.UpdateUIShortcuts(false);
             Droid.TaskerReceiver.sendRequestQueryCondition(this);
+            vStopped.TrySetResult(true);
         }
 
         public override IBinder OnBind(Intent intent)

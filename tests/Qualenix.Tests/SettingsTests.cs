@@ -147,6 +147,9 @@ namespace Qualenix.Tests
                 await WaitForLine(vPhone, "Alert: Restart the server |", vMark);
                 await vPhone.WaitFor(() => SMBAppService.StaticSMBViewModel?.CurrentSMBPort == 4445 && Named<Label>(vSMBPage, "lblInfoServerSMB").Text == @"\\Restarted");
                 Assert.True(await IsServerListening(4445));
+                // The old service's stop ended before the new server started: the tab stays on Stop.
+                await Task.Delay(1000);
+                Assert.True(await vPhone.Ui(() => vSMBPage.IsServerStarted && Named<Button>(vSMBPage, "btnStop").IsVisible));
             }
         }
 
