@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -187,14 +188,16 @@ namespace Qualenix
         }
 
         /// <summary>
-        /// Asks whether the incoming connection pConnection may come in, on the server tab, as the
-        /// in-process server does, and gives the answer to pResult. With no server tab to ask on, the
-        /// connection is refused.
+        /// Asks whether the incoming connection pConnection may come in, on the server tab on screen, as the
+        /// in-process server does, and gives the answer to pResult. With no server tab on screen to ask on
+        /// (the app closed or in the background; a page made by a shortcut or at boot is never shown, and its
+        /// question would wait forever), the connection is refused at once.
         /// </summary>
         public void BuildAcceptDropConnectionAction(string pConnection, TaskCompletionSource<bool> pResult)
         {
-            SMBPage vPage = SMBViewModel.CurrentSMBPage;
-            if (vPage == null)
+            var vMainPage = (Xamarin.Forms.Application.Current?.MainPage as Xamarin.Forms.NavigationPage)?.Navigation?.NavigationStack?.FirstOrDefault(a => a is MainPage) as MainPage;
+            SMBPage vPage = vMainPage?.Children?.FirstOrDefault(a => a is SMBPage) as SMBPage;
+            if (vPage == null || !vPage.IsPlatformEnabled || (Xamarin.Forms.Application.Current as App)?.IsAppInForeground != true)
             {
                 pResult.TrySetResult(false);
                 return;

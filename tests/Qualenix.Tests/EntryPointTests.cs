@@ -73,6 +73,23 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task Shortcut_WithTheAppOpen_AsksOnTheShownTab_AndAcceptLetsIn()
+        {
+            using (var vPhone = await Phone.Start(Phone.Stored(("AuthenticationType", (int)AuthenticationType.AnonymousWithConfirm))))
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                Host.StartActivity(SHORTCUTS, "qualenix://shortcut/startserver");
+                int vPort = (await vPhone.WaitFor(() => SMBAppService.IsStarted && vPage.IsServerStarted && Host.CurrentActivity is MainActivity
+                    ? SMBAppService.StaticSMBViewModel.CurrentSMBPort : null)).Value;
+                int vMark = Host.Lines.Count;
+                Host.EnqueueAnswer("Accept");
+                // A question asked on a page that is not shown would wait forever: smbclient gives up after 10 s.
+                Assert.Contains("QualeNix", (await Phone.Run("timeout", "10", "smbclient", "-L", "//10.0.2.15", "-p", vPort.ToString(), "-N")).Output);
+                Assert.Contains(LinesSince(vMark), a => a.StartsWith("Alert: Incoming connection |") && a.EndsWith("-> Accept"));
+            }
+        }
+
+        [Fact]
         public async Task Boot_WithStartAfterBoot_StartsTheServerAsAServiceWithoutUI()
         {
             using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAfterBoot", true), ("IsStartServerAtLaunch", true)), false))
