@@ -463,7 +463,14 @@ namespace Xamarin.Forms.Platform.Android
                 foreach (var vCells in pElement is TableView vTable ? vTable.Root.Cast<INotifyCollectionChanged>()
                     : pElement is ListView vList ? new[] { vList.TemplatedItems } : Enumerable.Empty<INotifyCollectionChanged>())
                 {
-                    vCells.CollectionChanged += (s, e) => Render(pPage, pElement);
+                    vCells.CollectionChanged += (s, e) =>
+                    {
+                        // Only what was added (all again after a reset): a list filled row by row is walked once.
+                        foreach (Element vAdded in e.NewItems?.OfType<Element>() ?? (e.Action == NotifyCollectionChangedAction.Reset ? new[] { pElement } : new Element[0]))
+                        {
+                            Render(pPage, vAdded);
+                        }
+                    };
                 }
             }
             var vChildren = pElement is TableView vTableView ? vTableView.Root.SelectMany(a => a)

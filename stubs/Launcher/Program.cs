@@ -7,8 +7,8 @@
 //   dotnet run --project stubs/Launcher -- [--device DIR] backup|restore
 // (dotnet run takes a --device of its own: the "--" hands it to the launcher.)
 // It keeps the UI thread running until Ctrl+C, and stands in for a screen: whenever the shown page changes,
-// it prints the page's title and texts (tabs, toolbar items, labels, buttons, entries, cells, list rows, a
-// WebView's address).
+// it prints the page's title and texts (tabs, toolbar items, labels, buttons, entries, cells, list headers,
+// rows and footers, a WebView's address).
 // Lines on its input do what another app, a user or adb would do meanwhile: "broadcast ..." and "activity ..."
 // deliver one more intent as above, "tap N" taps row N of the list an activity shows, "remove-task" swipes
 // the app away from the recent apps, "backup" and "restore" run the backup service as `bmgr backupnow` and
@@ -304,6 +304,7 @@ static class Program
                 }
                 return pScreen;
             case ListView vList:
+                Walk(((IListViewController)vList).HeaderElement, pScreen);
                 foreach (object vRow in (IEnumerable)vList.TemplatedItems)
                 {
                     foreach (Cell vCell in vRow is Cell vOne ? new[] { vOne } : ((IEnumerable)vRow).Cast<Cell>())
@@ -311,7 +312,7 @@ static class Program
                         Walk(vCell, pScreen);
                     }
                 }
-                return pScreen;
+                return Walk(((IListViewController)vList).FooterElement, pScreen);
         }
         foreach (Element vChild in ((IElementController)pElement).LogicalChildren)
         {
