@@ -426,6 +426,22 @@ namespace Qualenix.Tests
                     Assert.Equal(System.Net.HttpStatusCode.PartialContent, vResponse.StatusCode);
                     Assert.Equal(vBytes.Skip(1000).Take(10), await vResponse.Content.ReadAsByteArrayAsync());
                 }
+                using (var vTcp = new System.Net.Sockets.TcpClient("127.0.0.1", vUri.Port))
+                {
+                    // header names in lower case: the body is read before the answer, the range is served
+                    var vNet = vTcp.GetStream();
+                    vNet.Write(System.Text.Encoding.ASCII.GetBytes($"POST {vUri.AbsolutePath} HTTP/1.0\r\ncontent-length: 2\r\nrange: bytes=1000-1009\r\n\r\n"));
+                    await Task.Delay(300);
+                    Assert.False(vNet.DataAvailable);
+                    vNet.Write(System.Text.Encoding.ASCII.GetBytes("{}"));
+                    string vAnswer = await new StreamReader(vNet, System.Text.Encoding.Latin1).ReadToEndAsync();
+                    Assert.StartsWith("HTTP/1.0 206", vAnswer);
+                    Assert.EndsWith(System.Text.Encoding.Latin1.GetString(vBytes, 1000, 10), vAnswer);
+                }
+                using (var vEth0 = new System.Net.Sockets.TcpClient())
+                {
+                    await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => vEth0.ConnectAsync("10.0.2.15", vUri.Port));
+                }
                 Assert.Equal(vBytes, File.ReadAllBytes(await OpenWith(vPhone, vImage, "pic.png")));
                 await Back();
 

@@ -24,7 +24,7 @@ namespace SMBLib.DPWS
         private string httpUrl;
         private string httpProtocolVersion;
         const int BufSize = 4096;
-        private IDictionary<object, object> httpHeaders = new Dictionary<object, object>();
+        private IDictionary<object, object> httpHeaders = new Dictionary<object, object>(EqualityComparer<object>.Create(StringComparer.OrdinalIgnoreCase.Equals, StringComparer.OrdinalIgnoreCase.GetHashCode));
         private object syncRoot = new object();
         private static int MaxPostSize = 31457280; // 30 MB
 

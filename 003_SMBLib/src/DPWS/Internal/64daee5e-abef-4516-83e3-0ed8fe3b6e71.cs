@@ -105,7 +105,7 @@ namespace SMBLib.DPWS
             Stop();
             try
             {
-                _listener = new Internal.AsyncTcpListener(System.Net.IPAddress.Any, _port);
+                _listener = new Internal.AsyncTcpListener(_address, _port);
                 _listener.ClientAccepted += this.OnClientAccepted;
                 var port = ((System.Net.IPEndPoint)(_listener.LocalEndpoint)).Port.ToString();
                 _listener.StartListening();
