@@ -85,9 +85,16 @@ namespace SMBLib.DPWS
                         {
                             num2 = tlong - 1L;
                         }
+                        if (string.IsNullOrEmpty(match.Groups["start"].Value) && !string.IsNullOrEmpty(match.Groups["stop"].Value))
+                        {
+                            // bytes=-N asks for the last N bytes
+                            num = Math.Max(0L, tlong - num2);
+                            num2 = tlong - 1L;
+                        }
 
                         if (num > tlong || num2 > tlong)
                             throw new ArgumentException("bad range start is upper to length");
+                        num2 = Math.Min(num2, tlong - 1L);
 
                         await pRequest.륍(this.mMimeType, tlong, null, num, num2);
 
