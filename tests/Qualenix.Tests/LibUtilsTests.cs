@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using LibUtils;
 using LibUtils.Media;
@@ -64,6 +65,20 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task AsyncLock_ATakerCancelledBeforeOrWhileWaitingGetsNoLock()
+        {
+            var vLock = new AsyncLock();
+            var vFirst = await vLock.LockAsync();
+            var vCancel = new CancellationTokenSource();
+            var vWaiting = vLock.LockAsync(null, vCancel.Token);
+            vCancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => vWaiting);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => vLock.LockAsync(null, vCancel.Token));
+            vFirst.Dispose();
+            Assert.True(vLock.IsAvailable);
+        }
+
+        [Fact]
         public async Task EventWaitHandleAsync_WakesOnSetAndTimesOutOtherwise()
         {
             var vEvent = new EventWaitHandleAsync(false, System.Threading.EventResetMode.ManualReset);
@@ -71,6 +86,21 @@ namespace Qualenix.Tests
             var vWait = vEvent.WaitAsync(TimeSpan.FromSeconds(5));
             vEvent.Set();
             Assert.True(await vWait);
+        }
+
+        [Fact]
+        public async Task EventWaitHandleAsync_AutoResetLetsOneWaitThroughPerSet_ManualResetStaysSet()
+        {
+            var vAuto = new EventWaitHandleAsync(true, System.Threading.EventResetMode.AutoReset);
+            Assert.True(await vAuto.WaitAsync(50));
+            Assert.False(await vAuto.WaitAsync(50));
+            vAuto.Set();
+            Assert.True(vAuto.WaitOne(50));
+            Assert.False(await vAuto.WaitAsync(50));
+            var vManual = new EventWaitHandleAsync(true, System.Threading.EventResetMode.ManualReset);
+            Assert.True(vManual.WaitOne(50));
+            Assert.True(await vManual.WaitAsync(50));
+            Assert.True(vManual.WaitOne(50));
         }
 
         [Fact]

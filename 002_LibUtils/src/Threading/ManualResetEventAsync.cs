@@ -47,12 +47,12 @@ namespace LibUtils.Threading
         {
             if (m_semaphore == null)
             {
-                m_semaphore = new SemaphoreSlim(m_maxCurrentCount);
+                Interlocked.CompareExchange(ref m_semaphore, new SemaphoreSlim(m_maxCurrentCount), null);
             }
 
             var task = m_semaphore.WaitAsync(pCancelToken);
             var lockName = pNameLock;
-            if (task.IsCompleted)
+            if (task.Status == TaskStatus.RanToCompletion)
             {
                 m_lockName = lockName;
                 if (!String.IsNullOrEmpty(lockName))
@@ -65,6 +65,7 @@ namespace LibUtils.Threading
 
             return task.ContinueWith((t, _) => 
             {
+                t.GetAwaiter().GetResult();
                 Releaser releaser = new Releaser(_ as AsyncLock, lockName);
                 if (!String.IsNullOrEmpty(lockName))
                 {
@@ -157,7 +158,7 @@ namespace LibUtils.Threading
         public bool WaitOne(TimeSpan pTimeout)
         {
             bool res = m_ewh.WaitOne(pTimeout);
-            if( res && m_mode == EventResetMode.ManualReset )
+            if( res && m_mode == EventResetMode.AutoReset )
             {
                 Reset();
             }
@@ -186,7 +187,7 @@ namespace LibUtils.Threading
             var taskFinished = await Task.WhenAny(allTask);
 
             bool isTaskFinished = ( m_tcs.Task == taskFinished );
-            if (isTaskFinished && m_mode == EventResetMode.ManualReset)
+            if (isTaskFinished && m_mode == EventResetMode.AutoReset)
             {
                 Reset();
             }
