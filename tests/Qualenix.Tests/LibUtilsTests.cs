@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using LibUtils;
 using LibUtils.Media;
 using LibUtils.Threading;
+using LibUtils.Utils;
 using Xunit;
 
 namespace Qualenix.Tests
@@ -101,6 +102,19 @@ namespace Qualenix.Tests
             Assert.True(vManual.WaitOne(50));
             Assert.True(await vManual.WaitAsync(50));
             Assert.True(vManual.WaitOne(50));
+        }
+
+        [Fact]
+        public void SubnetUtils_ChecksADottedAddress_ListsARangeEndingAt127_255_255_255()
+        {
+            var vSubnet = new SubnetUtils("192.168.1.7/24");
+            Assert.True(vSubnet.isInRange("192.168.1.10"));
+            Assert.False(vSubnet.isInRange("192.168.2.10"));
+            var vTop = new SubnetUtils("127.255.255.0/24");
+            vTop.setInclusiveHostCount(true);
+            string[] vAll = vTop.getAllAddresses();
+            Assert.Equal(256, vAll.Length);
+            Assert.Equal("127.255.255.255", vAll[255]);
         }
 
         [Fact]

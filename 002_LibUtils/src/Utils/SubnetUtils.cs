@@ -99,8 +99,7 @@ namespace LibUtils.Utils
         /// network and broadcast adresses.</summary>
         public bool isInRange(string address)
         {
-            // The argument is parsed as a decimal integer, not as a dotted address.
-            return isInRange(System.Convert.ToInt32(address));
+            return isInRange(asInteger(address));
         }
 
         /* <summary> Returns true if the parameter <code>address</code> is in the
@@ -195,7 +194,7 @@ namespace LibUtils.Utils
         /// <summary> Convenience method to convert from text String to an integer</summary>
         public int asInteger(string address)
         {
-            return System.Convert.ToInt32(address);
+            return parseNetmask(address);
         }
 
         public string getCidrSignature()
@@ -211,9 +210,8 @@ namespace LibUtils.Utils
             {
                 return addresses;
             }
-            // Any range that passes getAddressCount lies entirely on one side of the sign bit, so
-            // the signed int loop walks it in order.
-            for (int add = getLowAddressInt(), j = 0; add <= getHighAddressInt(); ++add, ++j)
+            // The loop counts the ct addresses, as add wraps to negative past 127.255.255.255.
+            for (int add = getLowAddressInt(), j = 0; j < ct; ++add, ++j)
             {
                 addresses[j] = format(toArray(add));
             }
