@@ -11,14 +11,15 @@ namespace LibUtils
         /// async method completes.
         /// </summary>
         /// <param name="a">Async Action</param>
-        public static void RunSync(Action a)
+        public static void RunSync(Func<Task> a)
         {
-            // DenyChildAttach stops tasks started inside a from attaching as children, so Wait
-            // returns when a returns. An exception from a comes out wrapped in an
-            // AggregateException.
+            // DenyChildAttach stops tasks started inside a from attaching as children, and Unwrap
+            // makes Wait return when the task a returns completes. An exception from a comes out
+            // wrapped in an AggregateException.
             Task
                 .Factory
                 .StartNew(a, TaskCreationOptions.DenyChildAttach)
+                .Unwrap()
                 .Wait();
         }
 
@@ -29,11 +30,12 @@ namespace LibUtils
         /// </summary>
         /// <param name="a">Async Action</param>
         /// <returns> The T returned by the async Func.</returns>
-        public static T RunSync<T>(Func<T> a)
+        public static T RunSync<T>(Func<Task<T>> a)
         {
             Task<T> t = Task
                         .Factory
-                        .StartNew(a, TaskCreationOptions.DenyChildAttach);
+                        .StartNew(a, TaskCreationOptions.DenyChildAttach)
+                        .Unwrap();
             // Wait has already rethrown any failure, so Result never blocks here.
             t.Wait();
             return t.Result;

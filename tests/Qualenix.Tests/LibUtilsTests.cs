@@ -118,6 +118,16 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public void TaskEx_RunSync_WaitsForTheAsyncWorkAndPassesItsResultOrException()
+        {
+            bool vDone = false;
+            TaskEx.RunSync(async () => { await Task.Delay(100); vDone = true; });
+            Assert.True(vDone);
+            Assert.Equal(2, TaskEx.RunSync(async () => { await Task.Delay(100); return 2; }));
+            Assert.Throws<AggregateException>(() => { TaskEx.RunSync(async () => { await Task.Yield(); throw new InvalidOperationException(); }); });
+        }
+
+        [Fact]
         public void LogWriter_WritesEachEntryToItsFile()
         {
             string vDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
