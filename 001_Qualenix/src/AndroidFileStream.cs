@@ -80,7 +80,7 @@ namespace Qualenix
 				}
 				else if (origin == SeekOrigin.End)
 				{
-					vTmp = mRandomAccessFile.Length() - offset;
+					vTmp = mRandomAccessFile.Length() + offset;
 				}
 				else if (origin == SeekOrigin.Current)
 				{
@@ -234,7 +234,7 @@ namespace Qualenix
 				}
 				else if (origin == SeekOrigin.End)
 				{
-					vTmp = mRandomAccessFile.Length() - offset;
+					vTmp = mRandomAccessFile.Length() + offset;
 				}
 				else if (origin == SeekOrigin.Current)
 				{

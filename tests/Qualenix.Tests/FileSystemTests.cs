@@ -35,6 +35,14 @@ namespace Qualenix.Tests
             }
         }
 
+        /// <summary>The last pCount bytes of the open stream, read after a seek from its end.</summary>
+        static string ReadEnd(Stream pStream, int pCount)
+        {
+            pStream.Seek(-pCount, SeekOrigin.End);
+            var vBytes = new byte[pCount];
+            return Encoding.UTF8.GetString(vBytes, 0, pStream.Read(vBytes, 0, pCount));
+        }
+
         /// <summary>The file system a sharing of pPath gets (a content:// URI or a folder).</summary>
         static async Task<IFileSystem> FileSystemOf(string pPath)
         {
@@ -59,6 +67,10 @@ namespace Qualenix.Tests
                     await vFS.CreateFile("D/f.txt");
                     await WriteAll(vFS, "D/f.txt", "hello");
                     Assert.Equal("hello", await ReadAll(vFS, "D/f.txt"));
+                    using (var vStream = await vFS.OpenFile("D/f.txt", FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None))
+                    {
+                        Assert.Equal("lo", ReadEnd(vStream, 2));
+                    }
 
                     await vFS.SetDates("D/f.txt", sDate, sDate, sDate, null);
                     await vFS.SetAttributes("D/f.txt", null, true, null);
