@@ -620,5 +620,19 @@ namespace Java.Nio.Channels
             mStream.Position = newPosition;
             return this;
         }
+
+        /// <summary>Cuts the file to size when it is longer (a longer size changes nothing); a position past size moves to size.</summary>
+        public FileChannel Truncate(long size)
+        {
+            if (size < mStream.Length)
+            {
+                mStream.SetLength(size);
+            }
+            if (mStream.Position > size)
+            {
+                mStream.Position = size;
+            }
+            return this;
+        }
     }
 }

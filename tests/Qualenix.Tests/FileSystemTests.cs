@@ -117,6 +117,42 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task StorageAccessFrameworkSystem_OpenModes_SharedOpening_SeekFromTheEnd_SetLength()
+        {
+            using (var vPhone = await Phone.Start(d => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(d, "sdcard/Tree")).FullName, "f.txt"), "hello world")))
+            {
+                string vFile = Path.Combine(vPhone.Device, "sdcard/Tree/f.txt");
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = await FileSystemOf("content://com.android.externalstorage.documents/tree/primary%3ATree");
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Create, FileAccess.Write, FileShare.None, FileOptions.None))
+                    {
+                        await vStream.WriteAsync(Encoding.UTF8.GetBytes("hello"), 0, 5);
+                    }
+                    Assert.Equal("hello", File.ReadAllText(vFile));
+
+                    // A second opening shares the open stream and leaves the file as it is.
+                    using (var vFirst = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, FileOptions.None))
+                    using (var vSecond = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, FileOptions.None))
+                    {
+                        Assert.Equal("llo", ReadEnd(vSecond, 3));
+                    }
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.Write, FileShare.None, FileOptions.None))
+                    {
+                        vStream.SetLength(2);
+                    }
+                    Assert.Equal("he", File.ReadAllText(vFile));
+
+                    using (var vStream = await vFS.OpenFile("n.txt", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                    {
+                        Assert.NotNull(vStream);
+                    }
+                    Assert.True(File.Exists(Path.Combine(vPhone.Device, "sdcard/Tree/n.txt")));
+                });
+            }
+        }
+
+        [Fact]
         public async Task RootFileSystem_CreatesListsMovesDeletes_KeepsDatesAndAttributes()
         {
             using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard/Locked"))))

@@ -380,6 +380,7 @@ namespace Qualenix.FileEntries
             catch (Exception ex)
             {
                 MyDebug.WriteLine("EX-vdfvdf5cds:{0}", ex);
+                result = null;
                 if (bAccessDenied)
                     throw;
             }
@@ -702,7 +703,7 @@ namespace Qualenix.FileEntries
             else
             {
                 var juce = GetDocumentFile(path);
-                if (juce == null && (mode == FileMode.Create || mode == FileMode.OpenOrCreate))
+                if (juce == null && (mode == FileMode.Create || mode == FileMode.OpenOrCreate || mode == FileMode.CreateNew))
                 {
                     var entry = await CreateFile(path);
                     if (entry != null)
@@ -710,7 +711,7 @@ namespace Qualenix.FileEntries
                         juce = GetDocumentFile(path);
                     }
                 }
-                if (juce != null)
+                else if (juce != null)
                 {
                     if (juce != null && mode == FileMode.CreateNew)
                     {
@@ -745,7 +746,7 @@ namespace Qualenix.FileEntries
                         }
                         else if (access.HasFlag(FileAccess.Write))
                         {
-                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, "rw");
+                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, mode == FileMode.Create ? "rwt" : "rw");
                             vStreamResult = new BothStream(this, null, vOutputStream, juce);
                         }
                         if (vStreamResult != null)
@@ -1003,7 +1004,7 @@ namespace Qualenix.FileEntries
                     {
                     }
                     ContentResolver resolver = App.AndroidContext.ContentResolver;
-                    outputStream = resolver.OpenOutputStream(mFile.Uri);
+                    outputStream = resolver.OpenOutputStream(mFile.Uri, "rw");
                     if (outputStream != null)
                     {
                         var vIStreamInvoker = outputStream as OutputStreamInvoker;
@@ -1073,7 +1074,7 @@ namespace Qualenix.FileEntries
                 else
                     if (origin == SeekOrigin.End)
                 {
-                    vRetVal = (mFile.Length() - offset);
+                    vRetVal = (mFile.Length() + offset);
                     if (JavaInputStream != null)
                     {
                         JavaInputStream.Channel.Position(vRetVal);
@@ -1092,9 +1093,9 @@ namespace Qualenix.FileEntries
             {
                 if (JavaOutputStream != null)
                 {
-                    long vPosition = JavaInputStream.Channel.Position();
-                    JavaInputStream.Channel.Position(value);
-                    JavaInputStream.Channel.Position(vPosition);
+                    long vPosition = JavaOutputStream.Channel.Position();
+                    JavaOutputStream.Channel.Truncate(value);
+                    JavaOutputStream.Channel.Position(vPosition);
                     mPosition = vPosition;
                 }
             }
