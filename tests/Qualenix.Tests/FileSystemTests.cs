@@ -153,6 +153,16 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task StorageFileSystem_SizeIsThatOfTheDeepestMountHoldingItsRoot()
+        {
+            var vDrives = DriveInfo.GetDrives();
+            foreach (var vDrive in vDrives.Where(a => vDrives.Count(b => b.Name == a.Name) == 1 && a.IsReady && a.TotalSize > 0))
+            {
+                Assert.Equal(vDrive.TotalSize, await new StorageFileSystem(vDrive.RootDirectory.FullName).Size());
+            }
+        }
+
+        [Fact]
         public async Task RootFileSystem_CreatesListsMovesDeletes_KeepsDatesAndAttributes()
         {
             using (var vPhone = await Phone.Start(d => Directory.CreateDirectory(Path.Combine(d, "sdcard/Locked"))))

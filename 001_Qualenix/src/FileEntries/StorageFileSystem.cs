@@ -98,7 +98,7 @@ namespace Qualenix.FileEntries
 
                 diRoot = new DirectoryInfo(RootPath);
                 var i = System.IO.DriveInfo.GetDrives().
-                            FirstOrDefault(a => RootPath.StartsWith(a.RootDirectory.ToString()));
+                            Where(a => RootPath.StartsWith(a.RootDirectory.ToString())).OrderByDescending(a => a.RootDirectory.ToString().Length).FirstOrDefault();
 
 
                 if (i == null)
