@@ -322,6 +322,23 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task Cut_AFolderOntoAnExistingOne_ASkippedFileStaysInTheSource()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Src/Dir/a.txt"), "new"); Write(Sdcard(d, "Src/Dir/b.txt"), "B"); Write(Sdcard(d, "Dst/Dir/a.txt"), "old"); }))
+            {
+                var vSrc = await Open(vPhone, "InternalStorage", "Src");
+                await Menu(vPhone, vSrc, "Dir", "Cut");
+                await vPhone.Ui(() => vSrc.Navigation.PopToRootAsync());
+                var vDst = await Open(vPhone, "InternalStorage", "Dst");
+                AndroidStub.Host.EnqueueAnswer("Replace");
+                AndroidStub.Host.EnqueueAnswer("Skip");
+                await Paste(vPhone, vDst);
+                Assert.Equal(("old", "B"), (File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/a.txt")), File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/b.txt"))));
+                Assert.Equal(new[] { "a.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "Src/Dir")).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
         public async Task Paste_OnAFolderRow_CopiesIntoThatFolder()
         {
             using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Src/Dir/c.txt"), "C"); Directory.CreateDirectory(Sdcard(d, "Dst")); }))

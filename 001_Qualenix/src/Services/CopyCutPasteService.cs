@@ -513,7 +513,7 @@ namespace Qualenix.Services
 
                     }
 
-                    // A skipped or cancelled entry stays where it is, even when cut
+                    // A skipped or cancelled entry stays where it is, even when cut; so does a folder still holding one
                     if (pProgressAction == ProgressAction.Cut && !vbIsSkipped && !cts.IsCancellationRequested)
                     {
                         ISMBFileStore vFileStorePwe = null;
@@ -522,7 +522,10 @@ namespace Qualenix.Services
                             SMBClient.TreePath vTreeAndPathDst = SMBClient.GetTreeAndPath(vOneEntry.FullName);
                             vFileStorePwe = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathDst.IPCTreeName);
                             if (pFileSystemSrc != null)
-                                await pFileSystemSrc.Delete(vOneEntry.FullName);
+                            {
+                                if (!vOneEntry.IsDirectory || (await pFileSystemSrc.ListEntriesInDirectory(vOneEntry.FullName)).Count == 0)
+                                    await pFileSystemSrc.Delete(vOneEntry.FullName);
+                            }
                             else
                                 await pSMBClientSrc.Delete(vFileStorePwe, vTreeAndPathDst.PathWithoutIPC);
                         }
@@ -706,7 +709,7 @@ namespace Qualenix.Services
                             }
                             catch(Exception)
                             {
-
+                                vRet = string.Format("\\\\{0}\\{1}", pFileSystem.GetType().Name, pFullPath.Replace("\\", "/"));
                             }
                     }
                     else
