@@ -117,7 +117,7 @@ namespace Qualenix.Tests
         }
 
         [Fact]
-        public async Task StorageAccessFrameworkSystem_OpenModes_SharedOpening_SeekFromTheEnd_SetLength()
+        public async Task StorageAccessFrameworkSystem_OpenModes_SharedOpening_Seeks_SetLength()
         {
             using (var vPhone = await Phone.Start(d => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(d, "sdcard/Tree")).FullName, "f.txt"), "hello world")))
             {
@@ -137,6 +137,12 @@ namespace Qualenix.Tests
                     {
                         Assert.Equal("llo", ReadEnd(vSecond, 3));
                     }
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                    {
+                        vStream.Seek(5, SeekOrigin.Begin);
+                        vStream.Write(Encoding.UTF8.GetBytes("!"), 0, 1);
+                    }
+                    Assert.Equal("hello!", File.ReadAllText(vFile));
                     using (var vStream = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.Write, FileShare.None, FileOptions.None))
                     {
                         vStream.SetLength(2);

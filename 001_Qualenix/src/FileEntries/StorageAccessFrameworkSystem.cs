@@ -1085,6 +1085,12 @@ namespace Qualenix.FileEntries
                         JavaOutputStream.Channel.Position(vRetVal);
                     }
                 }
+                // Reading and writing each have their own channel: a stream doing both moves both
+                if (JavaInputStream != null && JavaOutputStream != null)
+                {
+                    JavaInputStream.Channel.Position(vRetVal);
+                    JavaOutputStream.Channel.Position(vRetVal);
+                }
                 mPosition = vRetVal;
                 return vRetVal;
             }
