@@ -397,6 +397,23 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task Paste_ReplacingALongerFileInAContentSharing_LeavesJustTheCopy()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Docs/In/l.txt"), "old longer text"); Write(Sdcard(d, "Local/l.txt"), "new"); }))
+            {
+                await AddSharings(vPhone, new Sharing("Tree", "", true, true) { IsSandbox = false, Path = "content://com.android.externalstorage.documents/tree/primary%3ADocs" });
+                var vLocal = await Open(vPhone, "InternalStorage", "Local");
+                await Menu(vPhone, vLocal, "l.txt", "Copy");
+                await vPhone.Ui(() => vLocal.Navigation.PopToRootAsync());
+                var vIn = await Open(vPhone, "Tree", "In");
+                AndroidStub.Host.EnqueueAnswer("Replace");
+                await Paste(vPhone, vIn);
+                Assert.Equal("new", File.ReadAllText(Sdcard(vPhone.Device, "Docs/In/l.txt")));
+                Assert.Equal(new[] { "l.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "Docs/In")).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
         public async Task NewFolderWithNoName_AndDeleteAnsweredNo_ChangeNothing()
         {
             using (var vPhone = await Phone.Start(d => Write(Sdcard(d, "S/a.txt"), "A")))

@@ -145,7 +145,7 @@ namespace Qualenix.FileEntries
             MyDebug.WriteLine("<StorageAccessFrameworkSystem:CreateFile {0}>", path);
             var vDirectory = GetParent(path);
             var documentFile = GetDocumentFile(vDirectory);
-            if (documentFile != null)
+            if (documentFile != null && GetDocumentFile(path) == null)
             {
                 var name = path.Substring(vDirectory.Length);
                 var type = MIMETypes.GetContentType(name); //Optimisation => Extension detect in C# array

@@ -434,7 +434,7 @@ namespace Qualenix.Services
                                             if (vStreamDest != null)
                                             {
                                                 // setlength
-                                                long iLength = await GetStreamLength(vStreamDest);
+                                                long iLength = await GetStreamLength(vStreamSource);
                                                 await SetStreamLength(vStreamDest, iLength);
 
                                                 // allocates buffer
