@@ -322,6 +322,23 @@ namespace Qualenix.Tests
         }
 
         [Fact]
+        public async Task Cut_AFolderOntoAnExistingOne_ASkippedFileStaysInTheSource()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Src/Dir/a.txt"), "new"); Write(Sdcard(d, "Src/Dir/b.txt"), "B"); Write(Sdcard(d, "Dst/Dir/a.txt"), "old"); }))
+            {
+                var vSrc = await Open(vPhone, "InternalStorage", "Src");
+                await Menu(vPhone, vSrc, "Dir", "Cut");
+                await vPhone.Ui(() => vSrc.Navigation.PopToRootAsync());
+                var vDst = await Open(vPhone, "InternalStorage", "Dst");
+                AndroidStub.Host.EnqueueAnswer("Replace");
+                AndroidStub.Host.EnqueueAnswer("Skip");
+                await Paste(vPhone, vDst);
+                Assert.Equal(("old", "B"), (File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/a.txt")), File.ReadAllText(Sdcard(vPhone.Device, "Dst/Dir/b.txt"))));
+                Assert.Equal(new[] { "a.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "Src/Dir")).Select(Path.GetFileName));
+            }
+        }
+
+        [Fact]
         public async Task Paste_OnAFolderRow_CopiesIntoThatFolder()
         {
             using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Src/Dir/c.txt"), "C"); Directory.CreateDirectory(Sdcard(d, "Dst")); }))
@@ -376,6 +393,23 @@ namespace Qualenix.Tests
                 vIn = await Open(vPhone, "Tree", "In");
                 await Paste(vPhone, vIn);
                 Assert.Equal("L", File.ReadAllText(Sdcard(vPhone.Device, "Docs/In/l.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task Paste_ReplacingALongerFileInAContentSharing_LeavesJustTheCopy()
+        {
+            using (var vPhone = await Phone.Start(d => { Write(Sdcard(d, "Docs/In/l.txt"), "old longer text"); Write(Sdcard(d, "Local/l.txt"), "new"); }))
+            {
+                await AddSharings(vPhone, new Sharing("Tree", "", true, true) { IsSandbox = false, Path = "content://com.android.externalstorage.documents/tree/primary%3ADocs" });
+                var vLocal = await Open(vPhone, "InternalStorage", "Local");
+                await Menu(vPhone, vLocal, "l.txt", "Copy");
+                await vPhone.Ui(() => vLocal.Navigation.PopToRootAsync());
+                var vIn = await Open(vPhone, "Tree", "In");
+                AndroidStub.Host.EnqueueAnswer("Replace");
+                await Paste(vPhone, vIn);
+                Assert.Equal("new", File.ReadAllText(Sdcard(vPhone.Device, "Docs/In/l.txt")));
+                Assert.Equal(new[] { "l.txt" }, Directory.GetFileSystemEntries(Sdcard(vPhone.Device, "Docs/In")).Select(Path.GetFileName));
             }
         }
 

@@ -35,6 +35,14 @@ namespace Qualenix.Tests
             }
         }
 
+        /// <summary>The last pCount bytes of the open stream, read after a seek from its end.</summary>
+        static string ReadEnd(Stream pStream, int pCount)
+        {
+            pStream.Seek(-pCount, SeekOrigin.End);
+            var vBytes = new byte[pCount];
+            return Encoding.UTF8.GetString(vBytes, 0, pStream.Read(vBytes, 0, pCount));
+        }
+
         /// <summary>The file system a sharing of pPath gets (a content:// URI or a folder).</summary>
         static async Task<IFileSystem> FileSystemOf(string pPath)
         {
@@ -59,6 +67,10 @@ namespace Qualenix.Tests
                     await vFS.CreateFile("D/f.txt");
                     await WriteAll(vFS, "D/f.txt", "hello");
                     Assert.Equal("hello", await ReadAll(vFS, "D/f.txt"));
+                    using (var vStream = await vFS.OpenFile("D/f.txt", FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None))
+                    {
+                        Assert.Equal("lo", ReadEnd(vStream, 2));
+                    }
 
                     await vFS.SetDates("D/f.txt", sDate, sDate, sDate, null);
                     await vFS.SetAttributes("D/f.txt", null, true, null);
@@ -101,6 +113,58 @@ namespace Qualenix.Tests
                     await vFS.Delete((await vFS.GetEntry("D")).FullName);
                     Assert.False(Directory.Exists(Path.Combine(vRoot, "D")));
                 });
+            }
+        }
+
+        [Fact]
+        public async Task StorageAccessFrameworkSystem_OpenModes_SharedOpening_Seeks_SetLength()
+        {
+            using (var vPhone = await Phone.Start(d => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(d, "sdcard/Tree")).FullName, "f.txt"), "hello world")))
+            {
+                string vFile = Path.Combine(vPhone.Device, "sdcard/Tree/f.txt");
+                await vPhone.Ui(async () =>
+                {
+                    var vFS = await FileSystemOf("content://com.android.externalstorage.documents/tree/primary%3ATree");
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Create, FileAccess.Write, FileShare.None, FileOptions.None))
+                    {
+                        await vStream.WriteAsync(Encoding.UTF8.GetBytes("hello"), 0, 5);
+                    }
+                    Assert.Equal("hello", File.ReadAllText(vFile));
+
+                    // A second opening shares the open stream and leaves the file as it is.
+                    using (var vFirst = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, FileOptions.None))
+                    using (var vSecond = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, FileOptions.None))
+                    {
+                        Assert.Equal("llo", ReadEnd(vSecond, 3));
+                    }
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                    {
+                        vStream.Seek(5, SeekOrigin.Begin);
+                        vStream.Write(Encoding.UTF8.GetBytes("!"), 0, 1);
+                    }
+                    Assert.Equal("hello!", File.ReadAllText(vFile));
+                    using (var vStream = await vFS.OpenFile("f.txt", FileMode.Open, FileAccess.Write, FileShare.None, FileOptions.None))
+                    {
+                        vStream.SetLength(2);
+                    }
+                    Assert.Equal("he", File.ReadAllText(vFile));
+
+                    using (var vStream = await vFS.OpenFile("n.txt", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, FileOptions.None))
+                    {
+                        Assert.NotNull(vStream);
+                    }
+                    Assert.True(File.Exists(Path.Combine(vPhone.Device, "sdcard/Tree/n.txt")));
+                });
+            }
+        }
+
+        [Fact]
+        public async Task StorageFileSystem_SizeIsThatOfTheDeepestMountHoldingItsRoot()
+        {
+            var vDrives = DriveInfo.GetDrives();
+            foreach (var vDrive in vDrives.Where(a => vDrives.Count(b => b.Name == a.Name) == 1 && a.IsReady && a.TotalSize > 0))
+            {
+                Assert.Equal(vDrive.TotalSize, await new StorageFileSystem(vDrive.RootDirectory.FullName).Size());
             }
         }
 
