@@ -541,19 +541,22 @@ namespace Qualenix
         {
             if (e != null)
             {
-                if (e.ConnectionSMB1 != null)
-                {
-                    // Keyed by connection identifier, so each event replaces that connection's
-                    // session list instead of appending to it.
-                    mListConnectionUserSessionSMB1[e.ConnectionSMB1.ConnectionIdentifier] = e.ConnectionSMB1.AllSessions;
-                }
-
-                if (e.ConnectionSMB2 != null)
-                {
-                    mListConnectionUserSessionSMB2[e.ConnectionSMB2.ConnectionIdentifier] = e.ConnectionSMB2.AllSessions;
-                }
+                // The server reports from its own thread: both dictionaries are only touched on the
+                // main thread, so no event changes them while the list is rebuilt.
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    if (e.ConnectionSMB1 != null)
+                    {
+                        // Keyed by connection identifier, so each event replaces that connection's
+                        // session list instead of appending to it.
+                        mListConnectionUserSessionSMB1[e.ConnectionSMB1.ConnectionIdentifier] = e.ConnectionSMB1.AllSessions;
+                    }
+
+                    if (e.ConnectionSMB2 != null)
+                    {
+                        mListConnectionUserSessionSMB2[e.ConnectionSMB2.ConnectionIdentifier] = e.ConnectionSMB2.AllSessions;
+                    }
+
                     // The combined list is rebuilt from both dictionaries on every event, SMB1
                     // sessions first, then SMB2.
                     List<SMBServer.UserSession> vCombined = new List<SMBServer.UserSession>();

@@ -216,6 +216,35 @@ namespace Qualenix.Tests
             }
         }
 
+        [Fact]
+        public async Task Sessions_ReportedFromTheServerThreadWhileTheListIsRebuilt_KeepTheAppRunning()
+        {
+            using (var vPhone = await Phone.Start())
+            {
+                var vPage = await vPhone.WaitForPage<SMBPage>();
+                await vPhone.Ui(() => Settings.IsStartAsService = false);
+                await Start(vPhone, vPage);
+                var vLines = LinesFromNow();
+                // Many connections come and go at once: the server tells of each from its own thread.
+                var vServer = (SMBLib.Server.SMBServer)typeof(SMBViewModel).GetField("m_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vPage.BindingContext);
+                await Task.Run(() =>
+                {
+                    for (int i = 0; i < 2000; i++)
+                    {
+                        var vConnection = new SMBLib.Server.SMBServer.UserSessionConnection { ConnectionIdentifier = "10.0.2.16:" + (40000 + i) };
+                        if (i == 1999)
+                        {
+                            vConnection.AllSessions.Add(new SMBLib.Server.SMBServer.UserSession { ConnectionIdentifier = vConnection.ConnectionIdentifier, UserName = "Guest", MachineName = "LASTBOX", IsSMB2 = true });
+                        }
+                        vServer.OnSessionChanged(new SMBLib.Server.SMBServer.UserSessionModifiedArgs { ConnectionSMB2 = vConnection });
+                    }
+                });
+                var vList = Named<ListView>(vPage, "ctlListSessions");
+                await vPhone.WaitFor(() => vList.TemplatedItems.Count == 1);
+                Assert.DoesNotContain(vLines(), a => a.Contains("FATAL EXCEPTION"));
+            }
+        }
+
         /// <summary>
         /// Chooses "anyone, after confirmation" on the users page, as a user does (which also drops all connections).
         /// </summary>
