@@ -59,7 +59,7 @@ namespace Qualenix
         private Dictionary<string, IList<SMBServer.UserSession>> mListConnectionUserSessionSMB2 = new Dictionary<string, IList<SMBServer.UserSession>>();
 
 
-        List<KeyValuePair<string, Boolean>> mListAcceptDropConnections = new List<KeyValuePair<string, bool>>();
+        System.Collections.Concurrent.ConcurrentBag<KeyValuePair<string, Boolean>> mListAcceptDropConnections = new System.Collections.Concurrent.ConcurrentBag<KeyValuePair<string, bool>>();
         private AsyncLock mConnectionsLock = new AsyncLock();
         private System.Threading.Timer _TimerAutoDisconnect = null;
 
@@ -615,6 +615,8 @@ namespace Qualenix
 
             GSSProvider authenticationProvider = new GSSProvider(authenticationMechanism);
             mListAcceptDropConnections.Clear();
+            mListConnectionUserSessionSMB1.Clear();
+            mListConnectionUserSessionSMB2.Clear();
             m_server = new SMBServer(GetType().GetTypeInfo().Assembly, sMachineName, vSettingsShares, authenticationProvider, this.OnConnectionReceived);
             m_server.IsLairt = Settings.IsLairt;
             mOnSessionChanged = OnSessionChanged;
@@ -867,8 +869,8 @@ namespace Qualenix
             if (m_nameServer != null)
             {
                 await m_nameServer.Stop();
+                Settings.PreviousDeviceGuid = new Guid();
             }
-            Settings.PreviousDeviceGuid = new Guid();
 
             if (IsCantUsePrivilegedPorts && this.PrivilegedPortsRouting != null && this.PrivilegedPortsRouting.Count > 0)
             {
