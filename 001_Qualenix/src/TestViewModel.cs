@@ -317,6 +317,8 @@ namespace Qualenix
 
             // old connections
             mListAcceptDropConnections.Clear();
+            mListConnectionUserSessionSMB1.Clear();
+            mListConnectionUserSessionSMB2.Clear();
 
             // Create the server instance
             SMBServer localServer = m_server = new SMBServer(this.GetType().GetTypeInfo().Assembly, sMachineName, shares, authenticationProvider, OnConnectionReceived);
@@ -516,7 +518,7 @@ namespace Qualenix
         private Dictionary<string, IList<SMBServer.UserSession>> mListConnectionUserSessionSMB1 = new Dictionary<string, IList<SMBServer.UserSession>>();
 		private Dictionary<string, IList<SMBServer.UserSession>> mListConnectionUserSessionSMB2 = new Dictionary<string, IList<SMBServer.UserSession>>();
 
-		private List<KeyValuePair<String, bool>> mListAcceptDropConnections = new List<KeyValuePair<String, bool>>(); // ip=>boolAccept
+		private ConcurrentBag<KeyValuePair<String, bool>> mListAcceptDropConnections = new ConcurrentBag<KeyValuePair<String, bool>>(); // ip=>boolAccept
 
 		private AsyncLock mConnectionsLock = new AsyncLock();
 		private Task<bool> OnConnectionReceived(IPEndPoint pEndPoint)
@@ -626,10 +628,10 @@ namespace Qualenix
 			if (m_nameServer != null)
 			{
 				await m_nameServer.Stop();
-			}
 
-			// on annule le guid ...
-			Settings.PreviousDeviceGuid = Guid.Empty;
+				// on annule le guid ...
+				Settings.PreviousDeviceGuid = Guid.Empty;
+			}
 
             // la partie reroutage Android des ports
             if (IsCantUsePrivilegedPorts && mPrivilegedPortsRouting != null && mPrivilegedPortsRouting.Count > 0)
