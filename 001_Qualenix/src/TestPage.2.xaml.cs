@@ -78,10 +78,14 @@ namespace Qualenix
 
         void OnSessionChanged(SMBServer.UserSessionModifiedArgs e)
         {
-            // Each connection's sessions replace what it had; the list shows them all.
-            foreach (SMBServer.UserSessionConnection vConnection in new[] { e?.ConnectionSMB1, e?.ConnectionSMB2 }.Where(a => a != null))
-                mListConnectionUserSession[vConnection.ConnectionIdentifier] = vConnection.AllSessions;
-            Device.BeginInvokeOnMainThread(() => ctlListSessions.ItemsSource = mListConnectionUserSession.Values.SelectMany(a => a).ToList());
+            // Each connection's sessions replace what it had; the list shows them all. The server reports from
+            // its own thread: the dictionary is only touched on the main thread, where the list is rebuilt.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                foreach (SMBServer.UserSessionConnection vConnection in new[] { e?.ConnectionSMB1, e?.ConnectionSMB2 }.Where(a => a != null))
+                    mListConnectionUserSession[vConnection.ConnectionIdentifier] = vConnection.AllSessions;
+                ctlListSessions.ItemsSource = mListConnectionUserSession.Values.SelectMany(a => a).ToList();
+            });
         }
 
         private object FindStaticResource(string key)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Qualenix.Controls;
 using Qualenix.Services;
@@ -48,6 +49,17 @@ namespace Qualenix.Tests
                     vClient.StandardInput.Close();
                     await vClient.WaitForExitAsync();
                 }
+
+                // Many connections come and go at once: the server tells of each from its own thread.
+                int vFrom = AndroidStub.Host.Lines.Count;
+                var vServer = (SMBServer)typeof(TestViewModel).GetField("m_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vPage.BindingContext);
+                await Task.Run(() =>
+                {
+                    for (int i = 0; i < 2000; i++)
+                        vServer.OnSessionChanged(new SMBServer.UserSessionModifiedArgs { ConnectionSMB2 = new SMBServer.UserSessionConnection { ConnectionIdentifier = "10.0.2.16:" + (40000 + i) } });
+                });
+                await vPhone.Ui(() => { });
+                Assert.DoesNotContain(AndroidStub.Host.Lines.Skip(vFrom), a => a.Contains("FATAL EXCEPTION"));
 
                 await vPhone.Ui(() => vList.SelectedItem = vRows[0].BindingContext);
                 await Eventually(async () => (await Smb()).Output.Contains("NT_STATUS_CONNECTION_REFUSED"));
