@@ -127,6 +127,7 @@ namespace Qualenix.Tests
                     Assert.True(new FileInfo(Path.Combine(vRoot, "D/f.txt")).IsReadOnly);
 
                     await vFS.Move("D/f.txt", "D/g.txt");
+                    await Assert.ThrowsAsync<Java.IO.FileNotFoundException>(() => vFS.Move("D/f.txt", "D/h.txt"));
                     Assert.Equal("g.txt", (await vFS.GetEntry("D/g.txt")).Name);
                     Assert.Null(await vFS.GetEntry("D/f.txt"));
                     await vFS.Delete("D");

@@ -296,9 +296,8 @@ namespace Qualenix.Utils
                 OutputStream.Write($"{pCommand}\n");
                 OutputStream.Flush();
 
-                // Checked right after the write, without waiting. A command fails here only if
-                // stderr already holds data at this instant. Stderr that arrives later is drained
-                // at the start of the next call.
+                // Checked right after the write, without waiting. Stderr that arrives later is read
+                // below up to the marker, which is echoed to stderr too.
                 if (ErrorStream.Ready())
                 {
                     bool vbIsDdCommand = pCommand.StartsWith("dd ") || pCommand.StartsWith($"{BusyBoxEXEPathDirDst} dd ");
@@ -336,7 +335,7 @@ namespace Qualenix.Utils
                      * In the first are written commands, and after it there will be written END OF SCRIPT mark. Just StreamInput will be read.
                      * If any command need to read DataIn stream, use "IsReadNeedAfter"
                      */ 
-                    OutputStream.Write($"echo '{CST_EndOfScript}'\n");
+                    OutputStream.Write($"echo '{CST_EndOfScript}'; echo '{CST_EndOfScript}' >&2\n");
                     OutputStream.Flush();
 
                     string vReadLine;
@@ -347,6 +346,11 @@ namespace Qualenix.Utils
                             break;
                         }
                         vRet.DataOut.Add(vReadLine);
+                    }
+                    while (null != (vReadLine = ErrorStream.ReadLine()) && !vReadLine.Contains(CST_EndOfScript))
+                    {
+                        vRet.IsError = true;
+                        vRet.ErrorMessage = vRet.ErrorMessage == null ? vReadLine : vRet.ErrorMessage + "\r\n" + vReadLine;
                     }
                 }
             }
