@@ -288,6 +288,8 @@ namespace Qualenix.Tests
         {
             using (var vPhone = await Phone.Start(Phone.Stored(("IsStartAsService", false), ("RedirectTCP445", 139))))
             {
+                // Another rule on a port that begins like the routed one stays.
+                await Phone.Run("iptables", "-t", "nat", "-A", "PREROUTING", "-p", "tcp", "--dport", "1390", "-j", "REDIRECT", "--to-ports", "1445");
                 var vPage = await vPhone.WaitForPage<SMBPage>();
                 await vPhone.Click(vPage.FindByName<Button>("btnStart"));
                 await vPhone.WaitFor(() => vPage.IsServerStarted);
@@ -298,7 +300,8 @@ namespace Qualenix.Tests
 
                 await vPhone.Click(vPage.FindByName<Button>("btnStop"));
                 await vPhone.WaitFor(() => !vPage.IsServerStarted);
-                Assert.Equal(new int?[] { null, null, null }, new[] { await RoutedPort("tcp", 139), await RoutedPort("udp", 137), await RoutedPort("udp", 138) });
+                Assert.Equal(new int?[] { null, null, null, 1445 }, new[] { await RoutedPort("tcp", 139), await RoutedPort("udp", 137), await RoutedPort("udp", 138), await RoutedPort("tcp", 1390) });
+                await Phone.Run("iptables", "-t", "nat", "-D", "PREROUTING", "-p", "tcp", "--dport", "1390", "-j", "REDIRECT", "--to-ports", "1445");
             }
         }
 

@@ -677,8 +677,8 @@ namespace Qualenix.Utils
                     foreach (var vOneRoute in pPrivilegedPortsRouting)
                     {
                         var vTypeProtocol = vOneRoute.IsTcp ? "tcp" : "udp";
-                        //Line using beginning-end modifiers: rule number, protocol and privileged port
-                        MatchCollection vMatches = Regex.Matches(vLogPreRoutings, $"^(\\d+).+?{vTypeProtocol}.+?:{vOneRoute.PrivilegedPort}", RegexOptions.Multiline);
+                        //Line using beginning-end modifiers: rule number, protocol and privileged port (whole, so 21 does not match 2121)
+                        MatchCollection vMatches = Regex.Matches(vLogPreRoutings, $"^(\\d+).+?{vTypeProtocol}.+?:{vOneRoute.PrivilegedPort}\\b", RegexOptions.Multiline);
                         if (vMatches.Count > 0)
                         {
                             foreach (Match vOneMatch in vMatches)
@@ -690,7 +690,7 @@ namespace Qualenix.Utils
 
                     // Descending order for the same renumbering reason as in
                     // RemoveRoutesByComment.
-                    foreach (int vRuleNumber in RuleNumbersToRemove.OrderByDescending(a => a))
+                    foreach (int vRuleNumber in RuleNumbersToRemove.Distinct().OrderByDescending(a => a))
                     {
                         RemoveRoutesByLineNumber(vRuleNumber);
                     }
