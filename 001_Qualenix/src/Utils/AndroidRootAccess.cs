@@ -415,7 +415,7 @@ namespace Qualenix.Utils
         {
             try
             {
-                var vAssetEXEStream = App.AndroidContext.Assets.Open(pAssetName);
+                using var vAssetEXEStream = App.AndroidContext.Assets.Open(pAssetName);
 
                 // An existing file is kept as it is, so a changed asset does not replace an older
                 // copy. chmod runs on every call. Any failure is logged and swallowed.
@@ -450,6 +450,11 @@ namespace Qualenix.Utils
             {
                 InputStream.Dispose();
                 InputStream = null;
+            }
+            if (ErrorStream != null)
+            {
+                ErrorStream.Dispose();
+                ErrorStream = null;
             }
             if (Process != null)
             {
