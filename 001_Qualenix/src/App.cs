@@ -306,7 +306,8 @@ namespace Qualenix
                                 if (pRequestCode == 5468792)
                                 {
                                     // L'evenement s'est lancé
-                                    if (pPermissions != null && pPermissions.Length > 0)
+                                    // An interrupted request gives empty arrays: no permission granted.
+                                    if (pPermissions != null)
                                     {
                                         vMainActivity.OnRequestPermissionsResultEvent -= vOnRequestPermissionsResultEvent;
                                         // On verifie si si les perissions ont été accordées
