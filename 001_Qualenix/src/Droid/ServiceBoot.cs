@@ -73,7 +73,7 @@ namespace Qualenix.Droid
                                     launchIntent.AddFlags(ActivityFlags.NewTask);
                                     launchIntent.AddFlags(ActivityFlags.ReorderToFront);
                                     Android.OS.Bundle vBundle = new Android.OS.Bundle();
-                                    vBundle.PutBoolean("BootStart", true);
+                                    launchIntent.PutExtra("BootStart", true);
                                     if (Settings.IsStartServerAtLaunch)
                                     {
                                         SMBPage.IsStartServerAtLaunch = true;
