@@ -103,7 +103,7 @@ namespace Qualenix.Droid
                                             if(SMBAppService.Current == null || !SMBAppService.IsStarted)
                                             {
                                                 SMBViewModel.SMBServerArgs vSMBArguments = SMBViewModel.GetSMBArguments();
-                                                if(vSMBArguments != null)
+                                                if(vSMBArguments != null && vSMBPage != null)
                                                 {
                                                     Log.Info(TAG, $"Starting Service");
                                                     vSMBPage.StartService(vSMBArguments);
@@ -173,6 +173,10 @@ namespace Qualenix.Droid
                                             }
                                         }
                                     }
+                                }
+                                else
+                                {
+                                    Log.Info(TAG, $"EX-WhiteList:{pTask.Exception}");
                                 }
                             });
                         }
