@@ -296,9 +296,8 @@ namespace Qualenix.Utils
                 OutputStream.Write($"{pCommand}\n");
                 OutputStream.Flush();
 
-                // Checked right after the write, without waiting. A command fails here only if
-                // stderr already holds data at this instant. Stderr that arrives later is drained
-                // at the start of the next call.
+                // Checked right after the write, without waiting. Stderr that arrives later is read
+                // below up to the marker, which is echoed to stderr too.
                 if (ErrorStream.Ready())
                 {
                     bool vbIsDdCommand = pCommand.StartsWith("dd ") || pCommand.StartsWith($"{BusyBoxEXEPathDirDst} dd ");
@@ -336,7 +335,7 @@ namespace Qualenix.Utils
                      * In the first are written commands, and after it there will be written END OF SCRIPT mark. Just StreamInput will be read.
                      * If any command need to read DataIn stream, use "IsReadNeedAfter"
                      */ 
-                    OutputStream.Write($"echo '{CST_EndOfScript}'\n");
+                    OutputStream.Write($"echo '{CST_EndOfScript}'; echo '{CST_EndOfScript}' >&2\n");
                     OutputStream.Flush();
 
                     string vReadLine;
@@ -347,6 +346,11 @@ namespace Qualenix.Utils
                             break;
                         }
                         vRet.DataOut.Add(vReadLine);
+                    }
+                    while (null != (vReadLine = ErrorStream.ReadLine()) && !vReadLine.Contains(CST_EndOfScript))
+                    {
+                        vRet.IsError = true;
+                        vRet.ErrorMessage = vRet.ErrorMessage == null ? vReadLine : vRet.ErrorMessage + "\r\n" + vReadLine;
                     }
                 }
             }
@@ -411,7 +415,7 @@ namespace Qualenix.Utils
         {
             try
             {
-                var vAssetEXEStream = App.AndroidContext.Assets.Open(pAssetName);
+                using var vAssetEXEStream = App.AndroidContext.Assets.Open(pAssetName);
 
                 // An existing file is kept as it is, so a changed asset does not replace an older
                 // copy. chmod runs on every call. Any failure is logged and swallowed.
@@ -446,6 +450,11 @@ namespace Qualenix.Utils
             {
                 InputStream.Dispose();
                 InputStream = null;
+            }
+            if (ErrorStream != null)
+            {
+                ErrorStream.Dispose();
+                ErrorStream = null;
             }
             if (Process != null)
             {
@@ -673,8 +682,8 @@ namespace Qualenix.Utils
                     foreach (var vOneRoute in pPrivilegedPortsRouting)
                     {
                         var vTypeProtocol = vOneRoute.IsTcp ? "tcp" : "udp";
-                        //Line using beginning-end modifiers: rule number, protocol and privileged port
-                        MatchCollection vMatches = Regex.Matches(vLogPreRoutings, $"^(\\d+).+?{vTypeProtocol}.+?:{vOneRoute.PrivilegedPort}", RegexOptions.Multiline);
+                        //Line using beginning-end modifiers: rule number, protocol and privileged port (whole, so 21 does not match 2121)
+                        MatchCollection vMatches = Regex.Matches(vLogPreRoutings, $"^(\\d+).+?{vTypeProtocol}.+?:{vOneRoute.PrivilegedPort}\\b", RegexOptions.Multiline);
                         if (vMatches.Count > 0)
                         {
                             foreach (Match vOneMatch in vMatches)
@@ -686,7 +695,7 @@ namespace Qualenix.Utils
 
                     // Descending order for the same renumbering reason as in
                     // RemoveRoutesByComment.
-                    foreach (int vRuleNumber in RuleNumbersToRemove.OrderByDescending(a => a))
+                    foreach (int vRuleNumber in RuleNumbersToRemove.Distinct().OrderByDescending(a => a))
                     {
                         RemoveRoutesByLineNumber(vRuleNumber);
                     }
