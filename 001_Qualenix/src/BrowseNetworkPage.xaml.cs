@@ -370,17 +370,25 @@ namespace Qualenix
 
         private async void BtnConnect_Clicked(object sender, EventArgs e)
         {
-            gridLoginOverlay.IsVisible = false;
+            try
+            {
+                gridLoginOverlay.IsVisible = false;
 
-            await System.Threading.Tasks.Task.Delay(500);
+                await System.Threading.Tasks.Task.Delay(500);
 
-            m_SMBCredential.Login = txtLogin.Text;
-            m_SMBCredential.Password = txtPassword.Text;
-            m_SMBCredential.TCPPort = string.IsNullOrWhiteSpace(txtPortSMB445.Text) ? 0 : Convert.ToInt32(txtPortSMB445.Text);
+                m_SMBCredential.Login = txtLogin.Text;
+                m_SMBCredential.Password = txtPassword.Text;
+                m_SMBCredential.TCPPort = string.IsNullOrWhiteSpace(txtPortSMB445.Text) ? 0 : Convert.ToInt32(txtPortSMB445.Text);
 
-            MessagingCenter.Send(this, "UpdateItem", m_SMBCredential);
+                MessagingCenter.Send(this, "UpdateItem", m_SMBCredential);
 
-            viewModel.LoadItemsCommand.Execute(null);
+                viewModel.LoadItemsCommand.Execute(null);
+            }
+            catch (Exception ex)
+            {
+                MyDebug.WriteLine(ex);
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.ToString(), LocalizedStrings.Instance["OK"]);
+            }
         }
 
         private void TbiRefresh_Clicked(object sender, EventArgs e)

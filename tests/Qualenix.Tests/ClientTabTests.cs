@@ -263,6 +263,12 @@ namespace Qualenix.Tests
                 var vOverlay = Field<Grid>(vRoot, "gridLoginOverlay");
                 await vPhone.WaitFor(() => vOverlay.IsVisible);
                 Assert.Equal("STATUS_LOGON_FAILURE", await vPhone.WaitFor(() => ((BaseViewModel)vRoot.BindingContext).ErrorMessage));
+                // A port that isn't a number is reported; the overlay comes back on the next refresh.
+                await vPhone.Ui(() => Field<MyEntryCell>(vRoot, "txtPortSMB445").Text = "14x5");
+                await vPhone.Click(All(vOverlay).OfType<Button>().Last());
+                await vPhone.WaitFor(() => Host.Lines.Any(a => a.StartsWith("Alert: Error | System.FormatException")));
+                await vPhone.Click(Field<ToolbarItem>(vRoot, "tbiRefresh"));
+                await vPhone.WaitFor(() => vOverlay.IsVisible);
                 await vPhone.Ui(() => Field<PasswordCell>(vRoot, "txtPassword").Text = "secret");
                 await vPhone.Click(All(vOverlay).OfType<Button>().Last());
 
