@@ -260,7 +260,7 @@ namespace Qualenix
             try
             {
                 if (mCurrentRenameFile != null && !string.IsNullOrWhiteSpace(txtFileName.Text) &&
-                    string.Compare(mCurrentRenameFile.Name, txtFileName.Text, true) != 0)
+                    string.Compare(mCurrentRenameFile.Name, txtFileName.Text, false) != 0)
                 {
                     await viewModel.Rename(mCurrentRenameFile, txtFileName.Text);
                 }

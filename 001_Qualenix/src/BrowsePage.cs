@@ -212,7 +212,7 @@ namespace Qualenix
         {
             try
             {
-                if (mCurrentRenameFile != null && string.Compare(mCurrentRenameFile.Name, txtFileName.Text, true) != 0)
+                if (mCurrentRenameFile != null && string.Compare(mCurrentRenameFile.Name, txtFileName.Text, false) != 0)
                     await viewModel.Rename(mCurrentRenameFile, txtFileName.Text);
 
                 gridRenameOverlay.IsVisible = false;
