@@ -38,6 +38,11 @@ namespace Qualenix
 
             MessagingCenter.Subscribe<BrowseNetworkViewModel, NTStatus>(this, "LoginFailure", (obj, pErrorNTStatus) =>
             {
+                if (obj != viewModel)
+                {
+                    return;
+                }
+
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     gridLoginOverlay.IsVisible = true;
@@ -109,6 +114,7 @@ namespace Qualenix
             catch(Exception ex)
             {
                 MyDebug.WriteLine("EXvfvdf54v:{0}", ex);
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.ToString(), LocalizedStrings.Instance["OK"]);
             }
         }
 
