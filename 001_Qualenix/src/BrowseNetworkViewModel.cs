@@ -105,16 +105,24 @@ namespace Qualenix
             {
                 await vSMBClient.Connect(vPreferredIP.IPAddressV4, vBroadcastIP, Settings.DeviceName, mSMBCredential);
 
-                String vFullPath = pFileSystemEntry.FullName;
-                String[] vPaths = vFullPath.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-                if (vPaths.Length != 0)
+                try
                 {
-                    String vTreeName = vPaths[0];
-                    ISMBFileStore vISMBFileStore = await vSMBClient.TreeConnectAsync(vTreeName);
+                    String vFullPath = pFileSystemEntry.FullName;
+                    String[] vPaths = vFullPath.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (vPaths.Length != 0)
+                    {
+                        String vTreeName = vPaths[0];
+                        ISMBFileStore vISMBFileStore = await vSMBClient.TreeConnectAsync(vTreeName);
 
-                    String vShortPath = String.Join(@"\", vPaths.Skip(1));
+                        String vShortPath = String.Join(@"\", vPaths.Skip(1));
 
-                    vStream = await vSMBClient.OpenFileStream(vSMBClient, true, vISMBFileStore, true, vShortPath);
+                        vStream = await vSMBClient.OpenFileStream(vSMBClient, true, vISMBFileStore, true, vShortPath);
+                    }
+                }
+                catch (Exception)
+                {
+                    await vSMBClient.DisconnectAsync();
+                    throw;
                 }
             }
 
@@ -184,17 +192,14 @@ namespace Qualenix
 
         private async Task ExecuteLoadItemsCommand(int pIdRequest = 0)
         {
-            Task.Run(async () =>
+            await Task.Run(async () =>
             {
                 if (IsBusy)
                 {
                     return;
                 }
 
-                Device.BeginInvokeOnMainThread(() =>
-                {
-                    IsBusy = true;
-                });
+                IsBusy = true;
 
                 try
                 {
