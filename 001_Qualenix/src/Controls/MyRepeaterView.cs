@@ -17,7 +17,8 @@ namespace Qualenix.Controls
 			returnType: typeof(DataTemplate), 
 			declaringType: typeof(MyRepeaterView), 
 			defaultValue: default(DataTemplate), 
-			defaultBindingMode: BindingMode.OneWay);
+			defaultBindingMode: BindingMode.OneWay,
+			propertyChanged: (bindable, oldValue, newValue) => ItemsChanged (bindable, ((MyRepeaterView)bindable).ItemsSource, ((MyRepeaterView)bindable).ItemsSource));
 
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create (
 			"ItemsSource", 
@@ -71,11 +72,11 @@ namespace Qualenix.Controls
 			if (oldValue != null && oldValue is INotifyCollectionChanged) {
 				((INotifyCollectionChanged)oldValue).CollectionChanged -= vMe.RepeaterView_CollectionChanged;
 			}
-			// Every new source rebuilds the children from scratch. A null source leaves no
-			// children and no subscription.
+			// Every new source or template rebuilds the children from scratch. A null source or
+			// template leaves no children and no subscription.
 			vMe.Children.Clear();
 			ICollection vNewValues = (ICollection)newValue;
-			if (vNewValues == null) {
+			if (vNewValues == null || vMe.ItemTemplate == null) {
 				return;
 			}
 			
@@ -95,17 +96,18 @@ namespace Qualenix.Controls
 			switch (e.Action) {
 			case NotifyCollectionChangedAction.Add:
 				if (e.NewItems != null) {
+					int vIndex = e.NewStartingIndex < 0 ? this.Children.Count : e.NewStartingIndex;
 					foreach (var item in e.NewItems) {
-						this.Children.Add (ViewFor (item));
+						this.Children.Insert (vIndex++, ViewFor (item));
 					}
 				}
 				break;
 			case NotifyCollectionChangedAction.Remove:
 				if (e.OldItems != null) {
 					foreach (object vItem in e.OldItems) {
-						// Views are matched to items by the BindingContext reference, so each
-						// removed occurrence takes out the first view bound to that item.
-						View vViewChild = this.Children.FirstOrDefault (a => a.BindingContext == vItem);
+						// Views are matched to items by Equals on the BindingContext, so each
+						// removed occurrence takes out the first view bound to an equal item.
+						View vViewChild = this.Children.FirstOrDefault (a => Equals (a.BindingContext, vItem));
 						if (vViewChild != null) {
 							this.Children.Remove (vViewChild);
 						}
