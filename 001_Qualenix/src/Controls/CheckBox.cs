@@ -35,9 +35,8 @@ namespace Qualenix.Controls
                 VerticalOptions = LayoutOptions.CenterAndExpand,
             };
 
-            // With no Source, this binding reads IsChecked from the inherited binding context, not
-            // from this control's IsCheckedProperty.
-            image.SetBinding(IsVisibleProperty, new Binding("IsChecked", BindingMode.OneWay));
+            // The mark shows this control's own IsChecked.
+            image.SetBinding(IsVisibleProperty, new Binding("IsChecked", BindingMode.OneWay, source: this));
             Children.Add(image);
         }
     }

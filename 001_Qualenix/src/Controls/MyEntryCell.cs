@@ -7,7 +7,7 @@ namespace Qualenix.Controls
         /// <summary>
         /// Color.Default leaves the platform's entry colours unchanged.
         /// </summary>
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create("TextColor", typeof(Color), typeof(MySwitchCell), Color.Default);
+        public static readonly BindableProperty TextColorProperty = BindableProperty.Create("TextColor", typeof(Color), typeof(MyEntryCell), Color.Default);
         public Color TextColor
         {
             get { return (Color)GetValue(TextColorProperty); }
