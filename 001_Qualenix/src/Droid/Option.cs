@@ -65,6 +65,7 @@ namespace Qualenix.Droid
 
             public Some(T value) {
                 this.value = value;
+                this.Add(value);
             }
 
             public override T get() {
