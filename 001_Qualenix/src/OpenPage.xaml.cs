@@ -160,6 +160,10 @@ namespace Qualenix
                             catch (Exception ex)
                             {
                                 MyDebug.WriteLine("EX-vdfbgf25:{0}", ex);
+                                Device.BeginInvokeOnMainThread(async () =>
+                                {
+                                    await DisplayAlert(Qualenix.Strings.LocalizedStrings.Instance["ERROR"], ex.ToString(), Qualenix.Strings.LocalizedStrings.Instance["OK"]);
+                                });
                             }
                             finally
                             {

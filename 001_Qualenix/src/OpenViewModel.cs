@@ -30,7 +30,7 @@ namespace Qualenix
         {
             get
             {
-                if (IsVideo && FileSystemEntry != null)
+                if (FileSystemEntry != null && IsVideo)
                 {
                     return FileSystemEntry.FullName;
                 }
@@ -226,7 +226,7 @@ namespace Qualenix
                             intent.SetData(vAndroidUri);
                         }
                         intent.SetFlags(ActivityFlags.NoHistory);
-                        intent.SetFlags(ActivityFlags.GrantReadUriPermission);
+                        intent.AddFlags(ActivityFlags.GrantReadUriPermission);
 
                         Intent vIntentChooser = Intent.CreateChooser(intent, "Open");
 
