@@ -38,6 +38,11 @@ namespace Qualenix
 
             MessagingCenter.Subscribe<BrowseNetworkViewModel, NTStatus>(this, "LoginFailure", (obj, pErrorNTStatus) =>
             {
+                if (obj != viewModel)
+                {
+                    return;
+                }
+
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     gridLoginOverlay.IsVisible = true;
@@ -109,6 +114,7 @@ namespace Qualenix
             catch(Exception ex)
             {
                 MyDebug.WriteLine("EXvfvdf54v:{0}", ex);
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.ToString(), LocalizedStrings.Instance["OK"]);
             }
         }
 
@@ -260,7 +266,7 @@ namespace Qualenix
             try
             {
                 if (mCurrentRenameFile != null && !string.IsNullOrWhiteSpace(txtFileName.Text) &&
-                    string.Compare(mCurrentRenameFile.Name, txtFileName.Text, true) != 0)
+                    string.Compare(mCurrentRenameFile.Name, txtFileName.Text, false) != 0)
                 {
                     await viewModel.Rename(mCurrentRenameFile, txtFileName.Text);
                 }
@@ -370,17 +376,25 @@ namespace Qualenix
 
         private async void BtnConnect_Clicked(object sender, EventArgs e)
         {
-            gridLoginOverlay.IsVisible = false;
+            try
+            {
+                gridLoginOverlay.IsVisible = false;
 
-            await System.Threading.Tasks.Task.Delay(500);
+                await System.Threading.Tasks.Task.Delay(500);
 
-            m_SMBCredential.Login = txtLogin.Text;
-            m_SMBCredential.Password = txtPassword.Text;
-            m_SMBCredential.TCPPort = string.IsNullOrWhiteSpace(txtPortSMB445.Text) ? 0 : Convert.ToInt32(txtPortSMB445.Text);
+                m_SMBCredential.Login = txtLogin.Text;
+                m_SMBCredential.Password = txtPassword.Text;
+                m_SMBCredential.TCPPort = string.IsNullOrWhiteSpace(txtPortSMB445.Text) ? 0 : Convert.ToInt32(txtPortSMB445.Text);
 
-            MessagingCenter.Send(this, "UpdateItem", m_SMBCredential);
+                MessagingCenter.Send(this, "UpdateItem", m_SMBCredential);
 
-            viewModel.LoadItemsCommand.Execute(null);
+                viewModel.LoadItemsCommand.Execute(null);
+            }
+            catch (Exception ex)
+            {
+                MyDebug.WriteLine(ex);
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.ToString(), LocalizedStrings.Instance["OK"]);
+            }
         }
 
         private void TbiRefresh_Clicked(object sender, EventArgs e)
