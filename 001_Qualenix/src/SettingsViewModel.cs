@@ -245,6 +245,7 @@ namespace Qualenix
             catch (Exception ex)
             {
                 MyDebug.WriteLine("EX-vfd12vdf25:{0}", ex);
+                Device.BeginInvokeOnMainThread(async () => await mPage.DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.Message, LocalizedStrings.Instance["OK"]));
             }
         }
 
@@ -279,6 +280,7 @@ namespace Qualenix
             catch (Exception ex)
             {
                 MyDebug.WriteLine("EX-vfd82vdf25:{0}", ex);
+                Device.BeginInvokeOnMainThread(async () => await mPage.DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.Message, LocalizedStrings.Instance["OK"]));
             }
 
         }
