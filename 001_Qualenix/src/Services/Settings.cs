@@ -523,7 +523,7 @@ namespace Qualenix.Services
         {
             get
             {
-                string result = GetDefaultLanguageCodeISO();
+                string result = null;
                 if (DicoSettings.ContainsKey(SETTINGS_LAST_VERSION_INSTALLED))
                 {
                     result = (string)DicoSettings[SETTINGS_LAST_VERSION_INSTALLED];
