@@ -129,6 +129,7 @@ namespace Qualenix
             catch (Exception ex)
             {
                 LibUtils.MyDebug.WriteLine($@"EX-{ex}");
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.Message, LocalizedStrings.Instance["OK"]);
             }
         }
 

@@ -159,6 +159,7 @@ namespace Qualenix
             catch (Exception ex)
             {
                 MyDebug.WriteLine(String.Format("EX-{0}",ex));
+                await DisplayAlert(LocalizedStrings.Instance["ERROR"], ex.Message, LocalizedStrings.Instance["OK"]);
             }
         }
 
