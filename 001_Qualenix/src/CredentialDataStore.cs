@@ -110,6 +110,7 @@ namespace Qualenix
 					string vTmp = m_Items.XmlSerializeToString();
 					Application.Current.Properties[KEY_CLIENTS_SETTINGS] = vTmp;
 					await Application.Current.SavePropertiesAsync();
+					vRet = true;
 				}
 			}
 			catch (Exception ex)

@@ -244,7 +244,7 @@ namespace Qualenix
         /// <summary>
         /// Builds a new instance of the Sharing items.
         /// </summary>
-        private SharingDataStore() { Load().ContinueWith(a => { try { m_Items = a.Result; } catch (Exception) { } }); }
+        private SharingDataStore() { Load().ContinueWith(a => { try { m_Items = a.Result; } catch (Exception) { } }, TaskContinuationOptions.ExecuteSynchronously); }
 
         #endregion
 
@@ -259,8 +259,8 @@ namespace Qualenix
         {
             get
             {
-                // The instance is created on first use. Its items are loaded asynchronously, so
-                // they may not be ready right after this returns.
+                // The instance is created on first use. Its items are loaded as it is built (Load
+                // finishes at once), so they are ready when this returns.
                 if (_current == null)
                     _current = new SharingDataStore();
 
@@ -345,8 +345,8 @@ namespace Qualenix
         }
 
         /// <summary>
-        /// Null until the background load started by the constructor completes. Save skips writing
-        /// while it is null.
+        /// Set by the load the constructor starts; null only if that load failed. Save skips
+        /// writing while it is null.
         /// </summary>
         SharingCollection m_Items;
 
@@ -373,6 +373,7 @@ namespace Qualenix
                     Application.Current.Properties[KEY_SHARINGS_SETTINGS] = vSerialized;
                     /// Saves the shares.
                     await Application.Current.SavePropertiesAsync();
+                    vRet = true;
                 }
             }
             catch (Exception exSS) { MyDebug.WriteLine(string.Format("EXSS-{0}", exSS)); }
@@ -384,9 +385,7 @@ namespace Qualenix
         {
             /// Don't start the shares from here, we will have problems since this will load the shares again with the old data.
             m_Items.Add(item);
-            await Save();
-
-            return true;
+            return await Save();
         }
 
         public async Task<bool> UpdateItemAsync(Sharing item)
@@ -396,9 +395,7 @@ namespace Qualenix
             // The updated item is re-added at the end, so its position in the list changes.
             m_Items.Remove(oldItem);
             m_Items.Add(item);
-            await Save();
-
-            return true;
+            return await Save();
         }
 
         public async Task<bool> DeleteItemAsync(Guid pId)
@@ -406,12 +403,11 @@ namespace Qualenix
             var _item = m_Items.Where((Sharing arg) => arg.ID.Equals(pId)).FirstOrDefault();
             var vToken = _item?.Path;
 
-            await _item.Delete();
+            if (_item != null)
+                await _item.Delete();
 
             m_Items.Remove(_item);
-            await Save();
-
-            return true;
+            return await Save();
         }
 
         public Task<Sharing> GetItemAsync(Guid pID)

@@ -132,6 +132,7 @@ namespace Qualenix
                     var lxmlSerializedToString = m_Items.XmlSerializeToString();
                     Application.Current.Properties[KEY_USERS_SETTINGS] = lxmlSerializedToString;
                     await Application.Current.SavePropertiesAsync();
+                    vRet = true;
                 }
             }
             catch (Exception lEx)
