@@ -86,6 +86,8 @@ namespace Qualenix
                 return;
             }
 
+            IsBusy = true;
+
             try
             {
                 ErrorMessage = null;
@@ -192,7 +194,16 @@ namespace Qualenix
                         {
                             SMBClient.EnumNetworkDevices(vPreferredIP.IPAddressV4, vAddressBroadcast, iPort, TimeSpan.FromMilliseconds(4000), vOnEnumMessage);
                         }
-                    });
+                    }).ContinueWith(pTask => Device.BeginInvokeOnMainThread(() =>
+                    {
+                        MyDebug.WriteLine(pTask.Exception);
+                        ErrorMessage = pTask.Exception.InnerException.Message;
+                        IsBusy = false;
+                        if (pOnActionFinished != null)
+                        {
+                            pOnActionFinished();
+                        }
+                    }), TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
                 IsBusy = false;
@@ -201,6 +212,7 @@ namespace Qualenix
             {
                 MyDebug.WriteLine(ex);
                 ErrorMessage = ex.Message;
+                IsBusy = false;
                 if (pOnActionFinished != null)
                 {
                     pOnActionFinished();
