@@ -25,7 +25,7 @@ namespace Qualenix.Tests
 
         static IEnumerable<Element> All(Element pElement) => new[] { pElement }.Concat(((IElementController)pElement).LogicalChildren.SelectMany(All));
 
-        static T Field<T>(Page pPage, string pName) => (T)pPage.GetType().GetField(pName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pPage);
+        internal static T Field<T>(object pObject, string pName) => (T)pObject.GetType().GetField(pName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pObject);
 
         static ListView List(Page pPage) => All(pPage).OfType<ListView>().First();
 

@@ -226,7 +226,7 @@ namespace Qualenix.Tests
                 await Start(vPhone, vPage);
                 var vLines = LinesFromNow();
                 // Many connections come and go at once: the server tells of each from its own thread.
-                var vServer = (SMBLib.Server.SMBServer)typeof(SMBViewModel).GetField("m_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(vPage.BindingContext);
+                var vServer = ClientTabTests.Field<SMBLib.Server.SMBServer>(vPage.BindingContext, "m_server");
                 await Task.Run(() =>
                 {
                     for (int i = 0; i < 2000; i++)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Qualenix.Controls;
 using Qualenix.Services;
@@ -52,7 +51,7 @@ namespace Qualenix.Tests
 
                 // Many connections come and go at once: the server tells of each from its own thread.
                 int vFrom = AndroidStub.Host.Lines.Count;
-                var vServer = (SMBServer)typeof(TestViewModel).GetField("m_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vPage.BindingContext);
+                var vServer = ClientTabTests.Field<SMBServer>(vPage.BindingContext, "m_server");
                 await Task.Run(() =>
                 {
                     for (int i = 0; i < 2000; i++)
