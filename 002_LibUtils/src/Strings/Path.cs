@@ -37,14 +37,12 @@ namespace LibUtils.Strings
 
         public static string GetUrlWithoutFile(string pUrl)
         {
-            string res = Regex.Replace(pUrl, @"(.+/).+", "$1");
-            return res;
+            return Regex.Replace(pUrl, @"(.+/).+", "$1");
         }
 
         public static string GetFileFromUrl(string pUrl)
         {
-            string res = Regex.Replace(pUrl, @".+/(.+)", "$1");
-            return res;
+            return Regex.Replace(pUrl, @".+/(.+)", "$1");
         }
     }
 }
