@@ -51,26 +51,25 @@ namespace LibUtils.Threading
             }
 
             var task = m_semaphore.WaitAsync(pCancelToken);
-            var lockName = pNameLock;
             if (task.Status == TaskStatus.RanToCompletion)
             {
-                m_lockName = lockName;
-                if (!String.IsNullOrEmpty(lockName))
+                m_lockName = pNameLock;
+                if (!String.IsNullOrEmpty(pNameLock))
                 {
                     MyDebug.WriteLine(String.Format("+++++++++++++++++++++++++++++++++++++++++++"));
-                    MyDebug.WriteLine(String.Format("{{{{{{ AQUIRE LOCK : {0}", lockName));
+                    MyDebug.WriteLine(String.Format("{{{{{{ AQUIRE LOCK : {0}", pNameLock));
                 }
-                return Task.FromResult(new Releaser(this, lockName));
+                return Task.FromResult(new Releaser(this, pNameLock));
             }
 
-            return task.ContinueWith((t, _) => 
+            return task.ContinueWith((t, state) => 
             {
                 t.GetAwaiter().GetResult();
-                Releaser releaser = new Releaser(_ as AsyncLock, lockName);
-                if (!String.IsNullOrEmpty(lockName))
+                Releaser releaser = new Releaser(state as AsyncLock, pNameLock);
+                if (!String.IsNullOrEmpty(pNameLock))
                 {
                     MyDebug.WriteLine(String.Format("+++++++++++++++++++++++++++++++++++++++++++"));
-                    MyDebug.WriteLine(String.Format("{{{{{{ AQUIRE LOCK : {0}", lockName));
+                    MyDebug.WriteLine(String.Format("{{{{{{ AQUIRE LOCK : {0}", pNameLock));
                 }
                 return releaser;
             },
