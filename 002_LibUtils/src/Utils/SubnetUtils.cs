@@ -238,18 +238,18 @@ namespace LibUtils.Utils
         private static int NBITS = 32;
         private static long MAX_HOST = 0xFFFFFFFFL;
 
-        private void calculate(string mask)
+        private void calculate(string cidrNotation)
         {
             // The match is not anchored, so the first a.b.c.d/n found anywhere in the string is
             // used. The prefix regex allows up to three digits, and rangeCheck limits it to 0..32.
-            var CIDROptionalNotation = cidrPattern.Match(mask);
-            if (CIDROptionalNotation.Success)
+            var match = cidrPattern.Match(cidrNotation);
+            if (match.Success)
             {
-                address = matchAddress(CIDROptionalNotation);
+                address = matchAddress(match);
 
                 // Create a binary netmask from the number of bits specification /x
 
-                int cidrPart = rangeCheck(int.Parse(CIDROptionalNotation.Groups[5].Value), 0, NBITS);
+                int cidrPart = rangeCheck(int.Parse(match.Groups[5].Value), 0, NBITS);
                 for (int j = 0; j < cidrPart; ++j)
                 {
                     netmask |= (1 << (NBITS - j - 1));
@@ -259,17 +259,17 @@ namespace LibUtils.Utils
             }
             else
             {
-                throw new ArgumentException("Could not parse [" + mask + "]");
+                throw new ArgumentException("Could not parse [" + cidrNotation + "]");
             }
         }
 
         private int parseNetmask(string netmask)
         {
-            var mask = addressPattern.Match(netmask);
+            var match = addressPattern.Match(netmask);
 
-            if (mask.Success)
+            if (match.Success)
             {
-                return matchAddress(mask);
+                return matchAddress(match);
             }
             else
             {
