@@ -25,7 +25,7 @@ namespace SMBLib.DPWS
             mMimeType = pMimeType;
         }
 
-        internal override async Task 륍(MyHttpClient pRequest, MemoryStream pContent)
+        internal override async Task HandleRequestAsync(MyHttpClient pRequest, MemoryStream pContent)
         {
             this.mRequestCount++;
             int my = this.mRequestCount;
@@ -45,7 +45,7 @@ namespace SMBLib.DPWS
 
 
                 bool flag2 = false;
-                if (pRequest.륒().ContainsKey("Range"))
+                if (pRequest.HttpHeaders.ContainsKey("Range"))
                 {
                     flag2 = true;
                 }
@@ -70,7 +70,7 @@ namespace SMBLib.DPWS
 
                 if (flag2)
                 {
-                    Match match = Regex.Match((string)pRequest.륒()["Range"], "bytes=(?<start>\\d*)-?(?<stop>\\d*)");
+                    Match match = Regex.Match((string)pRequest.HttpHeaders["Range"], "bytes=(?<start>\\d*)-?(?<stop>\\d*)");
                     if (match.Success)
                     {
                         if (!string.IsNullOrEmpty(match.Groups["start"].Value))
@@ -96,9 +96,9 @@ namespace SMBLib.DPWS
                             throw new ArgumentException("bad range start is upper to length");
                         num2 = Math.Min(num2, tlong - 1L);
 
-                        await pRequest.륍(this.mMimeType, tlong, null, num, num2);
+                        await pRequest.WritePartialResponseHeader(this.mMimeType, tlong, null, num, num2);
 
-                        if (pRequest.릌() != "HEAD")
+                        if (pRequest.HttpMethod != "HEAD")
                         {
                             buffer = new byte[length];
                             long num4 = num2 + 1L - num;
@@ -118,7 +118,7 @@ namespace SMBLib.DPWS
                                     break;
                                 }
 
-                                await pRequest.륍(buffer, 0, num5);
+                                await pRequest.WriteBytes(buffer, 0, num5);
                                 offset += (long)num5;
                             }
 
@@ -127,7 +127,7 @@ namespace SMBLib.DPWS
                     }
                     else
                     {
-                        await pRequest.뤟();
+                        await pRequest.WriteFailure();
                     }
 
 
@@ -135,9 +135,9 @@ namespace SMBLib.DPWS
                 else
                 {
 
-                    await pRequest.륍(this.mMimeType, tlong, null);
+                    await pRequest.WriteResponseHeader(this.mMimeType, tlong, null);
 
-                    if (pRequest.릌() != "HEAD")
+                    if (pRequest.HttpMethod != "HEAD")
                     {
                         buffer = new byte[length];
                         while (num < tlong)
@@ -154,7 +154,7 @@ namespace SMBLib.DPWS
                             {
                                 break;
                             }
-                            await pRequest.륍(buffer, 0, num5);
+                            await pRequest.WriteBytes(buffer, 0, num5);
                             num += (long)num5;
                         }
                         buffer = null;

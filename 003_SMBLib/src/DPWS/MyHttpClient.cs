@@ -179,7 +179,7 @@ namespace SMBLib.DPWS
         // Processes HTTP GET and HEAD requests
         async public Task HandleGetRequest()
         {
-            await server.륍(this);
+            await server.HandleRequestAsync(this, null);
         }
 
         // Processes all other requests, reading the posted body first
@@ -212,17 +212,9 @@ namespace SMBLib.DPWS
                     }
                     ms.Seek(0, SeekOrigin.Begin);
                 }
-                await server.릌(this, ms);
+                await server.HandleRequestAsync(this, ms);
             }
         }
-
-        // The request as the servers' handlers read and answer it
-        internal IDictionary<object, object> 륒() { return HttpHeaders; }
-        internal string 릌() { return HttpMethod; }
-        internal Task 륍(string contentType, long contentLength, Dictionary<string, string> headers) { return WriteResponseHeader(contentType, contentLength, headers); }
-        internal Task 륍(string contentType, long totalLength, Dictionary<string, string> headers, long rangeStart, long rangeEnd) { return WritePartialResponseHeader(contentType, totalLength, headers, rangeStart, rangeEnd); }
-        internal Task 륍(byte[] buf, int o, int length) { return WriteBytes(buf, o, length); }
-        internal Task 뤟() { return WriteFailure(); }
 
         // Print a HTTP message line
         async public Task WriteLine(string l)

@@ -9,24 +9,14 @@ namespace SMBLib.DPWS
     /// </summary>
     public partial class MyHttpServer
     {
-        internal Task 륍(MyHttpClient pRequest)
+        internal virtual Task HandleRequestAsync(MyHttpClient pRequest, MemoryStream pContent)
         {
-            return 륍(pRequest, null);
-        }
-
-        internal Task 릌(MyHttpClient pRequest, MemoryStream pContent)
-        {
-            return 륍(pRequest, pContent);
-        }
-
-        internal virtual Task 륍(MyHttpClient pRequest, MemoryStream pContent)
-        {
-            return pRequest.뤟();
+            return pRequest.WriteFailure();
         }
 
         Task HandleRequestAsync(Internal.HttpProcessor pProcessor, MemoryStream pContent)
         {
-            return 륍(pProcessor.Client, pContent);
+            return HandleRequestAsync(pProcessor.Client, pContent);
         }
     }
 }
