@@ -28,36 +28,36 @@ namespace SMBLib.DPWS
         internal override async Task HandleRequestAsync(MyHttpClient pRequest, MemoryStream pContent)
         {
             this.mRequestCount++;
-            int my = this.mRequestCount;
-            MyDebug.WriteLine("#### START REQUEST : {0}", my);
+            int requestNumber = this.mRequestCount;
+            MyDebug.WriteLine("#### START REQUEST : {0}", requestNumber);
             try
             {
 
-                long num = 0;
-                long num2 = 0;
+                long start = 0;
+                long end = 0;
 
-                int length = 1048576;
+                int chunkSize = 1048576;
                 if (this.mStream is SMBStream &&
                 ((SMBStream)this.mStream).mClient != null)
                 {
-                    length = (int)((SMBStream)this.mStream).mClient.MaxReadSize;
+                    chunkSize = (int)((SMBStream)this.mStream).mClient.MaxReadSize;
                 }
 
 
-                bool flag2 = false;
+                bool isRange = false;
                 if (pRequest.HttpHeaders.ContainsKey("Range"))
                 {
-                    flag2 = true;
+                    isRange = true;
                 }
 
 
-                long tlong = 0L;
+                long streamLength = 0L;
 
                 using (await this.mLock.LockAsync("LOCK-LENGTH"))
                 {
                     try
                     {
-                        tlong = this.mStream.Length;
+                        streamLength = this.mStream.Length;
                             
                     }
                     catch (Exception)
@@ -68,58 +68,57 @@ namespace SMBLib.DPWS
 
                 byte[] buffer;
 
-                if (flag2)
+                if (isRange)
                 {
                     Match match = Regex.Match((string)pRequest.HttpHeaders["Range"], "bytes=(?<start>\\d*)-?(?<stop>\\d*)");
                     if (match.Success)
                     {
                         if (!string.IsNullOrEmpty(match.Groups["start"].Value))
                         {
-                            num = Convert.ToInt64(match.Groups["start"].Value);
+                            start = Convert.ToInt64(match.Groups["start"].Value);
                         }
                         if (!string.IsNullOrEmpty(match.Groups["stop"].Value))
                         {
-                            num2 = Convert.ToInt64(match.Groups["stop"].Value);
+                            end = Convert.ToInt64(match.Groups["stop"].Value);
                         }
                         else
                         {
-                            num2 = tlong - 1L;
+                            end = streamLength - 1L;
                         }
                         if (string.IsNullOrEmpty(match.Groups["start"].Value) && !string.IsNullOrEmpty(match.Groups["stop"].Value))
                         {
                             // bytes=-N asks for the last N bytes
-                            num = Math.Max(0L, tlong - num2);
-                            num2 = tlong - 1L;
+                            start = Math.Max(0L, streamLength - end);
+                            end = streamLength - 1L;
                         }
 
-                        if (num > tlong || num2 > tlong)
+                        if (start > streamLength || end > streamLength)
                             throw new ArgumentException("bad range start is upper to length");
-                        num2 = Math.Min(num2, tlong - 1L);
+                        end = Math.Min(end, streamLength - 1L);
 
-                        await pRequest.WritePartialResponseHeader(this.mMimeType, tlong, null, num, num2);
+                        await pRequest.WritePartialResponseHeader(this.mMimeType, streamLength, null, start, end);
 
                         if (pRequest.HttpMethod != "HEAD")
                         {
-                            buffer = new byte[length];
-                            long num4 = num2 + 1L - num;
+                            buffer = new byte[chunkSize];
+                            long rangeLength = end + 1L - start;
                             long offset = 0L;
-                            while (offset < num4)
+                            while (offset < rangeLength)
                             {
-                                long maxChunk = (long)length;
-                                long num3 = Math.Min(maxChunk, num4 - offset);
-                                int num5 = 0;
+                                long toRead = Math.Min(chunkSize, rangeLength - offset);
+                                int read = 0;
                                 using (await mLock.LockAsync("LOCK-B"))
                                 {
-                                        mStream.Position = num + offset;
-                                        num5 = mStream.Read(buffer, 0, (int)num3);
+                                        mStream.Position = start + offset;
+                                        read = mStream.Read(buffer, 0, (int)toRead);
                                 }
-                                if (num5 == 0)
+                                if (read == 0)
                                 {
                                     break;
                                 }
 
-                                await pRequest.WriteBytes(buffer, 0, num5);
-                                offset += (long)num5;
+                                await pRequest.WriteBytes(buffer, 0, read);
+                                offset += read;
                             }
 
                             buffer = null;
@@ -135,27 +134,26 @@ namespace SMBLib.DPWS
                 else
                 {
 
-                    await pRequest.WriteResponseHeader(this.mMimeType, tlong, null);
+                    await pRequest.WriteResponseHeader(this.mMimeType, streamLength, null);
 
                     if (pRequest.HttpMethod != "HEAD")
                     {
-                        buffer = new byte[length];
-                        while (num < tlong)
+                        buffer = new byte[chunkSize];
+                        while (start < streamLength)
                         {
-                            long maxChunk = (long)length;
-                            long num3 = Math.Min(maxChunk, tlong - num);
-                            int num5 = 0;
+                            long toRead = Math.Min(chunkSize, streamLength - start);
+                            int read = 0;
                             using (await mLock.LockAsync("LOCK-A"))
                             {
-                                mStream.Position = num;
-                                num5 = mStream.Read(buffer, 0, (int)num3);
+                                mStream.Position = start;
+                                read = mStream.Read(buffer, 0, (int)toRead);
                             }
-                            if (num5 == 0)
+                            if (read == 0)
                             {
                                 break;
                             }
-                            await pRequest.WriteBytes(buffer, 0, num5);
-                            num += (long)num5;
+                            await pRequest.WriteBytes(buffer, 0, read);
+                            start += read;
                         }
                         buffer = null;
                     }
@@ -166,7 +164,7 @@ namespace SMBLib.DPWS
                 MyDebug.WriteLine("EX-vdf5641vdf5:{0}", ex);
             }
 
-            MyDebug.WriteLine("#### END REQUEST : {0}", my);
+            MyDebug.WriteLine("#### END REQUEST : {0}", requestNumber);
 
 
         }
