@@ -130,7 +130,6 @@ namespace SMBLib.DPWS
         // Reads the request line and the headers until an empty line is received
         async private Task ReadHeaders(Stream stream)
         {
-            new StringBuilder();
             string readline = null;
             var first = false;
 

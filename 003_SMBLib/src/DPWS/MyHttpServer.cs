@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 namespace SMBLib.DPWS
@@ -56,7 +55,6 @@ namespace SMBLib.DPWS
             {
                 _listener = new Internal.AsyncTcpListener(_address, _port);
                 _listener.ClientAccepted += this.OnClientAccepted;
-                var port = ((System.Net.IPEndPoint)(_listener.LocalEndpoint)).Port.ToString();
                 _listener.StartListening();
                 result = true;
             }
@@ -72,9 +70,7 @@ namespace SMBLib.DPWS
             {
                 using (var processor = new Internal.HttpProcessor(client, this))
                 {
-                    var stopwatch = Stopwatch.StartNew();
                     await Task.Run(new Func<Task>(processor.ProcessAsync));
-                    var elapsed = stopwatch.ElapsedMilliseconds;
                 }
             }
             catch (System.Exception ex)
