@@ -208,15 +208,15 @@ namespace Qualenix.FileEntries
             }
             else
             {
-                var juce = GetDocumentFile(path);
-                if (juce != null)
+                var vDocumentFile = GetDocumentFile(path);
+                if (vDocumentFile != null)
                 {
-                    ExtraValues vValues = GetFileExtraValue(App.AndroidContext, juce.Uri);
-                    bool vIsDirectory = false, vIsArchive = false, vIsReadOnly = false, Ish = false;
+                    ExtraValues vValues = GetFileExtraValue(App.AndroidContext, vDocumentFile.Uri);
+                    bool vIsDirectory = false, vIsArchive = false, vIsReadOnly = false, vIsHidden = false;
                     ulong vSize = 0;
                     string name = null;
                     DateTime vCreated = Extends.First1970, vUpdated = Extends.First1970, vDeleted = Extends.First1970;
-                    string vKey = juce.Uri.ToString();
+                    string vKey = vDocumentFile.Uri.ToString();
                     if (vValues != null)
                     {
                         name = vValues.DisplayName;
@@ -227,14 +227,14 @@ namespace Qualenix.FileEntries
                     }
                     else
                     {
-                        name = juce.Name;
-                        vIsDirectory = juce.IsDirectory;
-                        vIsReadOnly = !juce.CanWrite();
-                        vSize = Convert.ToUInt64(juce.Length());
-                        vUpdated = Extends.First1970.AddMilliseconds(juce.LastModified());
+                        name = vDocumentFile.Name;
+                        vIsDirectory = vDocumentFile.IsDirectory;
+                        vIsReadOnly = !vDocumentFile.CanWrite();
+                        vSize = Convert.ToUInt64(vDocumentFile.Length());
+                        vUpdated = Extends.First1970.AddMilliseconds(vDocumentFile.LastModified());
                     }
                     entry = new FileSystemEntry(vKey, name, vIsDirectory, vSize, vCreated, vUpdated, vDeleted
-                                                   , Ish, vIsReadOnly, vIsArchive, juce);
+                                                   , vIsHidden, vIsReadOnly, vIsArchive, vDocumentFile);
                 }
             }
             MyDebug.WriteLine("</StorageAccessFrameworkSystem:GetEntrySync {0}> {1}", path, entry != null);
@@ -458,23 +458,23 @@ namespace Qualenix.FileEntries
             try
             {
                 ContentResolver vResolver = context.ContentResolver;
-                ICursor vCooseur = null;
+                ICursor vCursor = null;
                 try
                 {
-                    vCooseur = vResolver.Query(self, new[] { Document.ColumnDocumentId, Document.ColumnDisplayName, Document.ColumnLastModified, Document.ColumnSize, Document.ColumnFlags, Document.ColumnMimeType }, null, null, null);
-                    while (vCooseur.MoveToNext())
+                    vCursor = vResolver.Query(self, new[] { Document.ColumnDocumentId, Document.ColumnDisplayName, Document.ColumnLastModified, Document.ColumnSize, Document.ColumnFlags, Document.ColumnMimeType }, null, null, null);
+                    while (vCursor.MoveToNext())
                     {
-                        string vDocumentId = vCooseur.GetString(0);
+                        string vDocumentId = vCursor.GetString(0);
                         var vFileUri = DocumentsContract.BuildDocumentUriUsingTree(self, vDocumentId);
                         result = new ExtraValues
                         {
                             DocumentId = vDocumentId,
                             DocumentUri = vFileUri.ToString(),
-                            DisplayName = vCooseur.GetString(1),
-                            LastModified = vCooseur.GetLong(2),
-                            Size = Convert.ToUInt64(vCooseur.GetLong(3)),
-                            Flags = (DocumentContractFlags)vCooseur.GetInt(4),
-                            MimeType = vCooseur.GetString(5)
+                            DisplayName = vCursor.GetString(1),
+                            LastModified = vCursor.GetLong(2),
+                            Size = Convert.ToUInt64(vCursor.GetLong(3)),
+                            Flags = (DocumentContractFlags)vCursor.GetInt(4),
+                            MimeType = vCursor.GetString(5)
                         };
                         break;
                     }
@@ -485,11 +485,11 @@ namespace Qualenix.FileEntries
                 }
                 finally
                 {
-                    if (vCooseur != null)
+                    if (vCursor != null)
                     {
                         try
                         {
-                            vCooseur.Close();
+                            vCursor.Close();
                         }
                         catch (Java.Lang.RuntimeException e)
                         {
@@ -639,10 +639,10 @@ namespace Qualenix.FileEntries
                     {
                         var vDocID = DocumentsContract.GetDocumentId(vSubFolder.Uri);
                         var vExtraValue = vExtraValues.FirstOrDefault(a => a.DocumentId == vDocID);
-                        string lala = vExtraValue != null ? vExtraValue.DisplayName : vSubFolder.Name;
-                        var vSubSrc = PathCombine(src, lala);
+                        string vName = vExtraValue != null ? vExtraValue.DisplayName : vSubFolder.Name;
+                        var vSubSrc = PathCombine(src, vName);
 
-                        await MoveFolderAsync(vSubSrc, PathCombine(dst, lala));
+                        await MoveFolderAsync(vSubSrc, PathCombine(dst, vName));
                         vSubFolder.Delete();
                         RemoveFromCacheKeyAndDescendants(vSubSrc);
                     }
@@ -652,10 +652,10 @@ namespace Qualenix.FileEntries
                     {
                         var vDocID = DocumentsContract.GetDocumentId(vSubFolder.Uri);
                         var vExtraValue = vExtraValues.FirstOrDefault(a => string.Compare(a.DocumentId, vDocID, true) == 0);
-                        var lala = vExtraValue != null ? vExtraValue.DisplayName : vSubFolder.Name;
-                        string vSubSrc = PathCombine(src, lala);
+                        var vName = vExtraValue != null ? vExtraValue.DisplayName : vSubFolder.Name;
+                        string vSubSrc = PathCombine(src, vName);
 
-                        await CopyFileToDest(vSubSrc, PathCombine(dst, lala));
+                        await CopyFileToDest(vSubSrc, PathCombine(dst, vName));
                         vSubFolder.Delete();
                         RemoveFromCacheKeyAndDescendants(vSubSrc);
                     }
@@ -702,23 +702,23 @@ namespace Qualenix.FileEntries
             }
             else
             {
-                var juce = GetDocumentFile(path);
-                if (juce == null && (mode == FileMode.Create || mode == FileMode.OpenOrCreate || mode == FileMode.CreateNew))
+                var vDocumentFile = GetDocumentFile(path);
+                if (vDocumentFile == null && (mode == FileMode.Create || mode == FileMode.OpenOrCreate || mode == FileMode.CreateNew))
                 {
                     var entry = await CreateFile(path);
                     if (entry != null)
                     {
-                        juce = GetDocumentFile(path);
+                        vDocumentFile = GetDocumentFile(path);
                     }
                 }
-                else if (juce != null)
+                else if (vDocumentFile != null)
                 {
-                    if (juce != null && mode == FileMode.CreateNew)
+                    if (vDocumentFile != null && mode == FileMode.CreateNew)
                     {
-                        juce = null;
+                        vDocumentFile = null;
                     }
                 }
-                if (juce != null)
+                if (vDocumentFile != null)
                 {
                     string vKeyCache = string.Format("{0}-{1}-{2}", mode, access, path);
                     vStreamResult = GetStreamByKey(path, access);
@@ -735,19 +735,19 @@ namespace Qualenix.FileEntries
                         // Seek requires full support; otherwise you'll get an ArgumentException "bad seek".
                         if (access == FileAccess.ReadWrite)
                         {
-                            var vInputStream = resolver.OpenInputStream(juce.Uri);
-                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, mode == FileMode.Create ? "rwt" : "rw");
-                            vStreamResult = new BothStream(this, vInputStream, vOutputStream, juce);
+                            var vInputStream = resolver.OpenInputStream(vDocumentFile.Uri);
+                            var vOutputStream = resolver.OpenOutputStream(vDocumentFile.Uri, mode == FileMode.Create ? "rwt" : "rw");
+                            vStreamResult = new BothStream(this, vInputStream, vOutputStream, vDocumentFile);
                         }
                         else if (access.HasFlag(FileAccess.Read))
                         {
-                            var vInputStream = resolver.OpenInputStream(juce.Uri);
-                            vStreamResult = new BothStream(this, vInputStream, null, juce);
+                            var vInputStream = resolver.OpenInputStream(vDocumentFile.Uri);
+                            vStreamResult = new BothStream(this, vInputStream, null, vDocumentFile);
                         }
                         else if (access.HasFlag(FileAccess.Write))
                         {
-                            var vOutputStream = resolver.OpenOutputStream(juce.Uri, mode == FileMode.Create ? "rwt" : "rw");
-                            vStreamResult = new BothStream(this, null, vOutputStream, juce);
+                            var vOutputStream = resolver.OpenOutputStream(vDocumentFile.Uri, mode == FileMode.Create ? "rwt" : "rw");
+                            vStreamResult = new BothStream(this, null, vOutputStream, vDocumentFile);
                         }
                         if (vStreamResult != null)
                         {
@@ -755,7 +755,7 @@ namespace Qualenix.FileEntries
                         }
                     }
                 }
-                juce = null;
+                vDocumentFile = null;
             }
             return vStreamResult;
         }
