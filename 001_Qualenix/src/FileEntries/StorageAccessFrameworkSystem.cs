@@ -580,11 +580,11 @@ namespace Qualenix.FileEntries
             }
             else
             {
-                var vSrcDocParent = GetDocumentFile(source);
+                var vSrcDoc = GetDocumentFile(source);
                 var vDestDocParent = GetDocumentFile(vDocDestParent);
-                if (vSrcDocParent != null && vDestDocParent != null)
+                if (vSrcDoc != null && vDestDocParent != null)
                 {
-                    if (vSrcDocParent.IsDirectory)
+                    if (vSrcDoc.IsDirectory)
                     {
                         if ((await CreateDirectory(destination)) != null)
                         {
@@ -647,16 +647,16 @@ namespace Qualenix.FileEntries
                         RemoveFromCacheKeyAndDescendants(vSubSrc);
                     }
                 }
-                foreach (var vSubFolder in vFiles)
+                foreach (var vFile in vFiles)
                 {
                     {
-                        var vDocID = DocumentsContract.GetDocumentId(vSubFolder.Uri);
+                        var vDocID = DocumentsContract.GetDocumentId(vFile.Uri);
                         var vExtraValue = vExtraValues.FirstOrDefault(a => string.Compare(a.DocumentId, vDocID, true) == 0);
-                        var vName = vExtraValue != null ? vExtraValue.DisplayName : vSubFolder.Name;
+                        var vName = vExtraValue != null ? vExtraValue.DisplayName : vFile.Name;
                         string vSubSrc = PathCombine(src, vName);
 
                         await CopyFileToDest(vSubSrc, PathCombine(dst, vName));
-                        vSubFolder.Delete();
+                        vFile.Delete();
                         RemoveFromCacheKeyAndDescendants(vSubSrc);
                     }
                 }
@@ -1007,8 +1007,8 @@ namespace Qualenix.FileEntries
                     outputStream = resolver.OpenOutputStream(mFile.Uri, "rw");
                     if (outputStream != null)
                     {
-                        var vIStreamInvoker = outputStream as OutputStreamInvoker;
-                        JavaOutputStream = vIStreamInvoker.BaseOutputStream as FileOutputStream;
+                        var vOStreamInvoker = outputStream as OutputStreamInvoker;
+                        JavaOutputStream = vOStreamInvoker.BaseOutputStream as FileOutputStream;
                     }
                     mPosition = 0;
                 }
