@@ -97,20 +97,20 @@ namespace Qualenix.FileEntries
                 DirectoryInfo diRoot;
 
                 diRoot = new DirectoryInfo(RootPath);
-                var i = System.IO.DriveInfo.GetDrives().
+                var drive = System.IO.DriveInfo.GetDrives().
                             Where(a => RootPath.StartsWith(a.RootDirectory.ToString())).OrderByDescending(a => a.RootDirectory.ToString().Length).FirstOrDefault();
 
 
-                if (i == null)
+                if (drive == null)
                 {
-                    i = new System.IO.DriveInfo(diRoot.Root.FullName);
+                    drive = new System.IO.DriveInfo(diRoot.Root.FullName);
                 }
 
                 resDriveStats = new DriveStats
                 {
                     Name = diRoot.Root.FullName,
-                    FreeSpace = i.AvailableFreeSpace > 0 ? i.AvailableFreeSpace : i.TotalFreeSpace > 0 ? i.TotalFreeSpace : long.MaxValue,
-                    TotalSize = i.TotalSize
+                    FreeSpace = drive.AvailableFreeSpace > 0 ? drive.AvailableFreeSpace : drive.TotalFreeSpace > 0 ? drive.TotalFreeSpace : long.MaxValue,
+                    TotalSize = drive.TotalSize
                 };
             }
             catch (Exception)
@@ -166,19 +166,18 @@ namespace Qualenix.FileEntries
                     var name = fileOrDir.Name;
                     if (IsInvalidFileNameForSMB(name))
                         continue;
-                    var name2 = PathCombine(fullPath, name);
+                    var entryFullName = PathCombine(fullPath, name);
                     var entryAtt = fileOrDir.Attributes;
                     var fileIsDirectory = entryAtt.HasFlag(FileAttributes.Directory);
                     var creationDT = fileOrDir.CreationTime;
                     var lastWriteDT = fileOrDir.LastWriteTime;
                     var lastAccessDT = fileOrDir.LastAccessTime;
                     var fileLength = (ulong)(fileIsDirectory ? 0 : ((FileInfo)fileOrDir).Length);
-                    entries.Add(new FileSystemEntry(name2, name, fileIsDirectory, fileLength, creationDT, lastWriteDT, lastAccessDT,
+                    entries.Add(new FileSystemEntry(entryFullName, name, fileIsDirectory, fileLength, creationDT, lastWriteDT, lastAccessDT,
                            entryAtt.HasFlag(FileAttributes.Hidden), entryAtt.HasFlag(FileAttributes.ReadOnly), entryAtt.HasFlag(FileAttributes.Archive)));
 
                 }
-                var temp = entries;
-                entries = temp.OrderByDescending(a => a.IsDirectory).ToList();
+                entries = entries.OrderByDescending(a => a.IsDirectory).ToList();
             }
             sw.Stop();
             MyDebug.WriteLine("######## LIST ENTRIES PERFS : {0}", sw.ElapsedMilliseconds);
