@@ -17,9 +17,7 @@ namespace Qualenix
             mFileAccess = access;
             // Any access that includes Write opens "rw", which creates a missing file. Read-only
             // access opens "r", which needs the file to exist.
-            string vTmp = access.HasFlag(System.IO.FileAccess.Write) ? "rw" : "r";
-
-            mRandomAccessFile = new RandomAccessFile(path, vTmp);
+            mRandomAccessFile = new RandomAccessFile(path, access.HasFlag(System.IO.FileAccess.Write) ? "rw" : "r");
         }
 
 		public override void Close()
@@ -71,30 +69,30 @@ namespace Qualenix
 
 			if (mRandomAccessFile != null)
 			{
-				long vTmp = 0;
+				long vNewPos = 0;
 				long vCurPos = mRandomAccessFile.FilePointer;
 
 				if (origin == SeekOrigin.Begin)
 				{
-					vTmp = offset;
+					vNewPos = offset;
 				}
 				else if (origin == SeekOrigin.End)
 				{
-					vTmp = mRandomAccessFile.Length() + offset;
+					vNewPos = mRandomAccessFile.Length() + offset;
 				}
 				else if (origin == SeekOrigin.Current)
 				{
 					// Current is relative to the native pointer, e.g. pointer 40 and offset 10
 					// give 50.
-					vTmp = vCurPos + offset;
+					vNewPos = vCurPos + offset;
 				}
 
                 // The native seek runs only when the target differs, so Seek(0, Current) at 40
                 // makes no native call and returns 40. Seeking past the end does not change the
                 // length until data is written.
-                if (vTmp != vCurPos)
+                if (vNewPos != vCurPos)
                 {
-                    mRandomAccessFile.Seek(vTmp);
+                    mRandomAccessFile.Seek(vNewPos);
                     // The result is read back from the native pointer rather than taken from the
                     // computed target.
                     vCurPos = mRandomAccessFile.FilePointer;
@@ -186,8 +184,7 @@ namespace Qualenix
 		public AndroidFileStreamOLD(string path, System.IO.FileAccess access)
 		{
 			mFileAccess = access;
-			string vTmp = access.HasFlag(System.IO.FileAccess.Write) ? "rw" : "r";
-			mRandomAccessFile = new RandomAccessFile(path, vTmp);
+			mRandomAccessFile = new RandomAccessFile(path, access.HasFlag(System.IO.FileAccess.Write) ? "rw" : "r");
 		}
 
 		public override void Close()
@@ -227,20 +224,20 @@ namespace Qualenix
 
 			if (mRandomAccessFile != null)
 			{
-				long vTmp = 0;
+				long vNewPos = 0;
 				if (origin == SeekOrigin.Begin)
 				{
-					vTmp = offset;
+					vNewPos = offset;
 				}
 				else if (origin == SeekOrigin.End)
 				{
-					vTmp = mRandomAccessFile.Length() + offset;
+					vNewPos = mRandomAccessFile.Length() + offset;
 				}
 				else if (origin == SeekOrigin.Current)
 				{
-					vTmp = mRandomAccessFile.FilePointer + offset;
+					vNewPos = mRandomAccessFile.FilePointer + offset;
 				}
-				mRandomAccessFile.Seek(vTmp);
+				mRandomAccessFile.Seek(vNewPos);
 				rtn = mRandomAccessFile.FilePointer;
 			}
 
