@@ -14,19 +14,19 @@ namespace Qualenix.Utils
         {
             try
             {
-                Activity avalue = App.AndroidActivity;
-                if (avalue != null)
+                Activity vActivity = App.AndroidActivity;
+                if (vActivity != null)
                 {
                     if (bIsEnable)
                     {
                         // The mask limits the change to this one flag, so other window flags stay
                         // as they are.
-                        avalue.Window.SetFlags(WindowManagerFlags.KeepScreenOn,
+                        vActivity.Window.SetFlags(WindowManagerFlags.KeepScreenOn,
                             WindowManagerFlags.KeepScreenOn);
                     }
                     else
                     {
-                        avalue.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
+                        vActivity.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
                     }
                 }
             }
