@@ -25,7 +25,7 @@ namespace Qualenix.Controls
             BackgroundColor = Color.LightGray;
             VerticalOptions = LayoutOptions.CenterAndExpand;
 
-            var image = new Label
+            var checkMark = new Label
             {
                 Text = "✓",
                 TextColor = Color.Accent,
@@ -36,8 +36,8 @@ namespace Qualenix.Controls
             };
 
             // The mark shows this control's own IsChecked.
-            image.SetBinding(IsVisibleProperty, new Binding("IsChecked", BindingMode.OneWay, source: this));
-            Children.Add(image);
+            checkMark.SetBinding(IsVisibleProperty, new Binding("IsChecked", BindingMode.OneWay, source: this));
+            Children.Add(checkMark);
         }
     }
 }
