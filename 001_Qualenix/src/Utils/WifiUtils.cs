@@ -23,7 +23,7 @@ namespace Qualenix.Utils
                 bool vIsPrivilegesAllow = true;
                 // Permissions are requested only from Android 8.1 up; on older versions they are
                 // assumed granted.
-                if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.OMr1)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.OMr1)
                 {
                     vIsPrivilegesAllow = await App.AllowPermissionsForAsync(Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessWifiState, Android.Manifest.Permission.ChangeWifiState);
                 }
@@ -59,7 +59,7 @@ namespace Qualenix.Utils
             // awaits the first scan broadcast, with no timeout.
             List<WifiBox> vRet = new List<WifiBox>();
             bool vIsPrivilegesAllow = true;
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.M)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 vIsPrivilegesAllow = await App.AllowPermissionsForAsync(Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessWifiState, Android.Manifest.Permission.ChangeWifiState);
             }
