@@ -277,7 +277,7 @@ namespace Qualenix.Utils
             Stopwatch vStopwatch = Stopwatch.StartNew();
             ExtendedReturn vRet = new ExtendedReturn();
 
-            StringBuilder vStreamOutput = new StringBuilder();
+            StringBuilder vStreamError = new StringBuilder();
             StringBuilder vStreamInput = new StringBuilder();
             if (OutputStream != null)
             {
@@ -285,7 +285,7 @@ namespace Qualenix.Utils
                 // so it is not taken as this command's result. The drained text is not returned.
                 while (ErrorStream.Ready())
                 {
-                    vStreamOutput.AppendLine(ErrorStream.ReadLine());
+                    vStreamError.AppendLine(ErrorStream.ReadLine());
                 }
 
                 while (InputStream.Ready())
@@ -491,7 +491,7 @@ namespace Qualenix.Utils
         /// "/" in the last netstat column, e.g. "15476/busybox" gives 15476. A PID is killed once,
         /// even if it holds several ports. Only the first matching line is used for each route.
         /// </summary>
-        private void KillOccupatedProcessPorts(IList<PortReRouting> pRoutes)
+        private void KillOccupiedProcessPorts(IList<PortReRouting> pRoutes)
         {
             try
             {
@@ -624,7 +624,7 @@ namespace Qualenix.Utils
                 //Allways delete first, never install two same routes in logs (at the end there are possible multiple REDIRECT rules)
                 KillSocat();
                 CopySocatToSystem();
-                KillOccupatedProcessPorts(pPrivilegedPortsRouting);
+                KillOccupiedProcessPorts(pPrivilegedPortsRouting);
                 UnRouteNATPorts_IPTABLES(pPrivilegedPortsRouting);
                 bool vRetIptables = Routes_IPTABLES(true,pPrivilegedPortsRouting);
                 if(!vRetIptables)
