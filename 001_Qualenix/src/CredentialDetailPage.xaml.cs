@@ -22,7 +22,7 @@ namespace Qualenix
         public CredentialDetailPage()
         {
             InitializeComponent();
-            PageClosed += UserDetailPage_PageClosed;
+            PageClosed += CredentialDetailPage_PageClosed;
 
             var item = new SMBCredential
             {
@@ -40,9 +40,9 @@ namespace Qualenix
             BindingContext = this.viewModel = viewModel;
         }
 
-        private void UserDetailPage_PageClosed(object sender, object e)
+        private void CredentialDetailPage_PageClosed(object sender, object e)
         {
-            PageClosed -= UserDetailPage_PageClosed;
+            PageClosed -= CredentialDetailPage_PageClosed;
         }
 
         protected override bool OnBackButtonPressed()

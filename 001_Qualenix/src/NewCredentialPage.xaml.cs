@@ -16,7 +16,7 @@ namespace Qualenix
         {
             InitializeComponent();
 
-            PageClosed += NewUserPage_PageClosed;
+            PageClosed += NewCredentialPage_PageClosed;
 
             viewModel = new NewCredentialViewModel();
             viewModel.Credential = new SMBCredential { IsFavorite = true };
@@ -24,9 +24,9 @@ namespace Qualenix
             BindingContext = viewModel;
         }
 
-        void NewUserPage_PageClosed(object sender, object e)
+        void NewCredentialPage_PageClosed(object sender, object e)
         {
-            PageClosed -= NewUserPage_PageClosed;
+            PageClosed -= NewCredentialPage_PageClosed;
         }
 
         protected override bool OnBackButtonPressed()
@@ -81,17 +81,17 @@ namespace Qualenix
         {
             base.OnAppearing();
 
-            viewModel.Credential.PropertyChanged += User_PropertyChanged;
+            viewModel.Credential.PropertyChanged += Credential_PropertyChanged;
         }
 
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
 
-            viewModel.Credential.PropertyChanged -= User_PropertyChanged;
+            viewModel.Credential.PropertyChanged -= Credential_PropertyChanged;
         }
 
-        void User_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        void Credential_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             mIsDirty = true;
         }
