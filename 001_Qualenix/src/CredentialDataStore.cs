@@ -84,7 +84,7 @@ namespace Qualenix
             return vRet;
         }
 
-		public List<SMBCredential> GetUserCollection()
+		public List<SMBCredential> GetCredentials()
 		{
 			return m_Items;
 		}
