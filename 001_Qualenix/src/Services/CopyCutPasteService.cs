@@ -360,11 +360,11 @@ namespace Qualenix.Services
                         SMBClient.TreePath vTreeAndPathDst = SMBClient.GetTreeAndPath(sPathDst);
 
 
-                        ISMBFileStore vFileStoreDst2 = null;
+                        ISMBFileStore vFileStoreSrc = null;
                         ISMBFileStore vFileStoreDst = null;
                         try
                         {
-                            vFileStoreDst2 = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
+                            vFileStoreSrc = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
                             vFileStoreDst = pSMBClientDst == null ? null : await pSMBClientDst?.TreeConnectAsync(vTreeAndPathDst.IPCTreeName);
                             bool vbIsMustSkip = false;
 
@@ -374,7 +374,7 @@ namespace Qualenix.Services
                             int cpt = 0;
                             try
                             {
-                                vStreamSource = pFileSystemSrc==null ? await pSMBClientSrc.OpenFileStream(pSMBClientSrc, false, vFileStoreDst2, false, vTreeAndPathSrc.PathWithoutIPC) : await pFileSystemSrc.OpenFile(vOneEntry.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None);
+                                vStreamSource = pFileSystemSrc==null ? await pSMBClientSrc.OpenFileStream(pSMBClientSrc, false, vFileStoreSrc, false, vTreeAndPathSrc.PathWithoutIPC) : await pFileSystemSrc.OpenFile(vOneEntry.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None);
 
                                 if (vStreamSource != null)
                                 {
@@ -505,10 +505,10 @@ namespace Qualenix.Services
                         finally
                         {
                             await DisposeFileStore(vFileStoreDst);
-                            await DisposeFileStore(vFileStoreDst2);
+                            await DisposeFileStore(vFileStoreSrc);
                         }
 
-                        vFileStoreDst2 = null;
+                        vFileStoreSrc = null;
                         vFileStoreDst = null;
 
                     }
@@ -516,18 +516,18 @@ namespace Qualenix.Services
                     // A skipped or cancelled entry stays where it is, even when cut; so does a folder still holding one
                     if (pProgressAction == ProgressAction.Cut && !vbIsSkipped && !cts.IsCancellationRequested)
                     {
-                        ISMBFileStore vFileStorePwe = null;
+                        ISMBFileStore vFileStoreSrc = null;
                         try
                         {
-                            SMBClient.TreePath vTreeAndPathDst = SMBClient.GetTreeAndPath(vOneEntry.FullName);
-                            vFileStorePwe = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathDst.IPCTreeName);
+                            SMBClient.TreePath vTreeAndPathSrc = SMBClient.GetTreeAndPath(vOneEntry.FullName);
+                            vFileStoreSrc = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
                             if (pFileSystemSrc != null)
                             {
                                 if (!vOneEntry.IsDirectory || (await pFileSystemSrc.ListEntriesInDirectory(vOneEntry.FullName)).Count == 0)
                                     await pFileSystemSrc.Delete(vOneEntry.FullName);
                             }
                             else
-                                await pSMBClientSrc.Delete(vFileStorePwe, vTreeAndPathDst.PathWithoutIPC);
+                                await pSMBClientSrc.Delete(vFileStoreSrc, vTreeAndPathSrc.PathWithoutIPC);
                         }
                         catch (Exception ex)
                         {
@@ -535,10 +535,10 @@ namespace Qualenix.Services
                         }
                         finally
                         {
-                            await DisposeFileStore(vFileStorePwe);
+                            await DisposeFileStore(vFileStoreSrc);
                         }
 
-                        vFileStorePwe = null;
+                        vFileStoreSrc = null;
                     }
                 }
 
