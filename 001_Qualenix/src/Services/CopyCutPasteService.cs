@@ -596,13 +596,12 @@ namespace Qualenix.Services
                 try
                 {
                     long iNbBytesToRead = iLengthSrc;
-                    var iPositionSrc = iPositionDst;
 
                     const int CST_HISTORY_LIMIT = 20;
                     const int CST_DELAY_MILLISECONDS = 250;
 
                     Queue<Tuple<long, long>> vPerfsList = new Queue<Tuple<long, long>>();
-                    vPerfsList.Enqueue(Tuple.Create(pStopwatch.ElapsedMilliseconds, iPositionSrc));
+                    vPerfsList.Enqueue(Tuple.Create(pStopwatch.ElapsedMilliseconds, iPositionDst));
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         pProgressEntry.BytesTransferred = 0;
@@ -622,13 +621,13 @@ namespace Qualenix.Services
                         var vOldTuple = vPerfsList.FirstOrDefault();
                         var vNewTuple = vPerfsList.LastOrDefault();
                         long iOldTime = (vOldTuple != null) ? vOldTuple.Item1 : 0;
-                        long iNewTimeXX = (vNewTuple != null) ? vNewTuple.Item1 : 0;
+                        long iNewTupleTime = (vNewTuple != null) ? vNewTuple.Item1 : 0;
                         long iOldPos = (vOldTuple != null) ? vOldTuple.Item2 : 0;
-                        long iNewPositionXXX = (vNewTuple != null) ? vNewTuple.Item2 : 0;
-                        long iDeltaInMS = iNewTimeXX - iOldTime;
-                        long iDeltaBytes = (iNewPositionXXX - iOldPos);
+                        long iNewTuplePos = (vNewTuple != null) ? vNewTuple.Item2 : 0;
+                        long iDeltaInMS = iNewTupleTime - iOldTime;
+                        long iDeltaBytes = (iNewTuplePos - iOldPos);
                         long iSpeed = (iDeltaInMS > 0) ? (iDeltaBytes * 1000 / iDeltaInMS) : iNbBytesToRead;
-                        string sTimeRemaining = new TimeSpan((long)((double)(iNbBytesToRead - iNewPositionXXX) / (double)iSpeed * 10000000)).ToString(@"hh\hmm\mss\s");
+                        string sTimeRemaining = new TimeSpan((long)((double)(iNbBytesToRead - iNewTuplePos) / iSpeed * TimeSpan.TicksPerSecond)).ToString(@"hh\hmm\mss\s");
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             pProgressEntry.BytesTransferred = iNewPosition;
@@ -702,9 +701,9 @@ namespace Qualenix.Services
                         else
                             try
                             {
-                                string vDocumentId1 = Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath));
-                                string vDocumentId2 = string.Format("{0}{1}", vDocumentId1, pFullPath.Replace("\\", "/"));
-                                Android.Net.Uri vUri = Android.Provider.DocumentsContract.BuildDocumentUriUsingTree(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath), vDocumentId2);
+                                string vTreeDocumentId = Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath));
+                                string vDocumentId = string.Format("{0}{1}", vTreeDocumentId, pFullPath.Replace("\\", "/"));
+                                Android.Net.Uri vUri = Android.Provider.DocumentsContract.BuildDocumentUriUsingTree(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath), vDocumentId);
                                 vRet = string.Format("\\\\{0}\\{1}", pFileSystem.GetType().Name, vUri);
                             }
                             catch(Exception)
