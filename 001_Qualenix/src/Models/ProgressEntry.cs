@@ -140,19 +140,19 @@ namespace Qualenix.Models
         /// </summary>
         private void UpdateUI()
         {
-            double v1 = 0, v2 = 100;
+            double vDone = 0, vRemaining = 100;
             // A Maximum of zero or less shows an empty bar (1:100) and avoids dividing by zero.
             if (Maximum > 0)
             {
                 // Integer division happens before the result is stored in a double, so fractions
                 // are dropped.
-                v1 = Value * 100 / Maximum;
-                v2 = (Maximum - Value) * 100 / Maximum;
+                vDone = Value * 100 / Maximum;
+                vRemaining = (Maximum - Value) * 100 / Maximum;
             }
             // Each column keeps at least 1 star so neither collapses: 0% gives 1:100 and 100%
-            // gives 100:1. A Value above Maximum makes v2 negative, and it is clamped to 1.
-            Col1UI = new GridLength(Math.Max(1, v1), GridUnitType.Star);
-            Col2UI = new GridLength(Math.Max(1, v2), GridUnitType.Star);
+            // gives 100:1. A Value above Maximum makes vRemaining negative, and it is clamped to 1.
+            Col1UI = new GridLength(Math.Max(1, vDone), GridUnitType.Star);
+            Col2UI = new GridLength(Math.Max(1, vRemaining), GridUnitType.Star);
         }
 
         /// <summary>
@@ -161,14 +161,14 @@ namespace Qualenix.Models
         /// </summary>
         private void UpdateUIBytesTransferred()
         {
-            double v1 = 0, v2 = 100;
+            double vDone = 0, vRemaining = 100;
             if (BytesMaximum > 0)
             {
-                v1 = (BytesTransferred * 100 / BytesMaximum);
-                v2 = ((BytesMaximum - BytesTransferred) * 100 / BytesMaximum);
+                vDone = (BytesTransferred * 100 / BytesMaximum);
+                vRemaining = ((BytesMaximum - BytesTransferred) * 100 / BytesMaximum);
             }
-            Col1UIBandwidth = new GridLength(Math.Max(1, v1), GridUnitType.Star);
-            Col2UIBandwidth = new GridLength(Math.Max(1, v2), GridUnitType.Star);
+            Col1UIBandwidth = new GridLength(Math.Max(1, vDone), GridUnitType.Star);
+            Col2UIBandwidth = new GridLength(Math.Max(1, vRemaining), GridUnitType.Star);
         }
 
         public GridLength Col1UI 
