@@ -32,8 +32,7 @@ namespace Qualenix
                     var match = Regex.Match(mPathRoot, @".*[\\/](?=\w)");
                     if (match.Success)
                     {
-                        var value = match.Value;
-                        await ExecuteLoadItemsCommand(value);
+                        await ExecuteLoadItemsCommand(match.Value);
                     }
                 }
             });
@@ -69,8 +68,8 @@ namespace Qualenix
 
                 string sAccessError = null;
                 FileSystem root;
-                bool bIs = Utils.AndroidRootAccess.Current.RequestAccess(out sAccessError);
-                if (!bIs)
+                bool bIsRootAccess = Utils.AndroidRootAccess.Current.RequestAccess(out sAccessError);
+                if (!bIsRootAccess)
                 {
                     root = (new StorageFileSystem("/"));
                 }
@@ -81,8 +80,7 @@ namespace Qualenix
 
                 Items.Clear();
 
-                string path = (pPath == null) ? "/" : pPath;
-                TitlePath = path;
+                TitlePath = (pPath == null) ? "/" : pPath;
 
                 var items = await root.ListEntriesInDirectory(pPath);
                 foreach (var item in items)

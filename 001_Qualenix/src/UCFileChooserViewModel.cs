@@ -36,8 +36,7 @@ namespace Qualenix
                     var match = Regex.Match(mPathRoot, @".*[\\/](?=\w)");
                     if (match.Success)
                     {
-                        var value = match.Value;
-                        await ExecuteLoadItemsCommand(value);
+                        await ExecuteLoadItemsCommand(match.Value);
                     }
                 }
             });
@@ -88,8 +87,7 @@ namespace Qualenix
 
                 Items.Clear();
 
-                string path = (pPath == null) ? "/" : pPath;
-                TitlePath = path;
+                TitlePath = (pPath == null) ? "/" : pPath;
 
                 var items = await root.ListEntriesInDirectory(pPath);
                 foreach (var item in items)
