@@ -105,9 +105,8 @@ namespace Qualenix
                 }
                 else
                 {
-                    FileSystemEntry ed = vFileSystemEntry;
-                    ed.NativeObject = await viewModel.LoadStream(vFileSystemEntry);
-                    OpenPage openPage = new OpenPage(null, m_SMBCredential, ed);
+                    vFileSystemEntry.NativeObject = await viewModel.LoadStream(vFileSystemEntry);
+                    OpenPage openPage = new OpenPage(null, m_SMBCredential, vFileSystemEntry);
                     await Navigation.PushAsync(openPage);
                 }
             }

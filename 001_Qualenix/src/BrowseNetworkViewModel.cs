@@ -249,7 +249,7 @@ namespace Qualenix
                             {
                                 String vTreeName = vPaths[0];
                                 ISMBFileStore vISMBFileStore = null;
-                                Object vException = null;
+                                Exception vException = null;
 
                                 try
                                 {
@@ -279,7 +279,7 @@ namespace Qualenix
                                 }
                                 if (vException != null)
                                 {
-                                    throw (Exception)vException;
+                                    throw vException;
                                 }
 
                                 if (items != null)
