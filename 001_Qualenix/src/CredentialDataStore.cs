@@ -107,8 +107,7 @@ namespace Qualenix
 			{
 				if (m_Items != null)
 				{
-					string vTmp = m_Items.XmlSerializeToString();
-					Application.Current.Properties[KEY_CLIENTS_SETTINGS] = vTmp;
+					Application.Current.Properties[KEY_CLIENTS_SETTINGS] = m_Items.XmlSerializeToString();
 					await Application.Current.SavePropertiesAsync();
 					vRet = true;
 				}

@@ -43,24 +43,18 @@ namespace Qualenix
 
             MessagingCenter.Subscribe<NewCredentialPage, SMBCredential>(this, "AddItem", async (obj, item) =>
             {
-                var newItem = item;
-
-                Items.Add(newItem);
-                await CredentialDataStore.AddItemAsync(newItem);
+                Items.Add(item);
+                await CredentialDataStore.AddItemAsync(item);
             });
 
             MessagingCenter.Subscribe<CredentialDetailPage, SMBCredential>(this, "UpdateItem", async (obj, item) =>
             {
-                var newItem = item;
-
-                await CredentialDataStore.UpdateItemAsync(newItem);
+                await CredentialDataStore.UpdateItemAsync(item);
             });
 
             MessagingCenter.Subscribe<BrowseNetworkPage, SMBCredential>(this, "UpdateItem", async (obj, item) =>
             {
-                var newItem = item;
-
-                await CredentialDataStore.UpdateItemAsync(newItem);
+                await CredentialDataStore.UpdateItemAsync(item);
             });
 
             MessagingCenter.Subscribe<ExploreNetworksPage, SMBCredential>(this, "DeleteItem", async (obj, item) =>
