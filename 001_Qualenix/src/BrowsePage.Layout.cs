@@ -121,7 +121,7 @@ namespace Qualenix
             this.ItemsListView.ItemTemplate = LoadDataTemplate();
             mainGrid.Children.Add(this.ItemsListView);
 
-            this.GridPaste.SetValue(global::Xamarin.Forms.Grid.RowProperty, (object)0);
+            this.GridPaste.SetValue(global::Xamarin.Forms.Grid.RowProperty, 0);
             this.GridPaste.SetValue(global::Xamarin.Forms.Grid.ColumnSpacingProperty, (double)0);
             this.GridPaste.SetValue(global::Xamarin.Forms.View.VerticalOptionsProperty, global::Xamarin.Forms.LayoutOptions.End);
             this.GridPaste.SetValue(global::Xamarin.Forms.View.HorizontalOptionsProperty, global::Xamarin.Forms.LayoutOptions.End);

@@ -71,8 +71,8 @@ namespace Qualenix
             if (pFileSystemShare.GetParentFileSystem().GetRootFileSystem() is FileEntries.StorageAccessFrameworkSystem)
             {
                 // content path is like content://com.android.externalstorage.documents/tree/primary%caldjf%alfd
-                var vUri1 = Android.Net.Uri.Parse(pFileSystemEntry.FullName);
-                string vDocId = Android.Provider.DocumentsContract.GetDocumentId(vUri1);
+                var vUri = Android.Net.Uri.Parse(pFileSystemEntry.FullName);
+                string vDocId = Android.Provider.DocumentsContract.GetDocumentId(vUri);
                 vResult = vDocId.Substring(Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse((m_FileSystemShare.GetParentFileSystem().GetRootFileSystem() as FileEntries.StorageAccessFrameworkSystem).RootPath)).Length);
             }
             return vResult;

@@ -76,9 +76,9 @@ namespace Qualenix
                 List<FileSystemEntry> vEntries =  await mFileSystemShare.Owner.CreateFileSystem().ListEntriesInDirectory(mPath);
                 if (vEntries != null)
                 {
-                    foreach (FileSystemEntry SP in vEntries)
+                    foreach (FileSystemEntry vOneEntry in vEntries)
                     {
-                        Items.Add(SP);
+                        Items.Add(vOneEntry);
                     }
                 }
                 if(vEntries == null || vEntries.Count == 0)
