@@ -22,9 +22,9 @@ namespace Qualenix
             var tbiRefresh = new ToolbarItem();
             var tbiAdd = new ToolbarItem();
             var mainGrid = new Grid();
-            var stackAnim = new StackLayout();
-            var animFileSingle = new MyLabel();
-            var lblAnimMessage = new MyLabel();
+            var pasteContent = new StackLayout();
+            var pasteIcon = new MyLabel();
+            var pasteLabel = new MyLabel();
             var gridActionBar = new Grid();
             var renameWindow = new Grid();
             var renameContent = new Grid();
@@ -138,28 +138,28 @@ namespace Qualenix
             this.btnPaste.SetValue(global::Xamarin.Forms.VisualElement.OpacityProperty, 0.8d);
             this.GridPaste.Children.Add(this.btnPaste);
 
-            stackAnim.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
-            stackAnim.SetValue(StackLayout.SpacingProperty, 0d);
-            stackAnim.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            stackAnim.SetValue(VisualElement.InputTransparentProperty, true);
+            pasteContent.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+            pasteContent.SetValue(StackLayout.SpacingProperty, 0d);
+            pasteContent.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
+            pasteContent.SetValue(VisualElement.InputTransparentProperty, true);
 
-            animFileSingle.SetValue(Label.TextProperty, "\uE14F");
-            animFileSingle.SetDynamicResource(Label.TextColorProperty, "MyBlack");
-            animFileSingle.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources["Material"];
-            animFileSingle.SetValue(Label.FontSizeProperty, 20d);
-            animFileSingle.SetValue(VisualElement.InputTransparentProperty, true);
-            animFileSingle.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            animFileSingle.SetValue(VisualElement.IsEnabledProperty, false);
-            stackAnim.Children.Add(animFileSingle);
+            pasteIcon.SetValue(Label.TextProperty, "\uE14F");
+            pasteIcon.SetDynamicResource(Label.TextColorProperty, "MyBlack");
+            pasteIcon.FontFamily = (string)(OnPlatform<string>)Application.Current.Resources["Material"];
+            pasteIcon.SetValue(Label.FontSizeProperty, 20d);
+            pasteIcon.SetValue(VisualElement.InputTransparentProperty, true);
+            pasteIcon.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
+            pasteIcon.SetValue(VisualElement.IsEnabledProperty, false);
+            pasteContent.Children.Add(pasteIcon);
 
-            lblAnimMessage.SetBinding(Label.TextProperty, "Strings[PASTE].Value");
-            lblAnimMessage.SetDynamicResource(Label.TextColorProperty, "MyBlack");
-            lblAnimMessage.SetValue(Label.FontSizeProperty, 13d);
-            lblAnimMessage.SetValue(VisualElement.InputTransparentProperty, true);
-            lblAnimMessage.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            lblAnimMessage.SetValue(VisualElement.IsEnabledProperty, false);
-            stackAnim.Children.Add(lblAnimMessage);
-            this.GridPaste.Children.Add(stackAnim);
+            pasteLabel.SetBinding(Label.TextProperty, "Strings[PASTE].Value");
+            pasteLabel.SetDynamicResource(Label.TextColorProperty, "MyBlack");
+            pasteLabel.SetValue(Label.FontSizeProperty, 13d);
+            pasteLabel.SetValue(VisualElement.InputTransparentProperty, true);
+            pasteLabel.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
+            pasteLabel.SetValue(VisualElement.IsEnabledProperty, false);
+            pasteContent.Children.Add(pasteLabel);
+            this.GridPaste.Children.Add(pasteContent);
             mainGrid.Children.Add(this.GridPaste);
 
             gridActionBar.SetValue(Grid.RowProperty, 1);
