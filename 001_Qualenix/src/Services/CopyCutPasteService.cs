@@ -360,11 +360,11 @@ namespace Qualenix.Services
                         SMBClient.TreePath vTreeAndPathDst = SMBClient.GetTreeAndPath(sPathDst);
 
 
-                        ISMBFileStore vFileStoreDst2 = null;
+                        ISMBFileStore vFileStoreSrc = null;
                         ISMBFileStore vFileStoreDst = null;
                         try
                         {
-                            vFileStoreDst2 = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
+                            vFileStoreSrc = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
                             vFileStoreDst = pSMBClientDst == null ? null : await pSMBClientDst?.TreeConnectAsync(vTreeAndPathDst.IPCTreeName);
                             bool vbIsMustSkip = false;
 
@@ -374,7 +374,7 @@ namespace Qualenix.Services
                             int cpt = 0;
                             try
                             {
-                                vStreamSource = pFileSystemSrc==null ? await pSMBClientSrc.OpenFileStream(pSMBClientSrc, false, vFileStoreDst2, false, vTreeAndPathSrc.PathWithoutIPC) : await pFileSystemSrc.OpenFile(vOneEntry.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None);
+                                vStreamSource = pFileSystemSrc==null ? await pSMBClientSrc.OpenFileStream(pSMBClientSrc, false, vFileStoreSrc, false, vTreeAndPathSrc.PathWithoutIPC) : await pFileSystemSrc.OpenFile(vOneEntry.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.None);
 
                                 if (vStreamSource != null)
                                 {
@@ -505,10 +505,10 @@ namespace Qualenix.Services
                         finally
                         {
                             await DisposeFileStore(vFileStoreDst);
-                            await DisposeFileStore(vFileStoreDst2);
+                            await DisposeFileStore(vFileStoreSrc);
                         }
 
-                        vFileStoreDst2 = null;
+                        vFileStoreSrc = null;
                         vFileStoreDst = null;
 
                     }
@@ -516,18 +516,18 @@ namespace Qualenix.Services
                     // A skipped or cancelled entry stays where it is, even when cut; so does a folder still holding one
                     if (pProgressAction == ProgressAction.Cut && !vbIsSkipped && !cts.IsCancellationRequested)
                     {
-                        ISMBFileStore vFileStorePwe = null;
+                        ISMBFileStore vFileStoreSrc = null;
                         try
                         {
-                            SMBClient.TreePath vTreeAndPathDst = SMBClient.GetTreeAndPath(vOneEntry.FullName);
-                            vFileStorePwe = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathDst.IPCTreeName);
+                            SMBClient.TreePath vTreeAndPathSrc = SMBClient.GetTreeAndPath(vOneEntry.FullName);
+                            vFileStoreSrc = pSMBClientSrc == null ? null : await pSMBClientSrc?.TreeConnectAsync(vTreeAndPathSrc.IPCTreeName);
                             if (pFileSystemSrc != null)
                             {
                                 if (!vOneEntry.IsDirectory || (await pFileSystemSrc.ListEntriesInDirectory(vOneEntry.FullName)).Count == 0)
                                     await pFileSystemSrc.Delete(vOneEntry.FullName);
                             }
                             else
-                                await pSMBClientSrc.Delete(vFileStorePwe, vTreeAndPathDst.PathWithoutIPC);
+                                await pSMBClientSrc.Delete(vFileStoreSrc, vTreeAndPathSrc.PathWithoutIPC);
                         }
                         catch (Exception ex)
                         {
@@ -535,10 +535,10 @@ namespace Qualenix.Services
                         }
                         finally
                         {
-                            await DisposeFileStore(vFileStorePwe);
+                            await DisposeFileStore(vFileStoreSrc);
                         }
 
-                        vFileStorePwe = null;
+                        vFileStoreSrc = null;
                     }
                 }
 
@@ -596,13 +596,12 @@ namespace Qualenix.Services
                 try
                 {
                     long iNbBytesToRead = iLengthSrc;
-                    var iPositionSrc = iPositionDst;
 
                     const int CST_HISTORY_LIMIT = 20;
                     const int CST_DELAY_MILLISECONDS = 250;
 
                     Queue<Tuple<long, long>> vPerfsList = new Queue<Tuple<long, long>>();
-                    vPerfsList.Enqueue(Tuple.Create(pStopwatch.ElapsedMilliseconds, iPositionSrc));
+                    vPerfsList.Enqueue(Tuple.Create(pStopwatch.ElapsedMilliseconds, iPositionDst));
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         pProgressEntry.BytesTransferred = 0;
@@ -622,13 +621,13 @@ namespace Qualenix.Services
                         var vOldTuple = vPerfsList.FirstOrDefault();
                         var vNewTuple = vPerfsList.LastOrDefault();
                         long iOldTime = (vOldTuple != null) ? vOldTuple.Item1 : 0;
-                        long iNewTimeXX = (vNewTuple != null) ? vNewTuple.Item1 : 0;
+                        long iNewTupleTime = (vNewTuple != null) ? vNewTuple.Item1 : 0;
                         long iOldPos = (vOldTuple != null) ? vOldTuple.Item2 : 0;
-                        long iNewPositionXXX = (vNewTuple != null) ? vNewTuple.Item2 : 0;
-                        long iDeltaInMS = iNewTimeXX - iOldTime;
-                        long iDeltaBytes = (iNewPositionXXX - iOldPos);
+                        long iNewTuplePos = (vNewTuple != null) ? vNewTuple.Item2 : 0;
+                        long iDeltaInMS = iNewTupleTime - iOldTime;
+                        long iDeltaBytes = (iNewTuplePos - iOldPos);
                         long iSpeed = (iDeltaInMS > 0) ? (iDeltaBytes * 1000 / iDeltaInMS) : iNbBytesToRead;
-                        string sTimeRemaining = new TimeSpan((long)((double)(iNbBytesToRead - iNewPositionXXX) / (double)iSpeed * 10000000)).ToString(@"hh\hmm\mss\s");
+                        string sTimeRemaining = new TimeSpan((long)((double)(iNbBytesToRead - iNewTuplePos) / iSpeed * TimeSpan.TicksPerSecond)).ToString(@"hh\hmm\mss\s");
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             pProgressEntry.BytesTransferred = iNewPosition;
@@ -702,9 +701,9 @@ namespace Qualenix.Services
                         else
                             try
                             {
-                                string vDocumentId1 = Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath));
-                                string vDocumentId2 = string.Format("{0}{1}", vDocumentId1, pFullPath.Replace("\\", "/"));
-                                Android.Net.Uri vUri = Android.Provider.DocumentsContract.BuildDocumentUriUsingTree(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath), vDocumentId2);
+                                string vTreeDocumentId = Android.Provider.DocumentsContract.GetTreeDocumentId(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath));
+                                string vDocumentId = string.Format("{0}{1}", vTreeDocumentId, pFullPath.Replace("\\", "/"));
+                                Android.Net.Uri vUri = Android.Provider.DocumentsContract.BuildDocumentUriUsingTree(Android.Net.Uri.Parse(((StorageAccessFrameworkSystem)pFileSystem).RootPath), vDocumentId);
                                 vRet = string.Format("\\\\{0}\\{1}", pFileSystem.GetType().Name, vUri);
                             }
                             catch(Exception)
