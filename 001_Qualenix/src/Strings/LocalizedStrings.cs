@@ -1,81 +1,209 @@
-using System.ComponentModel;
-using Xamarin.Forms;
+using Qualenix.Services;
+using Qualenix.Utils;
+using LibUtils;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Xml;
 
 namespace Qualenix.Strings
 {
-    /// <summary>
-    /// Classes for internalizating strings
-    /// </summary>
-    public class OneLocalizedStrings : INotifyPropertyChanged
-    {
-        /// <summary>
-        /// Each setter raises a change so bound views refresh when a translation is replaced. The
-        /// constructor's assignments raise events too, but no one is subscribed yet at that point.
-        /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged;
-        /// <summary>
-        /// Updates the UI of the user interface
-        /// </summary>
-        /// <param name="propertyName"></param>
-        public void NotifyPropertyChanged(string propertyName)
-        {
-            if (PropertyChanged != null)
-            {
-                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
+	public class LocalizedStrings
+	{
+		private static LocalizedStrings _Instance = new LocalizedStrings();
+		private static MyLanguageObservableCollection _STRINGS_OBS = new MyLanguageObservableCollection();
+		private static MyLanguageObservableCollection _STRINGS_LANG_OBS = new MyLanguageObservableCollection();
 
-        public OneLocalizedStrings(string pKey, string pValue)
-        {
-            Key = pKey;
-            Value = pValue;
-        }
+		private static object _Lock = new Object();
 
-        string key;
-        public string Key
-        {
-            get
-            {
-                return key;
-            }
-            set
-            {
-                key = value;
-                NotifyPropertyChanged("Key");
-            }
-        }
+		public static bool IsInitialized = false;
 
-        string vvalue;
-        public string Value
-        {
-            get
-            {
-                return vvalue;
-            }
-            set
-            {
-                vvalue = value;
-                NotifyPropertyChanged("Value");
-            }
-        }
-    }
+		public static LocalizedStrings Instance
+		{
+			get
+			{
+				return _Instance;
+			}
+		}
 
-    /// <summary>
-    /// Wrapper exposing the shared LocalizedStrings instance, encapsulating object
-    /// </summary>
-    public class LocalizedRoot
-    {
-        /// <summary>
-        /// Every LocalizedRoot returns the same static LocalizedStrings.Instance, which gives
-        /// bindings an instance property to reach it through.
-        /// </summary>
-        public LocalizedStrings Instance
-        {
-            get
-            {
-                return LocalizedStrings.Instance;
-            }
-        }
-    }
+		public class MyLanguageObservableCollection : MyObservableCollection<OneLocalizedStrings>
+		{
+			public void AddOrUpdate(OneLocalizedStrings p)
+			{
+				var v = this.FirstOrDefault(a => a != null && a.Key == p.Key);
+				if (v != null)
+				{
+					v.Value = p.Value;
+				}
+				else
+				{
+					base.Add(p);
+				}
+			}
 
+			public bool ContainsKey(string key)
+			{
+				return this.FirstOrDefault(a => a != null && a.Key == key) != null;
+			}
+
+			public OneLocalizedStrings this[string key]
+			{
+				get
+				{
+					return this.FirstOrDefault(a => a != null && a.Key == key);
+				}
+			}
+		}
+
+		public static bool LoadResources()
+		{
+			bool vRet = false;
+			try
+			{
+				XmlDocument vXmlDoc = new XmlDocument();
+
+				using (var vStream = ResourcesUtils.GetResourceStream("Strings.strings.xml"))
+				{
+					vXmlDoc.Load(vStream);
+				}
+
+				var vCodeISO = Settings.LanguageCodeISO;
+
+				lock (_Lock)
+				{
+					var vTempStringsObs = new List<OneLocalizedStrings>();
+					var vTempLangObs = new List<OneLocalizedStrings>();
+
+					var vCodesNodes = vXmlDoc.ChildNodes.Cast<XmlNode>().LastOrDefault().ChildNodes.Cast<XmlNode>().Where(a => a.NodeType != XmlNodeType.Comment).ToList();
+					Dictionary<string, bool> vAllLang = new Dictionary<string, bool>();
+
+					foreach (var vItemNode in vCodesNodes)
+					{
+						var vKey = vItemNode.Attributes.Cast<XmlAttribute>().FirstOrDefault(a => a.Name == "key");
+
+						if (vKey != null && !String.IsNullOrEmpty(vKey.Value))
+						{
+							var vKeyParam = vKey.Value;
+							var vXmlNodesList = vItemNode.ChildNodes.Cast<XmlNode>().Where(a => a.NodeType != XmlNodeType.Comment).ToList();
+
+							var vXmlNodeSelected = vXmlNodesList.FirstOrDefault(a => a.Name == vCodeISO);
+							if (vXmlNodeSelected == null)
+							{
+								//not installed language
+								vXmlNodeSelected = vXmlNodesList.FirstOrDefault(a => a.Name == "en");
+							}
+
+							var vValue = vXmlNodeSelected.InnerText;
+
+							//keep all languages of the xml file
+							foreach (var vXmlNode in vXmlNodesList)
+							{
+								vAllLang[vXmlNode.Name] = true;
+							}
+
+							vTempStringsObs.Add(new OneLocalizedStrings(vKeyParam, vValue));
+						}
+					}
+
+
+
+					foreach (var vOne in vTempStringsObs)
+					{
+						if (vOne.Value != null && vOne.Value.Contains("%%"))
+						{
+							vOne.Value = Regex.Replace(vOne.Value, @"%%(.+?)%%", new MatchEvaluator((Match a) =>
+							{
+								var vKey = a.Groups[1].Value;
+								var vNew = vTempStringsObs.FirstOrDefault(b => b.Key == vKey);
+								if (vNew != null)
+								{
+									return vNew.Value;
+								}
+
+								return String.Format("#{0}", vKey);
+							}));
+						}
+					}
+
+					foreach (var vKvPair in vAllLang)
+					{
+						string vNativeName = vKvPair.Key;
+
+						try
+						{
+							vNativeName = new CultureInfo(vKvPair.Key).NativeName;
+							vNativeName = vNativeName.Substring(0, 1).ToUpper() + vNativeName.Substring(1);
+						}
+						catch (Exception)
+						{
+						}
+						vTempLangObs.Add(new OneLocalizedStrings(vKvPair.Key, vNativeName));
+					}
+
+					//update values one by one
+					foreach (var vTempOneStr in vTempStringsObs)
+					{
+						_STRINGS_OBS.AddOrUpdate(vTempOneStr);
+					}
+
+					foreach (var vTemp in vTempLangObs)
+					{
+						_STRINGS_LANG_OBS.AddOrUpdate(vTemp);
+					}
+
+					vTempStringsObs.Clear();
+					vTempLangObs.Clear();
+				}
+				vRet = true;
+			}
+			catch (Exception ex)
+			{
+				MyDebug.WriteLine("EX-54vfd564f:{0}", ex);
+			}
+
+			IsInitialized = vRet;
+
+			return vRet;
+		}
+
+		public MyObservableCollection<OneLocalizedStrings> ALL_LANGS
+		{
+			get
+			{
+				return _STRINGS_LANG_OBS;
+			}
+		}
+
+		public MyObservableCollection<OneLocalizedStrings> STRINGS
+		{
+			get
+			{
+				return _STRINGS_OBS;
+			}
+		}
+
+		public string this[string key]
+		{
+			get
+			{
+				string vRet = null;
+				lock (_Lock)
+				{
+					OneLocalizedStrings vOne = _STRINGS_OBS.FirstOrDefault(a => a.Key == key);
+					if (vOne != null)
+					{
+						vRet = vOne.Value;
+					}
+					else
+					{
+						vRet = String.Format("#{0}", key);
+					}
+				}
+				return vRet;
+			}
+		}
+	}
 }
