@@ -127,12 +127,12 @@ namespace Qualenix
                         // A prefix marks the kind of storage, e.g. an SD card named "1" becomes
                         // "SDCard-1".
                         var mountPoint = vPath.IsSDCard ? $"SDCard-{vPath.Name}" : vPath.IsUSB ? $"USB-{vPath.Name}" : vPath.IsHDD ? $"HDD-{vPath.Name}" : vPath.Name;
-                        var mountPointDescc = vPath.Name == "InternalStorage" ? LocalizedStrings.Instance["INTERNAL_STORAGE"] : vPath.IsSDCard ? $"{LocalizedStrings.Instance["SDCARD"]} n°{vPath.Name}" : vPath.IsUSB ? $"{LocalizedStrings.Instance["USBSTORAGE"]} n°{vPath.Name}" : vPath.IsHDD ? $"{LocalizedStrings.Instance["HARDDRIVE"]} n°{vPath.Name}" : $"{LocalizedStrings.Instance["EXTERNAL_STORAGE"]} {vPath.Name}";
+                        var mountPointDesc = vPath.Name == "InternalStorage" ? LocalizedStrings.Instance["INTERNAL_STORAGE"] : vPath.IsSDCard ? $"{LocalizedStrings.Instance["SDCARD"]} n°{vPath.Name}" : vPath.IsUSB ? $"{LocalizedStrings.Instance["USBSTORAGE"]} n°{vPath.Name}" : vPath.IsHDD ? $"{LocalizedStrings.Instance["HARDDRIVE"]} n°{vPath.Name}" : $"{LocalizedStrings.Instance["EXTERNAL_STORAGE"]} {vPath.Name}";
 
                         // Locations other than internal storage are only listed when root is
                         // available, and they are served through RootFileSystem.
                         if (vPath.IsInternalStorage || isRootAvailable)
-                            vRet.Add(new Sharing(mountPoint, mountPointDescc, false, true, vPath.IsInternalStorage ? (IFileSystem)new StorageFileSystem(vPath.MountPath) : new RootFileSystem(vPath.MountPath)));
+                            vRet.Add(new Sharing(mountPoint, mountPointDesc, false, true, vPath.IsInternalStorage ? (IFileSystem)new StorageFileSystem(vPath.MountPath) : new RootFileSystem(vPath.MountPath)));
                     }
                 }
                 if (isRootAvailable)
