@@ -248,7 +248,7 @@ namespace Qualenix.Models
 
         public static string ReturnSubnetmask(string ipaddress)
         {
-            uint firstOctet = ReturnFirtsOctet(ipaddress);
+            uint firstOctet = ReturnFirstOctet(ipaddress);
 
             if (firstOctet >= 0 && firstOctet <= 127)
             {
@@ -276,7 +276,7 @@ namespace Qualenix.Models
         /// <summary>
         /// Throws FormatException for an unparsable string.
         /// </summary>
-        public static uint ReturnFirtsOctet(string ipAddress)
+        public static uint ReturnFirstOctet(string ipAddress)
         {
             byte[] ipBytes;
 
