@@ -363,8 +363,8 @@ namespace Qualenix
 
         public async Task ResetSharings()
         {
-            var vCurrentUsers = (await Qualenix.SharingDataStore.Current.GetItemsAsync(true)).Where(a => a.IsCanDelete);
-            foreach (var vOne in vCurrentUsers)
+            var vCurrentSharings = (await Qualenix.SharingDataStore.Current.GetItemsAsync(true)).Where(a => a.IsCanDelete);
+            foreach (var vOne in vCurrentSharings)
             {
                 try
                 {
