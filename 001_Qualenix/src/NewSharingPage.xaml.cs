@@ -124,7 +124,7 @@ namespace Qualenix
             {
                 String sPath = this.viewModel.Sharing.Path;
 
-                bool bAtLeastLollipop = (int)Android.OS.Build.VERSION.SdkInt >= 21;
+                bool bAtLeastLollipop = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop;
 
                 String sChoice = null;
                 String sChoiceStorageAccessFramework = Strings.LocalizedStrings.Instance["FOLDER_PICKER_ANDROID"];

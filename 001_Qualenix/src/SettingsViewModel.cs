@@ -298,7 +298,7 @@ namespace Qualenix
         async Task ExecuteChooseFileCommand(bool bIsOpen, string pPath)
         {
             string sSuggestedFileName = "qualenix_backup_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture);
-            bool bAtLeastLollipop = (int)Build.VERSION.SdkInt >= 21;
+            bool bAtLeastLollipop = Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop;
             string vResFolderPicker = null;
 
             string sChoiceStorageAccessFramework = LocalizedStrings.Instance["FOLDER_PICKER_ANDROID"];

@@ -193,7 +193,7 @@ namespace Qualenix
                 // Android version
                 int nVersion = (int)Android.OS.Build.VERSION.SdkInt;
                 bool bAtLeastLollipop = false;
-                if (nVersion > 20)
+                if (nVersion >= (int)Android.OS.BuildVersionCodes.Lollipop)
                 {
                     bAtLeastLollipop = true;
                 }
