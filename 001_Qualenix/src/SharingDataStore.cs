@@ -401,7 +401,6 @@ namespace Qualenix
         public async Task<bool> DeleteItemAsync(Guid pId)
         {
             var _item = m_Items.Where((Sharing arg) => arg.ID.Equals(pId)).FirstOrDefault();
-            var vToken = _item?.Path;
 
             if (_item != null)
                 await _item.Delete();

@@ -53,8 +53,7 @@ namespace Qualenix
 
         public async void OnDelete(object sender, EventArgs e)
         {
-            var mi = ((MenuItem)sender);
-            var item = mi.CommandParameter as Sharing;
+            var item = ((MenuItem)sender).CommandParameter as Sharing;
 
             if (!item.IsCanDelete)
             {

@@ -21,15 +21,13 @@ namespace Qualenix
 
             MessagingCenter.Subscribe<NewSharingPage, Sharing>(this, "AddItem", async (obj, item) =>
             {
-                var newItem = item as Sharing;
-                Items.Add(newItem);
-                await SharingDataStore.AddItemAsync(newItem);
+                Items.Add(item);
+                await SharingDataStore.AddItemAsync(item);
                 MessagingCenter.Send(this, "UpdateSharings", new object());
             });
             MessagingCenter.Subscribe<SharingDetailPage, Sharing>(this, "UpdateItem", async (obj, item) =>
             {
-                var newItem = item as Sharing;
-                await SharingDataStore.UpdateItemAsync(newItem);
+                await SharingDataStore.UpdateItemAsync(item);
                 MessagingCenter.Send(this, "UpdateSharings", new object());
             });
             MessagingCenter.Subscribe<SharingPage, Sharing>(this, "DeleteItem", async (obj, item) =>

@@ -25,9 +25,7 @@ namespace Qualenix
 
 			PageClosed += UserDetailPage_PageClosed;
 
-			var plNewUser = new User();
-
-			viewModel = new UserDetailViewModel(plNewUser);
+			viewModel = new UserDetailViewModel(new User());
 			BindingContext = viewModel;
 		}
 
@@ -234,7 +232,7 @@ namespace Qualenix
 		{
 			try
 			{
-				UserRight lRights = (UserRight)((switchRead.On ? UserRight.Read : 0) | (switchWrite.On ? UserRight.Write : 0));
+				UserRight lRights = (switchRead.On ? UserRight.Read : 0) | (switchWrite.On ? UserRight.Write : 0);
 				var plNewUser = new User(txtLogin.Text, txtPassword.Text, lRights);
 				plNewUser.IsActivated = switchEnabled.On;
 				plNewUser.Permissions = BuildPermissions();

@@ -104,9 +104,7 @@ namespace Qualenix
 
         public async void OnDelete(object sender, EventArgs e)
         {
-            var mi = ((MenuItem)sender);
-
-            var user = mi.CommandParameter as User;
+            var user = ((MenuItem)sender).CommandParameter as User;
 
             if (await DisplayAlert(LocalizedStrings.Instance["CONFIRM_DELETE_TITLE"], string.Format(LocalizedStrings.Instance["CONFIRM_DELETE_MESSAGE"], user.AccountName), LocalizedStrings.Instance["YES"], LocalizedStrings.Instance["NO"]))
             {

@@ -65,24 +65,21 @@ namespace Qualenix
 			});
 
 			MessagingCenter.Subscribe<NewUserPage, User> (this, "AddItem", async (obj, item) => {
-				var _item = item as User;
-				Items.Add(_item);
-				await UserDataStore.AddItemAsync(_item);
+				Items.Add(item);
+				await UserDataStore.AddItemAsync(item);
 
 				MessagingCenter.Send (this, "UpdateUsers", new object ());
 			});
 
 			MessagingCenter.Subscribe<UserDetailPage, User>(this, "UpdateItem", async (obj, item) => {
-				var _item = item as User;
-				await UserDataStore.UpdateItemAsync(_item);
+				await UserDataStore.UpdateItemAsync(item);
 
 				MessagingCenter.Send (this, "UpdateUsers", new object ());
 			});
 
 			MessagingCenter.Subscribe<UsersPage, User> (this, "DeleteItem", async (obj, item) => {
 
-				var rItem = item as User;
-				await UserDataStore.DeleteItemAsync(rItem.ID);
+				await UserDataStore.DeleteItemAsync(item.ID);
 
 				MessagingCenter.Send (this, "UpdateUsers", new object ());
 			});
