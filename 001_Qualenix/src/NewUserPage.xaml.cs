@@ -165,7 +165,7 @@ namespace Qualenix
     /// <returns>The permissions.</returns>
     private List<DirectoryRight> BuildPermissions()
     {
-      List<DirectoryRight> mPermissions = new List<DirectoryRight>();
+      List<DirectoryRight> vPermissions = new List<DirectoryRight>();
 
       foreach (KeyValuePair<Sharing, Tuple<MySwitchCell, MySwitchCell>> vInfo in mControlShares)
       {
@@ -178,7 +178,7 @@ namespace Qualenix
         if (vAllowRead)
           vUserRights |= UserRight.Read;
 
-        mPermissions.Add(new DirectoryRight()
+        vPermissions.Add(new DirectoryRight()
         {
           Name = vInfo.Key.Name,
           ID = vInfo.Key.ID,
@@ -186,7 +186,7 @@ namespace Qualenix
         });
       }
 
-      return mPermissions;
+      return vPermissions;
     }
 
     /// <summary>
@@ -265,11 +265,11 @@ namespace Qualenix
 
       viewModel.User.Permissions = BuildPermissions();
 
-      string pMessage = null;
-      if (!UserDataStore.Current.Validate(viewModel.User, out pMessage))
+      string vMessage = null;
+      if (!UserDataStore.Current.Validate(viewModel.User, out vMessage))
       {
         await DisplayAlert(LocalizedStrings.Instance["ERROR"],
-               pMessage,
+               vMessage,
                LocalizedStrings.Instance["OK"]);
       }
       else

@@ -243,7 +243,7 @@ namespace Qualenix
         Task<bool> SaveSettings()
         {
             // Set only by options the running server depends on.
-            bool mbIsRestartRequired = false;
+            bool vbIsRestartRequired = false;
 
             if (Qualenix.Services.Settings.IsDarkMode != chkDarkTheme.On)
                 Qualenix.Services.Settings.IsDarkMode = chkDarkTheme.On;
@@ -252,7 +252,7 @@ namespace Qualenix
             if (Qualenix.Services.Settings.DeviceName != txtDeviceName.Text)
             {
                 Qualenix.Services.Settings.DeviceName = txtDeviceName.Text;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
             // Holds the trimmed files-per-directory text. It is null when the entry has no text.
             string vsValue = "";
@@ -269,37 +269,37 @@ namespace Qualenix
                     if (vmatch.Success)
                         Int32.TryParse(vmatch.Value, out vnNewNumber);
                     Qualenix.Services.Settings.FilesPerDirectory = vnNewNumber;
-                    mbIsRestartRequired = true;
+                    vbIsRestartRequired = true;
                 }
             }
 
             if (Qualenix.Services.Settings.WorkgroupName != txtWorkgroupName.Text)
             {
                 Qualenix.Services.Settings.WorkgroupName = txtWorkgroupName.Text;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
 
             if (Qualenix.Services.Settings.IsAuthorizePublicIP != chkAuthorizePublicIP.On)
             {
                 Qualenix.Services.Settings.IsAuthorizePublicIP = chkAuthorizePublicIP.On;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
 
             if (Qualenix.Services.Settings.IsSMB1Allowed != chkSMB1.On)
             {
                 Qualenix.Services.Settings.IsSMB1Allowed = chkSMB1.On;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
             if (Qualenix.Services.Settings.IsSMB2Allowed != chkSMB2.On)
             {
                 Qualenix.Services.Settings.IsSMB2Allowed = chkSMB2.On;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
 
             if (Qualenix.Services.Settings.IsStartAsService != chkServiceAndroid.On)
             {
                 Qualenix.Services.Settings.IsStartAsService = chkServiceAndroid.On;
-                mbIsRestartRequired = true;
+                vbIsRestartRequired = true;
             }
 
             // The boot and launch options take effect only at the next boot or launch, so they do
@@ -339,7 +339,7 @@ namespace Qualenix
                 if (Qualenix.Services.Settings.PortRedirectTCP445 != vnNew)
                 {
                     Qualenix.Services.Settings.PortRedirectTCP445 = vnNew;
-                    mbIsRestartRequired = true;
+                    vbIsRestartRequired = true;
                 }
 
                 vnNew = null;
@@ -349,7 +349,7 @@ namespace Qualenix
                 if (Qualenix.Services.Settings.PortRedirectUDP137 != vnNew)
                 {
                     Qualenix.Services.Settings.PortRedirectUDP137 = vnNew;
-                    mbIsRestartRequired = true;
+                    vbIsRestartRequired = true;
                 }
 
                 vnNew = null;
@@ -359,7 +359,7 @@ namespace Qualenix
                 if (Qualenix.Services.Settings.PortRedirectUDP138 != vnNew)
                 {
                     Qualenix.Services.Settings.PortRedirectUDP138 = vnNew;
-                    mbIsRestartRequired = true;
+                    vbIsRestartRequired = true;
                 }
 
                 // The list is saved on every Save, but it never requests a restart. Entries that
@@ -393,7 +393,7 @@ namespace Qualenix
                 txtPortNetBios137Client.Text = String.Join(",", Qualenix.Services.Settings.PortExtraScanningClientUDP137);
             }
 
-            return Task.FromResult(mbIsRestartRequired);
+            return Task.FromResult(vbIsRestartRequired);
         }
 
         public async Task RestartServer(bool bIsMustConfirm)
@@ -406,14 +406,14 @@ namespace Qualenix
                 {
                     // Without confirmation the restart is unconditional. Nothing happens when
                     // there is no main page, no SMBPage or the server is not running.
-                    var mbDoRestart = !bIsMustConfirm;
-                    if (!mbDoRestart)
+                    var vbDoRestart = !bIsMustConfirm;
+                    if (!vbDoRestart)
                     {
                         if (bIsMustConfirm)
-                            mbDoRestart = await DisplayAlert(LocalizedStrings.Instance["RESTART_SERVER_TITLE"], LocalizedStrings.Instance["RESTART_SERVER_MESSAGE"], LocalizedStrings.Instance["RESTART"], LocalizedStrings.Instance["CANCEL"]);
+                            vbDoRestart = await DisplayAlert(LocalizedStrings.Instance["RESTART_SERVER_TITLE"], LocalizedStrings.Instance["RESTART_SERVER_MESSAGE"], LocalizedStrings.Instance["RESTART"], LocalizedStrings.Instance["CANCEL"]);
                     }
 
-                    if (mbDoRestart)
+                    if (vbDoRestart)
                         await vSMBPage.RestartServer();
                 }
             }

@@ -233,23 +233,23 @@ namespace Qualenix
 			try
 			{
 				UserRight lRights = (switchRead.On ? UserRight.Read : 0) | (switchWrite.On ? UserRight.Write : 0);
-				var plNewUser = new User(txtLogin.Text, txtPassword.Text, lRights);
-				plNewUser.IsActivated = switchEnabled.On;
-				plNewUser.Permissions = BuildPermissions();
-				plNewUser.ID = viewModel.User.ID;
+				var vNewUser = new User(txtLogin.Text, txtPassword.Text, lRights);
+				vNewUser.IsActivated = switchEnabled.On;
+				vNewUser.Permissions = BuildPermissions();
+				vNewUser.ID = viewModel.User.ID;
 
 				string sError = null;
-				if (!UserDataStore.Current.Validate(plNewUser, out sError))
+				if (!UserDataStore.Current.Validate(vNewUser, out sError))
 				{
 					await DisplayAlert(LocalizedStrings.Instance["ERROR"], sError, LocalizedStrings.Instance["OK"]);
 					return;
 				}
 
-				viewModel.User.AccountName = plNewUser.AccountName;
-				viewModel.User.Password = plNewUser.Password;
-				viewModel.User.IsActivated = plNewUser.IsActivated;
-				viewModel.User.Permissions = plNewUser.Permissions;
-				viewModel.User.Rights = plNewUser.Rights;
+				viewModel.User.AccountName = vNewUser.AccountName;
+				viewModel.User.Password = vNewUser.Password;
+				viewModel.User.IsActivated = vNewUser.IsActivated;
+				viewModel.User.Permissions = vNewUser.Permissions;
+				viewModel.User.Rights = vNewUser.Rights;
 
 				MessagingCenter.Send<UserDetailPage, User>(this, "UpdateItem", viewModel.User);
 				await Navigation.PopAsync();
