@@ -51,11 +51,11 @@ namespace Qualenix
 
 				if (vRes != null && vRes != LocalizedStrings.Instance["CANCEL"])
 				{
-					var vRes2 = LocalizedStrings.Instance.STRINGS.FirstOrDefault( (a) => a.Value == vRes);
+					var vResString = LocalizedStrings.Instance.STRINGS.FirstOrDefault( (a) => a.Value == vRes);
 
-					if (vRes2 != null) {
+					if (vResString != null) {
 
-						var vNAuth = AuthenticationTypeHelper.GetAuthenticationFromKeyString (vRes2.Key);
+						var vNAuth = AuthenticationTypeHelper.GetAuthenticationFromKeyString (vResString.Key);
 						Services.Settings.AuthenticationType = vNAuth;
 
 						MessagingCenter.Send (this, "UpdateAuthentication", vNAuth);
