@@ -19,23 +19,23 @@ namespace Qualenix
 
             bool vbIsNotDefaultPort = Services.Settings.PortRedirectTCP445.HasValue ? Services.Settings.PortRedirectTCP445.Value != 445 : false;
             string sIP = (vMyIP != null && vMyIP.IPAddressV4 != null) ? vMyIP.IPAddressV4.ToString(): "ip"; 
-            string s1 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], string.Format("smb://{0}{1}", 
+            string sSmbUrlText = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], string.Format("smb://{0}{1}", 
                 Services.Settings.DeviceName, Services.Settings.PortRedirectTCP445.HasValue ? ":" + Services.Settings.PortRedirectTCP445.Value : ""), 
                 
                 string.Format("smb://{0}{1}", 
                 sIP, Services.Settings.PortRedirectTCP445.HasValue ? ":" + Services.Settings.PortRedirectTCP445.Value : ""));
-            string s2 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], "\\\\" + Services.Settings.DeviceName, 
+            string sUncPathText = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN"], "\\\\" + Services.Settings.DeviceName, 
                 "\\\\" + sIP);
-            string s3 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_QUALENIX"], "\\\\" + Services.Settings.DeviceName, 
+            string sQualenixText = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_QUALENIX"], "\\\\" + Services.Settings.DeviceName, 
                 "\\\\" + sIP);
-            string s4 = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_WINDOWS_REDIRECTORT"]);
+            string sRedirectorText = string.Format(Qualenix.Strings.LocalizedStrings.Instance["PREPARE_SHARINGS_SCREEN_WINDOWS_REDIRECTORT"]);
             
-            Items.Add(new ImageTitle() { Title = "iOS", Description = s3, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-ios-qualenix.png"), typeof(ResourcesUtils)) });
-            Items.Add(new ImageTitle() { Title = "MAC OS X", Description = s1, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-osx.png"), typeof(ResourcesUtils)) });
-            Items.Add(new ImageTitle() { Title = "Android", Description = s3, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-android-qualenix.png"), typeof(ResourcesUtils)) });
-            Items.Add(new ImageTitle() { Title = "Windows 10", Description = s3, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-win-qualenix.png"), typeof(ResourcesUtils)) });            
-            Items.Add(new ImageTitle() { Title = "Windows", Description = s2 + (vbIsNotDefaultPort ? " " + s4 : string.Empty), Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-win.png"), typeof(ResourcesUtils)) });
-            Items.Add(new ImageTitle() { Title = "Linux", Description = s1, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-linux.png"), typeof(ResourcesUtils)) });
+            Items.Add(new ImageTitle() { Title = "iOS", Description = sQualenixText, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-ios-qualenix.png"), typeof(ResourcesUtils)) });
+            Items.Add(new ImageTitle() { Title = "MAC OS X", Description = sSmbUrlText, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-osx.png"), typeof(ResourcesUtils)) });
+            Items.Add(new ImageTitle() { Title = "Android", Description = sQualenixText, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-android-qualenix.png"), typeof(ResourcesUtils)) });
+            Items.Add(new ImageTitle() { Title = "Windows 10", Description = sQualenixText, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-win-qualenix.png"), typeof(ResourcesUtils)) });            
+            Items.Add(new ImageTitle() { Title = "Windows", Description = sUncPathText + (vbIsNotDefaultPort ? " " + sRedirectorText : string.Empty), Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-win.png"), typeof(ResourcesUtils)) });
+            Items.Add(new ImageTitle() { Title = "Linux", Description = sSmbUrlText, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-linux.png"), typeof(ResourcesUtils)) });
 
             Items.Add(new ImageTitle() { Title = "KODI", Description = string.Empty, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-kodi.png"), typeof(ResourcesUtils)) });
             Items.Add(new ImageTitle() { Title = "VLC", Description = string.Empty, Image = ImageSource.FromResource(ResourcesUtils.GetResourceName("Resources.prepare-vlc.png"), typeof(ResourcesUtils)) });
