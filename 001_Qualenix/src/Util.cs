@@ -1,7 +1,7 @@
 namespace Qualenix
 {
     /// <summary>
-    /// The app's helpers, imported with "using static" by the models. None is needed yet.
+    /// The app's helpers, imported with "using static" by the models; it has no members.
     /// </summary>
     public static class Util
     {
