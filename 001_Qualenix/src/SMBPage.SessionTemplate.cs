@@ -5,7 +5,7 @@ namespace Qualenix {
 
     public partial class SMBPage : MyContentPage {
 
-        private sealed partial class ol {
+        private sealed partial class SessionTemplate {
 
             internal SMBPage root;
 

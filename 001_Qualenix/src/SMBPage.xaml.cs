@@ -55,7 +55,7 @@ namespace Qualenix
             SMBViewModel.CurrentSMBPage = this;
 
             InitializeComponent();
-            ctlListSessions.ItemTemplate = new DataTemplate(new ol { root = this }.LoadDataTemplate);
+            ctlListSessions.ItemTemplate = new DataTemplate(new SessionTemplate { root = this }.LoadDataTemplate);
             // When no service is running, the shortcuts are put in their stopped state.
             if (SMBAppService.Current == null || !SMBAppService.IsStarted)
             {
