@@ -20,7 +20,7 @@ namespace Qualenix {
 			txtAcknowledgmentsTitle.Text = LocalizedStrings.Instance["ACKNOWLEDGMENTS"];
 			txtAcknowledgments.Text = LocalizedStrings.Instance["ACKNOWLEDGMENTS_LIST"];
 
-			txtVersion.Text = App.VN ();
+			txtVersion.Text = App.VersionName ();
 
 			viewModel = new AboutViewModel ();
 			BindingContext = viewModel;

@@ -166,7 +166,7 @@ namespace Qualenix
             }
         }
 
-        public static string PN()
+        public static string PackageName()
         {
             return AndroidContext.PackageName;
         }
@@ -178,7 +178,7 @@ namespace Qualenix
             }
         }
         
-		public static string VN()
+		public static string VersionName()
 		{
 			return AndroidContext.PackageManager.GetPackageInfo(AndroidContext.PackageName, PackageInfoFlags.MetaData).VersionName;
         }

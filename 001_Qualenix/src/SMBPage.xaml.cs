@@ -119,7 +119,7 @@ namespace Qualenix
                 }
 
                 Settings.LaunchCount++;
-                if (App.VN() != Settings.LastVersionInstalled)
+                if (App.VersionName() != Settings.LastVersionInstalled)
                 {
                     //NEW!
                     viewModel.NewVersionCommand.Execute(null);

@@ -112,7 +112,7 @@ namespace Qualenix
             NewVersionCommand = new Command(async () => {
                 await Task.Run(() =>
                 {
-                    String sCurrentVersionApp = App.VN();
+                    String sCurrentVersionApp = App.VersionName();
                     if (sCurrentVersionApp != Settings.LastVersionInstalled)
                     {
                         Settings.LastVersionInstalled = sCurrentVersionApp;

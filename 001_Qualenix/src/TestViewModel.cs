@@ -825,7 +825,7 @@ namespace Qualenix
 			NewVersionCommand = new Command(async () => {
 				await Task.Run(() =>
 				{
-					var vCurrentVersion = App.VN();
+					var vCurrentVersion = App.VersionName();
 					if (vCurrentVersion != Settings.LastVersionInstalled)
 					{
 						Settings.LastVersionInstalled = vCurrentVersion;

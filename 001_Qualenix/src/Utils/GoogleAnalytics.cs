@@ -52,7 +52,7 @@ namespace Qualenix.Utils
                 var vParams = new GoogleAnalyticsParams
                 {
                     TrackingID = GOOGLE_ANALYTICS,
-                    ApplicationVersion = App.VN(),
+                    ApplicationVersion = App.VersionName(),
                     ApplicationName = string.Format("{0} {1}", Strings.LocalizedStrings.Instance["APP_TITLE"], Device.RuntimePlatform),
                 };
                 await s_AnalyticsService.Init(vParams);
