@@ -217,7 +217,7 @@ namespace Qualenix.Droid
 									// Only the read and write bits from the result may be
 									// persisted. Taking them keeps access to the tree after a
 									// restart.
-									ActivityFlags takeFlags = (ActivityFlags)(data.Flags & (ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission));
+									ActivityFlags takeFlags = data.Flags & (ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
 									App.AndroidActivity.GrantUriPermission(App.AndroidActivity.PackageName, treeUri, takeFlags);
 									App.AndroidActivity.ContentResolver.TakePersistableUriPermission(treeUri, takeFlags);
 

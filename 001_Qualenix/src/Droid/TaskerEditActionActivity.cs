@@ -39,7 +39,7 @@ namespace Qualenix.Droid
 
         protected override void OnListItemClick(ListView l, Android.Views.View v, int position, long id)
         {
-            selectedAction = (TaskerAction)TaskerActionBlurb.values().ToList()[position].Value;
+            selectedAction = TaskerActionBlurb.values().ToList()[position].Value;
 
             Log.Debug(TAG, "onListItemClick() selectedAction: '{0}'", selectedAction);
 

@@ -39,7 +39,7 @@ namespace Qualenix.Droid
 
         protected override void OnListItemClick(ListView l, Android.Views.View v, int position, long id)
         {
-            selectedCondition = (TaskerCondition)TaskerConditionBlurb.values().ToList()[position].Value;
+            selectedCondition = TaskerConditionBlurb.values().ToList()[position].Value;
 
             Log.Debug(TAG, "onListItemClick() selectedCondition: '{0}'", selectedCondition);
 
