@@ -211,7 +211,7 @@ namespace Qualenix.Droid
 								// Unsubscribes on the first matching result, so a later picker
 								// cannot complete this task again.
 								vMainActivity.CustomOnActivityResult -= vOnActivityResult;
-								if ((int)resultCode == -1) { // - 1 donc RESULT_OK
+								if (resultCode == Android.App.Result.Ok) {
 									Android.Net.Uri treeUri = data.Data;
 
 									// Only the read and write bits from the result may be
@@ -275,7 +275,7 @@ namespace Qualenix.Droid
 
 								List<string> vResults = new List<string> ();
 								vMainActivity.CustomOnActivityResult -= vOnActivityResult;
-								if ((int)resultCode == -1) { // - 1 donc RESULT_OK
+								if (resultCode == Android.App.Result.Ok) {
 									// Several selections arrive in ClipData; a single one may
 									// arrive only in Data.
 									Android.Content.ClipData treeUris = data.ClipData;
@@ -337,7 +337,7 @@ namespace Qualenix.Droid
 							if (requestCode == 7788) {
 
 								vMainActivity.CustomOnActivityResult -= vOnActivityResult;
-								if ((int)resultCode == -1) { // - 1 donc RESULT_OK
+								if (resultCode == Android.App.Result.Ok) {
 									if (data.Data != null) {
 										string vItemUri = data.Data.ToString();
 										tcs.TrySetResult(vItemUri);
