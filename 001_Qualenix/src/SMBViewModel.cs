@@ -411,18 +411,18 @@ namespace Qualenix
                         this.mIsServerStoppedBecauseWifiOff = false;
                         _ = Task.Run(async () =>
                         {
-                            Boolean bIsStoppedViaSMBPage = false;
+                            Boolean bIsStartedViaSMBPage = false;
                             try
                             {
                                 if (CurrentSMBPage != null)
                                 {
                                     await CurrentSMBPage.StartServer();
-                                    bIsStoppedViaSMBPage = true;
+                                    bIsStartedViaSMBPage = true;
                                 }
                             }
                             catch (Exception e)
                             { }
-                            if (!bIsStoppedViaSMBPage)
+                            if (!bIsStartedViaSMBPage)
                             {
                                 if (mOldSMBServerArgs != null)
                                 {

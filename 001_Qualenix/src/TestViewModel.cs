@@ -227,20 +227,20 @@ namespace Qualenix
 
 						Task.Run(async () =>
 						{
-							bool bIsStoppedViaSMBPage = false;
+							bool bIsStartedViaSMBPage = false;
 							try
 							{
 								if (CurrentSMBPage != null)
 								{
 									await CurrentSMBPage.StartServer();
-									bIsStoppedViaSMBPage = true;
+									bIsStartedViaSMBPage = true;
 								}
 							}
 							catch (Exception)
 							{
 							}
 
-							if (!bIsStoppedViaSMBPage)
+							if (!bIsStartedViaSMBPage)
 							{
 								if (mOldSMBServerArgs != null)
 								{
