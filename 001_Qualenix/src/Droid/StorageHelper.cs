@@ -178,13 +178,13 @@ namespace Qualenix.Droid
                 g.OrderByDescending(a => {
 
                     var vTypeS = string.Join(" ", g.Select(x => x.Type));
-                    var vIsUSB = vTypeS?.Contains("fuse") ?? false;
-                    var vIsSDCard = !vIsUSB && (vTypeS?.Contains("fat") ?? false);
+                    var vIsSDCard = vTypeS?.Contains("fuse") ?? false;
+                    var vIsUSB = !vIsSDCard && (vTypeS?.Contains("fat") ?? false);
 
                     foreach (var vMountPoint in g)
                     {
-                        vMountPoint.IsSDCard = !vMountPoint.IsHDD && vIsUSB;
-                        vMountPoint.IsUSB = !vMountPoint.IsHDD && !vMountPoint.IsSDCard && vIsSDCard;
+                        vMountPoint.IsSDCard = !vMountPoint.IsHDD && vIsSDCard;
+                        vMountPoint.IsUSB = !vMountPoint.IsHDD && !vMountPoint.IsSDCard && vIsUSB;
                     }
 
                     return a.Type?.Contains("fat") ?? false;
