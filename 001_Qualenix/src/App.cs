@@ -382,7 +382,7 @@ namespace Qualenix
                 {
                     ChangeResourceColor(vResourceKeyName, (Color)Application.Current.Resources[vResourceKeyName + (bIsDark ? "_Dark" : "_Light")]);
                 }
-                if (AndroidActivity != null && AndroidActivity.Window != null && Application.Current != null && (int)Android.OS.Build.VERSION.SdkInt >= 21)
+                if (AndroidActivity != null && AndroidActivity.Window != null && Application.Current != null && Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
                 {
                     AndroidActivity.Window.SetStatusBarColor(((Color)Application.Current.Resources["PrimaryDark" + (bIsDark ? "_Dark" : "_Light")]).ToAndroid());
                 }

@@ -26,7 +26,7 @@ namespace Qualenix
             {
                 // Notification channels exist only from API 26. On older versions no notification
                 // is posted and the service never enters the foreground.
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     Notification.Builder serBuilder = new Notification.Builder(this, CST_NOTIFICATION_CHANNEL_ID);
 

@@ -69,7 +69,7 @@ namespace Qualenix
             // As AppKilledService: a foreground service needs its notification from API 26.
             try
             {
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     NotificationChannel vChannel = new NotificationChannel(CST_NOTIFICATION_CHANNEL_ID, CST_CHANNEL_NAME, NotificationImportance.Min);
                     ((NotificationManager)GetSystemService(Context.NotificationService)).CreateNotificationChannel(vChannel);

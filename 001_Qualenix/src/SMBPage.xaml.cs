@@ -412,7 +412,7 @@ namespace Qualenix
 
             // StartForegroundService exists only from API 26; older versions fall back to
             // StartService.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
                 // If AndroidContext is null, nothing is started and no error is raised.
                 App.AndroidContext?.StartForegroundService(startServiceIntent);
