@@ -166,7 +166,7 @@ namespace Qualenix
             }
         }
 
-        public static string PN()
+        public static string PackageName()
         {
             return AndroidContext.PackageName;
         }
@@ -178,7 +178,7 @@ namespace Qualenix
             }
         }
         
-		public static string VN()
+		public static string VersionName()
 		{
 			return AndroidContext.PackageManager.GetPackageInfo(AndroidContext.PackageName, PackageInfoFlags.MetaData).VersionName;
         }
@@ -382,7 +382,7 @@ namespace Qualenix
                 {
                     ChangeResourceColor(vResourceKeyName, (Color)Application.Current.Resources[vResourceKeyName + (bIsDark ? "_Dark" : "_Light")]);
                 }
-                if (AndroidActivity != null && AndroidActivity.Window != null && Application.Current != null && (int)Android.OS.Build.VERSION.SdkInt >= 21)
+                if (AndroidActivity != null && AndroidActivity.Window != null && Application.Current != null && Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
                 {
                     AndroidActivity.Window.SetStatusBarColor(((Color)Application.Current.Resources["PrimaryDark" + (bIsDark ? "_Dark" : "_Light")]).ToAndroid());
                 }

@@ -55,7 +55,7 @@ namespace Qualenix
             SMBViewModel.CurrentSMBPage = this;
 
             InitializeComponent();
-            ctlListSessions.ItemTemplate = new DataTemplate(new ol { root = this }.LoadDataTemplate);
+            ctlListSessions.ItemTemplate = new DataTemplate(new SessionTemplate { root = this }.LoadDataTemplate);
             // When no service is running, the shortcuts are put in their stopped state.
             if (SMBAppService.Current == null || !SMBAppService.IsStarted)
             {
@@ -119,7 +119,7 @@ namespace Qualenix
                 }
 
                 Settings.LaunchCount++;
-                if (App.VN() != Settings.LastVersionInstalled)
+                if (App.VersionName() != Settings.LastVersionInstalled)
                 {
                     //NEW!
                     viewModel.NewVersionCommand.Execute(null);
@@ -412,7 +412,7 @@ namespace Qualenix
 
             // StartForegroundService exists only from API 26; older versions fall back to
             // StartService.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
                 // If AndroidContext is null, nothing is started and no error is raised.
                 App.AndroidContext?.StartForegroundService(startServiceIntent);
