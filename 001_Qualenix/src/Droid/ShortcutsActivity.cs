@@ -77,9 +77,9 @@ namespace Qualenix.Droid
 
                     try
                     {
-                        var mActivityManager = (ActivityManager)GetSystemService(ActivityService);
-                        if (mActivityManager != null)
-                            vIntent = mActivityManager.GetRecentTasks(10, RecentTaskFlags.IgnoreUnavailable)
+                        var vActivityManager = (ActivityManager)GetSystemService(ActivityService);
+                        if (vActivityManager != null)
+                            vIntent = vActivityManager.GetRecentTasks(10, RecentTaskFlags.IgnoreUnavailable)
                                .Where(a => a.BaseIntent.Categories != null && a.BaseIntent.Categories.Contains("android.intent.category.HOME")).LastOrDefault()?.BaseIntent;
                     }
                     catch (Exception ex) { MyDebug.WriteLine("EX-vfv4df5:{0}", ex); }
