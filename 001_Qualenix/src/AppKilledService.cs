@@ -43,9 +43,8 @@ namespace Qualenix
                     notifManager.CreateNotificationChannel(channelTwo);
 
                     serBuilder.SetChannelId(CST_NOTIFICATION_CHANNEL_ID);
-                    Notification notif = serBuilder.Build();
 
-                    StartForeground(SERVICE_RUNNING_NOTIFICATION_ID, notif);
+                    StartForeground(SERVICE_RUNNING_NOTIFICATION_ID, serBuilder.Build());
                 }
             }
             catch (System.Exception) { }

@@ -98,8 +98,7 @@ namespace Qualenix
         private async void OnDisconnect(object sender, EventArgs e)
         {
             var mi = ((MenuItem)sender);
-            SMBServer.UserSession oSession = mi.CommandParameter as SMBServer.UserSession;
-            await DisconnectSession(oSession);
+            await DisconnectSession(mi.CommandParameter as SMBServer.UserSession);
         }
 
 

@@ -407,8 +407,7 @@ namespace Qualenix
                 startServiceIntent.RemoveExtra("DataXml");
             }
 
-            string sSMBArguments = pSMBArguments.XmlSerializeToString();
-            startServiceIntent.PutExtra("DataXml", sSMBArguments);
+            startServiceIntent.PutExtra("DataXml", pSMBArguments.XmlSerializeToString());
 
             // StartForegroundService exists only from API 26; older versions fall back to
             // StartService.

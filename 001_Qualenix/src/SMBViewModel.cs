@@ -431,8 +431,7 @@ namespace Qualenix
                                 }
                                 else
                                 {
-                                    SMBServerArgs vSMBServerArgs = GetSMBArguments();
-                                    await this.StartServer(vSMBServerArgs, mOnSessionChanged);
+                                    await this.StartServer(GetSMBArguments(), mOnSessionChanged);
                                 }
                             }
 

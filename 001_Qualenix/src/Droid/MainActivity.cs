@@ -281,12 +281,10 @@ namespace Qualenix.Droid
 									Android.Content.ClipData treeUris = data.ClipData;
 									if (treeUris != null) {
 										for (int i = 0; i < treeUris.ItemCount; i++) {
-											string vItemUri = treeUris.GetItemAt (i).Uri.ToString ();
-											vResults.Add (vItemUri);
+											vResults.Add (treeUris.GetItemAt (i).Uri.ToString ());
 										}
 									} else if (data.Data != null) {
-										string vItemUri = data.Data.ToString ();
-										vResults.Add (vItemUri);
+										vResults.Add (data.Data.ToString ());
 									}
 								}
 								tcs.TrySetResult (vResults);
@@ -339,8 +337,7 @@ namespace Qualenix.Droid
 								vMainActivity.CustomOnActivityResult -= vOnActivityResult;
 								if (resultCode == Android.App.Result.Ok) {
 									if (data.Data != null) {
-										string vItemUri = data.Data.ToString();
-										tcs.TrySetResult(vItemUri);
+										tcs.TrySetResult(data.Data.ToString());
 									}
 								}
 								// If a URI was already set this call is ignored, so it only covers

@@ -198,8 +198,7 @@ namespace Qualenix.Droid
         {
             Android.Content.Intent intent = new Android.Content.Intent();
 
-            Android.OS.Bundle bundle = generateBundle(context);
-            intent.PutExtra(EXTRA_BUNDLE, bundle);
+            intent.PutExtra(EXTRA_BUNDLE, generateBundle(context));
             intent.PutExtra(EXTRA_STRING_BLURB, blurb);
 
             return intent;
